@@ -152,7 +152,7 @@ namespace JiraiyaMod {
             // Flame tongues, emitted along the surface from LateUpdate.
             tongues = Flames09.Tongues(transform, "Goemon09 flood tongues", Vector3.zero, 0f, 140,
                 0f, new Vector2(0.8f, 1.3f), new Vector2(0.9f, 2.0f), new Vector2(0.45f, 0.8f), new Vector2(0.10f, 0.4f),
-                0.45f, 1.4f, Flames09.Riding);
+                0.45f, 1.4f, Flames09.Riding, false);
 
             // Hot flecks blown off the front.
             embers = Flames09.Glowing(transform, "Goemon09 flood ember spray", Vector3.zero, 0f, 220,

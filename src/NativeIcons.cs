@@ -46,6 +46,8 @@ namespace JiraiyaMod
         }
         public static Sprite Make(string role)
         {
+            // Skills ask for "skill_" + key; apart from the needle, the drawings go by the bare key.
+            if (role != "skill_needle" && role.StartsWith("skill_")) role = role.Substring(6);
             canvas = new Texture2D(N, N, TextureFormat.RGBA32, false);
             // Roles not listed here get the pale blue ink.
             ink = role == "oil" ? new Color(.95f, .7f, .25f) : role == "fire" || role == "goemon" ? new Color(1f, .45f, .12f) : role == "song" ? new Color(.8f, .55f, 1f) : role == "sage" || role == "kata" ? new Color(1f, .48f, .35f) : new Color(.65f, .9f, 1f);

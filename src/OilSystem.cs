@@ -20,6 +20,8 @@ namespace JiraiyaMod
         /// removes it when it is destroyed.
         /// </summary>
         public static readonly List<OilActor> Actors = new List<OilActor>();
+        /// <summary>OilActor.kind values: 0 a ground patch, 3 a Goemon wave.</summary>
+        public static class Kind { public const byte Patch = 0, Wave = 3; }
         /// <summary>
         /// Limit per owner: Patch trims only that owner's oldest patches.
         /// </summary>
@@ -131,7 +133,7 @@ namespace JiraiyaMod
             if (!NetworkServer.active) return;
             // Oil shots fly at 45 with radius 5, fire shots at 70 with radius 4.
             Spawn(owner, fire ? (byte)2 : (byte)1, aim.origin + aim.direction * .8f, aim.direction * (fire ? 70 : 45), fire ? 4 : 5,
-                ProjectileRange / (fire ? 70 : 45) + .04f, DamageSource.Secondary);
+                ProjectileRange / (fire ? 70 : 45) + .04f, DamageSource.Secondary).Label = "Far_" + fire;
         }
         public static void Wave(CharacterBody owner, Ray aim)
         {
@@ -246,6 +248,10 @@ namespace JiraiyaMod
     public sealed class OilActor : NetworkBehaviour
     {
         public CharacterBody owner; public NetworkInstanceId ownerId; public byte kind;
+        /// <summary>Every ground patch is kind 0, whichever name a check reads it by.</summary>
+        public static class Kind { public const byte Oil = 0, Gasoline = 0, Placed = 0; }
+        /// <summary>"Far_" + fire on a shot from OilSystem.Projectile, so a check can find its own shot.</summary>
+        public string Label;
         public DamageSource source = DamageSource.Secondary;
         public Vector3 velocity, normal = Vector3.up; public float radius, started, expires;
         public bool burning, propagated;

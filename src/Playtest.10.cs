@@ -17,7 +17,7 @@ using UnityEngine.Networking;
 
 namespace JiraiyaMod {
     public static partial class Playtest {
-        static IEnumerator Verify(Vector3 home) {
+        static IEnumerator EdgeFixture(Vector3 home) {
             var sage = actor.GetComponent<SageController>();
             var extra = actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond;
             actor.inventory.GiveItem(RoR2Content.Items.AlienHead);
@@ -123,7 +123,7 @@ namespace JiraiyaMod {
             yield return new WaitForSeconds(.3f);
         }
 
-        static IEnumerator Clients(Vector3 home) {
+        static IEnumerator FaceAudio02(Vector3 home) {
             Check("Selected_Local_JP", actor.skinIndex == 0 && Voice.Language(actor) == "JP" && actor.isPlayerControlled && Util.HasEffectiveAuthority(actor.gameObject));
             Check("JP_Selection_Persisted", File.ReadAllText(Voice.LanguageFile) == "JP");
             var sage = actor.GetComponent<SageController>();

@@ -461,58 +461,83 @@ namespace JiraiyaMod {
             }
         }
 
-        private sealed partial class bq : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        /// <summary>
+        /// The map mechanics pass that Mechanics runs last: bo steps through it from step 0.
+        /// </summary>
+        static System.Collections.IEnumerator MapMechanics()
         {
-            private int aaz;
-            private object aba;
-            public UnityEngine.Vector3 home;
-            private SageController abb;
-            private ExtraSkillSlots.ExtraSkillLocator abc;
-            private RoR2.CharacterMaster abd;
-            private RoR2.CharacterMaster abe;
-            private RoR2.CharacterBody abf;
-            private RoR2.CharacterBody abg;
-            private float abh;
-            private OilActor abi;
-            private float abj;
-            private SummonActor abk;
-            private float abl;
-            private UnityEngine.GameObject abm;
-            private float abn;
-            private RoR2.CharacterMaster abo;
-            private float abp;
-            private int abq;
-            private string[] abr;
-            private string abs;
-            private RoR2.CharacterMaster abt;
+            return new bo(0);
+        }
+
+        private sealed partial class bo
+        {
+            private int aad;
+            private object aae;
+            private ap aaf;
+            private ExtraSkillSlots.ExtraSkillLocator aag;
+            private SummonOwner aah;
+            private SageController aai;
+            private UnityEngine.Vector3 aaj;
+            private RoR2.CharacterMaster aak;
+            private float aal;
+            private SummonActor aam;
+            private UnityEngine.Vector3 aan;
+            private UnityEngine.GameObject aao;
+            private SummonActor aap;
+            private RoR2.CharacterMaster aaq;
+            private RoR2.CharacterMaster aar;
+            private RoR2.CharacterBody aas;
+            private RoR2.CharacterBody aat;
+            private float aau;
+            private RoR2.SceneDef aav;
+            private int aaw;
+            private float aax;
+            private RoR2.CharacterMaster aay;
 
             [global::System.Diagnostics.DebuggerHidden]
-            public bq(int state)
+            public bo(int state)
             {
-                // The starting step is supplied by the caller.
-                aaz = state;
+                aad = state;
             }
 
             [global::System.Diagnostics.DebuggerHidden]
             void global::System.IDisposable.Dispose()
             {
-                // Dispose drops every held master, body, summon and object reference, so a
-                // finished or abandoned run does not keep them reachable. It then sets the step to
-                // -2.
-                abb = null;
-                abc = null;
-                abd = null;
-                abe = null;
-                abf = null;
-                abg = null;
-                abi = null;
-                abk = null;
-                abm = null;
-                abo = null;
-                abr = null;
-                abs = null;
-                abt = null;
-                aaz = -2;
+                // Held references are dropped so an abandoned run keeps nothing reachable; the step becomes -2.
+                aaf = null;
+                aag = null;
+                aah = null;
+                aai = null;
+                aak = null;
+                aam = null;
+                aao = null;
+                aap = null;
+                aaq = null;
+                aar = null;
+                aas = null;
+                aat = null;
+                aav = null;
+                aay = null;
+                aad = -2;
+            }
+        }
+
+        /// <summary>
+        /// The closure of MapMechanics: the victim whose fireballs vs (just fired) and vt (still
+        /// flying) look for.
+        /// </summary>
+        private sealed class ap
+        {
+            public RoR2.CharacterBody victim;
+
+            internal bool vs(RoR2.Projectile.ProjectileController p)
+            {
+                return p.owner == victim.gameObject;
+            }
+
+            internal bool vt(RoR2.Projectile.ProjectileController p)
+            {
+                return p.owner == victim.gameObject;
             }
         }
     }

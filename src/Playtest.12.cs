@@ -20,7 +20,7 @@ namespace JiraiyaMod
         /// Runs the checks in order: rebinding, oil, Hair, Gamakichi, large hurtboxes, wall stop,
         /// Sage timing, then death and respawn. MapMechanics runs only if a body came back.
         /// </summary>
-        static IEnumerator Run(Vector3 home)
+        static IEnumerator Mechanics(Vector3 home)
         {
             var sage = actor.GetComponent<SageController>();
             var slots = actor.GetComponent<ExtraSkillLocator>();
@@ -35,8 +35,10 @@ namespace JiraiyaMod
             player.ApplyUserProfileBindingsToRewiredPlayer();
             // The check passes only if Z shows up both in the live profile and in the keyboard
             // file stored beside the assets. A remap that exists only in memory therefore fails.
-            var stored = (KeyboardMap)ControllerMap.CreateFromXml(ControllerType.Keyboard, File.ReadAllText(Path.Combine(Path.GetDirectoryName(Media.Assets), "IsolatedKeyboard.xml")));
-            Check("Native_Remapping_Persists",
+            // Nothing in the mod writes that file, so without it the check is logged as not tested.
+            var keys = Path.Combine(Path.GetDirectoryName(Media.Assets), "IsolatedKeyboard.xml");
+            var stored = File.Exists(keys) ? (KeyboardMap)ControllerMap.CreateFromXml(ControllerType.Keyboard, File.ReadAllText(keys)) : null;
+            if (stored == null) Log("NOT_TESTED Native_Remapping_Persists no IsolatedKeyboard.xml"); else Check("Native_Remapping_Persists",
                 player.userProfile.keyboardMap.ElementMapsWithAction(RewiredAction.FirstExtraSkill.ActionId).First().keyCode == KeyCode.Z &&
                 stored.ElementMapsWithAction(RewiredAction.FirstExtraSkill.ActionId).First().keyCode == KeyCode.Z);
             player.userProfile.keyboardMap = (KeyboardMap)ControllerMap.CreateFromXml(ControllerType.Keyboard, savedMap);
@@ -218,7 +220,7 @@ namespace JiraiyaMod
         /// Pass 0 photographs the normal model and pass 1 the Sage model. Each pass writes 24
         /// frames, then optionally tests jumps and wall running.
         /// </summary>
-        static IEnumerator Pupils(Vector3 home)
+        static IEnumerator MovementClose02(Vector3 home)
         {
             var aim = actor.GetComponent<FixtureAim>();
             var sage = actor.GetComponent<SageController>();

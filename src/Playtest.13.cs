@@ -13,7 +13,7 @@ public static partial class Playtest {
   /// Scripted playtest that runs each check in order on one actor, returning to home between
   /// phases.
   /// </summary>
-  static IEnumerator Run(Vector3 home) {
+  static IEnumerator Pass02Fixture(Vector3 home) {
     // Pins the frame rate so the timed waits below span a consistent number of frames.
     Application.targetFrameRate = 60;
     var aim = actor.GetComponent<FixtureAim>();

@@ -20,7 +20,7 @@ namespace JiraiyaMod
 {
     public static partial class Playtest
     {
-        private static System.Collections.IEnumerator Run(Vector3 home)
+        private static System.Collections.IEnumerator Pass03Air(Vector3 home)
         {
             Application.targetFrameRate = 60;
             // Pass 0 records move speed with one Hoof. Pass 1 repeats this in the empowered form

@@ -16,7 +16,7 @@ public static partial class Playtest{
 /// Runs each scenario twice: i==0 in normal mode, i==1 with sage mode started, so sprint and Kichi
 /// results can be compared across modes.
 /// </summary>
-static IEnumerator ReviewSage(Vector3 home){
+static IEnumerator Pass03Motion(Vector3 home){
 UnityEngine.Application.targetFrameRate=60;
 var aim=actor.GetComponent<FixtureAim>();
 var sage=actor.GetComponent<SageController>();
@@ -212,7 +212,7 @@ Check("JP_New_Role_"+role,body.GetComponent<Voice>().LastEvent==Voice.Event("JP"
 NetworkServer.Destroy(body.gameObject);
 NetworkServer.Destroy(master.gameObject);
 }
-static IEnumerator ReviewFinal(Vector3 home){
+static IEnumerator Pass03Final(Vector3 home){
 UnityEngine.Application.targetFrameRate=60;
 var aim=actor.GetComponent<FixtureAim>();
 var sage=actor.GetComponent<SageController>();

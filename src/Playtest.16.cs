@@ -12,7 +12,7 @@ namespace JiraiyaMod;
 
 public static partial class Playtest
 {
-    static IEnumerator Run(Vector3 home)
+    static IEnumerator Pass04Closure(Vector3 home)
     {
         Application.targetFrameRate = 60;
         var aim = actor.GetComponent<FixtureAim>(); aim.Move = Vector3.zero;

@@ -16,7 +16,7 @@ namespace JiraiyaMod
 {
 	public static partial class Playtest
 	{
-		private static IEnumerator Run04(Vector3 home)
+		private static IEnumerator Pass04Fixture(Vector3 home)
 		{
 			Application.targetFrameRate = 60;
 			GameObject.Find("Jiraiya isolated QA platform").transform.localScale = new Vector3(450f, 1f, 450f);

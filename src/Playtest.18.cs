@@ -21,7 +21,7 @@ namespace JiraiyaMod {
         /// time. The finally block undoes the damage hook and the frame-rate change, and calls
         /// Finish07 whether the sections end normally or throw.
         /// </summary>
-        static IEnumerator Run07(Vector3 home) {
+        static IEnumerator Pass07Fixture(Vector3 home) {
             // The old target is saved here and put back in the finally block.
             int oldTarget = Application.targetFrameRate;
             Application.targetFrameRate = 60;

@@ -18,7 +18,7 @@ namespace JiraiyaMod
         /// Pass09/Pass10 passes. Sections reuse fw07 and side07, so the setup steps before them
         /// must run first.
         /// </summary>
-        static IEnumerator RunV07c(Vector3 home)
+        static IEnumerator Pass08Fixture(Vector3 home)
         {
             // The frame rate is pinned to 60 so the timed waits cover the same number of frames on
             // every machine. The finally block restores the saved value.

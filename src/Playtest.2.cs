@@ -142,7 +142,7 @@ namespace JiraiyaMod
 				Freeze05(airBody,home+new Vector3(0,13,12));
 				victim05=airBody;hits05=0;
 				Vector3 launch=actor.corePosition;
-				OilSystem.Projectile(actor,new Ray(launch,(airBody.corePosition-launch).normalized));
+				OilSystem.Projectile(actor,new Ray(launch,(airBody.corePosition-launch).normalized),false);
 				yield return Review04("ActualElevatedOilHit05",2.2f,home+new Vector3(0,7,9),new Vector3(11,2,12));
 				Check("Oil_ActualAirHitOneDeposit",hits05==1 && OilSystem.Actors.Count(x=>x&&x.kind==0)==1 && airBody.HasBuff(Plugin.OiledBuff),"hits=" + hits05);
 				Freeze05(airBody,home+new Vector3(12,13,12));
@@ -310,7 +310,7 @@ namespace JiraiyaMod
 				yield return new WaitForFixedUpdate();
 				// Lays 48 deposits in an 8 by 6 grid spaced 4 apart: i=47 sits at x=-14+7*4=14,
 				// z=16+5*4=36.
-				for(int i=0;i<48;i++)OilSystem.Patch(actor,home+new Vector3(-14+i%8*4,0,16+i/8*4),2);
+				for(int i=0;i<48;i++)OilSystem.Patch(actor,home+new Vector3(-14+i%8*4,0,16+i/8*4),2,true);
 				yield return Review04("Fire48Player05",3,home+Vector3.up*2+Vector3.forward*15,new Vector3(5,1,-19));
 				var particles=OilSystem.Actors.Where(x=>x&&x.kind==0).SelectMany(x=>x.GetComponentsInChildren<ParticleSystem>()).ToArray();
 				// Each deposit caps at 40 particles, so 48 deposits must total exactly 1920 max

@@ -14,7 +14,7 @@ namespace JiraiyaMod
         /// Samples one entry per rendered frame for `seconds` of real time, then writes a CSV and
         /// logs a summary. "active" and "post" blocks are reported only when `active` is given.
         /// </summary>
-        static IEnumerator Run(string tag, float seconds, Func<bool> active)
+        static IEnumerator Window10(string tag, float seconds, Func<bool> active)
         {
             GameObject probe = new GameObject("Pass10 frame probe");
             FrameProbe09 cpu = probe.AddComponent<FrameProbe09>();
@@ -79,6 +79,12 @@ namespace JiraiyaMod
             // frames, both averages fall back to 0.
             report += " | gc0=" + (gen0.Count > 0 ? gen0[gen0.Count - 1] : 0) + " allocKBperFrame=" + (frames.Count > 0 ? allocation / 1024f / frames.Count : 0f).ToString("F1") + " spikes>2xMed=" + spikes.Count + " [" + string.Join(" ", spikes.Take(12)) + "]";
             Log(report);
+            // One block of frames: count, mean, p95 and worst frame time, and the median busy time.
+            string Block(string label, IEnumerable<int> idx)
+            {
+                var f = idx.Select(k => frames[k]).OrderBy(x => x).ToList(); var b = idx.Select(k => busy[k]).Where(x => x >= 0f).ToList();
+                return " | " + label + " n=" + f.Count + " avg=" + (f.Count > 0 ? f.Average() : 0f).ToString("F2") + " p95=" + (f.Count > 0 ? f[Mathf.RoundToInt(.95f * (f.Count - 1))] : 0f).ToString("F2") + " max=" + (f.Count > 0 ? f[f.Count - 1] : 0f).ToString("F2") + " busyMed=" + Median10(b).ToString("F2");
+            }
         }
     }
 }

@@ -91,7 +91,7 @@ namespace JiraiyaMod
                 {
                     var enemies = new List<CharacterMaster>();
                     Vector3[] targetPoints = {new Vector3(0,1,18), new Vector3(-7,1,25), new Vector3(4,1,42)};
-                    foreach (Vector3 point in targetPoints) { var enemy = Target("BeetleMaster", home + point); enemies.Add(enemy); }
+                    foreach (Vector3 point in targetPoints) { var foe = Target("BeetleMaster", home + point); enemies.Add(foe); }
                     yield return new WaitForSeconds(2.5f);
                     for (int i = 0; i < enemies.Count; i++)
                     {
@@ -112,7 +112,7 @@ namespace JiraiyaMod
                     Check("FireBounded06_" + count, fireParticles.Sum(x => x.main.maxParticles) == count*40,
                         "live=" + fireParticles.Sum(x => x.particleCount) + " frame=" + Time.smoothDeltaTime);
                     ClearOil();
-                    foreach (var enemy in enemies) DestroyTarget05(enemy);
+                    foreach (var foe in enemies) DestroyTarget05(foe);
                     yield return new WaitForFixedUpdate();
                 }
 

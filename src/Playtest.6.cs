@@ -226,5 +226,14 @@ ProjectileManager.instance.FireProjectile(prefab,from,Util.QuaternionSafeLookRot
 				yield return new WaitForSeconds(.1f);
 			}
 		}
+		// The R3 shooters at Ken: a monster wave 8 ahead along fw07.
+		static CharacterMaster[] Ranks07(Vector3 home)=>MonsterWave.Start(actor,home+fw07*8f);
+		static string StateNote07(SageController sage)=>"sage="+sage.Active+" state="+(weapon.state!=null?weapon.state.GetType().Name:"none");
+		// Pass07's end, even after a throw: the override is dropped, any audio capture stops and the
+		// review camera is released with its textures, as Capture does at its end.
+		static void Finish07(){
+			Cel08.Override=null;AkSoundEngine.StopOutputCapture();
+			if(cam07){cam07.targetTexture=null;UnityEngine.Object.Destroy(cam07.gameObject);UnityEngine.Object.Destroy(rt07);UnityEngine.Object.Destroy(tex07);}
+		}
 	}
 }

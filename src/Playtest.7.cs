@@ -318,6 +318,32 @@ namespace JiraiyaMod
             }
         }
 
+        // Torso lean of a stage-3 cast while strafing, in each form: Torso10 samples it and
+        // Window10Roll sums up the cast and the settle after it. Runs when RUN_JIRAIYA_PASS08 names TR.
+        private static IEnumerator Pass10Sections(Vector3 home)
+        {
+            if (!Section08("TR")) yield break;
+            var input = actor.GetComponent<FixtureAim>();
+            var sage = actor.GetComponent<SageController>();
+            var slot = actor.GetComponent<ExtraSkillLocator>().extraSecond;
+            foreach (var form in new[] { false, true })
+            {
+                if (form) { slot.stock = 1; sage.Begin(); yield return new WaitForSeconds(3.0f); }
+                else if (sage.Active) sage.End();
+                Place02(home); input.Aim = fw07; input.Move = Vector3.zero;
+                yield return new WaitForSeconds(0.5f);
+                // roll and rollT10 start empty together, as Window10Roll pairs them by index.
+                var roll = new List<float>(); var pitch = new List<float>(); rollT10.Clear();
+                Plugin.Instance.StartCoroutine(Torso10(roll, pitch, 3.0f));
+                input.Move = side07; weapon.SetNextState(new Combo { stage = 3 });
+                yield return new WaitForSeconds(1.5f);
+                input.Move = Vector3.zero;
+                yield return new WaitForSeconds(1.6f);
+                Log("TORSO10 " + (form ? "Sage" : "Normal") + " cast " + Window10Roll(roll, 0f, 1.5f, 0f) + " settle " + Window10Roll(roll, 1.5f, 3f, 0f) + " pitch min=" + Min10(pitch) + " max=" + Max10(pitch) + " sd=" + Sd10(pitch));
+            }
+            if (sage.Active) sage.End();
+        }
+
         private static float Median10(List<float> l)
         {
             if (l.Count == 0) return 0;

@@ -35,7 +35,7 @@ namespace JiraiyaMod
             // Polls once per second for up to 60 s.
             for (int i = 0; i < 60 && !PreGameController.instance; i++) yield return new WaitForSeconds(1f);
             if (!PreGameController.instance) { Log("FAIL no lobby"); yield break; }
-            foreach (var user in UnityEngine.Object.FindObjectsOfType<NetworkUser>()) if (user.isLocalPlayer) user.SetBodyPreference(BodyCatalog.FindBodyIndex("HenryJiraiyaBody"));
+            foreach (var user in UnityEngine.Object.FindObjectsOfType<NetworkUser>()) if (user.isLocalPlayer) user.SetBodyPreference(BodyCatalog.FindBodyIndex("GarvedexJiraiyaBody"));
             // This if has no braces, so it guards only the following for loop over skins 0 and 1.
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_CLOSURE02")))
             for (uint skin = 0; skin < 2; skin++)
@@ -45,7 +45,7 @@ namespace JiraiyaMod
                     // The loadout is edited on a copy and written back as a whole.
                     // PullLoadoutFromUserProfile then pushes it to the local network user.
                     var loadout = new Loadout(); user.userProfile.CopyLoadout(loadout);
-                    loadout.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex("HenryJiraiyaBody"), skin); user.userProfile.SetLoadout(loadout);
+                    loadout.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex("GarvedexJiraiyaBody"), skin); user.userProfile.SetLoadout(loadout);
                 }
                 foreach (var user in UnityEngine.Object.FindObjectsOfType<NetworkUser>()) if (user.isLocalPlayer) user.PullLoadoutFromUserProfile();
                 yield return new WaitForSeconds(.4f);
@@ -53,12 +53,12 @@ namespace JiraiyaMod
                 // wait.
                 Check("Selection_Voice_" + skin, UnityEngine.Object.FindObjectsOfType<JiraiyaSelectionVoice>().Any(v => Voice.Playing(v.PlayingId)), "");
             }
-            if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_FACE_AUDIO02"))) { foreach (var user in LocalUserManager.readOnlyLocalUsersList) { var face = new Loadout(); user.userProfile.CopyLoadout(face); face.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex("HenryJiraiyaBody"), 0); user.userProfile.SetLoadout(face); } foreach (var face in UnityEngine.Object.FindObjectsOfType<NetworkUser>()) if (face.isLocalPlayer) face.PullLoadoutFromUserProfile(); yield return new WaitForSeconds(.5f); }
+            if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_FACE_AUDIO02"))) { foreach (var user in LocalUserManager.readOnlyLocalUsersList) { var face = new Loadout(); user.userProfile.CopyLoadout(face); face.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex("GarvedexJiraiyaBody"), 0); user.userProfile.SetLoadout(face); } foreach (var face in UnityEngine.Object.FindObjectsOfType<NetworkUser>()) if (face.isLocalPlayer) face.PullLoadoutFromUserProfile(); yield return new WaitForSeconds(.5f); }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_PASS03")))
             {
                 foreach (var skin in new uint[]{0u,1u})
                 {
-                    foreach (var user in LocalUserManager.readOnlyLocalUsersList) { var selection = new Loadout(); user.userProfile.CopyLoadout(selection); selection.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex("HenryJiraiyaBody"), skin); user.userProfile.SetLoadout(selection); }
+                    foreach (var user in LocalUserManager.readOnlyLocalUsersList) { var selection = new Loadout(); user.userProfile.CopyLoadout(selection); selection.bodyLoadoutManager.SetSkinIndex(BodyCatalog.FindBodyIndex("GarvedexJiraiyaBody"), skin); user.userProfile.SetLoadout(selection); }
                     foreach (var user in UnityEngine.Object.FindObjectsOfType<NetworkUser>()) if (user.isLocalPlayer) user.PullLoadoutFromUserProfile();
                     yield return new WaitForSeconds(.6f); ScreenCapture.CaptureScreenshot(Path.Combine(evidence, "NativeSelection" + skin + ".png"));
                 }
@@ -132,8 +132,8 @@ namespace JiraiyaMod
             weapon = actor.GetComponents<EntityStateMachine>().First(m => m.customName == "Weapon");
             yield return new WaitForSeconds(.5f);
             // Only the first marker found runs, and the run then quits, so the order of these
-            // checks decides which fixture wins when several marker files exist. FIRE04 is the one
-            // marker that runs two fixtures in sequence.
+            // checks decides which fixture wins when several marker files exist. FIRE04 runs only
+            // Pass04Preserved: its fire fixture has no body.
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_PASS08"))) { yield return Pass08Fixture(home); Log("PASS08_FIXTURE_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_PASS07"))) { yield return Pass07Fixture(home); Log("PASS07_FIXTURE_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_LIFECYCLE06"))) { yield return Pass06Lifecycle(home); Log("PASS06_LIFECYCLE_COMPLETE"); Application.Quit(); yield break; }
@@ -145,19 +145,17 @@ namespace JiraiyaMod
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_CLOSE05"))) { yield return Pass05Closure(home); Log("PASS05_CLOSURE_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_CAMERA05"))) { yield return Pass05Camera(home); Log("PASS05_CAMERA_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_PASS05"))) { yield return Pass05Fixture(home); Log("PASS05_FIXTURE_COMPLETE"); Application.Quit(); yield break; }
-            if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_FIRE04"))) { yield return Pass04Fire(home); yield return Pass04Preserved(home); Log("PASS04_FIRE_COMPLETE"); Application.Quit(); yield break; }
+            if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_FIRE04"))) { yield return Pass04Preserved(home); Log("PASS04_FIRE_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_CLOSE04"))) { yield return Pass04Closure(home); Log("PASS04_CLOSURE_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_PASS04"))) { yield return Pass04Fixture(home); Log("PASS04_FIXTURE_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_FINAL03"))) { yield return Pass03Final(home); Log("PASS03_FINAL_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_AIR03"))) { yield return Pass03Air(home); Log("PASS03_AIR_COMPLETE"); Application.Quit(); yield break; }
-            if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_CLOSURE03"))) { yield return Pass03Closure(home); Log("PASS03_CLOSURE_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_PASS03"))) { yield return Pass03Motion(home); Log("PASS03_MOTION_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_MOVEMENT_CLOSE02"))) { yield return MovementClose02(home); Log("PASS02_MOVEMENT_CLOSE_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_FACE_AUDIO02"))) { yield return FaceAudio02(home); Log("PASS02_FACE_AUDIO_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_CLOSURE02"))) { yield return Closure02(home); Log("PASS02_CLOSURE_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_PASS02"))) { yield return Pass02Fixture(home); Log("PASS02_FIXTURE_COMPLETE"); Application.Quit(); yield break; }
             if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_EDGE"))) { yield return EdgeFixture(home); Log("EDGE_FIXTURE_COMPLETE"); Application.Quit(); yield break; }
-            if (File.Exists(Path.Combine(Media.Assets, "RUN_JIRAIYA_FINAL"))) { yield return FinalFixture(home); Log("FINAL_FIXTURE_COMPLETE"); Application.Quit(); yield break; }
             // This default benchmark runs only when no fixture marker file exists.
             Check("SelectableBody", actor.name.Contains("Jiraiya"), "name=" + actor.name);
             Check("SixSlots", actor.GetComponents<GenericSkill>().Length >= 6, "");
@@ -258,7 +256,12 @@ namespace JiraiyaMod
         /// sets the weapon state immediately when called. It does not wait until the returned
         /// enumerator is first stepped.
         /// </summary>
-        static IEnumerator gi(string tag, EntityStates.EntityState s, float seconds, ref ao a) { weapon.SetNextState(s); return Shoot07("R6_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
-        static IEnumerator gj(string tag, EntityStates.EntityState s, float seconds, ref aw a) { weapon.SetNextState(s); return Shoot07("X_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
+        static IEnumerator Cast07(string tag, EntityStates.EntityState s, float seconds, ref ao a) { weapon.SetNextState(s); return Shoot07("R6_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
+        static IEnumerator RunState08(string tag, EntityStates.EntityState s, float seconds, ref aw a) { weapon.SetNextState(s); return Shoot07("X_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
+        // ao and aw are the closures that carry the caller's state note; callers hand over the note itself.
+        struct ao { public Func<string> state; }
+        struct aw { public Func<string> state; }
+        static IEnumerator Cast07(string tag, EntityStates.EntityState s, float seconds, Func<string> state) { var a = new ao { state = state }; return Cast07(tag, s, seconds, ref a); }
+        static IEnumerator RunState08(string tag, EntityStates.EntityState s, float seconds, Func<string> state) { var a = new aw { state = state }; return RunState08(tag, s, seconds, ref a); }
     }
 }

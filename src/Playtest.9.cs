@@ -8,7 +8,7 @@ using UnityEngine.Networking;
 
 namespace JiraiyaMod {
 public static partial class Playtest {
- static IEnumerator FaceClose(Vector3 home) {
+ static IEnumerator Closure02(Vector3 home) {
   Application.targetFrameRate = 60;
   var aim = actor.GetComponent<FixtureAim>();
   var sage = actor.GetComponent<SageController>();

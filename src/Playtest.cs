@@ -122,4 +122,21 @@ public static partial class Playtest
         File.WriteAllLines(Path.Combine(evidence,name+"-times.csv"),times);
         Log("MOTION04 "+name+" frames="+i+" seconds="+(Time.time-start));
     }
+    static CharacterBody actor,victim05,aimTarget04;static EntityStateMachine weapon;static string evidence;static Vector3 naturalHome,targetAfter04;
+    static Camera reviewCam04,cam07;static RenderTexture reviewRT04,rt07;static Texture2D reviewTex04,tex07;static int hits05,waves06,comboStages;static bool traceCombo06;
+    // Puts the actor 1 above p at rest, as RunTest's first teleport does.
+    static void Place02(Vector3 p){actor.characterMotor.Motor.SetPosition(p+Vector3.up,true);actor.characterMotor.velocity=Vector3.zero;}
+    static CharacterMaster Target(string master,Vector3 p)=>new MasterSummon{masterPrefab=LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/"+master),position=p,rotation=Quaternion.identity,teamIndexOverride=TeamIndex.Monster,ignoreTeamMemberLimit=true}.Perform();
+    static void ClearOil(){foreach(OilActor old in OilSystem.Actors.ToArray())if(old)UnityEngine.Networking.NetworkServer.Destroy(old.gameObject);}
+    // The respawned body becomes the actor with the fixture input, the QA health and its Weapon machine.
+    static void BindRespawn03(CharacterBody body){actor=body;body.gameObject.AddComponent<FixtureAim>();body.baseMaxHealth=100000f;body.baseRegen=10000f;body.RecalculateStats();body.healthComponent.health=body.maxHealth;weapon=body.GetComponents<EntityStateMachine>().First(m=>m.customName=="Weapon");}
+    static System.Collections.IEnumerator Motion(string name,float seconds,Vector3 offset,Vector3 look=default)=>Capture(name,seconds,actor.corePosition+look,offset);
+    static System.Collections.IEnumerator ThreeJumps(FixtureAim aim){for(int i=0;i<3;i++){aim.Jump=true;yield return new WaitForSeconds(.13f);aim.Jump=false;yield return new WaitForSeconds(.08f);}}
+    // With no transform given the review follows the actor.
+    static System.Collections.IEnumerator Review03(string name,float seconds,Vector3 offset,Transform follow)=>Review04(name,seconds,actor.corePosition,offset,follow?follow:actor.transform);
+    static System.Collections.IEnumerator Combo02(bool sage,float attackSpeed,FixtureAim aim)
+    {
+        actor.baseAttackSpeed=attackSpeed;actor.RecalculateStats();aim.Primary=true;actor.skillLocator.primary.ExecuteIfReady();
+        yield return Motion((sage?"Sage":"Normal")+"Combo"+attackSpeed,(sage?3.4f:3.1f)/attackSpeed,new Vector3(3.5f,1f,-4f));aim.Primary=false;weapon.SetNextStateToMain();
+    }
 }

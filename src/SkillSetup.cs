@@ -127,6 +127,7 @@ public override void OnDeserialize(UnityEngine.Networking.NetworkReader r,bool i
 }
 public sealed class SummonOwner:MonoBehaviour{
 public SummonActor bunta,kichi;CharacterBody body;uint generation,paid;
+public static class Form{public const byte Gamakichi=2;}
 void Awake(){body=GetComponent<CharacterBody>();}
 /// <summary>
 /// Each generation is charged once, so a repeated or older id costs nothing. Spending from full
@@ -142,7 +143,7 @@ public void Bunta(){if(!UnityEngine.Networking.NetworkServer.active||!body.healt
 /// The toad shrinks with ground clearance. For a point 0.5 above ground the scale is
 /// (0.5+0.15)/0.845 ≈ 0.77, clamped to 0.18–1, and the spawn stays 0.02 above the hit.
 /// </summary>
-public void Kichi(Vector3 point,Vector3 aim,bool sage){if(!UnityEngine.Networking.NetworkServer.active)return;if(kichi)UnityEngine.Networking.NetworkServer.Destroy(kichi.gameObject);float scale=1f;var p=point-aim*.278f-Vector3.up*.845f;if(Physics.Raycast(point+Vector3.up*.1f,Vector3.down,out var hit,1.1f,RoR2.LayerIndex.world.mask,QueryTriggerInteraction.Ignore)){scale=Mathf.Clamp((point.y-hit.point.y+.15f)/.845f,.18f,1f);p=point-aim*(.278f*scale)-Vector3.up*(.845f*scale);p.y=Mathf.Max(p.y,hit.point.y+.02f);}kichi=SummonActor.Spawn(body,2,p,aim,1,sage,scale);}
+public void Kichi(Vector3 point,Vector3 aim,bool sage=false){if(!UnityEngine.Networking.NetworkServer.active)return;if(kichi)UnityEngine.Networking.NetworkServer.Destroy(kichi.gameObject);float scale=1f;var p=point-aim*.278f-Vector3.up*.845f;if(Physics.Raycast(point+Vector3.up*.1f,Vector3.down,out var hit,1.1f,RoR2.LayerIndex.world.mask,QueryTriggerInteraction.Ignore)){scale=Mathf.Clamp((point.y-hit.point.y+.15f)/.845f,.18f,1f);p=point-aim*(.278f*scale)-Vector3.up*(.845f*scale);p.y=Mathf.Max(p.y,hit.point.y+.02f);}kichi=SummonActor.Spawn(body,2,p,aim,1,sage,scale);}
 public void Clear(){if(!UnityEngine.Networking.NetworkServer.active)return;if(bunta)UnityEngine.Networking.NetworkServer.Destroy(bunta.gameObject);if(kichi)UnityEngine.Networking.NetworkServer.Destroy(kichi.gameObject);}
 void OnDestroy(){Clear();}
 }

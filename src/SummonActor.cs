@@ -78,6 +78,11 @@ namespace JiraiyaMod {
         public bool HasLanded { get { return landed; } }
         public bool HasSlashed { get { return slashed; } }
         /// <summary>
+        /// Diagnostics: the model's height over origin, the distance from origin to target, the age,
+        /// and the phase.
+        /// </summary>
+        public float Height => model ? model.transform.position.y - origin.y : 0f; public float Distance => Vector3.Distance(origin, target); public float Timer => SageController.Now - started; public byte mode => phase;
+        /// <summary>
         /// The template is created inactive so its SummonActor never runs Start or FixedUpdate.
         /// Only the registered clone is used.
         /// </summary>
@@ -139,7 +144,7 @@ namespace JiraiyaMod {
             };
         }
         public static SummonActor Spawn(CharacterBody b, byte kind, Vector3 point, Vector3 aim,
-                                        float scale, bool sage, float appearanceScale = 1f) {
+                                        float scale = 1f, bool sage = false, float appearanceScale = 1f) {
             // Server only, because NetworkServer.Spawn is called below. The prefab is cloned from
             // an inactive template, so the instance stays inactive until SetActive.
             GameObject obj = UnityEngine.Object.Instantiate(prefab, point, Quaternion.identity);

@@ -102,7 +102,7 @@ public static GameObject Patch(Transform parent,float radius,Vector3 normal,bool
   // The disk is squashed and turned 35°, giving an elongated highlight off the centre.
   sheenMesh.vertices=sheenVertices;sheenMesh.triangles=sheenTriangles;var sheenNormals=new Vector3[sheenVertices.Length];for(int n=0;n<sheenNormals.Length;n++)sheenNormals[n]=Vector3.up;sheenMesh.normals=sheenNormals;sheenMesh.RecalculateBounds();var sheen=new GameObject("Oil highlight");sheen.transform.SetParent(root.transform,false);sheen.transform.localPosition=new Vector3(radius*.22f,.07f,radius*.18f);sheen.transform.localRotation=Quaternion.Euler(0,35,0);sheen.transform.localScale=new Vector3(.32f,1,.12f);var sheenFilter=sheen.AddComponent<MeshFilter>();sheenFilter.sharedMesh=sheenMesh;sheen.AddComponent<MeshRenderer>().sharedMaterial=poolSheen;sheen.AddComponent<OwnedEffectMesh>().mesh=sheenMesh;hug.Add(sheenFilter);}
  if(burning)Flames09.Build(root,radius);root.AddComponent<PatchFade09>();return root;}
-public static ParticleSystem Particles(Transform parent,Color color,float radius,float life,float rate,float speed){
+public static ParticleSystem Particles(Transform parent,Color color,float radius,float life,float rate=0,float speed=0){
     var root=new GameObject("Jiraiya particles");
     root.transform.SetParent(parent,false);
     var p=root.AddComponent<ParticleSystem>();

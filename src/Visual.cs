@@ -197,8 +197,8 @@ namespace JiraiyaMod
       if(!rigBones.TryGetValue(t,out bones))
       {
         bones=t.GetComponentsInChildren<Transform>(true);rigBones[t]=bones;
-        Transform spine=bones.FirstOrDefault(x=>x.name.EndsWith(" spine"));
-        rigUpper[t]=bones.Select(x=>spine&&x.IsChildOf(spine)).ToArray();
+        Transform spineBone=bones.FirstOrDefault(x=>x.name.EndsWith(" spine"));
+        rigUpper[t]=bones.Select(x=>spineBone&&x.IsChildOf(spineBone)).ToArray();
         Transform[]clav=bones.Where(x=>x.name.EndsWith(" clavicle")).ToArray();
         rigArm[t]=bones.Select(x=>clav.Any(c=>x.IsChildOf(c))).ToArray();
       }

@@ -66,7 +66,7 @@ public sealed class Voice : MonoBehaviour
                 if (slot.currentSurvivorDef == Plugin.Survivor)
                 {
                     var chosen = (Loadout)loadout.GetValue(slot);
-                    if (chosen != null) Visual.ShowSkin(MannequinOf(slot), chosen.bodyLoadoutManager.GetSkinIndex(BodyCatalog.FindBodyIndex("HenryJiraiyaBody")));
+                    if (chosen != null) Visual.ShowSkin(MannequinOf(slot), chosen.bodyLoadoutManager.GetSkinIndex(BodyCatalog.FindBodyIndex("GarvedexJiraiyaBody")));
                 }
             }
             catch (Exception e) { Plugin.Instance.Log.LogWarning("JIRAIYA_SKIN mannequin " + e.Message); }
@@ -79,7 +79,7 @@ public sealed class Voice : MonoBehaviour
                 return;
             }
             // Index 1 is English and 0 is Japanese. JiraiyaSelectionVoice uses the same mapping.
-            uint index = VoiceLoadout.Get((Loadout)loadout.GetValue(slot), BodyCatalog.FindBodyIndex("HenryJiraiyaBody")) == VoiceLoadout.Lang.English ? 1u : 0u;
+            uint index = VoiceLoadout.Get((Loadout)loadout.GetValue(slot), BodyCatalog.FindBodyIndex("GarvedexJiraiyaBody")) == VoiceLoadout.Lang.English ? 1u : 0u;
             if (!voice) voice = slot.gameObject.AddComponent<JiraiyaSelectionVoice>();
             voice.Select(index);
             if (File.Exists(Path.Combine(Media.Assets, "ISOLATED_X_C"))) File.WriteAllText(LanguageFile, index == 1u ? "EN" : "JP");

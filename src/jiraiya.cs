@@ -172,10 +172,10 @@ public sealed class Plugin : BaseUnityPlugin {
       // Every buff a hook or state checks must be registered here.
       pack.buffDefs.Add(new[] { SageBuff, OiledBuff, SongBuff, PrepareBuff, Needle20.ShelterBuff });
       // Entity states must be listed so the game can resolve them across the network.
-      pack.networkedObjectPrefabs.Add(NetworkPrefabs.ToArray()); if (NeedleDeflect21.Def != null) pack.effectDefs.Add(new[] { NeedleDeflect21.Def }); pack.entityStateTypes.Add(new[] { typeof(JiraiyaMain),typeof(JiraiyaDeath),typeof(Combo),typeof(Volley),typeof(GamakichiLeap),typeof(EntityStates.Jiraiya.Hair),typeof(GamabuntaCast),typeof(SagePrepare),typeof(SageBegin),typeof(EntityStates.Jiraiya.Goemon),typeof(FrogSong),typeof(NeedleJizo),typeof(NeedleEruption),typeof(NeedleHell),typeof(NeedleRoot) });
+      pack.networkedObjectPrefabs.Add(NetworkPrefabs.ToArray()); if (NeedleDeflect21.Def != null) pack.effectDefs.Add(new[] { NeedleDeflect21.Def }); pack.entityStateTypes.Add(new[] { typeof(JiraiyaMain),typeof(JiraiyaDeath),typeof(Combo),typeof(Volley),typeof(GamakichiLeap),typeof(Hair),typeof(GamabuntaCast),typeof(SagePrepare),typeof(SageBegin),typeof(Goemon),typeof(FrogSong),typeof(NeedleJizo),typeof(NeedleEruption),typeof(NeedleHell),typeof(NeedleRoot) });
       args.ReportProgress(1f); yield break;
     }
-    public System.Collections.IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args) { ContentPack.Copy(pack, args.output); args.ReportProgress(1f); yield break; }
+    public System.Collections.IEnumerator GetContentPackAsync(GetContentPackAsyncArgs args) { ContentPack.Copy(pack, args.output); args.ReportProgress(1f); yield break; }
     public System.Collections.IEnumerator FinalizeAsync(FinalizeAsyncArgs args) { args.ReportProgress(1f); yield break; }
   }
 }

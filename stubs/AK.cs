@@ -3,7 +3,7 @@
 // each id's playback stands (game time since the post, plus seeks); nothing is heard.
 using System.Collections.Generic;
 using UnityEngine;
-namespace AK { class Zz {} }
+namespace AK { static class NamespaceOnly {} }
 public enum AKRESULT { AK_NotImplemented = 0, AK_Success = 1, AK_Fail = 2, AK_PartialSuccess = 3, AK_NotCompatible = 4, AK_IDNotFound = 15, AK_InvalidParameter = 31 }
 [System.Flags] public enum AkCallbackType : uint { AK_EndOfEvent = 0x1, AK_Marker = 0x4, AK_Duration = 0x8, AK_EnableGetSourcePlayPosition = 0x100000 }
 public class AkCallbackInfo {}

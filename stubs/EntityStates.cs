@@ -129,4 +129,4 @@ namespace EntityStates {
   public class FrozenState : BaseState {}
   public class ShockState : BaseState {}
 }
-namespace EntityStates.Merc { class Zz{} }
+namespace EntityStates.Merc { static class NamespaceOnly {} }

@@ -1,2 +1,3 @@
 // Stand-in for the game's HG helper library.
-namespace HG { class Zz{} } namespace HG.BlendableTypes { class Zz{} }
+// A namespace that src names only in a using line holds one empty NamespaceOnly class, so that it exists.
+namespace HG { static class NamespaceOnly {} } namespace HG.BlendableTypes { static class NamespaceOnly {} }

@@ -75,4 +75,4 @@ namespace On.RoR2.UI {
     internal static void Run_UpdateIcon(orig_UpdateIcon orig, global::RoR2.UI.BuffIcon self) => Hooks.Chain(updateIcon, orig, (h, o) => s => h(o, s))(self);
   }
 }
-namespace On.EntityStates { class Zz {} } namespace On.RoR2.CameraModes { class Zz {} }
+namespace On.EntityStates { static class NamespaceOnly {} } namespace On.RoR2.CameraModes { static class NamespaceOnly {} }

@@ -74,4 +74,4 @@ namespace Rewired {
     public void SetKey(UnityEngine.KeyCode key, bool down) { if (keyboardMap != null) foreach (var m in keyboardMap.AllMaps) if (m.keyCode == key) SetButton(m.actionId, down); }
   }
 }
-namespace Rewired.Data.Mapping { class Zz {} }
+namespace Rewired.Data.Mapping { static class NamespaceOnly {} }

@@ -364,4 +364,4 @@ namespace RoR2.CharacterAI {
     }
   }
 }
-namespace RoR2.Orbs { class Zz{} } namespace RoR2.Navigation { class Zz{} }
+namespace RoR2.Orbs { static class NamespaceOnly {} } namespace RoR2.Navigation { static class NamespaceOnly {} }

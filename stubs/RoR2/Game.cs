@@ -247,4 +247,4 @@ namespace RoR2.ContentManagement {
     static void Drain(IEnumerator e) { var stack = new Stack<IEnumerator>(); stack.Push(e); while (stack.Count > 0) { var top = stack.Peek(); if (!top.MoveNext()) stack.Pop(); else if (top.Current is IEnumerator inner) stack.Push(inner); } }
   }
 }
-namespace RoR2.Networking { class Zz {} }
+namespace RoR2.Networking { static class NamespaceOnly {} }

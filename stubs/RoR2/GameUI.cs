@@ -122,4 +122,4 @@ namespace RoR2.SurvivorMannequins {
     }, this);
   }
 }
-namespace RoR2.UI.SkinControllers { class Zz {} } namespace RoR2.HudOverlay { class Zz {} }
+namespace RoR2.UI.SkinControllers { static class NamespaceOnly {} } namespace RoR2.HudOverlay { static class NamespaceOnly {} }

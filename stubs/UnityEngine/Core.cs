@@ -469,4 +469,4 @@ namespace UnityEngine.SceneManagement {
       active = sceneName;
     }
   }
-} namespace UnityEngine.Events { class Zz{} }
+} namespace UnityEngine.Events { static class NamespaceOnly {} }

@@ -319,7 +319,7 @@ namespace UnityEngine.Rendering {
   public enum CompareFunction { LessEqual = 4 }
   public enum BlendMode { SrcAlpha = 5, OneMinusSrcAlpha = 10 }
 }
-namespace UnityEngine.Playables { class Zz {} }
+namespace UnityEngine.Playables { static class NamespaceOnly {} }
 namespace Unity.Profiling {
   public enum ProfilerCategory { Any }
   public enum ProfilerRecorderOptions { Default }

@@ -30,14 +30,26 @@ namespace Example {
     // Start-up; with Assets/RUN_JIRAIYA_QA the mod's own QA takes over from here (see RunQA).
     public static void Boot() { StandIn.Boot(PluginPath); }
 
-    // What a player does at character select, then the run with one enemy 12 m in front.
-    public static void StartRun() {
+    // What a player does at character select (with "select <skin> <jp|en>", also picks the skin and
+    // the voice and looks at the mannequin), then the run with one enemy 12 m in front.
+    public static void StartRun(string select = null) {
       RoR2.Console.instance.SubmitCmd(null, "host 1", false);
       StandIn.LocalNetworkUser.SetBodyPreference(BodyCatalog.FindBodyIndex(BodyName));
+      if (select != null) Select(select);
       PreGameController.instance.StartRun();
       Step(1);
       Spawn("BeetleMaster", 0f, 12f);
       Step(1);
+    }
+
+    // The loadout panel: skin <skin> and, in any row, the variant named in the chosen language.
+    public static void Select(string line) {
+      var a = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries); var body = BodyCatalog.FindBodyIndex(BodyName);
+      var profile = StandIn.LocalUser.userProfile; var loadout = new Loadout(); profile.CopyLoadout(loadout);
+      loadout.bodyLoadoutManager.SetSkinIndex(body, uint.Parse(a[1]));
+      var rows = BodyCatalog.GetBodyPrefab(body).GetComponents<GenericSkill>(); string word = a[2] == "en" ? "English" : "Japanese";
+      for (int i = 0; i < rows.Length; i++) { int v = Array.FindIndex(rows[i].skillFamily.variants, x => Language.GetString(x.skillDef.skillNameToken).StartsWith(word)); if (v >= 0) loadout.bodyLoadoutManager.SetSkillVariant(body, i, (uint)v); }
+      profile.SetLoadout(loadout); Step(2);
     }
 
     // The mod's QA quits the game when done; this steps the loop until then.
@@ -67,6 +79,10 @@ namespace Example {
         case "move": Input.SetAxis(RewiredConsts.Action.MoveHorizontal, F(a[1])); Input.SetAxis(RewiredConsts.Action.MoveVertical, F(a[2])); Step(1); break;
         case "wait": Step(Mathf.Max(1, Mathf.RoundToInt(F(a[1]) / Time.fixedDeltaTime))); break;
         case "spawn": Spawn(a[1], F(a[2]), F(a[3])); Step(1); break;
+        case "cube": { var p = Player; var go = new GameObject("Cube") { layer = LayerIndex.world.intVal }; go.AddComponent<BoxCollider>().size = new Vector3(F(a[4]), F(a[5]), F(a[6])); go.transform.rotation = p.transform.rotation; go.transform.position = p.footPosition + p.transform.rotation * new Vector3(F(a[1]), F(a[2]), F(a[3])); Step(1); break; }
+        case "loadout": { var u = StandIn.LocalUser.userProfile; var l = new Loadout(); u.CopyLoadout(l); var loc = Player.skillLocator; var s = a[1] switch { "primary" => loc.primary, "secondary" => loc.secondary, "utility" => loc.utility, _ => loc.special }; l.bodyLoadoutManager.SetSkillVariant(Player.bodyIndex, Array.IndexOf(Player.GetComponents<GenericSkill>(), s), uint.Parse(a[2])); u.SetLoadout(l); Run.instance.AdvanceStage(SceneCatalog.FindSceneDef("golemplains")); Step(1); break; }
+        case "kill": Player.healthComponent.Suicide(); Step(1); break;
+        case "stage": { var all = SceneCatalog.allSceneDefs.ToList(); Run.instance.AdvanceStage(all[(all.IndexOf(SceneInfo.instance.sceneDef) + 1) % all.Count]); Step(1); break; }
         case "status": Status(); break;
         case "quit": return false;
         default: Out.WriteLine("unknown command: " + a[0]); break;
@@ -83,7 +99,7 @@ namespace Example {
       foreach (var b in CharacterBody.readOnlyInstancesList) {
         if (!b) continue;
         string id = b.name + "#" + b.GetInstanceID(); now.Add(id);
-        Note(id, "", "spawned " + Name(b) + " at " + b.footPosition.ToString("F1"));
+        if (!seen.ContainsKey(id)) Note(id, "", "spawned " + Name(b) + " at " + b.footPosition.ToString("F1"));
         foreach (var m in b.GetComponents<EntityStateMachine>()) if (m.state != null) Note(id, m.customName, Name(b) + " " + m.customName + " -> " + m.state.GetType().Name);
         if (b.healthComponent) Note(id, "hp", Name(b) + " health " + R(b.healthComponent.health) + "/" + R(b.healthComponent.fullHealth));
         Note(id, "buffs", Name(b) + " buffs [" + Buffs(b) + "]");
@@ -107,7 +123,7 @@ namespace Example {
       foreach (var (slot, s) in new[] { ("primary", loc.primary), ("secondary", loc.secondary), ("utility", loc.utility), ("special", loc.special), ("extra1", extra ? extra.extraFirst : null), ("extra2", extra ? extra.extraSecond : null) })
         if (s) Out.WriteLine("  " + slot + ": " + (s.skillDef ? s.skillDef.skillName : "none") + " stock " + s.stock + "/" + s.maxStock + (s.cooldownRemaining > 0 ? " cooldown " + s.cooldownRemaining.ToString("F1") : ""));
       foreach (var m in p.GetComponents<EntityStateMachine>()) Out.WriteLine("  state " + m.customName + ": " + (m.state == null ? "none" : m.state.GetType().Name));
-      foreach (var b in CharacterBody.readOnlyInstancesList) if (b && b != p) Out.WriteLine("  " + (b.teamComponent ? b.teamComponent.teamIndex.ToString() : "") + " " + Name(b) + " at " + b.footPosition.ToString("F1") + " health " + R(b.healthComponent.health) + "/" + R(b.healthComponent.fullHealth) + " buffs [" + Buffs(b) + "]");
+      foreach (var b in CharacterBody.readOnlyInstancesList) if (b && b != p) Out.WriteLine("  " + (b.teamComponent ? b.teamComponent.teamIndex.ToString() : "") + " " + Name(b) + " at " + b.footPosition.ToString("F1") + " health " + R(b.healthComponent.health) + "/" + R(b.healthComponent.fullHealth) + " moveSpeed " + b.moveSpeed.ToString("F2") + " buffs [" + Buffs(b) + "]");
     }
   }
 }

@@ -95,10 +95,10 @@ void RefillEntry(){if(entrySerial==0||refilledSerial==entrySerial||!Active)retur
 /// </summary>
 void Refresh(){if(!body||!body.skillLocator)return;var s=body.skillLocator;if(Active&&!overrides){s.primary.SetSkillOverride(this,SkillSetup.FrogKata,GenericSkill.SkillOverridePriority.Contextual);s.secondary.SetSkillOverride(this,SkillSetup.Inferno,GenericSkill.SkillOverridePriority.Replacement);songSet=s.special.baseSkill!=SkillSetup.Needle;if(songSet)s.special.SetSkillOverride(this,SkillSetup.Song,GenericSkill.SkillOverridePriority.Contextual);overrides=true;}if(!Active&&overrides){s.primary.UnsetSkillOverride(this,SkillSetup.FrogKata,GenericSkill.SkillOverridePriority.Contextual);s.secondary.UnsetSkillOverride(this,SkillSetup.Inferno,GenericSkill.SkillOverridePriority.Replacement);if(songSet)s.special.UnsetSkillOverride(this,SkillSetup.Song,GenericSkill.SkillOverridePriority.Contextual);songSet=false;overrides=false;}if(FireNext!=shownFire){int stock=s.secondary.stock;float cooldown=s.secondary.rechargeStopwatch;if(FireNext)s.secondary.SetSkillOverride(this,SkillSetup.Fire,GenericSkill.SkillOverridePriority.Contextual);else s.secondary.UnsetSkillOverride(this,SkillSetup.Fire,GenericSkill.SkillOverridePriority.Contextual);shownFire=FireNext;s.secondary.stock=stock;s.secondary.rechargeStopwatch=cooldown;}}
 /// <summary>
-/// Buffs are only removed on the server. The end voice plays only if Sage was still active and the
-/// body is alive.
+/// Buffs are only removed on the server. The end voice plays only if Sage was still on (EndAt set,
+/// also when its time just ran out) and the body is alive.
 /// </summary>
-public void End(){Preparing=false;if(UnityEngine.Networking.NetworkServer.active&&body&&body.HasBuff(Plugin.PrepareBuff))body.RemoveBuff(Plugin.PrepareBuff);if(Active&&body.healthComponent.alive)Voice.Play(body,25);EndAt=0;FireNext=false;if(UnityEngine.Networking.NetworkServer.active&&body&&body.HasBuff(Plugin.SageBuff))body.RemoveBuff(Plugin.SageBuff);Refresh();if(UnityEngine.Networking.NetworkServer.active)SetDirtyBit(1u);}
+public void End(){Preparing=false;if(UnityEngine.Networking.NetworkServer.active&&body&&body.HasBuff(Plugin.PrepareBuff))body.RemoveBuff(Plugin.PrepareBuff);if(EndAt>0&&body&&body.healthComponent.alive)Voice.Play(body,25);EndAt=0;FireNext=false;if(UnityEngine.Networking.NetworkServer.active&&body&&body.HasBuff(Plugin.SageBuff))body.RemoveBuff(Plugin.SageBuff);Refresh();if(UnityEngine.Networking.NetworkServer.active)SetDirtyBit(1u);}
 bool clientActive;
 /// <summary>
 /// Clients play the end voice when Active turns false while alive.

@@ -21,8 +21,9 @@ namespace BepInEx {
   }
   public class PluginInfo { public BepInPlugin Metadata { get; internal set; } public string Location { get; internal set; } public BaseUnityPlugin Instance { get; internal set; } }
   public static class Paths {
-    // Stand-in's own default: BepInEx/config under the working folder.
-    public static string ConfigPath { get; set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx", "config");
+    // As in BepInEx, BepInEx/config under the game's folder: here the folder of the program that
+    // boots the game (the example's or the tests' output folder).
+    public static string ConfigPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
   }
   [AttributeUsage(AttributeTargets.Class)] public class BepInPlugin : Attribute {
     public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }

@@ -71,7 +71,8 @@ namespace Rewired {
     // Stand-in's own: what a controller would push (the example's typed input).
     public void SetButton(int actionId, bool down) { if (down) held.Add(actionId); else held.Remove(actionId); }
     public void SetAxis(int actionId, float value) { axes[actionId] = value; }
-    public void SetKey(UnityEngine.KeyCode key, bool down) { if (keyboardMap != null) foreach (var m in keyboardMap.AllMaps) if (m.keyCode == key) SetButton(m.actionId, down); }
+    // A key press fires the bindings on that key's keyboard element.
+    public void SetKey(UnityEngine.KeyCode key, bool down) { if (keyboardMap != null) foreach (var m in keyboardMap.AllMaps) if (m.elementIdentifierId == ActionElementMap.ElementFor(key)) SetButton(m.actionId, down); }
   }
 }
 namespace Rewired.Data.Mapping { static class NamespaceOnly {} }

@@ -110,13 +110,14 @@ namespace RoR2 {
     public bool isSprinting { get => sprinting; set { if (sprinting == value) return; sprinting = value; RecalculateStats(); } }
 
     HealthComponent hc; CharacterMotor cm; CharacterDirection cd; InputBankTest ib; SkillLocator sl; ModelLocator ml; TeamComponent tc;
-    public HealthComponent healthComponent => hc ? hc : hc = GetComponent<HealthComponent>();
-    public CharacterMotor characterMotor => cm ? cm : cm = GetComponent<CharacterMotor>();
-    public CharacterDirection characterDirection => cd ? cd : cd = GetComponent<CharacterDirection>();
-    public InputBankTest inputBank => ib ? ib : ib = GetComponent<InputBankTest>();
-    public SkillLocator skillLocator => sl ? sl : sl = GetComponent<SkillLocator>();
-    public ModelLocator modelLocator => ml ? ml : ml = GetComponent<ModelLocator>();
-    public TeamComponent teamComponent => tc ? tc : tc = GetComponent<TeamComponent>();
+    // Found once and kept, as the game's Awake does: a destroyed body still hands back its (destroyed) parts.
+    public HealthComponent healthComponent => hc ??= GetComponent<HealthComponent>();
+    public CharacterMotor characterMotor => cm ??= GetComponent<CharacterMotor>();
+    public CharacterDirection characterDirection => cd ??= GetComponent<CharacterDirection>();
+    public InputBankTest inputBank => ib ??= GetComponent<InputBankTest>();
+    public SkillLocator skillLocator => sl ??= GetComponent<SkillLocator>();
+    public ModelLocator modelLocator => ml ??= GetComponent<ModelLocator>();
+    public TeamComponent teamComponent => tc ??= GetComponent<TeamComponent>();
     public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
     public Inventory inventory => master ? master.inventory : null;
     public HurtBoxGroup hurtBoxGroup => GetComponentInChildren<HurtBoxGroup>();
@@ -269,6 +270,7 @@ namespace RoR2 {
     public TeamIndex teamIndex = TeamIndex.Monster;
     public bool isBoss;
     public Loadout loadout;
+    public void SetLoadoutServer(Loadout newLoadout) { if (loadout == null) loadout = new Loadout(); newLoadout.Copy(loadout); }
     GameObject bodyInstanceObject;
     public Inventory inventory => GetComponent<Inventory>();
     public CharacterBody GetBody() => bodyInstanceObject ? bodyInstanceObject.GetComponent<CharacterBody>() : null;

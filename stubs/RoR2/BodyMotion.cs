@@ -139,7 +139,11 @@ namespace RoR2 {
     void Awake() { if (!body) body = GetComponentInParent<CharacterBody>(); }
   }
 
-  public class ModelSkinController : MonoBehaviour { public SkinDef[] skins = new SkinDef[0]; }
+  // As in the game, a body's model wears the body's skin (its loadout's) from its start.
+  public class ModelSkinController : MonoBehaviour {
+    public SkinDef[] skins = new SkinDef[0];
+    void Start() { var model = GetComponent<CharacterModel>(); var body = model ? model.body : null; if (body && body.skinIndex < skins.Length) skins[body.skinIndex].Apply(gameObject); }
+  }
 
   public class FootstepHandler : MonoBehaviour { public string baseFootstepString; }
 

@@ -68,8 +68,10 @@ namespace RoR2 {
       if (!stats.TryGetValue(name, out var s)) return null;
       var go = Template(name); go.layer = LayerIndex.defaultLayer.intVal;
       go.AddComponent<NetworkIdentity>().localPlayerAuthority = true;
-      var modelBase = Child(go, "ModelBase"); var model = Child(modelBase, "mdl" + name.Replace("Body", ""));
+      // The model base sits at the feet, as in the game's body prefabs, so the hurtbox covers the body.
+      var modelBase = Child(go, "ModelBase"); modelBase.transform.localPosition = new Vector3(0f, -s.height / 2f, 0f); var model = Child(modelBase, "mdl" + name.Replace("Body", ""));
       model.AddComponent<Animator>(); var cm = model.AddComponent<CharacterModel>();
+      if (s.team == TeamIndex.Player) model.AddComponent<FootstepHandler>().baseFootstepString = "Play_player_footstep"; // the survivors' footstep cue
       var mesh = Child(model, name.Replace("Body", "") + "Mesh"); mesh.AddComponent<MeshFilter>(); mesh.AddComponent<SkinnedMeshRenderer>();
       var hurt = Child(model, "HurtBox"); hurt.layer = LayerIndex.entityPrecise.intVal;
       var hc = hurt.AddComponent<CapsuleCollider>(); hc.radius = s.radius; hc.height = s.height; hc.center = new Vector3(0f, s.height / 2f, 0f);
@@ -82,12 +84,13 @@ namespace RoR2 {
       body.sprintingSpeedMultiplier = 1.45f; body.isChampion = s.champion;
       if (s.team != TeamIndex.Player) body.bodyFlags |= CharacterBody.BodyFlags.IgnoreFallDamage;
       go.AddComponent<TeamComponent>().teamIndex = s.team;
-      go.AddComponent<HealthComponent>(); go.AddComponent<InputBankTest>();
+      go.AddComponent<HealthComponent>(); go.AddComponent<InputBankTest>(); go.AddComponent<EquipmentSlot>();
       go.AddComponent<KinematicCharacterController.KinematicCharacterMotor>(); go.AddComponent<CharacterMotor>();
       var dir = go.AddComponent<CharacterDirection>(); dir.targetTransform = modelBase.transform;
       var ml = go.AddComponent<ModelLocator>(); ml.modelTransform = model.transform; ml.modelBaseTransform = modelBase.transform;
       var bodyMachine = go.AddComponent<EntityStateMachine>(); bodyMachine.customName = "Body";
-      bodyMachine.initialStateType = bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
+      // No initial state: the game's bodies start in a spawn state that goes to main; here they start in main.
+      bodyMachine.mainStateType = new SerializableEntityStateType(typeof(GenericCharacterMain));
       var weapon = go.AddComponent<EntityStateMachine>(); weapon.customName = "Weapon"; weapon.initialStateType = weapon.mainStateType = new SerializableEntityStateType(typeof(Idle));
       var death = go.AddComponent<CharacterDeathBehavior>(); death.deathStateMachine = bodyMachine; death.deathState = new SerializableEntityStateType(typeof(GenericCharacterDeath)); death.idleStateMachine = new[] { weapon };
       var hurtState = go.AddComponent<SetStateOnHurt>(); hurtState.targetStateMachine = bodyMachine; hurtState.idleStateMachine = new[] { weapon }; hurtState.canBeHitStunned = !s.champion; hurtState.canBeStunned = true; hurtState.canBeFrozen = true;

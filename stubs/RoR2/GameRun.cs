@@ -11,18 +11,19 @@ using RoR2.ConVar;
 using UnityEngine;
 using UnityEngine.Networking;
 namespace RoR2 {
-  // Stand-in's own entry point: what the game does at start-up (a signed-in user, the plug-ins,
-  // content, onLoad). The example and tests then go on with the game's own API (console "host 1",
+  // Stand-in's own entry point: what the game does at start-up (the plug-ins, content, onLoad, then
+  // a signed-in user). The example and tests then go on with the game's own API (console "host 1",
   // NetworkUser.SetBodyPreference, PreGameController.StartRun) and step the player loop.
   public static class StandIn {
     public static void Boot(string pluginAssemblyPath) {
       Physics.gravity = new Vector3(0f, -30f, 0f); // the game's physics setting
       var app = new GameObject("RoR2Application"); UnityEngine.Object.DontDestroyOnLoad(app);
       app.AddComponent<RoR2Application>(); app.AddComponent<Console>(); app.AddComponent<GlobalEventManager>();
-      UserProfile.LoadDefaultProfile();
-      if (!LocalUserManager.isAnyUserSignedIn) LocalUserManager.AddMainUser(new UserProfile(UserProfile.defaultProfile) { name = "Player", fileName = "Player" });
+      // As in the game: plug-ins load first, then content, then the profile signs in (title screen).
       if (pluginAssemblyPath != null) BepInEx.Bootstrap.Chainloader.LoadPlugins(pluginAssemblyPath);
       ContentManager.LoadContent();
+      UserProfile.LoadDefaultProfile();
+      if (!LocalUserManager.isAnyUserSignedIn) LocalUserManager.AddMainUser(new UserProfile(UserProfile.defaultProfile) { name = "Player", fileName = "Player" });
     }
     public static LocalUser LocalUser => LocalUserManager.readOnlyLocalUsersList.FirstOrDefault();
     public static NetworkUser LocalNetworkUser => NetworkUser.readOnlyLocalPlayersList.FirstOrDefault();
@@ -39,6 +40,8 @@ namespace RoR2 {
       if (recordSubmit) log.Add(cmd);
       switch (parts[0]) {
         case "host": Host(parts.Length > 1 ? parts[1] : "1"); return;
+        // Ends the run: its masters go, the stage unloads and the host is back at character select.
+        case "run_end": if (Run.instance) { UnityEngine.Object.Destroy(Run.instance.gameObject); UnityEngine.SceneManagement.SceneManager.LoadScene("lobby"); Lobby(); } return;
         case "fps_max": Application.targetFrameRate = int.Parse(parts[1]); return;
         case "vsync_count": QualitySettings.vSyncCount = int.Parse(parts[1]); return;
       }
@@ -49,16 +52,16 @@ namespace RoR2 {
     internal Dictionary<string, string> savedArchive;
     static void Host(string players) {
       if (PreGameController.instance || Run.instance) return;
-      NetworkServer.Listen();
-      var lobby = new GameObject("PreGameController"); UnityEngine.Object.DontDestroyOnLoad(lobby);
-      lobby.AddComponent<PreGameController>(); NetworkServer.Spawn(lobby);
+      NetworkServer.Listen(); Lobby();
       foreach (var local in LocalUserManager.readOnlyLocalUsersList) {
+        if (local.currentNetworkUser) continue;
         var go = new GameObject("NetworkUser"); UnityEngine.Object.DontDestroyOnLoad(go);
         go.AddComponent<NetworkIdentity>().isLocalPlayer = true;
         var user = go.AddComponent<NetworkUser>(); user.localUser = local; local.currentNetworkUser = user;
         NetworkServer.Spawn(go); user.PullLoadoutFromUserProfile();
       }
     }
+    static void Lobby() { var lobby = new GameObject("PreGameController"); UnityEngine.Object.DontDestroyOnLoad(lobby); lobby.AddComponent<PreGameController>(); NetworkServer.Spawn(lobby); }
   }
   public class UserProfile {
     internal static UserProfile defaultProfile;
@@ -78,7 +81,8 @@ namespace RoR2 {
       defaultProfile = new UserProfile { name = "Default", fileName = "Default", keyboardMap = map };
     }
     public void CopyLoadout(Loadout dest) => loadout.Copy(dest);
-    public void SetLoadout(Loadout newLoadout) { newLoadout.Copy(loadout); RequestEventualSave(); }
+    public static event Action<UserProfile> onLoadoutChangedGlobal;
+    public void SetLoadout(Loadout newLoadout) { newLoadout.Copy(loadout); RequestEventualSave(); onLoadoutChangedGlobal?.Invoke(this); }
     public void RequestEventualSave() { if (canSave) saveRequests++; }
   }
   public class LocalUser {
@@ -109,10 +113,12 @@ namespace RoR2 {
     public CharacterMaster master => masterObject ? masterObject.GetComponent<CharacterMaster>() : null;
     public string userName => localUser != null ? localUser.userProfile.name : "Player";
     internal readonly Loadout networkLoadout = new Loadout(); internal int loadoutVersion;
-    void Awake() { all.Add(this); }
-    void OnDestroy() { all.Remove(this); }
+    public static event Action<NetworkUser> onLoadoutChangedGlobal;
+    void Awake() { all.Add(this); UserProfile.onLoadoutChangedGlobal += OnProfileLoadoutChanged; }
+    void OnDestroy() { all.Remove(this); UserProfile.onLoadoutChangedGlobal -= OnProfileLoadoutChanged; }
+    void OnProfileLoadoutChanged(UserProfile profile) { if (localUser != null && localUser.userProfile == profile) PullLoadoutFromUserProfile(); }
     public void SetBodyPreference(BodyIndex newBodyIndexPreference) { bodyIndexPreference = newBodyIndexPreference; loadoutVersion++; }
-    public void PullLoadoutFromUserProfile() { if (localUser == null) return; localUser.userProfile.CopyLoadout(networkLoadout); loadoutVersion++; }
+    public void PullLoadoutFromUserProfile() { if (localUser == null) return; localUser.userProfile.CopyLoadout(networkLoadout); loadoutVersion++; onLoadoutChangedGlobal?.Invoke(this); }
     public void CopyLoadout(Loadout dest) => networkLoadout.Copy(dest);
     public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
   }
@@ -148,7 +154,7 @@ namespace RoR2 {
       public float timeSince => now.t - t;
     }
     void Awake() { instance = this; }
-    void OnDestroy() { if (instance == this) instance = null; }
+    void OnDestroy() { if (instance == this) instance = null; foreach (var pc in PlayerCharacterMasterController.instances) NetworkServer.Destroy(pc.gameObject); }
     void Start() {
       foreach (var user in NetworkUser.readOnlyInstancesList) SpawnMaster(user);
       var first = SceneCatalog.FindSceneDef(cvRunSceneOverride.value) ?? SceneCatalog.FindSceneDef("golemplains");
@@ -218,8 +224,10 @@ namespace RoR2 {
     public NetworkUser networkUser { get; internal set; }
     CharacterMaster cached;
     public CharacterMaster master => cached ? cached : (cached = GetComponent<CharacterMaster>());
-    void Awake() { all.Add(this); }
-    void OnDestroy() { all.Remove(this); }
+    void Awake() { all.Add(this); NetworkUser.onLoadoutChangedGlobal += OnLoadoutChanged; }
+    void OnDestroy() { all.Remove(this); NetworkUser.onLoadoutChangedGlobal -= OnLoadoutChanged; }
+    // The user's new loadout goes to the master; the next body spawned wears it.
+    void OnLoadoutChanged(NetworkUser user) { if (user == networkUser && master) { var l = new Loadout(); user.CopyLoadout(l); master.SetLoadoutServer(l); } }
     // Per frame: aim and movement from the user's camera and axes.
     void Update() => On.RoR2.PlayerCharacterMasterController.Run_Update(self => self.PlainUpdate(), this);
     // Per fixed step: the user's buttons into the body's input bank.

@@ -25,7 +25,7 @@ namespace UnityEngine {
     public override int GetHashCode() => id;
     public override string ToString() => name + " (" + GetType().FullName + ")";
 
-    public static void Destroy(Object obj, float t = 0f) { if (Alive(obj)) PlayerLoop.QueueDestroy(obj, Time.time + t); }
+    public static void Destroy(Object obj, float t = 0f) { if (Alive(obj)) PlayerLoop.QueueDestroy(obj, Time.now + t); }
     public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false) { if (Alive(obj)) obj.Kill(); }
     internal virtual void Kill() { destroyed = true; }
     public static void DontDestroyOnLoad(Object target) { var go = target as GameObject ?? (target as Component)?.gameObject; if (go) go.transform.root.gameObject.persistent = true; }
@@ -116,7 +116,7 @@ namespace UnityEngine {
     GameObject(string name, Transform proto) { this.name = name; tr = (Transform)Activator.CreateInstance(proto.GetType()); tr.go = this; comps.Add(tr); all.Add(this); }
     public Transform transform => tr;
     public GameObject gameObject => this;
-    public SceneManagement.Scene scene => new SceneManagement.Scene { name = persistent ? "DontDestroyOnLoad" : SceneManagement.SceneManager.active, isLoaded = !PlayerLoop.resetting };
+    public SceneManagement.Scene scene => new SceneManagement.Scene { name = persistent ? "DontDestroyOnLoad" : SceneManagement.SceneManager.active, isLoaded = !PlayerLoop.resetting && (persistent || !SceneManagement.SceneManager.unloading) };
     public bool activeSelf => self;
     public bool activeInHierarchy => self && !destroyed && (tr.parent == null || tr.parent.gameObject.activeInHierarchy);
     public void SetActive(bool value) {
@@ -155,7 +155,7 @@ namespace UnityEngine {
     public static GameObject Find(string name) { foreach (var go in all) if (!go.destroyed && go.activeInHierarchy && go.name == name) return go; return null; }
     public static GameObject CreatePrimitive(PrimitiveType type) {
       var go = new GameObject(type.ToString());
-      go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type); go.AddComponent<MeshRenderer>();
+      go.AddComponent<MeshFilter>().sharedMesh = Mesh.Primitive(type); go.AddComponent<MeshRenderer>().sharedMaterial = Material.DefaultPrimitive;
       switch (type) {
         case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
         case PrimitiveType.Capsule: case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
@@ -172,15 +172,21 @@ namespace UnityEngine {
       foreach (var ch in src.tr.children) { var k = CopyTree(ch.gameObject, map); k.tr.parent_ = go.tr; go.tr.children.Add(k.tr); }
       return go;
     }
+    bool dying;
     internal override void Kill() {
-      if (destroyed) return;
+      if (destroyed || dying) return;
       if (activeInHierarchy) Deactivate();
-      KillTree();
+      // As in Unity, the whole hierarchy is still there while its OnDestroy callbacks run.
+      CallOnDestroy(); KillTree();
       tr.parent?.children.Remove(tr);
+    }
+    void CallOnDestroy() {
+      dying = true;
+      foreach (var ch in tr.children.ToArray()) ch.gameObject.CallOnDestroy();
+      foreach (var c in comps.ToArray()) if (c is MonoBehaviour mb && mb.awoken && !mb.destroyed) { PlayerLoop.StopCoroutines(mb); PlayerLoop.Call(mb, "OnDestroy"); }
     }
     void KillTree() {
       foreach (var ch in tr.children.ToArray()) ch.gameObject.KillTree();
-      foreach (var c in comps.ToArray()) if (c is MonoBehaviour mb && mb.awoken && !mb.destroyed) { PlayerLoop.StopCoroutines(mb); PlayerLoop.Call(mb, "OnDestroy"); }
       foreach (var c in comps) c.destroyed = true;
       destroyed = true; all.Remove(this);
     }
@@ -346,7 +352,7 @@ namespace UnityEngine {
   // The stand-in's own API (not Unity's): steps the engine the way Unity's player loop does.
   // Frame(): time advances by 1/60 (deltaTime == fixedDeltaTime, one FixedUpdate per frame); Start for
   // behaviours not yet started; FixedUpdate; rigidbody step; WaitForFixedUpdate coroutines; Start again
-  // for behaviours added meanwhile; Update; coroutines (null, WaitForSeconds, nested, Coroutine); LateUpdate;
+  // for behaviours added meanwhile; Update; coroutines (null, WaitForSeconds, nested, Coroutine); Animation step; LateUpdate;
   // OnWillRenderObject/OnRenderObject; WaitForEndOfFrame coroutines; then due Destroy calls.
   public static class PlayerLoop {
     public static bool QuitRequested;
@@ -362,6 +368,7 @@ namespace UnityEngine {
       StartPending();
       Each("Update");
       Resume(c => c.kind == 0 && c.frame <= Time.frameCount || c.kind == 3 && c.frame <= Time.frameCount && Time.now >= c.until - 1e-5 || c.kind == 4 && c.waitOn.done);
+      Animation.StepAll(Time.Step);
       Each("LateUpdate");
       foreach (var mb in Live()) if (mb.GetComponent<Renderer>() is Renderer r && r.enabled) Call(mb, "OnWillRenderObject");
       Each("OnRenderObject");
@@ -464,8 +471,12 @@ namespace UnityEngine.SceneManagement {
     internal static string active = "";
     public static Scene GetActiveScene() => new Scene { name = active, isLoaded = true };
     // Loads at once: every root object not kept by DontDestroyOnLoad is destroyed (OnDisable, OnDestroy).
+    // While the old scene unloads, its objects' scene reports isLoaded false, as in Unity.
+    internal static bool unloading;
     public static void LoadScene(string sceneName) {
-      foreach (var go in GameObject.all.ToArray()) if (go && go.transform.parent == null && !go.persistent) go.Kill();
+      unloading = true;
+      try { foreach (var go in GameObject.all.ToArray()) if (go && go.transform.parent == null && !go.persistent) go.Kill(); }
+      finally { unloading = false; }
       active = sceneName;
     }
   }

@@ -171,6 +171,8 @@ namespace UnityEngine {
     public Shader shader { get; set; }
     public int renderQueue { get; set; } = 2000;
     public Material(Shader shader) { this.shader = shader; }
+    // The built-in material CreatePrimitive gives its renderer (shared, like Unity's Default-Material).
+    internal static readonly Material DefaultPrimitive = new Material(Shader.Find("Standard")) { name = "Default-Material" };
     public Material(Material source) { shader = source.shader; name = source.name; renderQueue = source.renderQueue; values.CopyFrom(source.values); keywords.UnionWith(source.keywords); }
     public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
     public Texture mainTexture { get => values.Get<Texture>("_MainTex", null); set => SetTexture("_MainTex", value); }
@@ -227,10 +229,11 @@ namespace UnityEngine {
     // ReadPixels copies from the active render target; the stand-in's cameras draw nothing, so it
     // reads the cleared target: opaque black.
     public void ReadPixels(Rect source, int destX, int destY) {
-      for (int y = 0; y < (int)source.height; y++) for (int x = 0; x < (int)source.width; x++) SetPixel(destX + x, destY + y, new Color(0, 0, 0, 1));
+      var black = new Color(0, 0, 0, 1); int x0 = Math.Max(0, destX), x1 = Math.Min(w, destX + (int)source.width);
+      for (int y = Math.Max(0, destY); y < Math.Min(h, destY + (int)source.height); y++) if (x1 > x0) Array.Fill(px, black, y * w + x0, x1 - x0);
     }
     internal byte[] Bytes() { var b = new byte[w * h * 4]; for (int i = 0; i < px.Length; i++) { var c = px[i]; b[i * 4] = B(c.r); b[i * 4 + 1] = B(c.g); b[i * 4 + 2] = B(c.b); b[i * 4 + 3] = B(c.a); } return b; }
-    static byte B(float f) => (byte)Math.Round(Math.Max(0, Math.Min(1, f)) * 255);
+    static byte B(float f) => f <= 0 ? (byte)0 : f >= 1 ? (byte)255 : (byte)Math.Round(f * 255);
     internal bool Load(byte[] data) {
       var rgba = ImageCodec.DecodePng(data, out int iw, out int ih); if (rgba == null) return false;
       Resize(iw, ih); for (int i = 0; i < px.Length; i++) px[i] = new Color(rgba[i * 4] / 255f, rgba[i * 4 + 1] / 255f, rgba[i * 4 + 2] / 255f, rgba[i * 4 + 3] / 255f);

@@ -105,7 +105,15 @@ namespace UnityEngine {
       public void Flush() { if (n > 0) Put((1 << (8 - n)) - 1, 8 - n); }
     }
 
+    // The last image encoded, kept: a capture taken every frame of an unchanged (blank) view is
+    // the same image, so it gives the same bytes without encoding it again.
+    static byte[] lastRgba, lastJpg; static int lastW, lastH, lastQ;
     public static byte[] EncodeJpg(byte[] rgba, int w, int h, int quality) {
+      if (lastJpg != null && w == lastW && h == lastH && quality == lastQ && rgba.AsSpan().SequenceEqual(lastRgba)) return (byte[])lastJpg.Clone();
+      lastJpg = null; var jpg = Jpg(rgba, w, h, quality);
+      lastRgba = (byte[])rgba.Clone(); lastW = w; lastH = h; lastQ = quality; lastJpg = jpg; return (byte[])jpg.Clone();
+    }
+    static byte[] Jpg(byte[] rgba, int w, int h, int quality) {
       quality = Math.Max(1, Math.Min(100, quality)); int scale = quality < 50 ? 5000 / quality : 200 - quality * 2;
       byte[] Q(byte[] b) { var q = new byte[64]; for (int i = 0; i < 64; i++) q[i] = (byte)Math.Max(1, Math.Min(255, (b[i] * scale + 50) / 100)); return q; }
       var ql = Q(qLum); var qc = Q(qChr);

@@ -7,15 +7,7 @@ using RoR2;
 using UnityEngine;
 using Xunit;
 
-public class BodyTests : GameTest, IDisposable {
-  // Input stays as typed, and the Sage cooldown is carried on the master from body to body
-  // (SageCarry): let go of everything and leave Sage ready.
-  public void Dispose() {
-    Do("move 0 0", "release jump");
-    if (!Player) return;
-    var carry = Player.master.GetComponent<SageCarry>(); if (carry) UnityEngine.Object.DestroyImmediate(carry);
-    var s = Sage; s.stock = s.maxStock; s.rechargeStopwatch = 0f;
-  }
+public class BodyTests : GameTest {
   static GenericSkill Sage => Player.GetComponent<ExtraSkillLocator>().extraSecond;
   static WallRun Wall => Player.GetComponent<WallRun>();
   static float Y => Player.footPosition.y;

@@ -16,7 +16,7 @@ public class GameFixture {
 }
 
 [Collection("Game")]
-public abstract class GameTest {
+public abstract class GameTest : System.IDisposable {
   protected readonly StringWriter Seen = new StringWriter();
   protected GameTest() {
     Game.Out = Seen;
@@ -28,4 +28,11 @@ public abstract class GameTest {
   protected CharacterBody Enemy;
   protected static CharacterBody Player => Game.Player;
   protected static void Do(params string[] lines) { foreach (var l in lines) Game.Do(l); }
+  // Input stays as typed, and the Sage cooldown is carried on the master from body to body
+  // (SageCarry): each test ends with the buttons up and Sage ready.
+  public virtual void Dispose() { Do("move 0 0", "release jump"); if (Player) ReadySage(); }
+  protected static void ReadySage() {
+    var carry = Player.master.GetComponent<JiraiyaMod.SageCarry>(); if (carry) Object.DestroyImmediate(carry);
+    var s = Player.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond; s.stock = s.maxStock; s.rechargeStopwatch = 0f;
+  }
 }

@@ -8,14 +8,7 @@ using UnityEngine;
 using Xunit;
 using Example;
 
-public class SageTests : GameTest, IDisposable {
-  // The Sage cooldown is carried on the master from body to body; each test starts with it ready.
-  public SageTests() { Ready(); }
-  public void Dispose() { if (Player) Ready(); }
-  static void Ready() {
-    var carry = Player.master.GetComponent<SageCarry>(); if (carry) UnityEngine.Object.DestroyImmediate(carry);
-    var s = Sage; s.stock = s.maxStock; s.rechargeStopwatch = 0f;
-  }
+public class SageTests : GameTest {
   static GenericSkill Sage => Player.GetComponent<ExtraSkillLocator>().extraSecond;
   static string Skills() { var l = Player.skillLocator; return string.Join(",", new[] { l.primary, l.secondary, l.utility, l.special }.Select(s => s.skillDef.skillName)); }
   static string Weapon => EntityStateMachine.FindByCustomName(Player.gameObject, "Weapon").state.GetType().Name;
@@ -124,7 +117,7 @@ public class SageTests : GameTest, IDisposable {
     var loadout = Player.master.loadout.bodyLoadoutManager; var index = Player.bodyIndex;
     loadout.SetSkillVariant(index, 3, 1);                  // special row: Needle Jizo
     try {
-      Run.instance.AdvanceStage(SceneCatalog.FindSceneDef("golemplains")); Game.Step(1); Ready();
+      Run.instance.AdvanceStage(SceneCatalog.FindSceneDef("golemplains")); Game.Step(1); ReadySage();
       Assert.Equal("Jiraiya_primary,Jiraiya_oil,Jiraiya_leap,Jiraiya_needle", Skills());
       BecomeSage();
       Assert.Equal("Jiraiya_kata,Jiraiya_goemon,Jiraiya_leap,Jiraiya_needle", Skills());

@@ -11,11 +11,11 @@ using RoR2;
 using UnityEngine;
 using Xunit;
 
-public class SelectTests : GameTest, IDisposable {
+public class SelectTests : GameTest {
   readonly Loadout before = new Loadout();
   public SelectTests() { StandIn.LocalUser.userProfile.CopyLoadout(before); }
   // The other tests go on with the default skin and Japanese.
-  public void Dispose() { StandIn.LocalUser.userProfile.SetLoadout(before); }
+  public override void Dispose() { StandIn.LocalUser.userProfile.SetLoadout(before); base.Dispose(); }
 
   static void BackToCharacterSelect() { RoR2.Console.instance.SubmitCmd(null, "run_end"); Game.Step(1); }
   static string[] PostedSince(int n) => AkSoundEngine.Posted.Skip(n).Select(p => p.eventName).ToArray();

@@ -6,13 +6,9 @@ using UnityEngine;
 using Xunit;
 using Example;
 
-public class SpecialTests : GameTest, IDisposable {
-  // Back to the mane, and Sage (its cooldown carried on the master, SageCarry) ready again.
-  public void Dispose() {
-    Do("loadout special 0");
-    var carry = Player.master.GetComponent<SageCarry>(); if (carry) UnityEngine.Object.DestroyImmediate(carry);
-    var sage = Player.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond; sage.stock = sage.maxStock; sage.rechargeStopwatch = 0f;
-  }
+public class SpecialTests : GameTest {
+  // Back to the mane.
+  public override void Dispose() { Do("loadout special 0"); base.Dispose(); }
   readonly int errors = PlayerLoop.Errors.Count;
   static CharacterBody Foe(string master, float x, float z) => Game.Spawn(master, x, z).GetBody();
   static string Weapon => EntityStateMachine.FindByCustomName(Player.gameObject, "Weapon").state.GetType().Name;

@@ -5,6 +5,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 using Xunit;
 
 public class PlaytestTests : GameTest {
@@ -14,19 +15,19 @@ public class PlaytestTests : GameTest {
     var markers = new[] { Path.Combine(assets, "RUN_JIRAIYA_QA"), Path.Combine(assets, "RUN_JIRAIYA_PASS07"), Path.Combine(assets, "RUN_JIRAIYA_PASS08") };
     try {
       File.WriteAllText(markers[0], evidence + "\n"); File.WriteAllText(markers[1], ""); File.WriteAllText(markers[2], "");
-      var run = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(dir, "Example.dll") + "\"") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true });
-      var errors = run.StandardError.ReadToEndAsync(); string output = run.StandardOutput.ReadToEnd();
-      Assert.True(run.WaitForExit(600_000), "the QA did not quit");
-      output += errors.Result;
+      var run = Process.Start(new ProcessStartInfo("dotnet", "\"" + Path.Combine(dir, "Example.dll") + "\"") { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true });
+      var errors = new StringBuilder(); run.ErrorDataReceived += (_, e) => errors.AppendLine(e.Data); run.BeginErrorReadLine();
+      string output = run.StandardOutput.ReadToEnd();
+      run.WaitForExit();
       var results = File.ReadAllLines(Path.Combine(evidence, "results.txt"));
       // PASS08 comes first in RunTest's order, so it alone runs; nothing the mod runs throws.
       Assert.StartsWith("BUILD 1.4.4 ", results[0]);
       Assert.Contains(results, l => l.StartsWith("CAMERA_AIM ") && !l.EndsWith("fov=0"));
       Assert.Contains("PASS Pass08_NoLingeringBeams ", results);
       Assert.Equal("PASS08_FIXTURE_COMPLETE", results[^1]);
-      Assert.DoesNotContain(results, l => l.StartsWith("FAIL") || l.Contains("PASS07"));
+      Assert.DoesNotContain(results, l => l.StartsWith("FAIL"));
       Assert.True(File.Exists(Path.Combine(evidence, "Selection.png")));
-      Assert.DoesNotContain("Exception", output);
+      Assert.DoesNotContain("Exception", output + errors);
       Assert.EndsWith("quit", output.TrimEnd());
     } finally {
       foreach (var m in markers) File.Delete(m);

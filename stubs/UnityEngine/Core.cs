@@ -352,7 +352,8 @@ namespace UnityEngine {
   // The stand-in's own API (not Unity's): steps the engine the way Unity's player loop does.
   // Frame(): time advances by 1/60 (deltaTime == fixedDeltaTime, one FixedUpdate per frame); Start for
   // behaviours not yet started; FixedUpdate; rigidbody step; WaitForFixedUpdate coroutines; Start again
-  // for behaviours added meanwhile; Update; coroutines (null, WaitForSeconds, nested, Coroutine); Animation step; LateUpdate;
+  // for behaviours added meanwhile; Update; coroutines (null, WaitForSeconds, nested, Coroutine); Animation step;
+  // Start for behaviours added in Update (as in Unity, they get Start and LateUpdate that frame); LateUpdate;
   // OnWillRenderObject/OnRenderObject; WaitForEndOfFrame coroutines; then due Destroy calls.
   public static class PlayerLoop {
     public static bool QuitRequested;
@@ -369,6 +370,7 @@ namespace UnityEngine {
       Each("Update");
       Resume(c => c.kind == 0 && c.frame <= Time.frameCount || c.kind == 3 && c.frame <= Time.frameCount && Time.now >= c.until - 1e-5 || c.kind == 4 && c.waitOn.done);
       Animation.StepAll(Time.Step);
+      StartPending();
       Each("LateUpdate");
       foreach (var mb in Live()) if (mb.GetComponent<Renderer>() is Renderer r && r.enabled) Call(mb, "OnWillRenderObject");
       Each("OnRenderObject");

@@ -131,6 +131,8 @@ public class SelectTests : GameTest {
     }
     File.WriteAllText(Path.Combine(dir, "Assets", "ISOLATED_X_C"), "");
     var first = Start(dir); var marker = File.GetLastWriteTimeUtc(Path.Combine(dir, "DisplayPreference05.applied"));
+    var cfg = Path.Combine(dir, "BepInEx", "config", Plugin.Id + ".cfg");   // the player picks V and B between the starts
+    File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Profile Player = X,C", "Profile Player = V,B"));
     return (dir, first, Start(dir), marker);
   });
   static string Start(string dir) {
@@ -140,13 +142,14 @@ public class SelectTests : GameTest {
   }
 
   [Fact]
-  public void TheKeysXAndCAreBoundAndKeptInTheConfigAcrossTwoStarts() {
+  public void TheKeysXAndCAreBoundAndAChosenPairIsKeptInTheConfigAcrossTwoStarts() {
     var (dir, first, second, _) = twoStarts.Value;
     Assert.Contains("JIRAIYA_KEYS action 100 -> X (first launch default)", first);
     Assert.Contains("JIRAIYA_KEYS action 101 -> C (first launch default)", first);
-    Assert.Contains("JIRAIYA_KEYS action 100 -> X (restoring this profile's own choice)", second);
-    Assert.Contains("JIRAIYA_KEYS profile Player extra skill 1=X 2=C", second);
-    Assert.Contains("Profile Player = X,C", File.ReadAllText(Path.Combine(dir, "BepInEx", "config", Plugin.Id + ".cfg")));
+    Assert.Contains("JIRAIYA_KEYS action 100 -> V (restoring this profile's own choice)", second);
+    Assert.Contains("JIRAIYA_KEYS action 101 -> B (restoring this profile's own choice)", second);
+    Assert.Contains("JIRAIYA_KEYS profile Player extra skill 1=V 2=B", second);
+    Assert.Contains("Profile Player = V,B", File.ReadAllText(Path.Combine(dir, "BepInEx", "config", Plugin.Id + ".cfg")));
   }
 
   [Fact]

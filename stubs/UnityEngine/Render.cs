@@ -313,7 +313,12 @@ namespace UnityEngine {
     public static Texture2D CaptureScreenshotAsTexture() { var t = new Texture2D(Screen.width, Screen.height, TextureFormat.RGBA32, false); t.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0); return t; }
   }
 
-  public enum KeyCode { None = 0, Alpha1 = 49, Alpha2 = 50, C = 99, X = 120, Z = 122 }
+  // Unity's own names and values for the keys a player can bind: the digits, the letters, F1-F12.
+  public enum KeyCode {
+    None = 0, Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+    A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+    F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
+  }
 }
 namespace UnityEngine.Rendering {
   public enum ShadowCastingMode { Off, On }

@@ -292,7 +292,7 @@ namespace JiraiyaMod
                 acquired = true;
                 // The grab hits once at a fixed 0.28 s with stun, 3× damage and proc 0.5. Hit does
                 // nothing off the server.
-                foreach (HurtBox t in targets) Combat.Hit(characterBody, t, t.transform.position, 3f, .5f, Vector3.zero, true, DamageSource.Special);
+                foreach (HurtBox t in targets) if (t) Combat.Hit(characterBody, t, t.transform.position, 3f, .5f, Vector3.zero, true, DamageSource.Special);
             }
             if (NetworkServer.active && acquired)
             {

@@ -138,7 +138,7 @@ namespace JiraiyaMod
         // two forks partway down its length when `branch` is set.
         static void Strand(Vector3 g, float ang, float r0, float len, float width,
             List<Vector3> v, List<Vector2> uv, List<Color> c, List<float> al, List<int> t,
-            bool branch, Color tint, bool halo = false)
+            bool branch, Color tint, bool halo = false, float turn = 0f)
         {
             // The glow pass drapes a strand with the SAME seed as the edge it sits on, so the two
             // strands follow an identical path and the glow reads as light seeping out from behind
@@ -159,7 +159,8 @@ namespace JiraiyaMod
             const int n = 9;
             Vector3 dir = Quaternion.Euler(0f, ang, 0f) * Vector3.forward;
             Vector3 p = g + dir * r0;
-            float a = ang;
+            // A fork's heading is turned from the direction it starts in.
+            float a = ang + turn;
             // Distance is accumulated along the path starting at r0, not measured in a straight
             // line.
             float along = r0;
@@ -269,16 +270,17 @@ namespace JiraiyaMod
                     float spread = Random.Range(25f, 45f);
                     Vector3 from = pts[at] - g;
                     from.y = 0f;
-                    // The fork heads outward from the impact, turned 18 to 35 degrees to its side.
-                    float ba = Mathf.Atan2(from.x, from.z) * Mathf.Rad2Deg +
-                               (s == 0 ? 1f : -1f) * Random.Range(18f, 35f);
+                    // The fork starts on the parent's ring and heads outward from the impact, turned
+                    // 18 to 35 degrees to its side.
+                    float ba = Mathf.Atan2(from.x, from.z) * Mathf.Rad2Deg;
+                    float sideTurn = (s == 0 ? 1f : -1f) * Random.Range(18f, 35f);
                     // The fork rolls its own seed; the parent's is restored afterwards so the halo
                     // pass can replay it.
                     int keep = seed;
                     // Forks never fork again, and they inherit halo from the strand that spawns
                     // them.
                     Strand(g, ba, from.magnitude, len * Random.Range(0.30f, 0.45f), width * 0.45f,
-                        v, uv, c, al, t, false, tint, halo);
+                        v, uv, c, al, t, false, tint, halo, sideTurn);
                     // The recursive call overwrote seed with the fork's own.
                     seed = keep;
                 }

@@ -18,7 +18,7 @@ namespace JiraiyaMod
             // Sampling waits until a kind 3 summon has existed for .5 s.
             var hold = FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == 3);
             if (!hold || SageController.Now - hold.started < .5f) return;
-            if (!body)
+            if (!body || !shield || !weapon)
             {
                 // These names must match SummonActor's private fields.
                 var flags = BindingFlags.Instance | BindingFlags.NonPublic;
@@ -34,7 +34,7 @@ namespace JiraiyaMod
             var rf = body.Bone("2gkn01t0 r foot");
             // Shield and weapon are measured in hand space, so only drift relative to the hand
             // counts.
-            var shieldLocal = body.Bone("2gkn010t0 l hand").InverseTransformPoint(shield.transform.position);
+            var shieldLocal = body.Bone("2gkn01t0 l hand").InverseTransformPoint(shield.transform.position);
             var weaponLocal = body.Bone("2gkn01t0 r hand").InverseTransformPoint(weapon.transform.position);
             // The first sample is the baseline and is not measured.
             if (Samples++ == 0) { spine0 = spine.position; arm0 = arm.rotation; lf0 = lf.position; rf0 = rf.position; shield0 = shieldLocal; weapon0 = weaponLocal; return; }

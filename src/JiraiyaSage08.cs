@@ -240,7 +240,9 @@ namespace JiraiyaMod
 
         public void Finish(bool completed)
         {
-            if (finished) return;
+            // Once completed, only an ending without completion (death, a new transformation)
+            // still runs, to clean up.
+            if (finished && completed) return;
             if (completed)
             {
                 if (!burst) DoBurst();

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using System.IO;
 using UnityEngine;
@@ -8,7 +9,8 @@ using UnityEngine;
 namespace JiraiyaMod
 {
     /// <summary>
-    /// These types mirror the JSON: field names are the keys.
+    /// These types mirror the JSON: field names are the keys. The reader needs every key not marked
+    /// optional, and skips field initializers, so optional keys get their defaults before it reads.
     /// </summary>
     [Serializable] public class PoseData { public float[] p; public float[] q; public float[] s; }
     [Serializable] public class BoneData { public string name; public int parent; public PoseData rest; }
@@ -16,12 +18,13 @@ namespace JiraiyaMod
     [Serializable] public class FrameData { public PoseData[] bones; }
     [Serializable] public class ClipData { public string name; public float duration; public bool loop; public FrameData[] frames; }
     [Serializable] public class ModelData { public BoneData[] bones; public MeshData[] meshes; public ClipData[] clips; }
-    [Serializable] public class ModelBinding { public string role; public string file; public float scale = 1f; }
+    [Serializable] public class ModelBinding { public string role; public string file; [OptionalField] public float scale = 1f; [OnDeserializing] void Defaults(StreamingContext c) { scale = 1f; } }
     [Serializable] public class RoleBinding { public string role; public string clip; public float duration; public float[] contacts; }
     [Serializable] public class SocketBinding { public string role; public string bone; }
     [Serializable] public class IconBinding { public string role; public string file; }
     [Serializable] public class AudioBinding { public string role; public string file; }
-    [Serializable] public class MediaContract { public ModelBinding[] models = new ModelBinding[0]; public RoleBinding[] roles = new RoleBinding[0]; public SocketBinding[] sockets = new SocketBinding[0]; public IconBinding[] icons = new IconBinding[0]; public AudioBinding[] audio = new AudioBinding[0]; }
+    [Serializable] public class MediaContract { [OptionalField] public ModelBinding[] models = new ModelBinding[0]; [OptionalField] public RoleBinding[] roles = new RoleBinding[0]; [OptionalField] public SocketBinding[] sockets = new SocketBinding[0]; [OptionalField] public IconBinding[] icons = new IconBinding[0]; [OptionalField] public AudioBinding[] audio = new AudioBinding[0];
+        [OnDeserializing] void Defaults(StreamingContext c) { models = new ModelBinding[0]; roles = new RoleBinding[0]; sockets = new SocketBinding[0]; icons = new IconBinding[0]; audio = new AudioBinding[0]; } }
 
     public static class Media
     {

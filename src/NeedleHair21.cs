@@ -297,10 +297,10 @@ namespace JiraiyaMod
                 shellGo.transform.SetParent(pr, false);
                 shellGo.transform.localPosition = Vector3.zero;
                 shellGo.transform.localRotation = Quaternion.identity;
-                // Scale is applied only when reparenting, so a sage change without a new parent
-                // keeps the previous scale.
-                shellGo.transform.localScale = Vector3.one * (sage ? 1.06f : 1f);
             }
+            // Scale follows the current mode, so a sage cocoon after a base one, or the reverse,
+            // does not keep the earlier scale.
+            shellGo.transform.localScale = Vector3.one * (sage ? 1.06f : 1f);
             float t = Time.time - smAt;
             // flinch ripple: a shiver wave after damage, plus impact dents (per-vertex envelope, deterministic)
             float now = Time.time;
@@ -849,8 +849,10 @@ namespace JiraiyaMod
             for (int a = 0; a < n; a++)
             {
                 // A stride of 7 (3 for seven fibres or fewer) scatters successive shots across the
-                // fan.
-                fwdCursor = (fwdCursor + (n > 7 ? 7 : 3)) % n;
+                // fan; each wrap steps one further, so a fan whose size the stride divides is still
+                // covered whole.
+                int stride = n > 7 ? 7 : 3;
+                fwdCursor = fwdCursor + stride >= n ? (fwdCursor + stride + 1) % n : fwdCursor + stride;
                 var s = spikes[fwdIdx[fwdCursor]];
                 if (s.e < .98f) continue;
                 s.recoilAt = Time.time;

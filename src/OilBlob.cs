@@ -91,7 +91,7 @@ namespace JiraiyaMod {
         // A single float key for the settings that shape the texture; the texture is rebuilt only
         // when it changes.
         var code = ShellCoreA * 1000f + ShellFeather * 100f + ShellInR * 10f + ShellOutG
-                   + ShellInG * 0.1f + ShellOutR * 0.01f;
+                   + ShellInG * 0.1f + ShellOutR * 0.01f + ShellInB * 0.03f + ShellOutB * 0.003f;
         if (!shellTex || shellShown != code) {
           shellShown = code;
           if (!shellTex) shellTex = new Texture2D(4, 64, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };

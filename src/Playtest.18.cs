@@ -224,7 +224,7 @@ namespace JiraiyaMod {
                         // On the world layer so ground lookups land on the ramp. It is 90 units
                         // wide, centred 70 ahead and 2 units up.
                         var ramp = GameObject.CreatePrimitive(PrimitiveType.Cube); ramp.layer = LayerIndex.world.intVal;
-                        ramp.transform.position = home + fw07 * 70f + Vector3.up * 2f; ramp.transform.rotation = Quaternion.Euler(tilt, 0, 0);
+                        ramp.transform.position = home + fw07 * 70f + Vector3.up * 2f; ramp.transform.rotation = Quaternion.LookRotation(fw07) * Quaternion.Euler(tilt, 0, 0);
                         ramp.transform.localScale = new Vector3(90f, 1f, 90f); ramp.GetComponent<Renderer>().material.color = new Color(.24f, .26f, .22f);
                         // Synced before Combat.Ground so the new ramp is hit in this frame.
                         Physics.SyncTransforms();

@@ -71,7 +71,7 @@ namespace JiraiyaMod
             float median = Median10(frames);
             IEnumerable<int> all = Enumerable.Range(0, frames.Count);
             string report = "PERF10 " + tag + " focused=" + Application.isFocused + " median=" + median.ToString("F2") + Block("all", all);
-            if (active != null) { report += Block("active", all.Where(i => actions[i])); if (end >= 0f) report += Block("post", all.Where(i => !actions[i])) + " endAt=" + end.ToString("F2"); }
+            if (active != null) { report += Block("active", all.Where(i => actions[i])); if (end >= 0f) report += Block("post", all.Where(i => !actions[i] && times[i] >= end)) + " endAt=" + end.ToString("F2"); }
             // A spike must exceed both twice the median and 20 ms. With a median of 8 ms, a 17 ms
             // frame does not count. gcDelta shows whether a gen0 collection fell in that frame.
             var spikes = all.Where(i => frames[i] > median * 2f && frames[i] > 20f).Select(i => (times[i] + ":" + frames[i].ToString("F1") + "/" + busy[i].ToString("F1") + (actions[i] ? " action" : " idle") + " heapKB=" + (heap[i] / 1024)) + (i > 0 ? " gcDelta=" + (gen0[i] - gen0[i - 1]) : "")).ToList();

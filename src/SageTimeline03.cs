@@ -30,7 +30,7 @@ namespace JiraiyaMod{[DefaultExecutionOrder(1050)]public sealed class RasenganDe
  Transform shoulder,elbow;float started,radius;bool sage;
  public bool BallVisible=>!gone;
  public void Init(CharacterBody body,Visual model,float duration,bool sageForm=true)
- {Body=body;Model=model;Duration=Mathf.Max(.001f,duration);sage=sageForm;radius=sage?2.625f:NormalDespawn;started=Time.time;transform.SetParent(null,true);active.RemoveAll(x=>!x);var stale=active.Where(x=>x.Body==body).ToArray();for(int i=0;i<stale.Length-1;i++)Object.Destroy(stale[i].gameObject);active.Add(this);
+ {Body=body;Model=model;Duration=Mathf.Max(.001f,duration);sage=sageForm;radius=sage?2.625f:NormalDespawn;started=Time.time;transform.SetParent(null,true);active.RemoveAll(x=>!x);var stale=active.Where(x=>x.Body==body).ToArray();for(int i=0;i<stale.Length;i++)Object.Destroy(stale[i].gameObject);active.Add(this);
   // First throws if no bone name ends with the expected suffix.
   var renderers=(sage?model.sage:model.normal).GetComponentsInChildren<Transform>();shoulder=renderers.First(t=>t.name.EndsWith(" r upperarm"));elbow=renderers.First(t=>t.name.EndsWith(" r forearm"));Hand=renderers.First(t=>t.name.EndsWith(" r hand"));transform.position=Hand.position;}
  public void Contact(){Contacted=true;GetComponent<RasenganLook08>()?.Grind();}

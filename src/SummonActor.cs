@@ -447,7 +447,7 @@ namespace JiraiyaMod {
                 AnimationState state = v.Player[Media.Clip(GuardClip)];
                 if (state) { state.enabled = true; state.speed = 0f; state.weight = 1f; state.time = clip; v.Player.Sample(); }
             }
-            Transform lHand = model.Bone("2gkn010t0 l hand"), rHand = model.Bone("2gkn01t0 r hand");
+            Transform lHand = model.Bone("2gkn01t0 l hand"), rHand = model.Bone("2gkn01t0 r hand");
             if (!lHand || !rHand) return;
             // Hand matrices are captured right after sampling, before any procedural edits. The
             // delta applied at the end moves the shield and weapon with whatever the edits did to

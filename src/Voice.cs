@@ -154,7 +154,7 @@ public sealed class Voice : MonoBehaviour
         var local = body2 && body2.isPlayerControlled && Util.HasEffectiveAuthority(body2.gameObject);
         LastEvent = Event(language, role, local);
         AkSoundEngine.SetGameObjectOutputBusVolume(emitter, null, 0.8f);
-        PlayingId = AkSoundEngine.PostEvent(LastEvent, emitter);
+        PlayingId = AkSoundEngine.PostEvent(LastEvent, emitter, (uint)AkCallbackType.AK_EnableGetSourcePlayPosition, null, null);
         // The gate, the priority and the Rasengan cooldown are only armed when the post succeeded.
         if (PlayingId != 0) { until = Time.time + binding.gate; priority=heardPriority; if (role=="Rasengan") speech.Observe(PlayingId); }
     }
@@ -165,7 +165,7 @@ public sealed class Voice : MonoBehaviour
         var obj = new GameObject("Ma and Pa authored chant");
         obj.transform.SetParent(parent, false);
         obj.AddComponent<AkGameObj>();
-        obj.AddComponent<ChantCue>().PlayingId = AkSoundEngine.PostEvent("Play_Jiraiya04_chant", obj);
+        obj.AddComponent<ChantCue>().PlayingId = AkSoundEngine.PostEvent("Play_Jiraiya04_chant", obj, (uint)AkCallbackType.AK_EnableGetSourcePlayPosition, null, null);
         // Destroying the object triggers ChantCue to stop the chant with a 70 ms fade.
         Object.Destroy(obj, 2f);
         return obj;
@@ -222,7 +222,7 @@ public sealed class JiraiyaSelectionVoice : MonoBehaviour
         if(!GetComponent<AkGameObj>()) gameObject.AddComponent<AkGameObj>();
         var language = index == 1u ? "EN" : "JP";
         var name = Voice.Event(language,"Select",true);
-        PlayingId = AkSoundEngine.PostEvent(name, gameObject);
+        PlayingId = AkSoundEngine.PostEvent(name, gameObject, (uint)AkCallbackType.AK_EnableGetSourcePlayPosition, null, null);
         Plugin.Instance.Log.LogInfo("JIRAIYA_SELECTION voice=" + (index == 1u ? "English" : "Japanese") + " event=" + name + " id=" + PlayingId);
     }
     public void Clear() { if (PlayingId!=0) AkSoundEngine.StopPlayingID(PlayingId,80); PlayingId=0; selected=uint.MaxValue; }

@@ -1,6 +1,7 @@
 // Stand-in for Wwise (AkSoundEngine, AK, AkGameObj, AkAudioListener): posting an event hands back a
 // new playing id and the stand-in keeps what was posted (Posted, for the example to print) and where
-// each id's playback stands (game time since the post, plus seeks); nothing is heard.
+// each id's playback stands (game time since the post, plus seeks), which only a post with
+// AK_EnableGetSourcePlayPosition lets the caller read; nothing is heard.
 using System.Collections.Generic;
 using UnityEngine;
 namespace AK { static class NamespaceOnly {} }
@@ -11,7 +12,7 @@ public static class AkCallbackManager { public delegate void EventCallback(objec
 public class AkGameObj : MonoBehaviour {}
 public class AkAudioListener : MonoBehaviour {}
 public static class AkSoundEngine {
-  public sealed class Post { public uint playingId; public string eventName; public string gameObject; public float time; public bool stopped; internal float start; }
+  public sealed class Post { public uint playingId; public string eventName; public string gameObject; public float time; public bool stopped; internal float start; internal uint flags; }
   // Every post, in order (stand-in's own record, printed by the example).
   public static readonly List<Post> Posted = new List<Post>();
   public static readonly List<byte[]> LoadedBanks = new List<byte[]>();
@@ -22,13 +23,13 @@ public static class AkSoundEngine {
   static uint next = 1;
   public static uint PostEvent(string in_pszEventName, GameObject in_gameObjectID) => PostEvent(in_pszEventName, in_gameObjectID, 0, null, null);
   public static uint PostEvent(string in_pszEventName, GameObject in_gameObjectID, uint in_uFlags, AkCallbackManager.EventCallback in_pfnCallback, object in_pCookie) {
-    var p = new Post { playingId = next++, eventName = in_pszEventName, gameObject = in_gameObjectID ? in_gameObjectID.name : null, time = Time.time, start = Time.time };
+    var p = new Post { playingId = next++, eventName = in_pszEventName, gameObject = in_gameObjectID ? in_gameObjectID.name : null, time = Time.time, start = Time.time, flags = in_uFlags };
     Posted.Add(p); live[p.playingId] = p; return p.playingId;
   }
   public static void StopPlayingID(uint in_playingID, int in_uTransitionDuration) { if (live.TryGetValue(in_playingID, out var p)) { p.stopped = true; live.Remove(in_playingID); } }
   public static void StopPlayingID(uint in_playingID) => StopPlayingID(in_playingID, 0);
   public static AKRESULT GetSourcePlayPosition(uint in_PlayingID, out int out_puPosition, bool in_bExtrapolate = true) {
-    out_puPosition = 0; if (!live.TryGetValue(in_PlayingID, out var p)) return AKRESULT.AK_Fail;
+    out_puPosition = 0; if (!live.TryGetValue(in_PlayingID, out var p) || (p.flags & (uint)AkCallbackType.AK_EnableGetSourcePlayPosition) == 0) return AKRESULT.AK_Fail;
     out_puPosition = System.Math.Max(0, (int)System.Math.Round((Time.time - p.start) * 1000.0)); return AKRESULT.AK_Success;
   }
   public static AKRESULT SeekOnEvent(string in_pszEventName, GameObject in_gameObjectID, int in_iPosition, bool in_bSeekToNearestMarker, uint in_PlayingID) {

@@ -43,6 +43,16 @@ public class PrimaryTests : GameTest {
       sounds.Where(s => s.Contains("Bark1") || s.Contains("Rasengan") || s.Contains("mage")).Distinct().Take(3));
     Assert.Equal(Enemy.healthComponent.fullHealth, Enemy.healthComponent.health);   // the beetle 12 m off is out of reach
     Assert.Equal("Idle", Weapon);
+    Attack(titan, 3.2f);
+    Assert.DoesNotContain(sounds, s => s.Contains("Rasengan"));   // the line rests for 15 s once heard
+  }
+
+  [Fact]
+  public void ANewRasenganReplacesTheOneStillOut() {
+    RasenganDelivery03 Ball() { var b = new GameObject("ball").AddComponent<RasenganDelivery03>(); b.Init(Player, Visual.Find(Player), 1f, false); return b; }
+    var first = Ball(); var second = Ball(); Game.Step(1);
+    Assert.False(first);
+    Assert.True(second);
   }
 
   [Fact]

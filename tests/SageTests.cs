@@ -24,7 +24,12 @@ public class SageTests : GameTest {
     Assert.True(Player.HasBuff(Plugin.PrepareBuff));
     Assert.True(Guard, "Gamaken guards the charge");
     Assert.NotNull(Enumerable.Single(RoR2.UI.HUD.readOnlyInstanceList).GetComponentInChildren<SageChargeBar12>());
+    var probe = Player.gameObject.AddComponent<GuardProbe05>();   // as the QA samples the guard
+    Guard.healthComponent.TakeDamage(new DamageInfo { attacker = Enemy.gameObject, damage = 1f, position = Guard.corePosition });
     Do("move 1 0", "wait 2", "move 0 0", "wait 1.5");     // moving holds the charge at 0.5 s
+    Assert.Equal(1, UnityEngine.Object.FindObjectsOfType<SummonActor>().Single(s => s.kind == 3).Blocks);
+    Assert.True(probe.Samples > 100 && probe.ArmMotion > 0f, probe.Samples + " samples");
+    UnityEngine.Object.Destroy(probe);
     Assert.False(Player.HasBuff(Plugin.SageBuff));
     Do("wait 0.7");
     Assert.True(Player.HasBuff(Plugin.SageBuff));

@@ -18,13 +18,17 @@ public class SpecialTests : GameTest {
 
   [Fact]
   public void WildLionsManeHitsStunsAndDragsTheEnemyIn() {
-    Do("press special", "wait 0.3");
+    var gone = Foe("BeetleMaster", 0f, 5f);
+    Do("press special", "wait 0.1");
+    gone.healthComponent.Suicide(); UnityEngine.Object.Destroy(gone.gameObject);   // killed and gone before the 0.28 s grab
+    Do("wait 0.2");
     Assert.Equal("Hair", Weapon);
     Assert.InRange(Enemy.healthComponent.health, 1f, 80f - 35f);
     Assert.Equal("StunState", EntityStateMachine.FindByCustomName(Enemy.gameObject, "Body").state.GetType().Name);
     Do("wait 1");
     Assert.InRange(Enemy.footPosition.z, 3f, 7f);
     Assert.Equal("Idle", Weapon);
+    Assert.Equal(errors, PlayerLoop.Errors.Count);
   }
 
   [Fact]

@@ -29,4 +29,13 @@ public class StartTests : GameTest {
     Game.Do("status");
     Assert.Contains("extra2: Jiraiya_sage", Seen.ToString());
   }
+
+  [Fact]
+  public void AMediaFileThatOmitsKeysKeepsItsDefaults() {
+    string file = System.IO.Path.GetTempFileName();
+    System.IO.File.WriteAllText(file, "{\"models\": [{\"role\": \"Normal\", \"file\": \"Normal.json\"}]}");
+    var contract = Media.Read<MediaContract>(file); System.IO.File.Delete(file);
+    Assert.Equal(1f, contract.models.Single().scale);
+    Assert.Empty(contract.icons);
+  }
 }

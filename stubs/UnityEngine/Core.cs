@@ -192,10 +192,13 @@ namespace UnityEngine {
     }
   }
 
+  public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) {} }
+
   public class Component : Object {
     internal GameObject go;
     public GameObject gameObject => go;
-    public Transform transform => go.tr;
+    // As in the engine, a destroyed component's transform can't be read.
+    public Transform transform => destroyed ? throw new MissingReferenceException("The " + GetType().Name + " has been destroyed.") : go.tr;
     public override string name { get => go.name; set => go.name = value; }
     internal virtual void Added() {}
     public T GetComponent<T>() => go.GetComponent<T>();

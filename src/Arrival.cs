@@ -4,7 +4,7 @@ namespace JiraiyaMod{
 /// Gamabunta shows inside the summoning smoke at ShowAt and drops onto origin, touching down at
 /// 0.45 s, the age of the server's landing blast.
 /// </summary>
-public static class Arrival20{
+public static class ArrivalFall{
 public const float ShowAt=.1f;
 /// <summary>
 /// Height above origin at scale 1: a fall from rest, 6 at age 0, 0 from 0.45 s on. At 0.3 s it is
@@ -17,12 +17,12 @@ public static float Fall(float age){float t=Mathf.Clamp01(age/.45f);return 6f*(1
 /// </summary>
 public static void Appear(Vector3 origin,float scale){Vfx.Smoke(origin+Vector3.up*(Fall(ShowAt)*scale),18f*scale);}
 }
-public static class Arrival19{
+public static class ArrivalGround{
 /// <summary>
 /// Touchdown: the landing fissures and a dust ring with flying chips. Radius 10 gives chips of .2
 /// to .65.
 /// </summary>
-public static void Land(Vector3 origin,float scale){Cracks20.Create(origin,scale);Vfx.LandingDebris(origin,10f*scale);}
+public static void Land(Vector3 origin,float scale){Cracks.Create(origin,scale);Vfx.LandingDebris(origin,10f*scale);}
 /// <summary>
 /// He goes up in the same cloud he came in.
 /// </summary>

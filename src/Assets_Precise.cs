@@ -21,7 +21,7 @@ namespace JiraiyaMod
 
     /// <summary>Single 2.85-second fire-breathing state whose drawing and targeting speed is frame-rate independent.</summary>
     [DefaultExecutionOrder(1200)]
-    public sealed class GoemonPresentation06 : MonoBehaviour
+    public sealed class GoemonPresentation : MonoBehaviour
     {
         public struct Birth
         {
@@ -37,9 +37,9 @@ namespace JiraiyaMod
         private static readonly string[] roles = { "mouth", "pa_mouth", "ma_mouth" };
         private CharacterBody body;
         private Visual model;
-        private GoemonBeam08[] flows;
-        private Flood09 flood;
-        private MergeBurst08 merge;
+        private GoemonBeam[] flows;
+        private Flood flood;
+        private MergeBurst merge;
         private Visual.Overlay pose;
         private float inhale, started, fireAt;
         private bool stopped, ignited, hasGround, airborne;
@@ -75,22 +75,22 @@ namespace JiraiyaMod
             return best < float.MaxValue;
         }
 
-        public static GoemonPresentation06 Begin(CharacterBody body, Visual model, float fireAt = 0.58f)
+        public static GoemonPresentation Begin(CharacterBody body, Visual model, float fireAt = 0.58f)
         {
             // Only one breath runs per body. Earlier ones are stopped before the new one begins.
-            foreach (GoemonPresentation06 old in body.GetComponents<GoemonPresentation06>())
+            foreach (GoemonPresentation old in body.GetComponents<GoemonPresentation>())
                 old.Stop();
-            GoemonPresentation06 p = body.gameObject.AddComponent<GoemonPresentation06>();
+            GoemonPresentation p = body.gameObject.AddComponent<GoemonPresentation>();
             p.body = body; p.model = model; p.started = Time.time;
             // fireAt is at least 0.12. inhale is 55% of fireAt, clamped to 0.1–0.3. For example,
             // the default 0.58 gives 0.319, which clamps to 0.3.
             p.fireAt = Mathf.Max(0.12f, fireAt); p.inhale = Mathf.Clamp(0.55f * p.fireAt, 0.1f, 0.3f);
             float inh = p.inhale;
             float E = EmissionSeconds;
-            p.flows = new GoemonBeam08[3];
+            p.flows = new GoemonBeam[3];
             for (int i = 0; i < 3; i++)
             {
-                p.flows[i] = GoemonBeam08.Create(i, model, body, roles[i]);
+                p.flows[i] = GoemonBeam.Create(i, model, body, roles[i]);
                 p.flows[i].Reach = 0f;
             }
             if ((bool)model)
@@ -186,7 +186,7 @@ namespace JiraiyaMod
                     Stop();
                     return;
                 }
-                GoemonBeam08 flow = flows[i];
+                GoemonBeam flow = flows[i];
                 flow.StartPoint = model.Socket(roles[i], bone.position);
                 flow.EndPoint = end;
                 flow.Reach = Age < inhale ? 0f : eased;
@@ -199,7 +199,7 @@ namespace JiraiyaMod
             if (eased > 0.97f && Age >= inhale)
             {
                 if (!merge)
-                    merge = MergeBurst08.Create(end);
+                    merge = MergeBurst.Create(end);
                 merge.Point = end;
                 merge.Flat = aim;
                 merge.Strength = Mathf.Max(0.2f, pressure);
@@ -209,7 +209,7 @@ namespace JiraiyaMod
             if (flood && !airborne && Vector3.Angle(aim, flood.Flat) > 25f)
             {
                 flood.Stop();
-                flood = Flood09.Create(ground, aim);
+                flood = Flood.Create(ground, aim);
             }
             if ((bool)pool)
                 pool.transform.position = ground;
@@ -235,7 +235,7 @@ namespace JiraiyaMod
             Sfx04.Play("Fire", ground + Vector3.up, 1.0f);
             pool = Vfx.ConvergencePool(ground);
             if (!airborne)
-                flood = Flood09.Create(ground, aim);
+                flood = Flood.Create(ground, aim);
         }
 
         public void Stop()
@@ -258,7 +258,7 @@ namespace JiraiyaMod
             if ((bool)merge)
                 merge.Stop();
             if (flows != null)
-                foreach (GoemonBeam08 f in flows)
+                foreach (GoemonBeam f in flows)
                     if (f)
                     {
                         // The beams are deactivated first so they vanish this frame. Destroy only
@@ -781,7 +781,7 @@ namespace JiraiyaMod
     }
 
     /// <summary>Emerges once, and only after clear departure from the entry point.</summary>
-    public sealed class RevealAfter10 : MonoBehaviour
+    public sealed class RevealAfter : MonoBehaviour
     {
         public float Distance = 3f;
         private Vector3 start;

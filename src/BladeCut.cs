@@ -12,7 +12,7 @@ namespace JiraiyaMod
     // over Fade seconds. At Strike a pressure front, a flash, a camera shake and bursts on the
     // enemies in front of the summon mark the impact.
     [DefaultExecutionOrder(1100)]
-    public sealed class BladeCut19 : MonoBehaviour
+    public sealed class BladeCut : MonoBehaviour
     {
         /// <summary>
         /// If either of these goes away, LateUpdate destroys the cut.
@@ -68,7 +68,7 @@ namespace JiraiyaMod
         ParticleSystem arcDust;
         float nextArc;
 
-        public static BladeCut19 Attach(SummonActor actor, Visual model)
+        public static BladeCut Attach(SummonActor actor, Visual model)
         {
             // Without the bone there is nothing to sample, so no object is made and null is
             // returned.
@@ -77,7 +77,7 @@ namespace JiraiyaMod
             GameObject go = new GameObject("Toad Blade Cut 19");
             // No parent. LateUpdate writes the ribbon straight into its mesh in WORLD space, so
             // parenting it to the boss would double every point by whatever scale the boss carries.
-            BladeCut19 cut = go.AddComponent<BladeCut19>();
+            BladeCut cut = go.AddComponent<BladeCut>();
             cut.Actor = actor;
             cut.Model = model;
             cut.blade = blade;
@@ -336,14 +336,14 @@ namespace JiraiyaMod
             // At most one batch of 3 every 0.02 s, about 150 particles a second.
             if (SummonActor.QaNoFx || Time.time < nextArc) return;
             nextArc = Time.time + 0.02f;
-            if (!arcDust) arcDust = Ground19.Dust(transform, 120, Actor.scale);
+            if (!arcDust) arcDust = GroundDust.Dust(transform, 120, Actor.scale);
             Vector3 planted = Actor.origin;
             Vector3 toBlade = Vector3.ProjectOnPlane(tip - planted, Vector3.up);
             // Tip within one unit of the origin horizontally, so the direction is unreliable.
             if (toBlade.sqrMagnitude < 1f) return;
 
             // Out beyond the blade's own reach rather than at the hip, and only a few at a time.
-            Vector3 p = Ground19.On(planted + toBlade * 1.6f, 0f);
+            Vector3 p = GroundDust.On(planted + toBlade * 1.6f, 0f);
             for (int i = 0; i < 3; i++)
                 arcDust.Emit(new ParticleSystem.EmitParams {
                     position = p + Random.insideUnitSphere * 2f * Actor.scale + Vector3.up * 1f * Actor.scale,
@@ -392,7 +392,7 @@ namespace JiraiyaMod
             // summon's facing is used instead.
             if (fwd.sqrMagnitude < 0.1f) fwd = Actor.transform.forward;
             fwd.Normalize();
-            PressureFront19.Create(planted, fwd, 38f, Actor.scale);
+            PressureFront.Create(planted, fwd, 38f, Actor.scale);
 
             int hits = 0;
             if (Actor.owner)

@@ -5,11 +5,11 @@ using UnityEngine;
 namespace JiraiyaMod
 {
     /// <summary>
-    /// Runs after default-order scripts and before BuntaSound06 (1200), which reads the planted
+    /// Runs after default-order scripts and before BuntaSound (1200), which reads the planted
     /// bones.
     /// </summary>
     [DefaultExecutionOrder(1100)]
-    public sealed class BuntaGround04 : MonoBehaviour
+    public sealed class BuntaGround : MonoBehaviour
     {
         Visual visual; SummonActor summon;
         public Renderer[] hidden;
@@ -47,7 +47,7 @@ namespace JiraiyaMod
         {
             if (!visual || !summon) return;
             float age = SageController.Now - summon.started;
-            if (hidden != null && age >= Arrival20.ShowAt)
+            if (hidden != null && age >= ArrivalFall.ShowAt)
             {
                 foreach (var r in hidden) if (r) r.enabled = true;
                 // Cleared so the renderers are enabled only once.
@@ -57,7 +57,7 @@ namespace JiraiyaMod
             transform.rotation = Quaternion.FromToRotation(Vector3.up, normal) * summon.transform.rotation;
             transform.position = summon.transform.position + Vector3.up * offset;
             // For the first 0.45 s the arrival fall sets the height and no IK runs.
-            if (age < 0.45f) { transform.position += Vector3.up * (Arrival20.Fall(age) * summon.scale); return; }
+            if (age < 0.45f) { transform.position += Vector3.up * (ArrivalFall.Fall(age) * summon.scale); return; }
             // feet that cannot reach the ground settle the body instead
             float need = 0f;
             foreach (var side in new[] { "l", "r" }) need = Mathf.Max(need, Deficit(side, "thigh", "calf", "foot"));

@@ -3,10 +3,10 @@ using UnityEngine;
 namespace JiraiyaMod
 {
     /// <summary>
-    /// Runs after BuntaGround04 so emitters follow the planted hand and lips.
+    /// Runs after BuntaGround so emitters follow the planted hand and lips.
     /// </summary>
     [DefaultExecutionOrder(1200)]
-    public sealed class BuntaSound06 : MonoBehaviour
+    public sealed class BuntaSound : MonoBehaviour
     {
         public SummonActor Owner;
         public Visual Model;

@@ -23,7 +23,7 @@ namespace JiraiyaMod
         protected void Begin(string role, float seconds)
         {
             // Every cast except Goemon stops a running Goemon presentation.
-            if (role != "Goemon") GetComponent<GoemonPresentation06>()?.Stop();
+            if (role != "Goemon") GetComponent<GoemonPresentation>()?.Stop();
             controller = GetComponent<SageController>();
             sage = controller && controller.Active;
             visual = Visual.Find(characterBody);
@@ -90,7 +90,7 @@ namespace JiraiyaMod
                 sphere = Vfx.Rasengan(visual?.Bone("hand_r"), characterBody.corePosition, sage ? 2.625f : .65f, Mathf.Max(duration, .2f));
                 // Without a visual the sphere has no delivery component and is simply destroyed at
                 // impact.
-                if (visual) sphere.AddComponent<RasenganDelivery03>().Init(characterBody, visual, duration, sage);
+                if (visual) sphere.AddComponent<RasenganDelivery>().Init(characterBody, visual, duration, sage);
             }
         }
 
@@ -117,7 +117,7 @@ namespace JiraiyaMod
                     Vfx.Burst(at, sage ? 9f : 4f, new Color(.25f, .7f, 1f));
                     if (sphere)
                     {
-                        RasenganDelivery03 delivery = sphere.GetComponent<RasenganDelivery03>();
+                        RasenganDelivery delivery = sphere.GetComponent<RasenganDelivery>();
                         // Nulling the field keeps OnExit from touching a destroyed sphere.
                         if (delivery) delivery.Contact(); else { sphere.SetActive(false); Destroy(sphere); sphere = null; }
                     }
@@ -149,7 +149,7 @@ namespace JiraiyaMod
         {
             if (sphere)
             {
-                RasenganDelivery03 delivery = sphere.GetComponent<RasenganDelivery03>();
+                RasenganDelivery delivery = sphere.GetComponent<RasenganDelivery>();
                 // The delivery is told whether impact happened, so an interrupted finisher passes
                 // false.
                 if (delivery) delivery.Finish(hit); else Destroy(sphere);
@@ -206,7 +206,7 @@ namespace JiraiyaMod
                     if (fired == 0) controller.CommitVolley();
                 }
                 if (fire) Vfx.FlameExpulsion(visual ? visual.Socket("mouth", characterBody.corePosition) : characterBody.corePosition, GetAimRay().direction);
-                else OilBlob12.Spit(visual ? visual.Socket("mouth", characterBody.corePosition) : characterBody.corePosition, GetAimRay().direction);
+                else OilBlob.Spit(visual ? visual.Socket("mouth", characterBody.corePosition) : characterBody.corePosition, GetAimRay().direction);
                 fired++;
                 Vector3 o = visual ? visual.Socket("mouth", characterBody.corePosition) : characterBody.corePosition;
                 if (fire) Sfx04.Play("Fire", o, .85f);
@@ -365,11 +365,11 @@ namespace JiraiyaMod
         /// </summary>
         public const float ChargeSeconds = 2.5f;
         bool done, released, cancelled, guardDone;
-        SageTransform08 sequence;
+        SageTransform sequence;
         SummonActor guard;
         float progress, invAt;
         bool lastPaused = true;
-        SageChargeBar12 bar;
+        SageChargeBar bar;
         public float resumeFrom;
 
         public override void OnEnter()
@@ -386,24 +386,24 @@ namespace JiraiyaMod
             if (progress <= 0f) Voice.Play(characterBody, 14);
             if (visual)
             {
-                sequence = SageTransform08.Begin(characterBody, visual);
+                sequence = SageTransform.Begin(characterBody, visual);
                 sequence.Progress = progress; sequence.Paused = true;
             }
             // A resumed charge never spawns a second ward.
             guardDone = progress > 0f;
-            if (isAuthority) bar = SageChargeBar12.Show(characterBody);
-            SageCharge12.Log(progress > 0f ? "resume-after-freeze" : "start", characterBody, progress, fixedAge);
+            if (isAuthority) bar = SageChargeBar.Show(characterBody);
+            SageCharge.Log(progress > 0f ? "resume-after-freeze" : "start", characterBody, progress, fixedAge);
         }
 
         public override void FixedUpdate()
         {
             base.FixedUpdate();
             if (done) return;
-            bool still = SageCharge12.Still(characterBody);
+            bool still = SageCharge.Still(characterBody);
             if (still) progress = Mathf.Min(ChargeSeconds, progress + Time.fixedDeltaTime);
             // Logs only on transitions. Entry counts as paused, so the first still tick logs
             // "resume".
-            if (still == lastPaused) { lastPaused = !still; SageCharge12.Log(still ? "resume" : "pause", characterBody, progress, fixedAge); }
+            if (still == lastPaused) { lastPaused = !still; SageCharge.Log(still ? "resume" : "pause", characterBody, progress, fixedAge); }
             if (sequence) { sequence.Progress = progress; sequence.Paused = !still; }
             // The character creates the ward only after the charge is genuinely held still.
             if (NetworkServer.active && still && !guardDone)
@@ -415,15 +415,15 @@ namespace JiraiyaMod
             // 0.25 s of moving.
             if (NetworkServer.active && still && fixedAge >= invAt) { invAt = fixedAge + .1f; characterBody.AddTimedBuff(RoR2.RoR2Content.Buffs.HiddenInvincibility, .25f); }
             if (!isAuthority) return;
-            if (bar) bar.Set(progress / ChargeSeconds, !still, SageCharge12.Disabled(characterBody));
+            if (bar) bar.Set(progress / ChargeSeconds, !still, SageCharge.Disabled(characterBody));
             var extra = GetComponent<ExtraSkillSlots.ExtraInputBankTest>();
             // The key must be released once after entry; only a later press cancels.
             if (!(extra && extra.extraSkill2.down)) released = true;
-            else if (released) { cancelled = true; SageCharge12.Log("cancel-key", characterBody, progress, fixedAge); outer.SetNextStateToMain(); return; }
+            else if (released) { cancelled = true; SageCharge.Log("cancel-key", characterBody, progress, fixedAge); outer.SetNextStateToMain(); return; }
             if (progress >= ChargeSeconds)
             {
                 done = true;
-                SageCharge12.Log("complete", characterBody, progress, fixedAge);
+                SageCharge.Log("complete", characterBody, progress, fixedAge);
                 outer.SetNextState(new SageBegin());
             }
         }
@@ -435,8 +435,8 @@ namespace JiraiyaMod
             characterBody.MarkAllStatsDirty();
             // When the charge stops because it is disabled, the authority hands progress and the
             // bar to the resume path. Clearing `bar` keeps the end schedule from also taking it.
-            if (!done && !cancelled && SageCharge12.Disabled(characterBody) && isAuthority) { SageResume12.Arm(characterBody, progress, bar); bar = null; }
-            SageChargeEnd12.Schedule(characterBody, sequence, guard, bar, done, progress);
+            if (!done && !cancelled && SageCharge.Disabled(characterBody) && isAuthority) { SageResume.Arm(characterBody, progress, bar); bar = null; }
+            SageChargeEnd.Schedule(characterBody, sequence, guard, bar, done, progress);
             base.OnExit();
         }
 
@@ -461,11 +461,11 @@ namespace JiraiyaMod
     public sealed class Goemon : Cast
     {
         bool fired;
-        GoemonPresentation06 presentation;
+        GoemonPresentation presentation;
         public override void OnEnter()
         {
             base.OnEnter(); Begin("Goemon", 1.65f); Voice.Play(characterBody, 40);
-            presentation = GoemonPresentation06.Begin(characterBody, visual, duration * 0.35f);
+            presentation = GoemonPresentation.Begin(characterBody, visual, duration * 0.35f);
         }
 
         public override void FixedUpdate()

@@ -7,7 +7,7 @@ namespace JiraiyaMod
     /// Cel forms: toon-shaded textures for flames, wind and a flood, banded with hard edges and flat fills rather
     /// than smooth gradients.
     /// </summary>
-    public static class Cel08
+    public static class Cel
     {
         private static Texture2D oil, fire, wind, flood, coreTex;
         private static Material oilM, fireM, windM, floodM, coreM;

@@ -7,7 +7,7 @@ namespace JiraiyaMod
     // Ground fissures for Gamabunta's landing, built as mesh bands that run outward from the impact
     // and fork partway along. Each ring of a band is draped on the ground by a ray cast. The bands
     // run out to full reach over Open seconds and fade out over the end of Life.
-    public sealed class Cracks20 : MonoBehaviour
+    public sealed class Cracks : MonoBehaviour
     {
         /// <summary>
         /// Total seconds on screen. Update starts the opacity fade at Life - 1.5, so with 5.5 the
@@ -74,10 +74,10 @@ namespace JiraiyaMod
         /// <summary>
         /// g is the impact point, and scale multiplies every radius, length and width.
         /// </summary>
-        public static Cracks20 Create(Vector3 g, float scale)
+        public static Cracks Create(Vector3 g, float scale)
         {
             GameObject go = new GameObject("Gamabunta landing fissures");
-            Cracks20 c = go.AddComponent<Cracks20>();
+            Cracks c = go.AddComponent<Cracks>();
             c.Build(g, scale);
             return c;
         }

@@ -9,7 +9,7 @@ namespace JiraiyaMod
     /// pipe bone position it reads already includes their changes for this frame.
     /// </summary>
     [DefaultExecutionOrder(1300)]
-    public sealed class PipeSmoke07 : MonoBehaviour
+    public sealed class PipeSmoke : MonoBehaviour
     {
         private Transform pipe;
         private ParticleSystem smoke;
@@ -52,10 +52,10 @@ namespace JiraiyaMod
         private void OnDestroy() { if (smoke) Destroy(smoke.transform.parent ? smoke.transform.parent.gameObject : smoke.gameObject, 3f); }
     }
 
-    public sealed class SlashTrail07 : MonoBehaviour
+    public sealed class SlashTrail : MonoBehaviour
     {
         private TrailRenderer outer, inner;
-        public static SlashTrail07 Attach(Visual model, float scale)
+        public static SlashTrail Attach(Visual model, float scale)
         {
             var blade = model.Bone("2gbt00t0 blade");
             if (!blade) return null;
@@ -85,7 +85,7 @@ namespace JiraiyaMod
                 }
             }
             var go = new GameObject("Gamabunta slash trail"); go.transform.SetParent(blade, false);
-            var t = go.AddComponent<SlashTrail07>();
+            var t = go.AddComponent<SlashTrail>();
             t.outer = MakeTrail(go.transform, local, 6.5f * scale, new Color(1f, 1f, 1f, 0.85f), 0.32f);
             // The inner trail sits at 62% of the anchor distance and is narrower and
             // shorter-lived.
@@ -111,7 +111,7 @@ namespace JiraiyaMod
         public void Emit(bool on) { if (outer) outer.emitting = on; if (inner) inner.emitting = on; }
     }
 
-    public sealed class LineFade07 : MonoBehaviour
+    public sealed class LineFade : MonoBehaviour
     {
         public float Duration = 2f;
         private LineRenderer l; private float start; private Color c0;

@@ -8,7 +8,7 @@ namespace JiraiyaMod
     /// Shared flame building blocks: the lick gradients, the vertical-billboard tongue system,
     /// the glowing ember/smoke system and the living field built from them.
     /// </summary>
-    public static class Flames09
+    public static class Flames
     {
         private static Gradient heat;
         private static Gradient rimHeat;
@@ -224,7 +224,7 @@ namespace JiraiyaMod
         /// The living field: one or two core tongue systems placed around a random spin, a licking
         /// rim, embers, sometimes smoke, and bubbling hot spots, all seeded by the placement.
         /// </summary>
-        public static FireField05 Build(GameObject o, float radius)
+        public static FireField Build(GameObject o, float radius)
         {
             // Every R and NextDouble call takes the next value from this seeded sequence. Adding,
             // removing or reordering a draw changes every later value for the same placement.
@@ -234,7 +234,7 @@ namespace JiraiyaMod
             float breathe = R(rng, 0.8f, 1.22f) * scaleBoost; // how high the flame burns
             float tall = R(rng, 0.85f, 1.15f);
 
-            FireField05 field = o.AddComponent<FireField05>();
+            FireField field = o.AddComponent<FireField>();
             field.Radius = radius;
 
             List<ParticleSystem> cores = new List<ParticleSystem>();
@@ -368,7 +368,7 @@ namespace JiraiyaMod
     /// fade their vertex alpha and other meshes shrink flat, then the visual is destroyed.
     /// Never a hard cut.
     /// </summary>
-    public sealed class PatchFade09 : MonoBehaviour
+    public sealed class PatchFade : MonoBehaviour
     {
         /// <summary>
         /// A negative value means not released. Time.time is never negative, so any release makes
@@ -386,7 +386,7 @@ namespace JiraiyaMod
         public static void Release(GameObject visual, float seconds)
         {
             if (!visual) return;
-            PatchFade09 fade = visual.GetComponent<PatchFade09>();
+            PatchFade fade = visual.GetComponent<PatchFade>();
             // A visual without this component has nothing to fade, so it is removed immediately.
             if (!fade) { UnityEngine.Object.Destroy(visual); return; }
             // A second release is ignored and the first timing is kept.
@@ -396,7 +396,7 @@ namespace JiraiyaMod
             fade.duration = Mathf.Max(0.05f, seconds);
             foreach (ParticleSystem p in visual.GetComponentsInChildren<ParticleSystem>())
                 p.Stop(true, ParticleSystemStopBehavior.StopEmitting);
-            FireField05 living = visual.GetComponent<FireField05>();
+            FireField living = visual.GetComponent<FireField>();
             if (living) living.Released = true;
             foreach (MeshFilter mf in visual.GetComponentsInChildren<MeshFilter>())
             {

@@ -10,7 +10,7 @@ namespace JiraiyaMod {
     /// embers and smoke rising off it. It eases out toward 11 m from the
     /// source and fades away once stopped.
     /// </summary>
-    public sealed class Flood09 : MonoBehaviour {
+    public sealed class Flood : MonoBehaviour {
         const int Rows = 30, Cols = 27;
         const float MaxLength = 11f, Back = 2.6f;
         float stopAt = -1f;
@@ -44,8 +44,8 @@ namespace JiraiyaMod {
         /// <summary>
         /// Nothing but Stop leads to the flood being destroyed, so the caller must call it.
         /// </summary>
-        public static Flood09 Create(Vector3 point, Vector3 flat) {
-            var f = new GameObject("Goemon09 molten flood").AddComponent<Flood09>();
+        public static Flood Create(Vector3 point, Vector3 flat) {
+            var f = new GameObject("Goemon09 molten flood").AddComponent<Flood>();
             f.origin = point;
             f.flat = flat.normalized;
             // flat must not be vertical, or side is zero and the sheet collapses into a line.
@@ -150,17 +150,17 @@ namespace JiraiyaMod {
             mesh.vertices = verts; mesh.uv = uv; mesh.colors = cols; mesh.triangles = tris;
 
             // Flame tongues, emitted along the surface from LateUpdate.
-            tongues = Flames09.Tongues(transform, "Goemon09 flood tongues", Vector3.zero, 0f, 140,
+            tongues = Flames.Tongues(transform, "Goemon09 flood tongues", Vector3.zero, 0f, 140,
                 0f, new Vector2(0.8f, 1.3f), new Vector2(0.9f, 2.0f), new Vector2(0.45f, 0.8f), new Vector2(0.10f, 0.4f),
-                0.45f, 1.4f, Flames09.Riding, false);
+                0.45f, 1.4f, Flames.Riding, false);
 
             // Hot flecks blown off the front.
-            embers = Flames09.Glowing(transform, "Goemon09 flood ember spray", Vector3.zero, 0f, 220,
+            embers = Flames.Glowing(transform, "Goemon09 flood ember spray", Vector3.zero, 0f, 220,
                 0f, new Vector2(0.05f, 0.13f), new Vector2(0.45f, 0.9f), Vector2.zero, new Color(1f, 0.66f, 0.2f), 1f, 0.4f);
             var sm = embers.main; sm.gravityModifier = 0.55f;
 
             // Rising smoke above the burning ground, a slow trickle.
-            smoke = Flames09.Glowing(transform, "Goemon09 flood smoke", Vector3.zero, 0f, Rows,
+            smoke = Flames.Glowing(transform, "Goemon09 flood smoke", Vector3.zero, 0f, Rows,
                 0f, new Vector2(0.8f, 1.4f), new Vector2(0.9f, 1.3f), new Vector2(1.1f, 1.6f), new Color(0.22f, 0.19f, 0.17f), 0.42f, 0.3f,
                 new AnimationCurve(new Keyframe(0f, 0.5f), new Keyframe(1f, 1.6f)));
         }

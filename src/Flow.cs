@@ -9,7 +9,7 @@ namespace JiraiyaMod
     /// and target positions they write in the same frame are already in place.
     /// </summary>
     [DefaultExecutionOrder(1250)]
-    public sealed class Flow05 : MonoBehaviour
+    public sealed class Flow : MonoBehaviour
     {
         public Vector3 StartPoint, EndPoint;
         public float Width = 1, Reach = 1, MouthRadius = 1;
@@ -28,7 +28,7 @@ namespace JiraiyaMod
         private readonly Color[] colors = new Color[49 * 16 + 2];
         private readonly Vector2[] uv = new Vector2[49 * 16 + 2];
         private const int Rows = 49, Sides = 16;
-        private FlameCore06 flameCore;  // bright cap so the flame reads as burning, not merely as orange lines
+        private FlameCore flameCore;  // bright cap so the flame reads as burning, not merely as orange lines
         private Mesh mesh;
         private MeshRenderer surface;
         private ParticleSystem spray, detail;
@@ -118,11 +118,11 @@ namespace JiraiyaMod
             t.SetPixels(px); t.Apply(); t.wrapMode = TextureWrapMode.Repeat;
             return t;
         }
-        public static Flow05 Create(int kind, float width, bool beam = false)
+        public static Flow Create(int kind, float width, bool beam = false)
         {
             string label = kind == 0 ? "Pressurized oil flow" : kind == 1 ? "Fukasaku wind pressure" : "Shima turbulent flame";
             var go = new GameObject(label);
-            var f = go.AddComponent<Flow05>();
+            var f = go.AddComponent<Flow>();
             // Kind, Jet, Beam and Width are read once in Start to choose materials, triangles and
             // particle setup. They must be set before the first frame; changing them later leaves
             // the mesh topology mismatched.
@@ -131,7 +131,7 @@ namespace JiraiyaMod
         }
         private void Start()
         {
-            if (Kind == 2) { var cobj = new GameObject("Shima connected flame core"); cobj.transform.SetParent(transform, false); flameCore = cobj.AddComponent<FlameCore06>(); }
+            if (Kind == 2) { var cobj = new GameObject("Shima connected flame core"); cobj.transform.SetParent(transform, false); flameCore = cobj.AddComponent<FlameCore>(); }
             BuildAccents();
             mesh = new Mesh(); mesh.name = "Deforming flow surface"; mesh.MarkDynamic();
             gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;

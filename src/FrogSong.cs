@@ -42,8 +42,8 @@ public sealed class ManeAttachment : MonoBehaviour {
 
 // Articulated ragdoll copy of the active visual, built on the debris layer.
 // At most six are kept alive and each expires after twelve seconds.
-public sealed class Corpse03 : MonoBehaviour {
-	static readonly System.Collections.Generic.Queue<Corpse03> live = new System.Collections.Generic.Queue<Corpse03> ();
+public sealed class Corpse : MonoBehaviour {
+	static readonly System.Collections.Generic.Queue<Corpse> live = new System.Collections.Generic.Queue<Corpse> ();
 	public Rigidbody[] Pieces;
 	public bool SageForm;
 	float expires;
@@ -68,7 +68,7 @@ public sealed class Corpse03 : MonoBehaviour {
 		foreach (var visual in clone.GetComponentsInChildren<Visual> ()) visual.enabled = false;
 		foreach (var animation in clone.GetComponentsInChildren<Animation> ()) animation.enabled = false;
 		foreach (var hang in clone.GetComponentsInChildren<PonyHang> ()) hang.enabled = false;
-		Corpse03 q = clone.AddComponent<Corpse03> ();
+		Corpse q = clone.AddComponent<Corpse> ();
 		q.SageForm = active == controller.sage; q.expires = Time.time + 12F;
 		foreach (var r in clone.GetComponentsInChildren<Renderer> ()) { r.enabled = true; r.forceRenderingOff = false; }
 		// Bones are keyed by the text after their first space, so a bone named "X l thigh" becomes
@@ -121,7 +121,7 @@ public sealed class Corpse03 : MonoBehaviour {
 		Voice speech = body.GetComponent<Voice> (); if (speech) speech.enabled = false;
 		// Only the six newest corpses are kept. An older one may already have expired, which is
 		// why it is checked before Destroy.
-		live.Enqueue (q); while (live.Count > 6) { Corpse03 old = live.Dequeue (); if (old) Destroy (old.gameObject); }
+		live.Enqueue (q); while (live.Count > 6) { Corpse old = live.Dequeue (); if (old) Destroy (old.gameObject); }
 		Plugin.Instance.Log.LogInfo ("JIRAIYA_CORPSE form=" + (q.SageForm ? "Sage" : "Normal") + " bodies=" + q.Pieces.Length + " inherited=" + inheritedVelocity);
 	}
 	void Update () { if (Time.time > expires || !Run.instance) Destroy (gameObject); }
@@ -129,7 +129,7 @@ public sealed class Corpse03 : MonoBehaviour {
 
 // Once per isolated install, requests borderless fullscreen at the native resolution
 // with an uncapped frame rate and VSync off, and saves it through the console archive.
-public static class Display05 {
+public static class DisplayPreference {
 	public static void Install () { RoR2Application.onLoad += delegate { Plugin.Instance.StartCoroutine (Apply ()); }; }
 	static System.Collections.IEnumerator Apply () {
 		yield return new WaitForSeconds (2F);
@@ -156,7 +156,7 @@ public static class Display05 {
 // Floor fire over a burning oil slick. Sways its flame layers, scales emission by
 // the number of nearby burning pools and by camera distance, and aims the rim
 // toward the nearest connected burning pool.
-public sealed class FireField05 : MonoBehaviour {
+public sealed class FireField : MonoBehaviour {
 	public OilActor Owner;
 	public ParticleSystem[] Cores;
 	public ParticleSystem Rim, Embers, Smoke, Boil;
@@ -199,7 +199,7 @@ public sealed class FireField05 : MonoBehaviour {
 		// For example, 4 burning pools give 1/√2.12 ≈ 0.69.
 		float pileShare = 1F / Mathf.Sqrt (1F + burning * .28F);  // many pools share burn power
 		// Fade emission with distance from the view camera.
-		if (!viewCam || Time.time - viewAt > 1F) { viewCam = Cel08.View (); viewAt = Time.time; }
+		if (!viewCam || Time.time - viewAt > 1F) { viewCam = Cel.View (); viewAt = Time.time; }
 		float dist = viewCam ? Vector3.Distance (viewCam.transform.position, p) : 0F;
 		// Emission is full up to 32 units from the camera and drops to 45% at 72 units or more.
 		float far = Mathf.Lerp (1F, .45F, Mathf.InverseLerp (32F, 72F, dist));
@@ -233,11 +233,11 @@ public sealed class FireField05 : MonoBehaviour {
 }
 
 // Procedural turbulent flame core mesh, reshaped along a segment on demand.
-public sealed class FlameCore06 : MonoBehaviour {
+public sealed class FlameCore : MonoBehaviour {
 	const int Rows = 19, Sides = 6;
-	Mesh mesh; Material material; Texture2D texture; Flow05 source;
+	Mesh mesh; Material material; Texture2D texture; Flow source;
 	void Awake () {
-		source = GetComponentInParent<Flow05> (); mesh = new Mesh (); mesh.name = "Short turbulent flame core"; mesh.MarkDynamic ();
+		source = GetComponentInParent<Flow> (); mesh = new Mesh (); mesh.name = "Short turbulent flame core"; mesh.MarkDynamic ();
 		gameObject.AddComponent<MeshFilter> ().sharedMesh = mesh; material = Vfx.Transparent ();
 		texture = new Texture2D (32, 64, TextureFormat.RGBA32, false); Color[] px = new Color[32 * 64];
 		for (int y = 0; y < 64; y++) for (int x = 0; x < 32; x++) {

@@ -8,7 +8,7 @@ namespace JiraiyaMod
     /// detail particles (and travelling rings for the wind stream).
     /// </summary>
     [DefaultExecutionOrder(1250)]
-    public sealed class GoemonBeam08 : MonoBehaviour
+    public sealed class GoemonBeam : MonoBehaviour
     {
         /// <summary>
         /// 0 is oil, 1 wind and 2 fire. The value also indexes the width tables.
@@ -65,11 +65,11 @@ namespace JiraiyaMod
         /// <summary>
         /// Only fills fields; the meshes, materials and particles are built in Start.
         /// </summary>
-        public static GoemonBeam08 Create(int kind, Visual model, CharacterBody owner, string role)
+        public static GoemonBeam Create(int kind, Visual model, CharacterBody owner, string role)
         {
             string name = kind == 1 ? "Goemon08 wind beam" : kind == 0 ? "Goemon08 oil beam" : "Goemon08 fire beam";
             var go = new GameObject(name);
-            var beam = go.AddComponent<GoemonBeam08>();
+            var beam = go.AddComponent<GoemonBeam>();
             beam.Kind = kind;
             beam.model = model;
             beam.owner = owner;
@@ -80,10 +80,10 @@ namespace JiraiyaMod
 
         private void Start()
         {
-            sheath = Ribbon("cel sheath", Kind == 0 ? Cel08.Oil : Kind == 1 ? Cel08.Wind : Cel08.Fire);
+            sheath = Ribbon("cel sheath", Kind == 0 ? Cel.Oil : Kind == 1 ? Cel.Wind : Cel.Fire);
             // A copy, so tinting one beam leaves the shared core material and other beams
             // unchanged. This copy is destroyed with the beam.
-            coreMat = new Material(Cel08.Core);
+            coreMat = new Material(Cel.Core);
             var hot = Kind == 0 ? new Color(1f, 0.94f, 0.72f, 1f) : Kind == 1 ? new Color(1f, 1f, 1f, 1f) : new Color(1f, 0.72f, 0.32f, 1f);
             // Set under both names so the tint applies whichever one the shader reads.
             coreMat.SetColor("_TintColor", hot);
@@ -144,7 +144,7 @@ namespace JiraiyaMod
                 var prefab = GameObject.CreatePrimitive(PrimitiveType.Sphere);
                 prefab.SetActive(false);
                 detailR.mesh = prefab.GetComponent<MeshFilter>().sharedMesh;
-                detailR.sharedMaterial = Flow05.GoldenOil;
+                detailR.sharedMaterial = Flow.GoldenOil;
                 Destroy(prefab);
             }
         }
@@ -222,7 +222,7 @@ namespace JiraiyaMod
             }
 
             var axis = span / full;
-            var cam = Cel08.View();
+            var cam = Cel.View();
             var camPoint = cam ? cam.transform.position : StartPoint - axis * 8f + Vector3.up * 3f;
             float t = Time.time;
             for (int i = 0; i <= Segs; i++)
@@ -376,7 +376,7 @@ namespace JiraiyaMod
         }
 
         /// <summary>
-        /// Only the meshes and the copied material belong to this beam; the shared Cel08 materials
+        /// Only the meshes and the copied material belong to this beam; the shared Cel materials
         /// stay.
         /// </summary>
         private void OnDestroy()
@@ -397,7 +397,7 @@ namespace JiraiyaMod
     }
 
     /// <summary>Where streams merge: a spray sheet and a mist thrown along a flat direction.</summary>
-    public sealed class MergeBurst08 : MonoBehaviour
+    public sealed class MergeBurst : MonoBehaviour
     {
         public Vector3 Point;
         public Vector3 Flat = Vector3.forward;
@@ -407,9 +407,9 @@ namespace JiraiyaMod
         private ParticleSystem mist;
         private float next;
 
-        public static MergeBurst08 Create(Vector3 p)
+        public static MergeBurst Create(Vector3 p)
         {
-            var burst = new GameObject("Goemon08 merge burst").AddComponent<MergeBurst08>();
+            var burst = new GameObject("Goemon08 merge burst").AddComponent<MergeBurst>();
             burst.Point = p;
             burst.transform.position = p;
             return burst;

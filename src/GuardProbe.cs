@@ -7,7 +7,7 @@ namespace JiraiyaMod
     // Samples the guarding summon's bones and records how far they, and its
     // held shield and weapon, move from their first sampled pose.
     [DefaultExecutionOrder(1200)]
-    public sealed class GuardProbe05 : MonoBehaviour
+    public sealed class GuardProbe : MonoBehaviour
     {
         public int Samples;
         public float SpineMotion, ArmMotion, FootDrift, ShieldDrift, WeaponDrift;

@@ -8,7 +8,7 @@ namespace JiraiyaMod
     /// Builds the flame-shot visuals from a single cached template and spawns one-off ignition
     /// bursts.
     /// </summary>
-    public static class M2Visuals10
+    public static class M2Visuals
     {
         static GameObject fireTemplate;
         public static void Warm() { FireTemplate(); }
@@ -22,7 +22,7 @@ namespace JiraiyaMod
             // keeps it across scene loads.
             var holder = new GameObject("Jiraiya fire shot template holder"); holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(holder);
             var root = new GameObject("Jiraiya flame shot"); root.transform.SetParent(holder.transform, false);
-            var reveal = root.AddComponent<RevealAfter10>(); reveal.Distance = 3f;
+            var reveal = root.AddComponent<RevealAfter>(); reveal.Distance = 3f;
             var visual = new GameObject("visual"); visual.transform.SetParent(root.transform, false);
             var flame = Vfx.Particles(visual.transform, new UnityEngine.Color(1f, .58f, .12f), .12f, .14f, 40f, .30f);
             // Local simulation keeps the flame particles moving with the shot.
@@ -38,7 +38,7 @@ namespace JiraiyaMod
             // on.
             var trail = visual.AddComponent<TrailRenderer>(); trail.sharedMaterial = Vfx.GlowMaterial; trail.startColor = new UnityEngine.Color(1f, .62f, .20f, .7f); trail.endColor = new UnityEngine.Color(.9f, .25f, .04f, 0f); trail.startWidth = .38f; trail.endWidth = .02f; trail.time = .07f; trail.minVertexDistance = .10f; trail.emitting = false;
             var core = new GameObject("hot core"); core.transform.SetParent(visual.transform, false);
-            var hot = core.AddComponent<Billboard08>(); hot.Material = Vfx.GlowMaterial; hot.Color = new UnityEngine.Color(1f, .86f, .48f, .8f); hot.Size = .55f; hot.Pulse = .08f;
+            var hot = core.AddComponent<Billboard>(); hot.Material = Vfx.GlowMaterial; hot.Color = new UnityEngine.Color(1f, .86f, .48f, .8f); hot.Size = .55f; hot.Pulse = .08f;
             var embers = Vfx.Particles(visual.transform, new UnityEngine.Color(1f, .78f, .32f), .2f, .45f, 30f, 1f);
             // Negative gravity makes the embers drift upward.
             var em = embers.main; em.maxParticles = 30; em.startSize = new ParticleSystem.MinMaxCurve(.04f, .09f); em.gravityModifier = -.15f; embers.GetComponent<ParticleSystemRenderer>().sharedMaterial = Vfx.GlowMaterial;
@@ -58,7 +58,7 @@ namespace JiraiyaMod
         {
             // Self-cleaning one-shot: the whole burst is destroyed 1.2 s after it spawns.
             var root = new GameObject("Jiraiya flame shot ignite"); root.transform.position = p; UnityEngine.Object.Destroy(root, 1.2f);
-            var flashObj = new GameObject("flash"); flashObj.transform.SetParent(root.transform, false); flashObj.transform.localPosition = Vector3.up * .4f; var flash = flashObj.AddComponent<Billboard08>();
+            var flashObj = new GameObject("flash"); flashObj.transform.SetParent(root.transform, false); flashObj.transform.localPosition = Vector3.up * .4f; var flash = flashObj.AddComponent<Billboard>();
             // The flash scales with the radius, so radius 4 gives a flash of size 6.
             flash.Material = Vfx.SoftGroundGlow; flash.Color = new UnityEngine.Color(1f, .8f, .42f, 1f); flash.Size = radius * 1.5f; flash.Shrink = .28f;
             var fire = Vfx.Particles(root.transform, new UnityEngine.Color(1f, .55f, .08f), radius * .35f, .55f, 0f, 3f);

@@ -6,7 +6,7 @@ namespace JiraiyaMod
     // Debug markers for the three mouth sockets, placed after animation and
     // labelled facing the camera.
     [DefaultExecutionOrder(1500)]
-    public sealed class MouthMarkers06 : MonoBehaviour
+    public sealed class MouthMarkers : MonoBehaviour
     {
         public Visual Model;
         public Camera Facing;

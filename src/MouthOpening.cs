@@ -24,12 +24,12 @@ namespace JiraiyaMod
     /// <summary>
     /// Follows a point between the lips by skinning one vertex per side by hand.
     /// </summary>
-    public sealed class MouthOpening06
+    public sealed class MouthOpening
     {
         readonly Transform[][] bones = new Transform[2][];
         readonly Vector3[][] points = new Vector3[2][];
         readonly float[][] weights = new float[2][];
-        public MouthOpening06(Visual sage, bool pa)
+        public MouthOpening(Visual sage, bool pa)
         {
             var name = pa ? "2jrv00t0 2fskbody_0" : "2jrv00t0 2simbody_0";
             // Single throws unless exactly one renderer has this name.

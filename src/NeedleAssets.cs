@@ -12,15 +12,15 @@ namespace JiraiyaMod
     /// NEEDLE21 runtime half: loads the clip, shell and hair data plus the strand texture,
     /// builds legacy animation clips for the two rigs on demand, and provides the hair materials.
     /// </summary>
-    public static class NeedleAssets21
+    public static class NeedleAssets
     {
         /// <summary>
         /// True only after every asset in Load has been read; Clip, Length and Warm return early
         /// while it is false.
         /// </summary>
-        public static N21Clips Clips;
-        public static N21Shell Shell;
-        public static N21Hair Hair;   // mane + fan cards
+        public static NeedleClips Clips;
+        public static NeedleShell Shell;
+        public static NeedleHairLayout Hair;   // mane + fan cards
         public static Texture2D Strands;
         public static bool Ok;
         public static float ShellTop;
@@ -49,9 +49,9 @@ namespace JiraiyaMod
             var sw = Stopwatch.StartNew();
             try
             {
-                Clips = Media.Read<N21Clips>(Path.Combine(Media.Assets, "Needle21Clips.json"));
-                Shell = Media.Read<N21Shell>(Path.Combine(Media.Assets, "Needle21Shell.json"));
-                Hair = Media.Read<N21Hair>(Path.Combine(Media.Assets, "Needle21Hair.json"));
+                Clips = Media.Read<NeedleClips>(Path.Combine(Media.Assets, "Needle21Clips.json"));
+                Shell = Media.Read<NeedleShell>(Path.Combine(Media.Assets, "Needle21Shell.json"));
+                Hair = Media.Read<NeedleHairLayout>(Path.Combine(Media.Assets, "Needle21Hair.json"));
                 // The 2x2 size is a placeholder; LoadImage resizes the texture to the PNG's
                 // dimensions.
                 Strands = new Texture2D(2, 2, TextureFormat.RGBA32, true);
@@ -76,12 +76,12 @@ namespace JiraiyaMod
             if (!Ok || !rig) return null;
             string key = role + "/" + name;
             AnimationClip have; if (built.TryGetValue(key, out have)) return have;
-            N21Rig R = null;
+            NeedleRig R = null;
             // No break, so with duplicate roles the last match wins; the same holds for clip names
             // below.
             foreach (var r in Clips.rigs) if (r.role == role) R = r;
             if (R == null) return null;
-            N21Clip C = null;
+            NeedleClip C = null;
             foreach (var c in R.clips) if (c.name == name) C = c;
             if (C == null) return null;
             var sw = Stopwatch.StartNew();

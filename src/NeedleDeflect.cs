@@ -10,7 +10,7 @@ namespace JiraiyaMod
     /// every 0.06s, server only). Its Start() resolves the character body from the
     /// effect's networked object reference and runs the client hair flinch.
     /// </summary>
-    public static class NeedleDeflect21
+    public static class NeedleDeflect
     {
         public static GameObject Prefab;
         public static EffectDef Def;
@@ -62,7 +62,7 @@ namespace JiraiyaMod
             data.SetNetworkedObjectReference(body.gameObject);
             EffectManager.SpawnEffect(Prefab, data, true);
             sent++;
-            if (Needle20.Verbose) Plugin.Instance.Log.LogInfo("NEEDLE21 deflect sent #" + sent + " at " + pos.ToString("F2"));
+            if (NeedleSkill.Verbose) Plugin.Instance.Log.LogInfo("NEEDLE21 deflect sent #" + sent + " at " + pos.ToString("F2"));
         }
 
         private sealed class Spawn : MonoBehaviour
@@ -79,7 +79,7 @@ namespace JiraiyaMod
                     var data = ec ? ec.effectData : null;
                     GameObject go = data != null ? data.ResolveNetworkedObjectReference() : null;
                     var body = go ? go.GetComponent<CharacterBody>() : null;
-                    var hair = body ? body.GetComponent<NeedleHair21>() : null;
+                    var hair = body ? body.GetComponent<NeedleHair>() : null;
                     if (hair) hair.Flinch(data.origin);
                 }
                 catch (Exception e) { Plugin.Instance.Log.LogWarning("NEEDLE21 deflect " + e.Message); }

@@ -10,7 +10,7 @@ namespace JiraiyaMod
     /// after its delay, then shrinks and thins as it fades. One dynamic mesh holds all
     /// slots (Cap), recycling the oldest when full.
     /// </summary>
-    public sealed class NeedleGround22 : MonoBehaviour
+    public sealed class NeedleGround : MonoBehaviour
     {
         /// <summary>
         /// d points into the surface from p. side and up form the frame for the rings. born and die
@@ -30,7 +30,7 @@ namespace JiraiyaMod
         public static float Droop = 0.18f;        // upward lift for hits on steep surfaces (legacy sampler)
         public static float TailK = 0.22f;        // where the rear ring sits along the streak, from the pointed end
 
-        static NeedleGround22 inst;
+        static NeedleGround inst;
         N[] pool;
         int cursor, live;
         Mesh mesh;
@@ -44,11 +44,11 @@ namespace JiraiyaMod
         /// </summary>
         const int NV = 10;
 
-        static NeedleGround22 Get()
+        static NeedleGround Get()
         {
             if (inst) return inst;
             var go = new GameObject("Jiraiya needle field");
-            inst = go.AddComponent<NeedleGround22>();
+            inst = go.AddComponent<NeedleGround>();
             inst.Build();
             return inst;
         }
@@ -94,7 +94,7 @@ namespace JiraiyaMod
             mesh.bounds = new Bounds(Vector3.zero, Vector3.one * 20000f);
             gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
             var mr = gameObject.AddComponent<MeshRenderer>();
-            mr.sharedMaterial = NeedleAssets21.HairMaterial();
+            mr.sharedMaterial = NeedleAssets.HairMaterial();
             mr.shadowCastingMode = ShadowCastingMode.Off;
         }
 

@@ -18,14 +18,14 @@ namespace JiraiyaMod
     /// locks are written in world space.
     /// </summary>
     [DefaultExecutionOrder(1150)]
-    public sealed class NeedleHair21 : MonoBehaviour
+    public sealed class NeedleHair : MonoBehaviour
     {
         public bool SprintRelease;
         public Vector3 Aim = Vector3.forward, Facing = Vector3.forward;
         private Vector3 scalpLocal;
         private CharacterBody body;
         private Visual visual;
-        private NeedlePose21 pose;
+        private NeedlePose pose;
         private M mode;
         private float modeAt;
         private bool sage, firing, fromCocoon;
@@ -91,7 +91,7 @@ namespace JiraiyaMod
         private Vector3[] sv, sn;
         private Quaternion frame = Quaternion.identity;
         private Vector3 anchor, faceRef = Vector3.forward;
-        private NeedleHair21.SpM spm;
+        private NeedleHair.SpM spm;
         private float spmAt;
         private int needleCursor;
         private float volleyAt = -9f, fskAt = -9f, simAt = -9f;
@@ -100,7 +100,7 @@ namespace JiraiyaMod
 
         private sealed class Spike
         {
-            public N21Spike d;
+            public NeedleSpike d;
             public float e, delay;
             public Vector3 startRoot, startDir, tip, root;
             public bool streamed;
@@ -145,10 +145,10 @@ namespace JiraiyaMod
         private Transform ponyT;
         private bool assisting;
 
-        public static NeedleHair21 For(CharacterBody b)
+        public static NeedleHair For(CharacterBody b)
         {
-            var c = b.GetComponent<NeedleHair21>();
-            if (!c) { c = b.gameObject.AddComponent<NeedleHair21>(); c.body = b; }
+            var c = b.GetComponent<NeedleHair>();
+            if (!c) { c = b.gameObject.AddComponent<NeedleHair>(); c.body = b; }
             return c;
         }
 
@@ -168,8 +168,8 @@ namespace JiraiyaMod
         {
             // This builds only once and does nothing until the assets are ready, so callers check
             // shellGo before using it.
-            if (shellGo || !NeedleAssets21.Ok) return;
-            var s = NeedleAssets21.Shell;
+            if (shellGo || !NeedleAssets.Ok) return;
+            var s = NeedleAssets.Shell;
             // The asset arrays are flat: three floats per vertex for positions, bases and normals,
             // two for uv.
             int n = s.v.Length / 3;
@@ -206,8 +206,8 @@ namespace JiraiyaMod
             shellGo.AddComponent<MeshFilter>().sharedMesh = shellMesh;
             var mr = shellGo.AddComponent<MeshRenderer>();
             mr.sharedMaterials = shellMesh.subMeshCount > 1
-                ? new[] { NeedleAssets21.HairMaterial(), NeedleAssets21.InnerMaterial() }
-                : new[] { NeedleAssets21.HairMaterial() };
+                ? new[] { NeedleAssets.HairMaterial(), NeedleAssets.InnerMaterial() }
+                : new[] { NeedleAssets.HairMaterial() };
             mr.shadowCastingMode = ShadowCastingMode.On;
             shellGo.SetActive(false);
 
@@ -462,7 +462,7 @@ namespace JiraiyaMod
             lockMesh.bounds = new Bounds(Vector3.zero, Vector3.one * 5000f);
             lockGo = new GameObject("Needle locks");
             lockGo.AddComponent<MeshFilter>().sharedMesh = lockMesh;
-            lockGo.AddComponent<MeshRenderer>().sharedMaterial = NeedleAssets21.HairMaterial();
+            lockGo.AddComponent<MeshRenderer>().sharedMaterial = NeedleAssets.HairMaterial();
         }
 
         private static Vector3 Bez(Vector3 a, Vector3 b, Vector3 c, Vector3 d, float t)
@@ -478,7 +478,7 @@ namespace JiraiyaMod
             float dt = Mathf.Min(Time.deltaTime, .05f);
             bool any = false;
             // camera-thin locks fade their rings to nothing close to the lens
-            Camera cam = Cel08.View(); bool haveCam = cam; Vector3 camP = haveCam ? cam.transform.position : Vector3.zero;
+            Camera cam = Cel.View(); bool haveCam = cam; Vector3 camP = haveCam ? cam.transform.position : Vector3.zero;
             for (int i = 0; i < locks.Length; i++)
             {
                 var l = locks[i]; int b = i * LV;
@@ -563,7 +563,7 @@ namespace JiraiyaMod
         /// </summary>
         private void EnsureSpikes(bool fan)
         {
-            if (!NeedleAssets21.Ok) return;
+            if (!NeedleAssets.Ok) return;
             int want = fan ? 1 : 0;
             // The pool is rebuilt only when the layout or CrestVersion changes; bump CrestVersion
             // after editing descriptor statics.
@@ -608,7 +608,7 @@ namespace JiraiyaMod
             {
                 spikeGo = new GameObject("Needle mane");
                 spikeGo.AddComponent<MeshFilter>().sharedMesh = spikeMesh;
-                spikeGo.AddComponent<MeshRenderer>().sharedMaterial = NeedleAssets21.HairMaterial();
+                spikeGo.AddComponent<MeshRenderer>().sharedMaterial = NeedleAssets.HairMaterial();
                 spikeGo.SetActive(false);
             }
         }
@@ -617,7 +617,7 @@ namespace JiraiyaMod
         {
             var pr = Pres;
             var head = visual ? visual.Bone("2jry00t0 head") : null;
-            float[] fr = spikeLayout == 1 ? NeedleAssets21.Hair.fanAnchor : NeedleAssets21.Hair.maneAnchor;
+            float[] fr = spikeLayout == 1 ? NeedleAssets.Hair.fanAnchor : NeedleAssets.Hair.maneAnchor;
             Vector3 o = head ? head.position : body.footPosition + Vector3.up * .75f;
             anchor = o + pr.rotation * new Vector3(fr[0], fr[1], fr[2]);
             Vector3 f = Facing.sqrMagnitude > .01f ? Facing : Vector3.forward;
@@ -631,13 +631,13 @@ namespace JiraiyaMod
             else { frame = Quaternion.LookRotation(f, Vector3.up); faceRef = Vector3.up; }
         }
 
-        private List<N21Spike> CrestDesc(bool s)
+        private List<NeedleSpike> CrestDesc(bool s)
         {
             // The layout is deterministic per seed, with sage adding 100. Every R call consumes
             // the sequence, so inserting or reordering a call reshuffles all later fibres.
             var rng = new System.Random(CrestSeed + (s ? 100 : 0));
             float R(float a, float b) => a + (float)rng.NextDouble() * (b - a);
-            var o = new List<N21Spike>();
+            var o = new List<NeedleSpike>();
             int clusters = s ? CrestClustersS : CrestClusters;
             int subs = s ? CrestSubsS : CrestSubs;
             float s1 = s ? CrestS1S : CrestS1, len = s ? CrestLenS : CrestLen, wd = s ? CrestWS : CrestW, bel = s ? CrestBellyS : CrestBelly;
@@ -658,16 +658,16 @@ namespace JiraiyaMod
                 float l = len * taper * Mathf.Lerp(1f, CrestSideLenK, Mathf.Pow(sAbs, 1.3f)) * R(.92f, 1.08f);
                 float tilt = Mathf.Lerp(CrestTilt0, CrestTilt1, k) + (s ? CrestTiltAddS : 0f) + R(-4, 4);
                 float splay = sComb * CrestSplay + R(-3, 3);
-                o.Add(new N21Spike { r = new float[] { sSk, sComb, 0f }, d = new float[] { tilt, splay, 3f }, l = l, w = wd * Mathf.Lerp(1f, 0.82f, sAbs) * R(.9f, 1.10f), roll = R(-.35f, .35f), bend = R(-.03f, .03f), layer = 1, m = bel, c = new float[3] });
+                o.Add(new NeedleSpike { r = new float[] { sSk, sComb, 0f }, d = new float[] { tilt, splay, 3f }, l = l, w = wd * Mathf.Lerp(1f, 0.82f, sAbs) * R(.9f, 1.10f), roll = R(-.35f, .35f), bend = R(-.03f, .03f), layer = 1, m = bel, c = new float[3] });
                 for (int j = 0; j < subs; j++)
-                    o.Add(new N21Spike { r = new float[] { sSk + R(-.035f, .035f), Mathf.Clamp(sComb + R(-.14f, .14f), -1.1f, 1.1f), R(-.01f, .02f) }, d = new float[] { tilt + R(-8, 8), splay + R(-9, 9), 3f }, l = l * R(.6f, .86f), w = wd * R(.42f, .62f), roll = R(-.6f, .6f), bend = R(-.05f, .05f), layer = 2, m = bel * .9f, c = new float[] { 0, 0, 0 } });
+                    o.Add(new NeedleSpike { r = new float[] { sSk + R(-.035f, .035f), Mathf.Clamp(sComb + R(-.14f, .14f), -1.1f, 1.1f), R(-.01f, .02f) }, d = new float[] { tilt + R(-8, 8), splay + R(-9, 9), 3f }, l = l * R(.6f, .86f), w = wd * R(.42f, .62f), roll = R(-.6f, .6f), bend = R(-.05f, .05f), layer = 2, m = bel * .9f, c = new float[] { 0, 0, 0 } });
             }
             if (FwdOn) FwdDesc(o, s);
             return o;
         }
 
         // -------------------------------------------------- forward fibres (layers 3, 4 + lead 5)
-        private void FwdDesc(List<N21Spike> o, bool s)
+        private void FwdDesc(List<NeedleSpike> o, bool s)
         {
             var rng = new System.Random(FwdSeed + (s ? 100 : 0));
             float R(float a, float b) => a + (float)rng.NextDouble() * (b - a);
@@ -688,12 +688,12 @@ namespace JiraiyaMod
                 // taper value adds back lift.
                 float lift = Mathf.Lerp(FwdLift0, FwdLift1, Mathf.Pow(va, 1.2f)) + taper * FwdBackLift + R(-4, 4);
                 float splay = v * FwdSplay + R(-3, 3);
-                o.Add(new N21Spike{
+                o.Add(new NeedleSpike{
                     r = new float[] { taper, v, 0f }, d = new float[] { lift, splay, 0f },
                     l = l, w = wd * Mathf.Lerp(1f, 0.85f, va) * R(.9f, 1.1f),
                     roll = R(-.3f, .3f), bend = R(-.03f, .03f), layer = 3, m = bel, c = new float[3] });
                 for (int j = 0; j < subs; j++)
-                    o.Add(new N21Spike{
+                    o.Add(new NeedleSpike{
                         r = new float[] { Mathf.Clamp01(taper + R(-.15f, .15f)), Mathf.Clamp(v + R(-.12f, .12f), -1.1f, 1.1f), R(-.01f, .02f) },
                         d = new float[] { lift + R(-7, 7), splay + R(-8, 8), 0f }, l = l * R(.6f, .86f), w = wd * R(.42f, .62f),
                         roll = R(-.6f, .6f), bend = R(-.05f, .05f), layer = 4, m = bel * .9f, c = new float[] { 0, 0, 0 } });
@@ -709,7 +709,7 @@ namespace JiraiyaMod
                 // Elevation alternates by ±FwdLeadElStep. With more than 4 leads, indices not
                 // divisible by 3 take half a step.
                 float zig = (j % 2 == 0 ? 1f : -1f) * FwdLeadElStep * (ln > 4 ? (j % 3 == 0 ? 1f : .5f) : 1f);
-                o.Add(new N21Spike {
+                o.Add(new NeedleSpike {
                     r = new float[] { rLd, sLd, 0f }, d = new float[] { FwdLeadEl + zig + R(-2, 2), sLd * FwdLeadSplay + R(-2, 2), 0f },
                     l = (s ? FwdLeadLenS : FwdLeadLen) * R(.94f, 1.06f), w = wd * FwdLeadW * R(.95f, 1.05f),
                     roll = R(-.2f, .2f), bend = R(-.02f, .02f), layer = 5, m = bel, c = new float[3] });
@@ -721,7 +721,7 @@ namespace JiraiyaMod
             if (fwdIdx.Length == 0 || !cHeadOk) return;
             int n3 = 0; float sumLen = 0f;
             float reach = -9f, up = -9f, wMin = 9f, wMax = -9f, yMax = -9f, cross = 9f, crestMax = -9f;
-            var cam = Cel08.View();
+            var cam = Cel.View();
             foreach (int i in fwdIdx)
             {
                 var sp = spikes[i];
@@ -1074,7 +1074,7 @@ namespace JiraiyaMod
             Vector3 fwdU = Vector3.ProjectOnPlane(Vector3.up, fwdF).normalized;
             Vector3 fwdS = Vector3.Cross(fwdU, fwdF).normalized;
             float hwf = mHalf * FwdWidthK;
-            var camF = Cel08.View();
+            var camF = Cel.View();
             bool hasCamF = camF;
             Vector3 camPosF = hasCamF ? camF.transform.position : Vector3.zero;
             Vector3 camFwdF = hasCamF ? camF.transform.forward : Vector3.forward;
@@ -1184,7 +1184,7 @@ namespace JiraiyaMod
 
             spikeMesh.vertices = sv; spikeMesh.normals = sn;
             LeadTipsFlush();
-            if (Needle20.Verbose && mOk && spm == SpM.Steady && now - crestLogAt > 1.0f)
+            if (NeedleSkill.Verbose && mOk && spm == SpM.Steady && now - crestLogAt > 1.0f)
             {
                 crestLogAt = now; float xmin = 1e9f, xmax = -1e9f, ymax = -1e9f, ymin = 1e9f;
                 foreach (var p in spikes) if (p.d.layer < 3) { float bx = Vector3.Dot(p.tip - mN, mRight); xmin = Mathf.Min(xmin, bx); xmax = Mathf.Max(xmax, bx); ymax = Mathf.Max(ymax, Vector3.Dot(p.tip - mN, cUp)); ymin = Mathf.Min(ymin, Vector3.Dot(p.root - mN, cUp)); }
@@ -1280,8 +1280,8 @@ namespace JiraiyaMod
             if (any)
             {
                 // own material: a copy of the hair material with an emissive tint
-                if (!tipMat) { tipMat = new Material(NeedleAssets21.HairMaterial()); tipMat.name = "needle24 lead tips"; }
-                if (tipEmSet != FwdTipEm && tipMat.HasProperty("_EmColor")) { tipEmSet = FwdTipEm; tipMat.SetColor("_EmColor", new Color(NeedleAssets21.HairEmR, NeedleAssets21.HairEmG, NeedleAssets21.HairEmB) * FwdTipEm); }
+                if (!tipMat) { tipMat = new Material(NeedleAssets.HairMaterial()); tipMat.name = "needle24 lead tips"; }
+                if (tipEmSet != FwdTipEm && tipMat.HasProperty("_EmColor")) { tipEmSet = FwdTipEm; tipMat.SetColor("_EmColor", new Color(NeedleAssets.HairEmR, NeedleAssets.HairEmG, NeedleAssets.HairEmB) * FwdTipEm); }
                 if (!tipMesh)
                 {
                     tipMesh = new Mesh(); tipMesh.name = "needle24 lead tips"; tipMesh.MarkDynamic();
@@ -1330,7 +1330,7 @@ namespace JiraiyaMod
             streaks = Particles("needle streaks", Streak(), 500, ParticleSystemRenderMode.Stretch);
             var sr = streaks.GetComponent<ParticleSystemRenderer>();
             sr.velocityScale = StreakVel; sr.lengthScale = StreakLen;
-            dust = Ground19.Dust(fxGo.transform, 220, .22f);
+            dust = GroundDust.Dust(fxGo.transform, 220, .22f);
             sparks = Particles("needle sparks", Streak(), 300, ParticleSystemRenderMode.Stretch);
             var ss = sparks.GetComponent<ParticleSystemRenderer>(); ss.velocityScale = .035f; ss.lengthScale = 1f;
             cores = Particles("needle cores", CoreMat(), 400, ParticleSystemRenderMode.Stretch);
@@ -1403,7 +1403,7 @@ namespace JiraiyaMod
         {
             EnsureShell(); EnsureLocks(); EnsureFx();
             if (!visual) visual = Visual.Find(body);
-            if (visual && !pose) pose = visual.GetComponent<NeedlePose21>() ?? visual.gameObject.AddComponent<NeedlePose21>();
+            if (visual && !pose) pose = visual.GetComponent<NeedlePose>() ?? visual.gameObject.AddComponent<NeedlePose>();
         }
 
         /// <summary>Build the shell, locks, FX and base fibres ahead of the first cast.</summary>
@@ -1432,7 +1432,7 @@ namespace JiraiyaMod
             ShellMode(SM.Grow);
             spm = SpM.Off;
             if (spikeGo) spikeGo.SetActive(false);
-            if (pose) { pose.Set(NeedlePose21.Mode.Jizo); pose.Assist = 0f; }
+            if (pose) { pose.Set(NeedlePose.Mode.Jizo); pose.Assist = 0f; }
             // This is the health baseline for detecting shiver.
             lastHealth = body.healthComponent ? body.healthComponent.health : 0f;
             FlowLocks();
@@ -1537,7 +1537,7 @@ namespace JiraiyaMod
                 {
                     // A wall cuts the spear 30 cm past the hit and leaves a stick there.
                     reach = hit.distance + .3f;
-                    NeedleGround22.Add(hit.point, dir, EruptStickLen, EruptStickW, EruptGrow * .8f, false, hit.normal, DropEntryMin, DropEntryMax);
+                    NeedleGround.Add(hit.point, dir, EruptStickLen, EruptStickW, EruptGrow * .8f, false, hit.normal, DropEntryMin, DropEntryMax);
                 }
                 // The spear starts EruptSink behind the root, so its base sits inside the shell.
                 Vector3 a = root - dir * EruptSink;
@@ -1560,11 +1560,11 @@ namespace JiraiyaMod
             {
                 float an = k / 36f * Mathf.PI * 2f;
                 Vector3 w = new Vector3(Mathf.Cos(an), 0f, Mathf.Sin(an));
-                dust.Emit(new ParticleSystem.EmitParams { position = Ground19.On(center + w * Random.Range(2f, 4f), .6f), velocity = w * Random.Range(14f, 24f) + Vector3.up * Random.Range(1f, 3f), startLifetime = Random.Range(.35f, .6f), startSize = Random.Range(1.4f, 2.4f), rotation = Random.Range(0f, 360f) }, 1);
+                dust.Emit(new ParticleSystem.EmitParams { position = GroundDust.On(center + w * Random.Range(2f, 4f), .6f), velocity = w * Random.Range(14f, 24f) + Vector3.up * Random.Range(1f, 3f), startLifetime = Random.Range(.35f, .6f), startSize = Random.Range(1.4f, 2.4f), rotation = Random.Range(0f, 360f) }, 1);
             }
             // Without a shell the mode goes straight to Collapse.
             ShellMode(shellGo ? SM.Erupt : SM.Collapse);
-            if (Needle20.Verbose) Plugin.Instance.Log.LogInfo($"NEEDLE22 erupt spears={spears} shell={(shellGo ? shellGo.activeSelf : false)}");
+            if (NeedleSkill.Verbose) Plugin.Instance.Log.LogInfo($"NEEDLE22 erupt spears={spears} shell={(shellGo ? shellGo.activeSelf : false)}");
         }
 
         /// <summary>Start the hell phase: build the fibre layout and stream it in (from the cocoon shell if one is up).</summary>
@@ -1605,7 +1605,7 @@ namespace JiraiyaMod
             // The shell collapses only after the start points have been read from it.
             if (sm != SM.Off) ShellMode(SM.Collapse);
             Mode(M.Hell);
-            if (pose) { pose.Set(NeedlePose21.Mode.Fours); pose.Assist = 0f; }
+            if (pose) { pose.Set(NeedlePose.Mode.Fours); pose.Assist = 0f; }
         }
         /// <summary>Sets whether the volley is currently firing.</summary>
         public void Firing(bool on) { firing = on; }
@@ -1634,7 +1634,7 @@ namespace JiraiyaMod
             // A collapse already under way is not restarted.
             if (sm != SM.Off && sm != SM.Collapse) ShellMode(SM.Collapse);
             if (spm != SpM.Off) spm = SpM.Out;
-            if (pose) { pose.Set(NeedlePose21.Mode.Off); pose.Assist = 0f; }
+            if (pose) { pose.Set(NeedlePose.Mode.Off); pose.Assist = 0f; }
         }
 
         /// <summary>Poke: 2-4 stalks from shell surface points reach past the target, then retract,
@@ -1714,7 +1714,7 @@ namespace JiraiyaMod
             // The ray starts 1.2 m above a point DropBehindMin–DropBehindMax behind and up to
             // ±DropSide sideways, and reaches 8 m down. No ground means no stick.
             if (Physics.Raycast(p + back * Random.Range(DropBehindMin, DropBehindMax) + side * Random.Range(-DropSide, DropSide) + Vector3.up * 1.2f, Vector3.down, out var hit, 8f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-                NeedleGround22.Add(hit.point, back, len, w, delay, s, hit.normal, DropEntryMin, DropEntryMax);
+                NeedleGround.Add(hit.point, back, len, w, delay, s, hit.normal, DropEntryMin, DropEntryMax);
         }
 
         /// <summary>One needle shot toward <paramref name="end"/>: tip sparks, the flying streak and cores,
@@ -1734,13 +1734,13 @@ namespace JiraiyaMod
             float speed = s ? SageSpeed : 240f;
             int extra = s ? SageExtra : 2;
             // impact: stick at the point (kind 2) / stick dropped behind it (kind 1)
-            if (kind == 2) NeedleGround22.Add(end, dir, s ? SageStickLen : StickLen, s ? SageStickW : StickW, dist / speed, s, nrm, -1f, -1f);
+            if (kind == 2) NeedleGround.Add(end, dir, s ? SageStickLen : StickLen, s ? SageStickW : StickW, dist / speed, s, nrm, -1f, -1f);
             if (kind == 1) DropStick(end, dir, s ? SageStickLen : StickLen, s ? SageStickW : StickW, dist / speed + .05f, s);
             // Sage shots of kind 1 add no extra sticks.
             if (body && !(s && kind == 1))
             {
                 Vector3 o = body.corePosition + Vector3.up * .55f - Facing * .25f;
-                float range = s ? Needle20.SageRange : Needle20.Range;
+                float range = s ? NeedleSkill.SageRange : NeedleSkill.Range;
                 int cnt = s ? SageStickExtra : BaseStickExtra;
                 for (int sidx = 0; sidx < cnt; sidx++)
                 {
@@ -1749,7 +1749,7 @@ namespace JiraiyaMod
                     var q = Quaternion.AngleAxis(Random.Range(0f, 360f), dir) * Quaternion.AngleAxis(Random.Range(.4f, SageStickJitter), Vector3.Cross(dir, Vector3.up).sqrMagnitude > .001f ? Vector3.Cross(dir, Vector3.up).normalized : Vector3.right);
                     var fan = q * dir;
                     if (Physics.Raycast(o, fan, out var rh, range, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
-                        NeedleGround22.Add(rh.point, fan, (s ? SageStickLen : StickLen) * .85f, (s ? SageStickW : StickW) * .9f, rh.distance / speed + Random.Range(0f, .03f), s, rh.normal, -1f, -1f);
+                        NeedleGround.Add(rh.point, fan, (s ? SageStickLen : StickLen) * .85f, (s ? SageStickW : StickW) * .9f, rh.distance / speed + Random.Range(0f, .03f), s, rh.normal, -1f, -1f);
                     else if (!s && kind == 1) DropStick(end + Random.insideUnitSphere * .4f, fan, StickLen * .85f, StickW * .9f, dist / speed + .08f, false);
                 }
             }

@@ -27,18 +27,18 @@ namespace JiraiyaMod
         {
             base.OnEnter();
             sage = launcher;                       // same state serves base and sage
-            fireStart = Needle20.HellEntry;
+            fireStart = NeedleSkill.HellEntry;
             nextVolley = fireStart;
-            fireEnd = fireStart + (sage ? Needle20.SageHellFire : Needle20.HellFire);
+            fireEnd = fireStart + (sage ? NeedleSkill.SageHellFire : NeedleSkill.HellFire);
             // Baseline taken so the exit log reports only the ground needles added during this
             // state.
-            ground0 = NeedleGround22.Added;
+            ground0 = NeedleGround.Added;
             aim = inputBank ? inputBank.aimDirection : characterDirection.forward;
             hair.BeginHell(sage, aim);
             Sfx20.Play("Grow", characterBody.corePosition, 1f);
             if (sage)
                 Sfx04.Native("Play_Jiraiya04_chant", characterBody.corePosition + Vector3.up * 1.5f, 0.7f, null);
-            Needle20.Log(characterBody, "hell-enter " + (launcher ? "sage-launcher(no cocoon)" : "base(from jizo)")
+            NeedleSkill.Log(characterBody, "hell-enter " + (launcher ? "sage-launcher(no cocoon)" : "base(from jizo)")
                 + " fire=" + (fireEnd - fireStart).ToString("0.00") + "s");
         }
 
@@ -60,7 +60,7 @@ namespace JiraiyaMod
             // The fraction 1 - exp(-TurnRate*dt) keeps the lag the same at any tick rate. The
             // floor would stall short of the target without it, and RotateTowards never
             // overshoots, so the floor cannot carry the aim past it.
-            float step = Mathf.Max(Needle20.MinTurnDeg * dt, gap * (1f - Mathf.Exp(-Needle20.TurnRate * dt)));
+            float step = Mathf.Max(NeedleSkill.MinTurnDeg * dt, gap * (1f - Mathf.Exp(-NeedleSkill.TurnRate * dt)));
             aim = Vector3.RotateTowards(aim, target, step * Mathf.Deg2Rad, 0f).normalized;
             hair.Aim = aim;
             Vector3 flat = Vector3.ProjectOnPlane(aim, Vector3.up);
@@ -71,7 +71,7 @@ namespace JiraiyaMod
             // Deferred cancel first: once the fire phase has begun, act on it.
             if (isAuthority && cancelBuffered && fixedAge >= fireStart) { Cancel(cancelKind); return; }
             if (fixedAge >= fireStart && !firingLogged)
-            { firingLogged = true; hair.Firing(true); Needle20.Log(characterBody, "hell-firing"); }
+            { firingLogged = true; hair.Firing(true); NeedleSkill.Log(characterBody, "hell-firing"); }
 
             if (fixedAge >= fireStart && fixedAge < fireEnd && fixedAge >= nextVolley)
             {
@@ -79,27 +79,27 @@ namespace JiraiyaMod
                 // until the schedule caught up. For example, with a 0.1 s interval, nextVolley 1.0
                 // and fixedAge 1.35, the next volley is due at 1.34 rather than 1.1. That gives
                 // one catch-up volley, after which the normal cadence resumes.
-                nextVolley = Mathf.Max(nextVolley + (sage ? Needle20.SageVolley : Needle20.Volley), fixedAge - 0.01f);
-                Fire(sage ? Needle20.SageNeedles : Needle20.Needles, sage ? Needle20.SageSpread : Needle20.Spread,
-                    sage ? Needle20.SageNeedleCoef : Needle20.NeedleCoef, 0.2f);
+                nextVolley = Mathf.Max(nextVolley + (sage ? NeedleSkill.SageVolley : NeedleSkill.Volley), fixedAge - 0.01f);
+                Fire(sage ? NeedleSkill.SageNeedles : NeedleSkill.Needles, sage ? NeedleSkill.SageSpread : NeedleSkill.Spread,
+                    sage ? NeedleSkill.SageNeedleCoef : NeedleSkill.NeedleCoef, 0.2f);
             }
 
             // Sage must hold the whole time: expiring mid-fire ends it early, straight into the finish.
             // Needles already fired stay. Base never checks and runs its full fire phase.
-            if (sage && !finished && !sageLost && fixedAge >= fireStart && !Needle20.SageNow(characterBody))
+            if (sage && !finished && !sageLost && fixedAge >= fireStart && !NeedleSkill.SageNow(characterBody))
             {
                 sageLost = true;
                 // Min keeps fireEnd from moving later. The finish check below then fires on this
                 // same tick.
                 fireEnd = Mathf.Min(fireEnd, fixedAge);
-                Needle20.Log(characterBody, "hell-sage-expired->finish age=" + fixedAge.ToString("0.000")
+                NeedleSkill.Log(characterBody, "hell-sage-expired->finish age=" + fixedAge.ToString("0.000")
                     + " volleys=" + volleys);
             }
             if (sage && !finished && fixedAge >= fireEnd)
             {
                 // The finished flag makes the closing volley fire exactly once.
                 finished = true;
-                Fire(Needle20.FinishNeedles, 7f, Needle20.FinishCoef, 0.5f);
+                Fire(NeedleSkill.FinishNeedles, 7f, NeedleSkill.FinishCoef, 0.5f);
                 hair.FinishRelease();
                 Sfx20.Play("Eruption", characterBody.corePosition, 0.8f);  // closing slam
             }
@@ -117,7 +117,7 @@ namespace JiraiyaMod
                 if (fixedAge < fireStart)
                 {
                     if (!cancelBuffered) { cancelBuffered = true; cancelKind = kind;
-                        Needle20.Log(characterBody, "hell-cancel-buffered(" + kind + ")"); }
+                        NeedleSkill.Log(characterBody, "hell-cancel-buffered(" + kind + ")"); }
                 }
                 else { Cancel(kind); return; }
             }
@@ -126,12 +126,12 @@ namespace JiraiyaMod
             // On sage, leaving waits 0.12 s past fireEnd so the finish volley fired at fireEnd has
             // gone out. Base leaves as soon as fireEnd is reached.
             if (fixedAge >= fireEnd + (sage ? 0.12f : 0f))   // sage's finish needles launch before leaving
-            { Needle20.Log(characterBody, "hell-natural-end->main volleys=" + volleys); outer.SetNextStateToMain(); }
+            { NeedleSkill.Log(characterBody, "hell-natural-end->main volleys=" + volleys); outer.SetNextStateToMain(); }
         }
 
         private void Cancel(string kind)
         {
-            Needle20.Log(characterBody, "hell-cancel-" + kind + " age=" + fixedAge.ToString("0.000") + " volleys=" + volleys);
+            NeedleSkill.Log(characterBody, "hell-cancel-" + kind + " age=" + fixedAge.ToString("0.000") + " volleys=" + volleys);
             if (kind == "Sprint") { hair.SprintRelease = true; characterBody.isSprinting = true; }  // carry the push
             outer.SetNextStateToMain();
         }
@@ -140,9 +140,9 @@ namespace JiraiyaMod
         {
             volleys++;
             Vector3 origin = characterBody.corePosition + Vector3.up * 0.55f - hair.Facing * 0.25f;
-            float range = sage ? Needle20.SageRange : Needle20.Range;
+            float range = sage ? NeedleSkill.SageRange : NeedleSkill.Range;
             int hits = 0;
-            var sb = Needle20.Verbose && NetworkServer.active ? new System.Text.StringBuilder() : null;
+            var sb = NeedleSkill.Verbose && NetworkServer.active ? new System.Text.StringBuilder() : null;
             hair.Volley(count);
             for (int i = 0; i < count; i++)
             {
@@ -216,7 +216,7 @@ namespace JiraiyaMod
                                     ps.Append((body ? body.name : "?") + "#" + pierceList[j].healthComponent.GetInstanceID()
                                         + "@" + pierceD[j].ToString("0.0") + "m ");
                                 }
-                                Needle20.Log(characterBody, "PIERCE volley#" + volleys + " needle#" + i + " hits=" + pierceList.Count + " " + ps);
+                                NeedleSkill.Log(characterBody, "PIERCE volley#" + volleys + " needle#" + i + " hits=" + pierceList.Count + " " + ps);
                             }
                         }
                     }
@@ -258,7 +258,7 @@ namespace JiraiyaMod
                 Sfx20.Play("Needle", origin, sage ? 0.75f : 0.6f);
             }
             if (sb != null)
-                Needle20.Log(characterBody, "volley#" + volleys + " aim=" + aim.ToString("F2")
+                NeedleSkill.Log(characterBody, "volley#" + volleys + " aim=" + aim.ToString("F2")
                     + " input=" + inputBank.aimDirection.ToString("F2") + " hits=" + hits + " " + sb);
         }
 
@@ -267,10 +267,10 @@ namespace JiraiyaMod
             if (hair) hair.Firing(false);
             // Only the authority and the server log, so a single exit is not logged by every peer.
             if (isAuthority || NetworkServer.active)
-                Needle20.Log(characterBody, "hell-exit " + (sage ? "sage" : "base") + " volleys=" + volleys
+                NeedleSkill.Log(characterBody, "hell-exit " + (sage ? "sage" : "base") + " volleys=" + volleys
                     + " hits=" + hitsTotal + " pierceNeedles=" + pierced + " pierceMax=" + pierceMax
-                    + " groundNeedles=" + (NeedleGround22.Added - ground0)
-                    + " fieldLive=" + NeedleGround22.Live + "/" + NeedleGround22.Cap + " recycled=" + NeedleGround22.Recycled);
+                    + " groundNeedles=" + (NeedleGround.Added - ground0)
+                    + " fieldLive=" + NeedleGround.Live + "/" + NeedleGround.Cap + " recycled=" + NeedleGround.Recycled);
             base.OnExit();
         }
     }

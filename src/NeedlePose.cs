@@ -8,7 +8,7 @@ namespace JiraiyaMod
     // them over the animated pose by weight. Assist scales the ma pa da da rhythm on the sage rig;
     // BeatFsk / BeatSim carry each toad's beat strength.
     [DefaultExecutionOrder(1050)]
-    public sealed class NeedlePose21 : MonoBehaviour
+    public sealed class NeedlePose : MonoBehaviour
     {
         /// <summary>
         /// Off fades out whichever clip last played. Jizo and Fours pick the clip set.
@@ -39,7 +39,7 @@ namespace JiraiyaMod
         public static bool Holding(Visual rig)
         {
             var pose = rig && rig.transform.parent && rig.transform.parent.parent
-                ? rig.transform.parent.parent.GetComponent<NeedlePose21>() : null;
+                ? rig.transform.parent.parent.GetComponent<NeedlePose>() : null;
             // The pose component sits on the rig's grandparent. It counts as holding only above
             // half weight.
             return pose && pose.w > 0.5f;
@@ -89,7 +89,7 @@ namespace JiraiyaMod
             {
                 // Drop plays from the moment the mode is set, then Fours starts from zero. A
                 // fade-out uses free-running time.
-                float drop = NeedleAssets21.Length(plan, pre + "Needle21_Drop");
+                float drop = NeedleAssets.Length(plan, pre + "Needle21_Drop");
                 (clip, t) = Current == Mode.Fours && age < drop
                     ? ("Needle21_Drop", age) : ("Needle21_Fours", Current == Mode.Fours ? age - drop : Time.time);
                 if (Current == Mode.Fours) last = "Fours";
@@ -99,7 +99,7 @@ namespace JiraiyaMod
                 (clip, t) = ("Needle21_Jizo", Current == Mode.Jizo ? age : Time.time);
                 if (Current == Mode.Jizo) last = "Jizo";
             }
-            var ac = NeedleAssets21.Clip(rig, plan, pre + clip);
+            var ac = NeedleAssets.Clip(rig, plan, pre + clip);
             if (!ac) return;
             float len = ac.length;
             // Looping clips wrap. Other clips hold their first or last frame.

@@ -14,7 +14,7 @@ namespace JiraiyaMod
     ///        spikes strike nearby enemies.
     ///     -> R after establishment (or buffered during entry): Hell.
     ///     -> natural end: Eruption -> Main.</summary>
-    public static class Needle20
+    public static class NeedleSkill
     {
         public static bool Verbose = false;  // flip true for per-event logs
 
@@ -86,8 +86,8 @@ namespace JiraiyaMod
             IconFire = Media.Icon("needle_fire");
             IconSage = Media.Icon("needle_sage");
 
-            NeedleAssets21.Load();
-            NeedleDeflect21.Build();
+            NeedleAssets.Load();
+            NeedleDeflect.Build();
 
             // damage reduction while the shelter buff is present
             On.RoR2.HealthComponent.TakeDamage += (orig, self, di) =>
@@ -103,7 +103,7 @@ namespace JiraiyaMod
                         di.damage *= f;
                         // DoT ticks are reduced but not deflected, so one burn does not send a
                         // deflect every tick.
-                        if ((di.damageType.damageType & DamageType.DoT) == 0) NeedleDeflect21.Send(self.body, di);
+                        if ((di.damageType.damageType & DamageType.DoT) == 0) NeedleDeflect.Send(self.body, di);
                         if (Verbose) JiraiyaMod.Plugin.Instance.Log.LogInfo($"NEEDLE20 dr before={before:0.0} after={di.damage:0.0} t={Now:0.000}");
                     }
                 } catch (System.Exception ex) { JiraiyaMod.Plugin.Instance.Log.LogWarning($"NEEDLE20 dr {ex.Message}"); }
@@ -148,22 +148,22 @@ namespace JiraiyaMod
             // Hell is checked first so a sage Hell shows the sage icon rather than the fire icon.
             if (st is NeedleHell hell)
             {
-                if (hell.Sage && Needle20.IconSage) return Needle20.IconSage;
-                if (Needle20.IconFire) return Needle20.IconFire;
+                if (hell.Sage && NeedleSkill.IconSage) return NeedleSkill.IconSage;
+                if (NeedleSkill.IconFire) return NeedleSkill.IconFire;
             }
             if (st is NeedleJizo || st is NeedleEruption)
             {
-                if (Needle20.IconFire) return Needle20.IconFire;
+                if (NeedleSkill.IconFire) return NeedleSkill.IconFire;
             }
             // Outside the needle phases, the sage icon signals that R will launch Hell.
-            if (s && Needle20.SageNow(s.characterBody) && Needle20.IconSage) return Needle20.IconSage;  // sage signal on R
+            if (s && NeedleSkill.SageNow(s.characterBody) && NeedleSkill.IconSage) return NeedleSkill.IconSage;  // sage signal on R
             return icon;
         }
 
         public override EntityState InstantiateNextState(GenericSkill s)
         {
             // While the sage is active, R skips Jizo and opens Hell in launcher mode.
-            if (s && Needle20.SageNow(s.characterBody)) { Needle20.Log(s.characterBody, "R->sage-launcher"); return new NeedleHell { launcher = true }; }
+            if (s && NeedleSkill.SageNow(s.characterBody)) { NeedleSkill.Log(s.characterBody, "R->sage-launcher"); return new NeedleHell { launcher = true }; }
             return base.InstantiateNextState(s);
         }
     }
@@ -188,7 +188,7 @@ namespace JiraiyaMod
             if (!isAuthority) return;
             // Vertical speed is kept so the body still falls or lands while held.
             if (characterMotor) { characterMotor.moveDirection = Vector3.zero; Vector3 v = characterMotor.velocity; characterMotor.velocity = new Vector3(0f, v.y, 0f); }
-            var nh = GetComponent<NeedleHair21>();
+            var nh = GetComponent<NeedleHair>();
             if (characterDirection) characterDirection.moveVector = nh && nh.Facing.sqrMagnitude > 0.01f ? nh.Facing : characterDirection.forward;
             // Sprint survives only while the hair sets SprintRelease; each needle phase clears
             // that flag on entry.
@@ -218,7 +218,7 @@ namespace JiraiyaMod
         public bool Sage => sage;
         protected bool handoff;     // active R hands off to the next needle phase
         protected bool sage;        // sage path
-        protected NeedleHair21 hair;
+        protected NeedleHair hair;
         private bool prevR, prevSprint, prevJump, prevM1, prevM2, prevShift;
         private float nextMoveLog;
         private bool prevX, prevC;
@@ -226,7 +226,7 @@ namespace JiraiyaMod
         public override void OnEnter()
         {
             base.OnEnter();
-            hair = NeedleHair21.For(characterBody);
+            hair = NeedleHair.For(characterBody);
             // Seeded from the current input so the R press that started the skill is not read as a
             // fresh edge on the first frame.
             if (inputBank) { prevR = inputBank.skill4.down; prevSprint = SprintHeld(); prevJump = inputBank.jump.down; prevM1 = inputBank.skill1.down; prevM2 = inputBank.skill2.down; prevShift = inputBank.skill3.down; }
@@ -254,7 +254,7 @@ namespace JiraiyaMod
             return e;
         }
 
-        protected bool SprintHeld() => Needle20.RawSprint(inputBank) || inputBank.sprint.down;
+        protected bool SprintHeld() => NeedleSkill.RawSprint(inputBank) || inputBank.sprint.down;
         protected bool SprintEdge() { bool now = SprintHeld(), e = now && !prevSprint; prevSprint = now; return e; }
 
         // log ignored input edges
@@ -263,10 +263,10 @@ namespace JiraiyaMod
             bool j = inputBank.jump.down, m1 = inputBank.skill1.down, m2 = inputBank.skill2.down, sh = inputBank.skill3.down;
             gn(ref prevJump, j, "jump"); gn(ref prevM1, m1, "M1"); gn(ref prevM2, m2, "M2"); gn(ref prevShift, sh, "Shift");
             // 0.25 is a move vector of length 0.5; the log is throttled to once per 0.5 s.
-            if (inputBank.moveVector.sqrMagnitude > 0.25f && Time.fixedTime >= nextMoveLog) { nextMoveLog = Time.fixedTime + 0.5f; Needle20.Log(characterBody, where + "-ignored-move pos=" + characterBody.footPosition.ToString("F2")); }
+            if (inputBank.moveVector.sqrMagnitude > 0.25f && Time.fixedTime >= nextMoveLog) { nextMoveLog = Time.fixedTime + 0.5f; NeedleSkill.Log(characterBody, where + "-ignored-move pos=" + characterBody.footPosition.ToString("F2")); }
             var extra = GetComponent<ExtraSkillSlots.ExtraInputBankTest>(); if (extra) { gn(ref prevX, extra.extraSkill1.down, "X"); gn(ref prevC, extra.extraSkill2.down, "C"); }
 
-            void gn(ref bool prev, bool now, string n) { if (now && !prev) Needle20.Log(characterBody, where + "-ignored-" + n); prev = now; }
+            void gn(ref bool prev, bool now, string n) { if (now && !prev) NeedleSkill.Log(characterBody, where + "-ignored-" + n); prev = now; }
         }
 
         // handoff to the next needle phase (Jizo → Eruption → Hell)
@@ -283,7 +283,7 @@ namespace JiraiyaMod
             }
             // The shelter buff is dropped on every exit, handoffs included, so Hell never keeps
             // Jizo's reduction. Only the server touches buffs.
-            if (NetworkServer.active && characterBody && characterBody.HasBuff(Needle20.ShelterBuff)) characterBody.RemoveBuff(Needle20.ShelterBuff);
+            if (NetworkServer.active && characterBody && characterBody.HasBuff(NeedleSkill.ShelterBuff)) characterBody.RemoveBuff(NeedleSkill.ShelterBuff);
             base.OnExit();
         }
 
@@ -308,7 +308,7 @@ namespace JiraiyaMod
             sage = false;
             hair.BeginJizo(sage);
             Sfx20.Play("Grow", characterBody.corePosition, 0.9f);
-            Needle20.Log(characterBody, "jizo-enter");
+            NeedleSkill.Log(characterBody, "jizo-enter");
         }
 
         public override void FixedUpdate()
@@ -316,39 +316,39 @@ namespace JiraiyaMod
             base.FixedUpdate();
 
             // established: shelter buff applied after the entry window
-            if (!established && fixedAge >= Needle20.EntrySeconds) { established = true; hair.Established(); if (NetworkServer.active && !characterBody.HasBuff(Needle20.ShelterBuff)) characterBody.AddBuff(Needle20.ShelterBuff); Needle20.Log(characterBody, "jizo-established"); }
+            if (!established && fixedAge >= NeedleSkill.EntrySeconds) { established = true; hair.Established(); if (NetworkServer.active && !characterBody.HasBuff(NeedleSkill.ShelterBuff)) characterBody.AddBuff(NeedleSkill.ShelterBuff); NeedleSkill.Log(characterBody, "jizo-established"); }
 
             // spiking with an internal cooldown per target
-            if (established && fixedAge >= nextTick) { nextTick = fixedAge + Needle20.Tick; Retaliate(); }
+            if (established && fixedAge >= nextTick) { nextTick = fixedAge + NeedleSkill.Tick; Retaliate(); }
 
             // Establishment and spikes run on every peer for visuals; damage is server only and
             // input is read only by the authority.
             if (!isAuthority) return;
 
-            if (SprintEdge()) Needle20.Log(characterBody, "jizo-ignored-sprint");
+            if (SprintEdge()) NeedleSkill.Log(characterBody, "jizo-ignored-sprint");
 
             LogIgnored("jizo");
             if (REdge())
             {
-                if (established) { Needle20.Log(characterBody, "jizo-R->hell"); Next(new NeedleHell()); return; }
+                if (established) { NeedleSkill.Log(characterBody, "jizo-R->hell"); Next(new NeedleHell()); return; }
                 bufferedR = true;
-                Needle20.Log(characterBody, "jizo-R-buffered(entry)");
+                NeedleSkill.Log(characterBody, "jizo-R-buffered(entry)");
             }
             // An R pressed during entry is held and acted on at the first established frame.
-            if (established && bufferedR) { Needle20.Log(characterBody, "jizo-buffered-R->hell"); Next(new NeedleHell()); return; }  // buffered R taken at the first established frame
+            if (established && bufferedR) { NeedleSkill.Log(characterBody, "jizo-buffered-R->hell"); Next(new NeedleHell()); return; }  // buffered R taken at the first established frame
 
             // Reached only when no R handed off to Hell.
-            if (fixedAge >= Needle20.JizoSeconds)
+            if (fixedAge >= NeedleSkill.JizoSeconds)
             {
-                Needle20.Log(characterBody, "jizo-natural-end->eruption"); Next(new NeedleEruption { sageCocoon = sage });
+                NeedleSkill.Log(characterBody, "jizo-natural-end->eruption"); Next(new NeedleEruption { sageCocoon = sage });
                 return;
             }
         }
 
         private void Retaliate()
         {
-            Vector3 c = hair.CocoonCenter; float r = sage ? Needle20.SageRadius : Needle20.Radius;
-            int cap = sage ? Needle20.SageSpikeCap : Needle20.SpikeCap;
+            Vector3 c = hair.CocoonCenter; float r = sage ? NeedleSkill.SageRadius : NeedleSkill.Radius;
+            int cap = sage ? NeedleSkill.SageSpikeCap : NeedleSkill.SpikeCap;
             int struck = 0;
             float t = fixedAge;
             foreach (var hb in Combat.Around(characterBody, c, r, true))
@@ -359,22 +359,22 @@ namespace JiraiyaMod
                 if (ready.TryGetValue(h, out float until) && t < until) continue;
                 // With Tick 0.1 and SpikeInterval 0.5, one target is struck at most every fifth
                 // tick; at most 3 targets per tick.
-                ready[h] = t + (sage ? Needle20.SageSpikeInterval : Needle20.SpikeInterval);
+                ready[h] = t + (sage ? NeedleSkill.SageSpikeInterval : NeedleSkill.SpikeInterval);
                 struck++; spikes++;
                 Vector3 hit = Combat.Point(hb, c);
                 hair.Lunge(hit, sage);
                 if (NetworkServer.active)
                 {
                     Combat.Hit(characterBody, hb, hit,
-                        sage ? Needle20.SageSpikeCoef : Needle20.SpikeCoef, 0.6f,
+                        sage ? NeedleSkill.SageSpikeCoef : NeedleSkill.SpikeCoef, 0.6f,
                         (hit - c).normalized * 350f, false, DamageSource.Special);
-                    if (Needle20.Verbose) Needle20.Log(characterBody, "spike target=" + (h.body ? h.body.name : h.name) + "#" + h.GetInstanceID() + " at=" + fixedAge.ToString("0.000") + " dist=" + Vector3.Distance(hit, c).ToString("0.0") + " dy=" + (hit.y - c.y).ToString("0.0"));
+                    if (NeedleSkill.Verbose) NeedleSkill.Log(characterBody, "spike target=" + (h.body ? h.body.name : h.name) + "#" + h.GetInstanceID() + " at=" + fixedAge.ToString("0.000") + " dist=" + Vector3.Distance(hit, c).ToString("0.0") + " dy=" + (hit.y - c.y).ToString("0.0"));
                 }
             }
         }
 
         public override void OnExit()
-        { if (isAuthority || NetworkServer.active) Needle20.Log(characterBody, "jizo-exit spikes=" + spikes + " age=" + fixedAge.ToString("0.00")); base.OnExit(); }
+        { if (isAuthority || NetworkServer.active) NeedleSkill.Log(characterBody, "jizo-exit spikes=" + spikes + " age=" + fixedAge.ToString("0.00")); base.OnExit(); }
     }
 
     // ------------------------------------------------------------
@@ -388,7 +388,7 @@ namespace JiraiyaMod
             base.OnEnter();
             sage = sageCocoon;
             hair.Contract();  // spikes visibly shrink back to the body
-            Needle20.Log(characterBody, "eruption-contract");
+            NeedleSkill.Log(characterBody, "eruption-contract");
         }
 
         private bool burst;
@@ -397,11 +397,11 @@ namespace JiraiyaMod
             base.FixedUpdate();
             // The burst fires once, 0.22 s in; the state then runs to 0.75 s, leaving 0.53 s
             // before Main.
-            if (!burst && fixedAge >= Needle20.ContractSeconds)
+            if (!burst && fixedAge >= NeedleSkill.ContractSeconds)
             {
                 burst = true;
                 Vector3 c = hair.CocoonCenter;
-                float r = sage ? Needle20.SageEruptRadius : Needle20.EruptRadius;
+                float r = sage ? NeedleSkill.SageEruptRadius : NeedleSkill.EruptRadius;
                 hair.Erupt(r);
                 Sfx20.Play("Eruption", c, 1f);
                 Sfx20.Play("Stab", c, 0.8f);
@@ -414,15 +414,15 @@ namespace JiraiyaMod
                         // hit point sits at the damaged collider
                         Vector3 at = Combat.Point(hb, c);
                         Combat.Hit(characterBody, hb, at,
-                            sage ? Needle20.SageEruptCoef : Needle20.EruptCoef, 1f,
+                            sage ? NeedleSkill.SageEruptCoef : NeedleSkill.EruptCoef, 1f,
                             (at - c).normalized * 1200f + Vector3.up * 300f, false, DamageSource.Special);
                         hits.Append((hb.healthComponent.body ? hb.healthComponent.body.name : "?") + "@" + Vector3.Distance(at, c).ToString("0.0") + "m/dy" + (at.y - c.y).ToString("0.0") + " ");
                     }
-                    Needle20.Log(characterBody, "eruption-burst radius=" + r + " hits=" + list.Count + " " + hits);
+                    NeedleSkill.Log(characterBody, "eruption-burst radius=" + r + " hits=" + list.Count + " " + hits);
                 }
             }
             // Only the authority ends the state; other peers follow the network state change.
-            if (isAuthority && fixedAge >= Needle20.EruptSeconds) { Needle20.Log(characterBody, "eruption-end->main"); outer.SetNextStateToMain(); }
+            if (isAuthority && fixedAge >= NeedleSkill.EruptSeconds) { NeedleSkill.Log(characterBody, "eruption-end->main"); outer.SetNextStateToMain(); }
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace JiraiyaMod {
   //   shell = the translucent oil around it: a radial core -> feather -> fade map.
   //   glint = small bright specks over the surface (glint + streak).
   //   rim   = an optional amber ring quad around the silhouette.
-  public static class OilBlob12 {
+  public static class OilBlob {
     public static float Size = 0.46f;        // world size of the glob
     public static float RevealDistance = 1.2f;
     public static float TailLength = 0.55f;  // how far the tail is stretched
@@ -374,13 +374,13 @@ namespace JiraiyaMod {
     }
 
     // The glob that lives on the player's hand — the root holds position/rotation,
-    // OilBlobFlight12 owns the visible part.
+    // OilBlobFlight owns the visible part.
     public static GameObject Flight(Transform parent) {
       var o = new GameObject("Jiraiya oil blob");
       o.transform.SetParent(parent, false);
       o.transform.localPosition = Vector3.zero;
       o.transform.localRotation = Quaternion.identity;
-      o.AddComponent<OilBlobFlight12>();
+      o.AddComponent<OilBlobFlight>();
       return o;
     }
     static Transform Part(Transform parent, string name, Mesh mesh, Material m) {
@@ -497,7 +497,7 @@ namespace JiraiyaMod {
       // longest droplet life of 0.38 s.
       Object.Destroy(root, 0.9f);
       var gob = Part(root.transform, "spit glob", Tear(), Drop); // the mouth glob, stretches as it flies
-      root.AddComponent<OilSpit12>().glob = gob;
+      root.AddComponent<OilSpit>().glob = gob;
       var ps = MeshDrops(root.transform, "spit droplets", 24);
       var dm = ps.main;
       dm.loop = false;
@@ -534,19 +534,19 @@ namespace JiraiyaMod {
   /// Animates the spit glob over SpitTime: it swells, shrinks and slides forward along the aim,
   /// then hides.
   /// </summary>
-  public sealed class OilSpit12 : MonoBehaviour {
+  public sealed class OilSpit : MonoBehaviour {
     public Transform glob;
     private float t0;
     void Start() { t0 = Time.time; }
     void LateUpdate() {
       if (!glob) return;
       // The 0.02 floor keeps a zero SpitTime from dividing by zero.
-      var k = (Time.time - t0) / Mathf.Max(0.02f, OilBlob12.SpitTime);
+      var k = (Time.time - t0) / Mathf.Max(0.02f, OilBlob.SpitTime);
       // Only hidden here; the root's timed destroy removes it.
       if (k >= 1f) { glob.gameObject.SetActive(false); return; }
       // Peaks when k^0.6 = 0.5, at k ≈ 0.31, which is about 0.044 s at the default 0.14 s. It
       // swells fast and shrinks back to zero at k = 1.
-      var len = OilBlob12.SpitGlob * Mathf.Sin(Mathf.PI * Mathf.Pow(k, 0.6f));
+      var len = OilBlob.SpitGlob * Mathf.Sin(Mathf.PI * Mathf.Pow(k, 0.6f));
       // At the peak with defaults this is 0.22 across and 0.51 long.
       glob.localScale = new Vector3(len * 0.7f, len * 0.7f, len * 1.6f); // elongated along travel
       // The root faces the aim, so local forward carries the glob 1.1 units along it.

@@ -8,9 +8,9 @@ namespace JiraiyaMod
     /// Oil droplets falling from a source point to a destination, splashing when they arrive. At most 24 falls run
     /// at once; the oldest is removed to make room.
     /// </summary>
-    public sealed class OilFall05 : MonoBehaviour
+    public sealed class OilFall : MonoBehaviour
     {
-        private static readonly List<OilFall05> active = new List<OilFall05>();
+        private static readonly List<OilFall> active = new List<OilFall>();
         private readonly ParticleSystem.Particle[] drops = new ParticleSystem.Particle[18];
 
         private Vector3 source;
@@ -34,7 +34,7 @@ namespace JiraiyaMod
                 Destroy(oldest.gameObject);
             }
 
-            var run = new GameObject("Falling oil droplets").AddComponent<OilFall05>();
+            var run = new GameObject("Falling oil droplets").AddComponent<OilFall>();
             run.owner = owner;
             run.source = source;
             run.destination = destination;
@@ -60,7 +60,7 @@ namespace JiraiyaMod
             var prefab = GameObject.CreatePrimitive(PrimitiveType.Sphere);
             prefab.SetActive(false);
             drop.mesh = prefab.GetComponent<MeshFilter>().sharedMesh;
-            drop.sharedMaterial = Flow05.OilMaterial;
+            drop.sharedMaterial = Flow.OilMaterial;
             Destroy(prefab);
         }
 

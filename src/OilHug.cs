@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace JiraiyaMod {
     // Lays a puddle's meshes over the ground beneath it, spoke by spoke.
-    public sealed class OilHug18 : MonoBehaviour {
+    public sealed class OilHug : MonoBehaviour {
         public const int Rings = 4;
         public const int Spokes = 40;   // angular columns around the footprint of the pool
         public const int Samples = 9;   // samples out along each spoke, nearest first

@@ -276,7 +276,7 @@ namespace JiraiyaMod
             Bind();
             if (owner && (kind == 3 || (kind == 0 && burning)))
             {
-                if (GoemonPresentation06.FindBirth(owner, transform.position, kind == 3 ? 1.5f : 2.8f, out var b))
+                if (GoemonPresentation.FindBirth(owner, transform.position, kind == 3 ? 1.5f : 2.8f, out var b))
                 {
                     birthPoint = b.point;
                     if (kind == 3) waveBirth = true;
@@ -300,15 +300,15 @@ namespace JiraiyaMod
         void Refresh()
         {
             // An old patch decal fades over .6 s. Other visuals are destroyed at once.
-            if (visual) { if (kind == 0) PatchFade09.Release(visual, .6f); else Destroy(visual); }
+            if (visual) { if (kind == 0) PatchFade.Release(visual, .6f); else Destroy(visual); }
             shownBurn = burning;
             visual = kind == 0 ? Vfx.Patch(transform, radius, normal, burning) : Vfx.Projectile(transform, kind == 3 ? radius : kind == 1 ? .7f : .9f, kind != 1);
             if (kind == 0)
             {
-                if (!burning) OilSplat12.Patch(visual);
+                if (!burning) OilSplat.Patch(visual);
                 // Detached so the decal can outlive this actor while it fades.
                 visual.transform.SetParent(null, true);
-                var field = visual.GetComponent<FireField05>();
+                var field = visual.GetComponent<FireField>();
                 if (field) field.Owner = this;
             }
             if (kind == 1 && velocity.sqrMagnitude > .01f) visual.transform.rotation = Quaternion.LookRotation(velocity);
@@ -394,7 +394,7 @@ namespace JiraiyaMod
                 if (visible) { waveShown = true; Vfx.WaveFront(birthPoint, forward, radius); }
                 visual.SetActive(visible);
             }
-            if (fallSerial != shownFall && owner) { shownFall = fallSerial; OilFall05.Create(owner, fallSource, fallEnd); }
+            if (fallSerial != shownFall && owner) { shownFall = fallSerial; OilFall.Create(owner, fallSource, fallEnd); }
             // Clients move shots and waves between syncs using the synced velocity.
             if (!NetworkServer.active && kind > 0) transform.position += velocity * Time.deltaTime;
         }
@@ -405,13 +405,13 @@ namespace JiraiyaMod
             // decal is removed at once.
             if (kind == 0 && visual)
             {
-                if (gameObject.scene.isLoaded && Run.instance) PatchFade09.Release(visual, .9f);
+                if (gameObject.scene.isLoaded && Run.instance) PatchFade.Release(visual, .9f);
                 else Destroy(visual);
             }
             // The splat or burst plays wherever the shot is destroyed, including at the end of its
             // range.
-            if (kind == 1) OilSplat12.Create(transform.position, radius);
-            if (kind == 2) M2Visuals10.FireBurst(transform.position, radius);
+            if (kind == 1) OilSplat.Create(transform.position, radius);
+            if (kind == 2) M2Visuals.FireBurst(transform.position, radius);
         }
         public override bool OnSerialize(NetworkWriter w, bool initial)
         {

@@ -51,12 +51,12 @@ namespace JiraiyaMod
             if (pass == 0) { weapon.SetNextState(new Combo{stage=3}); yield return new WaitForSeconds(.3f); } else { sh.Sprint = true; sh.Move = Vector3.forward; yield return new WaitForSeconds(.3f); }
             // Keep the master, because the body is gone after death and respawn needs the master.
             var victim = actor.master; actor.healthComponent.Suicide(); yield return new WaitForSeconds(.15f);
-            var deathCorpse = Object.FindObjectsOfType<Corpse03>().LastOrDefault();
+            var deathCorpse = Object.FindObjectsOfType<Corpse>().LastOrDefault();
             Check("Death_Extra_Form_"+pass,deathCorpse&&deathCorpse.SageForm==(pass==1),"");
             if(deathCorpse) Check("Corpse_No_Transient_Effects_"+pass,deathCorpse.GetComponentsInChildren<ChakraSpin>(true).Length==0&&deathCorpse.GetComponentsInChildren<ParticleSystem>(true).Length==0&&deathCorpse.GetComponentsInChildren<LineRenderer>(true).Length==0,"");
             BindRespawn03(victim.Respawn(home + Vector3.left * 12 + Vector3.up, Quaternion.identity, false)); yield return new WaitForSeconds(.2f); if(deathCorpse) yield return Review03("DeathFinal"+pass,4,new Vector3(3,1.6f,-3),deathCorpse.Pieces[0].transform); Place02(home); yield return new WaitForSeconds(.3f); }
             // Corpses from both passes must all be gone after this wait.
-            yield return new WaitForSeconds(9); Check("Corpse_TwelveSecond_Cleanup",Object.FindObjectsOfType<Corpse03>().Length==0,"");
+            yield return new WaitForSeconds(9); Check("Corpse_TwelveSecond_Cleanup",Object.FindObjectsOfType<Corpse>().Length==0,"");
             actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond.stock=1;
             // Begin is called while one stock is available. After the stage change that stock must
             // still read 0.
@@ -66,7 +66,7 @@ namespace JiraiyaMod
             for(int i=0;i<60 && (!SceneInfo.instance || SceneInfo.instance.sceneDef!=stage);i++) yield return new WaitForSeconds(1);
             // The stage change creates a new body, so fetch it again from the master.
             yield return new WaitForSeconds(3); actor=m.GetBody();
-            Check("Stage_Clears_Sage_And_Corpses",actor&&!actor.GetComponent<SageController>().Active&&!actor.HasBuff(Plugin.SageBuff)&&Object.FindObjectsOfType<Corpse03>().Length==0,"");
+            Check("Stage_Clears_Sage_And_Corpses",actor&&!actor.GetComponent<SageController>().Active&&!actor.HasBuff(Plugin.SageBuff)&&Object.FindObjectsOfType<Corpse>().Length==0,"");
             Check("Stage_Preserves_C_Recovery",actor&&actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond.stock==0,"");
             ScreenCapture.CaptureScreenshot(System.IO.Path.Combine(evidence,"StageHUD_NoSage.png")); yield return new WaitForSeconds(.3f);
         }

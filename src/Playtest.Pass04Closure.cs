@@ -51,11 +51,11 @@ public static partial class Playtest
         // catch by spreading.
         var ownOil=OilSystem.Patch(actor,home+Vector3.forward*25,3,false,-1,DamageSource.Secondary);var foreignOil=OilSystem.Patch(tb,home+new Vector3(5,0,25),3,false,-1,DamageSource.Secondary);OilSystem.Ignite(actor,ownOil.transform.position,0.1f,6,DamageSource.Secondary);yield return new WaitForSeconds(0.25f);
         Check("MixedOwners_ChainAndOwnership",ownOil.burning&&foreignOil.burning&&ownOil.owner==actor&&foreignOil.owner==tb);ClearOil();NetworkServer.Destroy(mo.gameObject);
-        SandalContacts04 contacts; GameObject wall;
+        SandalContacts contacts; GameObject wall;
         for(int phase=0;phase<2;phase++)
         {
             if(phase==1){actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond.stock=1;actor.GetComponent<SageController>().Begin();yield return new WaitForSeconds(0.2f);}
-            contacts=actor.GetComponent<SandalContacts04>();Place02(home);yield return new WaitForSeconds(0.3f);
+            contacts=actor.GetComponent<SandalContacts>();Place02(home);yield return new WaitForSeconds(0.3f);
             actor.characterMotor.Motor.SetPosition(home+Vector3.up*25,true);actor.characterMotor.Motor.ForceUnground(0.1f);actor.characterMotor.velocity=Vector3.up*3;
             int airBefore=contacts.Contacts;aim.Move=Vector3.forward;yield return new WaitForSeconds(0.7f);
             Check("Footsteps_AirSilent_"+phase,contacts.Contacts==airBefore);aim.Move=Vector3.zero;Place02(home);yield return new WaitForSeconds(0.3f);

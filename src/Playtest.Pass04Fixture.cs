@@ -110,7 +110,7 @@ namespace JiraiyaMod
 			// Rasengan, called while Sage is still speaking, must be dropped without starting its
 			// 15 s clock, so ReadyAt stays 0.
 			Voice.Play(actor, "Rasengan");
-			var speech = actor.master.GetComponent<RasenganSpeechGate04>();
+			var speech = actor.master.GetComponent<RasenganSpeechGate>();
 			Check("Rasengan_Suppressed_NoClock", speech && speech.ReadyAt == 0f);
 			// Clearing the gate lets the next Rasengan actually play and start the clock.
 			gate.ResetGate();
@@ -147,7 +147,7 @@ namespace JiraiyaMod
 					Voice.Play(actor, "Rasengan");
 					Check("Rasengan_FormSwitchPreservesClock", speech.ReadyAt == firstDeadline);
 				}
-				var sandal = actor.GetComponent<SandalContacts04>();
+				var sandal = actor.GetComponent<SandalContacts>();
 				var contactsAtMove = sandal.Contacts;
 				aim.Move = Vector3.forward;
 				aim.Sprint = true;

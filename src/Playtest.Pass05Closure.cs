@@ -244,7 +244,7 @@ namespace JiraiyaMod
 				Check("Leap_Normal21_Sage42", normalApex>6 && normalApex<8 && sageApex>25 && sageApex<34, "normalApex=" + normalApex + " sageApex=" + sageApex + " currentOldSage26ExpectedRatio=" + 2.6094675f);
 				c.stock=1;sage.Begin();Place02(home);
 				yield return new WaitForSeconds(.2f);
-				var landing=actor.GetComponent<SageLanding05>();
+				var landing=actor.GetComponent<SageLanding>();
 				int prior=landing?landing.Count:0;
 				actor.characterMotor.Motor.SetPosition(home+Vector3.up*2,true);
 				// Forces the motor off the ground so the drop is treated as a fall and not a snap
@@ -252,7 +252,7 @@ namespace JiraiyaMod
 				actor.characterMotor.Motor.ForceUnground(.1f);
 				actor.characterMotor.velocity=Vector3.zero;
 				yield return new WaitForSeconds(1);
-				landing=actor.GetComponent<SageLanding05>();
+				landing=actor.GetComponent<SageLanding>();
 				// A 2-unit drop must not add a heavy landing. A missing component counts as zero.
 				Check("SageTinyDrop_NoHeavy",(landing?landing.Count:0)==prior,"");
 				Place02(home);
@@ -338,7 +338,7 @@ namespace JiraiyaMod
 				yield return Review04("BuntaFinalRamp05",11.3f,buntaDestination+Vector3.up*7,new Vector3(23,11,29));
 				UnityEngine.Object.Destroy(ramp);
 				ClearOil();
-				Check("Final05_AllTransientCleanup",UnityEngine.Object.FindObjectsOfType<Flow05>().Length==0 && UnityEngine.Object.FindObjectsOfType<OilFall05>().Length==0 && !summons.bunta,"");
+				Check("Final05_AllTransientCleanup",UnityEngine.Object.FindObjectsOfType<Flow>().Length==0 && UnityEngine.Object.FindObjectsOfType<OilFall>().Length==0 && !summons.bunta,"");
 			}
 			finally
 			{
@@ -378,7 +378,7 @@ namespace JiraiyaMod
 				ClearOil();
 				sage.End();
 				yield return new WaitForEndOfFrame();
-				Check("Origins09_Cleanup",UnityEngine.Object.FindObjectsOfType<Flow05>().Length==0,"");
+				Check("Origins09_Cleanup",UnityEngine.Object.FindObjectsOfType<Flow>().Length==0,"");
 			}
 			finally{Application.targetFrameRate=fps;}
 		}

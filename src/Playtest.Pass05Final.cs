@@ -35,7 +35,7 @@ namespace JiraiyaMod
                 var summons = actor.GetComponent<SummonOwner>(); yield return new WaitForSeconds(3);
                 // A stock is set first so the prepare state has a charge to spend; the probe goes
                 // on afterwards so it samples the whole guard life.
-                slot.stock = 1; weapon.SetNextState(new SagePrepare()); var probe = actor.gameObject.AddComponent<GuardProbe05>();
+                slot.stock = 1; weapon.SetNextState(new SagePrepare()); var probe = actor.gameObject.AddComponent<GuardProbe>();
                 yield return Review04("LivingGuardFinal06", 7.95f, home + Vector3.forward*4 + Vector3.up*3, new Vector3(12,5,16));
                 // The probe has to log more than 200 samples with real spine and arm motion; the
                 // drift figures are only logged, not checked.
@@ -70,12 +70,12 @@ namespace JiraiyaMod
 
                 // Sixty falls start in one frame, 0.05 apart on x, dropping from 14 up to the
                 // ground; only 24 may survive.
-                for (int i = 0; i < 60; i++) OilFall05.Create(actor, home + new Vector3(i * .05f, 14, 8), home + new Vector3(i * .05f, 0, 8));
+                for (int i = 0; i < 60; i++) OilFall.Create(actor, home + new Vector3(i * .05f, 14, 8), home + new Vector3(i * .05f, 0, 8));
                 // Two end-of-frame waits let deferred destroys finish before counting.
                 yield return new WaitForEndOfFrame(); yield return new WaitForEndOfFrame();
-                Check("OilFall_SameFrame24Cap", UnityEngine.Object.FindObjectsOfType<OilFall05>().Length == 24, "batches=" + UnityEngine.Object.FindObjectsOfType<OilFall05>().Length);
+                Check("OilFall_SameFrame24Cap", UnityEngine.Object.FindObjectsOfType<OilFall>().Length == 24, "batches=" + UnityEngine.Object.FindObjectsOfType<OilFall>().Length);
                 yield return Review04("OilDropCap06", 2, home + new Vector3(0, 7, 8), new Vector3(10, 3, 10));
-                Check("OilFall_Cleans", UnityEngine.Object.FindObjectsOfType<OilFall05>().Length == 0, "");
+                Check("OilFall_Cleans", UnityEngine.Object.FindObjectsOfType<OilFall>().Length == 0, "");
                 ClearTargets05();
 
                 ClearOil(); Place02(home); slot.stock = 1; sage.Begin(); yield return new WaitForSeconds(.8f);
@@ -129,8 +129,8 @@ namespace JiraiyaMod
                 yield return Review04("BuntaSlopeImpact06", 2f, rampGround + Vector3.up*7, new Vector3(23,11,29));
                 summons.Clear(); UnityEngine.Object.Destroy(ramp); ClearOil();
                 yield return new WaitForEndOfFrame(); yield return new WaitForEndOfFrame();
-                Check("Final06_NoTransientFlow", UnityEngine.Object.FindObjectsOfType<Flow05>().Length == 0 &&
-                    UnityEngine.Object.FindObjectsOfType<OilFall05>().Length == 0, "");
+                Check("Final06_NoTransientFlow", UnityEngine.Object.FindObjectsOfType<Flow>().Length == 0 &&
+                    UnityEngine.Object.FindObjectsOfType<OilFall>().Length == 0, "");
 
                 // The short wait lets the prepare state take hold before the start point is read.
                 Place02(home); slot.stock = 1; weapon.SetNextState(new SagePrepare()); yield return new WaitForSeconds(.15f);
@@ -149,7 +149,7 @@ namespace JiraiyaMod
                 slot.stock = 1; weapon.SetNextState(new SagePrepare()); yield return new WaitForSeconds(.15f);
                 // A fall is left in flight on purpose, and the master is kept because the body is
                 // replaced on a stage change.
-                OilFall05.Create(actor, home + Vector3.up*14, home); var master = actor.master;
+                OilFall.Create(actor, home + Vector3.up*14, home); var master = actor.master;
                 var stage = RoR2.SceneCatalog.allSceneDefs.First(x => x.baseSceneName == "blackbeach");
                 // Polls once a second for up to 60 seconds until the new scene reports the
                 // blackbeach stage.
@@ -158,7 +158,7 @@ namespace JiraiyaMod
                 yield return new WaitForSeconds(4); actor = master ? master.GetBody() : null;
                 Check("Prepare_RealStageCleanup", SceneInfo.instance && SceneInfo.instance.sceneDef == stage && actor && !actor.HasBuff(Plugin.PrepareBuff) &&
                     !actor.GetComponent<SageController>().Preparing && !actor.GetComponent<SageController>().Active &&
-                    UnityEngine.Object.FindObjectsOfType<OilFall05>().Length == 0 && UnityEngine.Object.FindObjectsOfType<SummonActor>().Length == 0,
+                    UnityEngine.Object.FindObjectsOfType<OilFall>().Length == 0 && UnityEngine.Object.FindObjectsOfType<SummonActor>().Length == 0,
                     "newBody=" + (actor ? actor.name : "missing"));
             }
             finally { Application.targetFrameRate = fps; }

@@ -92,7 +92,7 @@ namespace JiraiyaMod {
                     actor.skillLocator.primary.ExecuteIfReady();
                     yield return Review04("HeldExtreme05_" + form, 1f, actor.corePosition, new Vector3(4f, 1f, 6f));
                     input.Primary = false; weapon.SetNextStateToMain();
-                    Check("Extreme_BoundedSpheres_" + form, UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Count(x => x.Body == actor) <= 2, "");
+                    Check("Extreme_BoundedSpheres_" + form, UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Count(x => x.Body == actor) <= 2, "");
                     NetworkServer.Destroy(target.gameObject); victim05 = null;
                     actor.baseAttackSpeed = 1f; actor.RecalculateStats(); if (form) sage.End();
                 }
@@ -121,13 +121,13 @@ namespace JiraiyaMod {
                     actor.healthComponent.health = actor.maxHealth; float startHealth = actor.healthComponent.health;
                     // The landing component may be absent before the first heavy landing, so its
                     // count defaults to 0. It is fetched again after the fall.
-                    SageLanding05 landing = actor.GetComponent<SageLanding05>(); int priorFalls = landing ? landing.Count : 0;
+                    SageLanding landing = actor.GetComponent<SageLanding>(); int priorFalls = landing ? landing.Count : 0;
                     actor.characterMotor.Motor.SetPosition(home + Vector3.up * 42f, true);
                     // The motor is forced out of the grounded state and its velocity cleared, so
                     // every drop starts from rest at 42 units.
                     actor.characterMotor.Motor.ForceUnground(.1f); actor.characterMotor.velocity = Vector3.zero;
                     yield return Review04("NativeFall05_" + fall, 3.3f, home + Vector3.up, new Vector3(4f, 2f, 6f));
-                    landing = actor.GetComponent<SageLanding05>();
+                    landing = actor.GetComponent<SageLanding>();
                     Check("NativeFall_Damage_" + fall, fall == 1 ? Mathf.Abs(actor.healthComponent.health - startHealth) < .01f : actor.healthComponent.health < startHealth,
                         "loss=" + (startHealth - actor.healthComponent.health));
                     Check("NativeFall_HeavyOnlyActive_" + fall, (landing ? landing.Count : 0) - priorFalls == (fall == 1 ? 1 : 0), "");
@@ -165,7 +165,7 @@ namespace JiraiyaMod {
                 yield return Review04("GoemonFlow05", 2.2f, home + Vector3.forward * 4f + Vector3.up * 1.4f, new Vector3(8f, 2f, 8f));
                 sage.End(); ClearOil();
                 yield return Pass04Closure(home);
-                Check("Cleanup_NoLingeringFlow", UnityEngine.Object.FindObjectsOfType<Flow05>().Length == 0, "");
+                Check("Cleanup_NoLingeringFlow", UnityEngine.Object.FindObjectsOfType<Flow>().Length == 0, "");
             } finally {
                 // The hook is removed and the frame rate restored here, so a check that throws
                 // does not leave them in place.
@@ -179,7 +179,7 @@ namespace JiraiyaMod {
             if (!traceCombo06) return;
             waves06++;
             Log("WAVE06 time=" + SageController.Now + " emissionAge=" +
-                (actor.GetComponent<GoemonPresentation06>() ? actor.GetComponent<GoemonPresentation06>().Age : -1f) + " attackSpeed=" + actor.attackSpeed);
+                (actor.GetComponent<GoemonPresentation>() ? actor.GetComponent<GoemonPresentation>().Age : -1f) + " attackSpeed=" + actor.attackSpeed);
         }
         static IEnumerator Pass06Closure(Vector3 home) {
             int fps = Application.targetFrameRate;
@@ -249,8 +249,8 @@ namespace JiraiyaMod {
                         // Sampling happens once per rendered frame, so first and last are measured
                         // to within one frame.
                         yield return new WaitForEndOfFrame();
-                        GoemonPresentation06 p = actor.GetComponent<GoemonPresentation06>();
-                        int flows = UnityEngine.Object.FindObjectsOfType<Flow05>().Length;
+                        GoemonPresentation p = actor.GetComponent<GoemonPresentation>();
+                        int flows = UnityEngine.Object.FindObjectsOfType<Flow>().Length;
                         maxFlows = Mathf.Max(maxFlows, flows);
                         if (p) {
                             if (first < 0f) first = Time.time;
@@ -261,7 +261,7 @@ namespace JiraiyaMod {
                         }
                     }
                     // At every attack speed, exactly one wave must be traced, the emission must
-                    // last 2.75 to 2.9 s, and at most three Flow05 may exist at once.
+                    // last 2.75 to 2.9 s, and at most three Flow may exist at once.
                     Check("Goemon06_OneWave_AS" + speed, waves06 == 1, "waves=" + waves06);
                     Check("Goemon06_Emission_AS" + speed, last - first > 2.75f && last - first < 2.9f &&
                         exited && maxFlows == 3, "seconds=" + (last - first) + " castExited=" + exited + " max=" + maxFlows);
@@ -270,7 +270,7 @@ namespace JiraiyaMod {
                 actor.baseAttackSpeed = 1f;
                 actor.RecalculateStats();
                 Place02(home);
-                MouthMarkers06 marker = actor.gameObject.AddComponent<MouthMarkers06>();
+                MouthMarkers marker = actor.gameObject.AddComponent<MouthMarkers>();
                 marker.Model = Visual.Find(actor);
                 marker.Facing = reviewCam04;
                 weapon.SetNextState(new Goemon());
@@ -309,8 +309,8 @@ namespace JiraiyaMod {
                 // captured beforehand. It is null if that master is gone.
                 actor = master ? master.GetBody() : null;
                 Check("Pass06_RealStageCleanup", SceneInfo.instance && SceneInfo.instance.sceneDef == stage && actor &&
-                    UnityEngine.Object.FindObjectsOfType<Flow05>().Length == 0 && UnityEngine.Object.FindObjectsOfType<BuntaSound06>().Length == 0 &&
-                    UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Length == 0, "");
+                    UnityEngine.Object.FindObjectsOfType<Flow>().Length == 0 && UnityEngine.Object.FindObjectsOfType<BuntaSound>().Length == 0 &&
+                    UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Length == 0, "");
                 if (actor) {
                     // The weapon machine and sage belong to the old body and must be fetched
                     // again. First throws if no machine is named "Weapon".
@@ -320,11 +320,11 @@ namespace JiraiyaMod {
                     sage.Begin();
                     weapon.SetNextState(new Goemon());
                     yield return new WaitForSeconds(.2f);
-                    // Flow05 and RasenganDelivery03 must both be gone within .25 s of death.
+                    // Flow and RasenganDelivery must both be gone within .25 s of death.
                     actor.healthComponent.Suicide(null, null, default);
                     yield return new WaitForSeconds(.25f);
-                    Check("Pass06_DeathCleanup", UnityEngine.Object.FindObjectsOfType<Flow05>().Length == 0 &&
-                        UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Length == 0, "");
+                    Check("Pass06_DeathCleanup", UnityEngine.Object.FindObjectsOfType<Flow>().Length == 0 &&
+                        UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Length == 0, "");
                 }
             } finally {
                 traceCombo06 = false;

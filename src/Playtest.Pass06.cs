@@ -30,7 +30,7 @@ namespace JiraiyaMod
                 var sage = actor.GetComponent<SageController>();
                 var slot = actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond;
                 var summons = actor.GetComponent<SummonOwner>();
-                var probe = actor.gameObject.AddComponent<Probe06>();
+                var probe = actor.gameObject.AddComponent<Probe>();
                 probe.Body = actor; probe.Weapon = weapon; probe.Output = System.IO.Path.Combine(evidence, "Audio06-playback.csv");
                 // Rewrites the CSV with only a header. Both passes use this same file, so
                 // whichever pass runs later replaces the earlier rows.
@@ -91,10 +91,10 @@ namespace JiraiyaMod
                     while(Time.time - began < 3.15f)
                     {
                         yield return new WaitForEndOfFrame();
-                        var visual = actor.GetComponent<GoemonPresentation06>();
-                        // The Flow05 peak is sampled every frame, whether or not the presentation
+                        var visual = actor.GetComponent<GoemonPresentation>();
+                        // The Flow peak is sampled every frame, whether or not the presentation
                         // exists. The check below requires the peak to be exactly 3.
-                        maximum = Mathf.Max(maximum, Object.FindObjectsOfType<Flow05>().Length);
+                        maximum = Mathf.Max(maximum, Object.FindObjectsOfType<Flow>().Length);
                         if(visual)
                         {
                             if(first < 0f) first = Time.time;
@@ -119,7 +119,7 @@ namespace JiraiyaMod
                 actor.baseAttackSpeed = 1f; actor.RecalculateStats();
                 // A short review places reviewCam04, which the markers then use as their facing.
                 yield return Review04("Mouth06CameraReady", 0.1f, actor.corePosition, new Vector3(2f, 1f, 3f));
-                var markers = actor.gameObject.AddComponent<MouthMarkers06>();
+                var markers = actor.gameObject.AddComponent<MouthMarkers>();
                 markers.Model = Visual.Find(actor); markers.Facing = reviewCam04;
                 int view = 0;
                 foreach(var axis in new[] { new Vector3(-0.85f, 0.08f, .5f), new Vector3(0.85f, .08f, .5f) })
@@ -161,11 +161,11 @@ namespace JiraiyaMod
                     else if(mode == "revert") sage.End();
                     else weapon.SetNextState(new Goemon());
                     yield return new WaitForSeconds(0.1f);
-                    Check("Goemon06Final_Cleanup_" + mode, Object.FindObjectsOfType<Flow05>().Length == (mode == "replace" ? 3 : 0)
-                          && Object.FindObjectsOfType<FlameCore06>().Length == ((mode == "replace") ? 1 : 0), "");
+                    Check("Goemon06Final_Cleanup_" + mode, Object.FindObjectsOfType<Flow>().Length == (mode == "replace" ? 3 : 0)
+                          && Object.FindObjectsOfType<FlameCore>().Length == ((mode == "replace") ? 1 : 0), "");
                     // Forces the main state and stops any presentation so each mode starts with
                     // nothing left over.
-                    weapon.SetNextStateToMain(); actor.GetComponent<GoemonPresentation06>()?.Stop(); ClearOil();
+                    weapon.SetNextStateToMain(); actor.GetComponent<GoemonPresentation>()?.Stop(); ClearOil();
                 }
                 foreach(var form in new[] { false, true })
                 {
@@ -178,7 +178,7 @@ namespace JiraiyaMod
                     yield return new WaitForFixedUpdate(); yield return new WaitForEndOfFrame();
                     // Deliveries are filtered by owner so that deliveries belonging to other
                     // bodies do not affect the result.
-                    Check("Rasengan06Final_FormOrCancel_" + form, !Object.FindObjectsOfType<RasenganDelivery03>()
+                    Check("Rasengan06Final_FormOrCancel_" + form, !Object.FindObjectsOfType<RasenganDelivery>()
                           .Any(x => x.Body == actor), "");
                     yield return new WaitForSeconds(1f);
                 }
@@ -216,7 +216,7 @@ namespace JiraiyaMod
                 }
 
                 // Counts every instance in the scene, not only those owned by the actor.
-                Check("Final06_AllOwnedEffectsClean", Object.FindObjectsOfType<Flow05>().Length == 0 && Object.FindObjectsOfType<FlameCore06>().Length == 0 && Object.FindObjectsOfType<BuntaSound06>().Length == 0, "");
+                Check("Final06_AllOwnedEffectsClean", Object.FindObjectsOfType<Flow>().Length == 0 && Object.FindObjectsOfType<FlameCore>().Length == 0 && Object.FindObjectsOfType<BuntaSound>().Length == 0, "");
                 Object.Destroy(probe);
             }
             finally { traceCombo06 = false; Application.targetFrameRate = fps; AkSoundEngine.StopOutputCapture(); }
@@ -250,7 +250,7 @@ namespace JiraiyaMod
                 var sage = actor.GetComponent<SageController>();
                 var slot = actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond;
                 var summons = actor.GetComponent<SummonOwner>();
-                var probe = actor.gameObject.AddComponent<Probe06>();
+                var probe = actor.gameObject.AddComponent<Probe>();
                 probe.Body = actor; probe.Weapon = weapon;
                 probe.Output = System.IO.Path.Combine(evidence, "Audio06-playback.csv");
                 System.IO.File.WriteAllText(probe.Output, "gameTime,summonAge,posts,landingMs,oilMs,swordMs\n");
@@ -271,7 +271,7 @@ namespace JiraiyaMod
                     yield return new WaitForSeconds(0.2f);
                 }
                 Log("AUDIO06_CAPTURE_STOP " + AkSoundEngine.StopOutputCapture().ToString());
-                Check("Bunta06_AudioCleanup", Object.FindObjectsOfType<BuntaSound06>().Length == 0, "");
+                Check("Bunta06_AudioCleanup", Object.FindObjectsOfType<BuntaSound>().Length == 0, "");
 
                 foreach(var form in new[] { false, true })
                 {
@@ -304,7 +304,7 @@ namespace JiraiyaMod
                             // space is empty. A repeated hit or a hit on nothing both fail.
                             Check("Rasengan06_Once_" + form + "_" + speed + "_" + hit, hits05 == (hit ? 1 : 0),
                                   "hits=" + hits05 + " coefficients=" + string.Join(",", coefficients05));
-                            Check("Rasengan06_Clean", !Object.FindObjectsOfType<RasenganDelivery03>().Any(x => x.Body == actor), "");
+                            Check("Rasengan06_Clean", !Object.FindObjectsOfType<RasenganDelivery>().Any(x => x.Body == actor), "");
                             if(target) DestroyTarget05(target);
                             victim05 = null; target = null;
                         }
@@ -314,11 +314,11 @@ namespace JiraiyaMod
                     // after so a failure can be diagnosed.
                     weapon.SetNextState(new Combo { stage = 3 });
                     yield return new WaitForSeconds(.1f);
-                    Log("Rasengan06_CancelBefore state=" + weapon.state.GetType().Name + " held=" + Object.FindObjectsOfType<RasenganDelivery03>().Length);
+                    Log("Rasengan06_CancelBefore state=" + weapon.state.GetType().Name + " held=" + Object.FindObjectsOfType<RasenganDelivery>().Length);
                     weapon.SetNextStateToMain();
                     yield return new WaitForFixedUpdate(); yield return new WaitForEndOfFrame();
-                    Log("Rasengan06_CancelAfter state=" + weapon.state.GetType().Name + " held=" + Object.FindObjectsOfType<RasenganDelivery03>().Length);
-                    Check("Rasengan06_Cancel_" + form, !Object.FindObjectsOfType<RasenganDelivery03>().Any(x => x.Body == actor), "");
+                    Log("Rasengan06_CancelAfter state=" + weapon.state.GetType().Name + " held=" + Object.FindObjectsOfType<RasenganDelivery>().Length);
+                    Check("Rasengan06_Cancel_" + form, !Object.FindObjectsOfType<RasenganDelivery>().Any(x => x.Body == actor), "");
                 }
                 Check("Rasengan06_NoHeldBallAfterContact", probe.LateHeld == 0, "samples=" + probe.ContactSamples + " lateHeld=" + probe.LateHeld);
 
@@ -331,7 +331,7 @@ namespace JiraiyaMod
                     var began = Time.time;
                     yield return Review04("Goemon06Origins_" + (view++), 3.2f, Visual.Find(actor).Bone("2jrv00t0 head").position + Vector3.forward * .3f, axis);
                     // The presentation tail must have ended within the 3.2 s review.
-                    Check("Goemon06_TailEnded", actor.GetComponents<GoemonPresentation06>().Length == 0, "elapsed=" + (Time.time - began));
+                    Check("Goemon06_TailEnded", actor.GetComponents<GoemonPresentation>().Length == 0, "elapsed=" + (Time.time - began));
                     ClearOil();
                 }
                 weapon.SetNextState(new Goemon()); input.Move = Vector3.right; probe.Turn = true;
@@ -350,8 +350,8 @@ namespace JiraiyaMod
                     else weapon.SetNextState(new Goemon());
                     yield return new WaitForSeconds(0.1f);
                     // Only flows are counted here. The final pass also checks the core count.
-                    Check("Goemon06_Stop_" + stop, Object.FindObjectsOfType<Flow05>().Length == (stop == "replace" ? 3 : 0), "");
-                    weapon.SetNextStateToMain(); actor.GetComponent<GoemonPresentation06>()?.Stop(); ClearOil();
+                    Check("Goemon06_Stop_" + stop, Object.FindObjectsOfType<Flow>().Length == (stop == "replace" ? 3 : 0), "");
+                    weapon.SetNextStateToMain(); actor.GetComponent<GoemonPresentation>()?.Stop(); ClearOil();
                 }
 
                 sage.End(); Place02(home); yield return new WaitForSeconds(.2f);
@@ -380,7 +380,7 @@ namespace JiraiyaMod
                     ClearOil();
                 }
                 sage.End();
-                Check("Pass06_NoLingeringFlows", Object.FindObjectsOfType<Flow05>().Length == 0, "");
+                Check("Pass06_NoLingeringFlows", Object.FindObjectsOfType<Flow>().Length == 0, "");
                 Object.Destroy(probe);
             }
             finally

@@ -31,16 +31,16 @@ namespace JiraiyaMod {
 					// Gives stage 3 of the combo time to create the held ball before the check
 					// looks for it.
 					yield return new WaitForSeconds(.15f);
-					Check("Lifecycle06_HeldBeforeTargetDeath_"+form,UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Any(x=>x.Body==actor),"");
+					Check("Lifecycle06_HeldBeforeTargetDeath_"+form,UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x=>x.Body==actor),"");
 					b.healthComponent.Suicide(null,null,default);
 					yield return Review04("Rasengan06TargetDied_"+form,1f,actor.corePosition,new Vector3(4,1,6),null);
-					Check("Lifecycle06_TargetDiedClean_"+form,!UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Any(x=>x.Body==actor),"");
+					Check("Lifecycle06_TargetDiedClean_"+form,!UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x=>x.Body==actor),"");
 					DestroyTarget05(t);
 				}
 				sage.End();
 				weapon.SetNextState(new Combo{stage=3});
 				yield return new WaitForSeconds(.15f);
-				Check("Lifecycle06_HeldBeforeStage",UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Any(x=>x.Body==actor),"");
+				Check("Lifecycle06_HeldBeforeStage",UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x=>x.Body==actor),"");
 				// The master outlives the stage change; the new body is read from it afterwards.
 				var master=actor.master;
 				var stage=SceneCatalog.allSceneDefs.First(x=>x.baseSceneName=="blackbeach");
@@ -51,16 +51,16 @@ namespace JiraiyaMod {
 				yield return new WaitForSeconds(4);actor=master?master.GetBody():null;
 				// Passes only if the scene matched, a body respawned and no delivery object of any
 				// owner survived.
-				Check("Lifecycle06_StageClean",SceneInfo.instance&&SceneInfo.instance.sceneDef==stage&&actor&&UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Length==0,"");
+				Check("Lifecycle06_StageClean",SceneInfo.instance&&SceneInfo.instance.sceneDef==stage&&actor&&UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Length==0,"");
 				if(actor) {
 					// The machine and controller references still point at the old body, so they
 					// are fetched again.
 					weapon=actor.GetComponents<EntityStateMachine>().First(m=>m.customName=="Weapon");sage=actor.GetComponent<SageController>();
 					actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond.stock=1;sage.Begin();
 					weapon.SetNextState(new Combo{stage=3});yield return new WaitForSeconds(.15f);
-					Check("Lifecycle06_HeldBeforeOwnerDeath",UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Any(x=>x.Body==actor),"");
+					Check("Lifecycle06_HeldBeforeOwnerDeath",UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x=>x.Body==actor),"");
 					actor.healthComponent.Suicide(null,null,default);yield return new WaitForSeconds(.25f);
-					Check("Lifecycle06_OwnerDeathClean",UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Length==0,"");
+					Check("Lifecycle06_OwnerDeathClean",UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Length==0,"");
 				}
 			} finally { traceCombo06=false;Application.targetFrameRate=fps; }
 		}
@@ -83,7 +83,7 @@ namespace JiraiyaMod {
 			}
 			UnityEngine.Object.FindObjectOfType<CameraRigController>();
 			var times=new System.Collections.Generic.List<string>{"frame,elapsed,note"};
-			Cel08.Override=gameplay?null:cam07;
+			Cel.Override=gameplay?null:cam07;
 			float start=Time.time,next=0;int frame=0;
 			while(Time.time-start<seconds) {
 				yield return new WaitForEndOfFrame();
@@ -121,11 +121,11 @@ namespace JiraiyaMod {
 					}
 				}
 			}
-			Cel08.Override=null;
+			Cel.Override=null;
 			File.WriteAllLines(Path.Combine(evidence,name+"-times.csv"),times);Log("SHOT07 "+name+" frames="+frame);
 		}
 		static string RasenganNote(){
-			var c=weapon.state as Combo;var d=UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().FirstOrDefault(x=>x.Body==actor);
+			var c=weapon.state as Combo;var d=UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().FirstOrDefault(x=>x.Body==actor);
 			// Progress as a fraction of the duration, e.g. 0.3 of 0.6 gives 0.500; -1 outside
 			// Combo, and the floor avoids dividing by zero.
 			float age=c is null?-1:c.fixedAge/Mathf.Max(.001f,(float)typeof(Cast).GetField("duration",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(c));
@@ -197,12 +197,12 @@ ProjectileManager.instance.FireProjectile(prefab,from,Util.QuaternionSafeLookRot
 		    var f=Path.Combine(Media.Assets,"RUN_JIRAIYA_PASS08");return File.Exists(f)&&File.ReadAllText(f).Split(',').Select(x=>x.Trim()).Contains(s);
 		}
 		static string GoemonNote08(){
-			var g=actor.GetComponent<GoemonPresentation06>();var vis=Visual.Find(actor);var o=vis?vis.CurrentOverlay:null;
+			var g=actor.GetComponent<GoemonPresentation>();var vis=Visual.Find(actor);var o=vis?vis.CurrentOverlay:null;
 			if(!g)return "none overlay="+(o!=null?o.sageClip:"-");
 			return "age="+g.Age.ToString("F2")+" ignited="+g.Ignited+" C="+g.Convergence+" overlay="+(o!=null?o.sageClip:"-");
 		}
 		static string TransformNote08(){
-			var t=actor.GetComponent<SageTransform08>();Visual.Find(actor);
+			var t=actor.GetComponent<SageTransform>();Visual.Find(actor);
 			float speed=Vector3.ProjectOnPlane(actor.characterMotor.velocity,Vector3.up).magnitude;
 			return "age="+(t?t.Age.ToString("F2"):"-")+" burst="+(t&&t.Burst)+" sprint="+actor.isSprinting+" speed="+speed.ToString("F2")+" moveSpeed="+actor.moveSpeed.ToString("F2")+" sage="+actor.HasBuff(Plugin.SageBuff)+" prep="+actor.HasBuff(Plugin.PrepareBuff);
 		}
@@ -211,8 +211,8 @@ ProjectileManager.instance.FireProjectile(prefab,from,Util.QuaternionSafeLookRot
 				if(l.type!=LightType.Directional)continue;
 				// The original intensity is stored on the marker so undarkening can restore
 				// exactly that value.
-				if(dark){l.gameObject.AddComponent<DarkMark08>().Intensity=l.intensity;l.intensity*=.12f;}
-				else{var mark=l.GetComponent<DarkMark08>();if(mark){l.intensity=mark.Intensity;UnityEngine.Object.Destroy(mark);}}
+				if(dark){l.gameObject.AddComponent<DarkMark>().Intensity=l.intensity;l.intensity*=.12f;}
+				else{var mark=l.GetComponent<DarkMark>();if(mark){l.intensity=mark.Intensity;UnityEngine.Object.Destroy(mark);}}
 			}
 			if(dark){darkAmbient=RenderSettings.ambientIntensity;RenderSettings.ambientIntensity*=.2f;}
 			else RenderSettings.ambientIntensity=darkAmbient;
@@ -232,7 +232,7 @@ ProjectileManager.instance.FireProjectile(prefab,from,Util.QuaternionSafeLookRot
 		// Pass07's end, even after a throw: the override is dropped, any audio capture stops and the
 		// review camera is released with its textures, as Capture does at its end.
 		static void Finish07(){
-			Cel08.Override=null;AkSoundEngine.StopOutputCapture();
+			Cel.Override=null;AkSoundEngine.StopOutputCapture();
 			if(cam07){cam07.targetTexture=null;UnityEngine.Object.Destroy(cam07.gameObject);UnityEngine.Object.Destroy(rt07);UnityEngine.Object.Destroy(tex07);}
 		}
 	}

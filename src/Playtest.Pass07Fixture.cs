@@ -117,7 +117,7 @@ namespace JiraiyaMod {
                                 // Hit passes expect exactly one.
                                 Check(id + "_OneHit", hits05 == (good ? 1 : 0), "hits=" + hits05);
                                 // No delivery object owned by the actor may outlive the shot.
-                                Check(id + "_Clean", !Object.FindObjectsOfType<RasenganDelivery03>().Any(x => x.Body == actor), "");
+                                Check(id + "_Clean", !Object.FindObjectsOfType<RasenganDelivery>().Any(x => x.Body == actor), "");
                                 // Game-camera repeat only for hits at 1x, or in sage form. Its
                                 // window is not divided by rate.
                                 if (good && (rate == 1f || form)) {
@@ -152,8 +152,8 @@ namespace JiraiyaMod {
                         // needs the form active.
                         if (!sage.Active) { extra.stock = 1; sage.Begin(); yield return new WaitForSeconds(0.3f); }
                         weapon.SetNextState(new Goemon());
-                        actor.GetComponent<GoemonPresentation06>();
-                        Func<string> note = () => { var g = actor.GetComponent<GoemonPresentation06>(); return g ? "age=" + g.Age.ToString("F2") + " ignited=" + g.Ignited + " C=" + g.Convergence : "none"; };
+                        actor.GetComponent<GoemonPresentation>();
+                        Func<string> note = () => { var g = actor.GetComponent<GoemonPresentation>(); return g ? "age=" + g.Age.ToString("F2") + " ignited=" + g.Ignited + " C=" + g.Convergence : "none"; };
                         if (track.StartsWith("Game")) yield return Shoot07("R5_" + track, 3.4f, null, Vector3.zero, true, note);
                         else if (track == "Side") yield return Shoot07("R5_Side", 3.4f, () => actor.corePosition + fw07 * 8f, new Vector3(17f, 3f, 0f), false, note);
                         else if (track == "Front") yield return Shoot07("R5_Front", 3.4f, () => actor.corePosition + fw07 * 4f + Vector3.up * 0.5f, new Vector3(2.5f, 2.5f, 15f), false, note);
@@ -290,7 +290,7 @@ namespace JiraiyaMod {
                 }
                 // Checked once after all enabled sections, so a leftover flow from any section
                 // fails it.
-                Check("Pass07_NoLingeringFlows", Object.FindObjectsOfType<Flow05>().Length == 0, "");
+                Check("Pass07_NoLingeringFlows", Object.FindObjectsOfType<Flow>().Length == 0, "");
             } finally {
                 On.RoR2.HealthComponent.TakeDamage -= Damage05;
                 Application.targetFrameRate = oldTarget;

@@ -304,9 +304,9 @@ namespace JiraiyaMod
                             string label08 = "R_Timing_" + (sageForm08 ? "Sage" : "Normal") + "_AS" + aSpeed08 + "_" + (hit08 ? "Hit" : "Miss");
                             // A miss run has no target and must record zero hits.
                             Check(label08 + "_OneHit", hits05 == (hit08 ? 1 : 0), "hits=" + hits05);
-                            // No RasenganDelivery03 belonging to the actor may remain after the
+                            // No RasenganDelivery belonging to the actor may remain after the
                             // attack.
-                            Check(label08 + "_Clean", !UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Any(x => x.Body == actor), "");
+                            Check(label08 + "_Clean", !UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x => x.Body == actor), "");
                             // The blocker stays null on miss runs, so only hit runs destroy one.
                             if (blocker08) DestroyTarget05(blocker08);
                             victim05 = null;
@@ -421,7 +421,7 @@ namespace JiraiyaMod
                 yield return Pass10Perf(home);
                 yield return Pass10Sections(home);
                 // After every pass, no Goemon beam may remain.
-                Check("Pass08_NoLingeringBeams", UnityEngine.Object.FindObjectsOfType<GoemonBeam08>().Length == 0, "");
+                Check("Pass08_NoLingeringBeams", UnityEngine.Object.FindObjectsOfType<GoemonBeam>().Length == 0, "");
             }
             finally
             {

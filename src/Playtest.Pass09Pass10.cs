@@ -123,8 +123,8 @@ namespace JiraiyaMod
         private static IEnumerator Perf09(string tag, float seconds)
         {
             var probe = new GameObject("Pass09 frame probe");
-            var fp = probe.AddComponent<FrameProbe09>();
-            var fpe = probe.AddComponent<FrameProbeEnd09>();
+            var fp = probe.AddComponent<FrameProbe>();
+            var fpe = probe.AddComponent<FrameProbeEnd>();
             fpe.Begin = fp;
             // Each recorder keeps only one sample, so LastValue is the newest reading. Every
             // recorder has to be disposed, which the loop that builds the log line does.
@@ -275,7 +275,7 @@ namespace JiraiyaMod
                                     }
                                     yield return new WaitForSeconds(0.5f);
                                     weapon.SetNextState(new Combo { stage = 3 });
-                                    yield return Window10("A_" + (form ? "Sage" : "Normal") + "_" + (hit ? "Hit" : "Miss") + rep, 2.4f, () => UnityEngine.Object.FindObjectsOfType<RasenganDelivery03>().Any(x => x.Body == actor));
+                                    yield return Window10("A_" + (form ? "Sage" : "Normal") + "_" + (hit ? "Hit" : "Miss") + rep, 2.4f, () => UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x => x.Body == actor));
                                     if (target) DestroyTarget05(target);
                                     // Cleared so later steps do not reach the destroyed target.
                                     victim05 = null;
@@ -304,7 +304,7 @@ namespace JiraiyaMod
                             if (!rsage.Active) { rslot.stock = 1; rsage.Begin(); yield return new WaitForSeconds(3.0f); }
                             yield return new WaitForSeconds(1.2f);
                             weapon.SetNextState(new Goemon());
-                            yield return Window10("B_Goemon" + rep, 4.2f, () => UnityEngine.Object.FindObjectsOfType<GoemonBeam08>().Length > 0);
+                            yield return Window10("B_Goemon" + rep, 4.2f, () => UnityEngine.Object.FindObjectsOfType<GoemonBeam>().Length > 0);
                             yield return new WaitForEndOfFrame();
                             if (rep == 0) ScreenCapture.CaptureScreenshot(Path.Combine(evidence, "PB_AfterBeams.png"));
                             yield return new WaitForSeconds(1.0f);

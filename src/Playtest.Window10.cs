@@ -17,8 +17,8 @@ namespace JiraiyaMod
         static IEnumerator Window10(string tag, float seconds, Func<bool> active)
         {
             GameObject probe = new GameObject("Pass10 frame probe");
-            FrameProbe09 cpu = probe.AddComponent<FrameProbe09>();
-            probe.AddComponent<FrameProbeEnd09>().Begin = cpu;
+            FrameProbe cpu = probe.AddComponent<FrameProbe>();
+            probe.AddComponent<FrameProbeEnd>().Begin = cpu;
             Unity.Profiling.ProfilerRecorder main = Unity.Profiling.ProfilerRecorder.StartNew(Unity.Profiling.ProfilerCategory.Any, "Main Thread");
             Unity.Profiling.ProfilerRecorder gpuWait = Unity.Profiling.ProfilerRecorder.StartNew(Unity.Profiling.ProfilerCategory.Any, "Gfx.WaitForPresentOnGfxThread");
             List<float> frames = new List<float>();

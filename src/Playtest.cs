@@ -29,7 +29,7 @@ public static partial class Playtest
         yield return new WaitForSeconds(3.3f);Check("AirborneKichi_Cleanup",!kichi,"");
         // Kept before Suicide because the respawn needs the master after the body is gone.
         var master=actor.master;actor.healthComponent.Suicide();yield return new WaitForSeconds(.15f);
-        var corpse=Object.FindObjectsOfType<Corpse03>().LastOrDefault();Check("ArticulatedCorpse_Preserved",corpse&&corpse.Pieces.Length==15,"");
+        var corpse=Object.FindObjectsOfType<Corpse>().LastOrDefault();Check("ArticulatedCorpse_Preserved",corpse&&corpse.Pieces.Length==15,"");
         BindRespawn03(master.Respawn(home+Vector3.up,Quaternion.identity));yield return new WaitForSeconds(.2f);
         if(corpse)yield return Review04("CorpseRegression",2,home+Vector3.up,new(4,2,5));
         Check("Respawn_Preserved",actor&&actor.healthComponent.alive,"");

@@ -24,7 +24,7 @@ namespace JiraiyaMod {
 /// scripts left in this frame.
 /// </summary>
 [DefaultExecutionOrder(1400)]
-public sealed class Probe06 : MonoBehaviour {
+public sealed class Probe : MonoBehaviour {
   public string Output; float nextAudio; public CharacterBody Body; public EntityStateMachine Weapon; public bool Turn;
   readonly FieldInfo hit = typeof(Combo).GetField("hit", BindingFlags.Instance | BindingFlags.NonPublic);
   public int ContactSamples, LateHeld, MouthSamples; public float MaxMouthError;
@@ -32,38 +32,38 @@ public sealed class Probe06 : MonoBehaviour {
     // Samples audio at most every 0.05 s. Each CSV row holds the time, the time since the owner
     // started, the post count and three play positions. A position of -1 marks a slot with no
     // playing id.
-    if (Time.time >= nextAudio) { nextAudio = Time.time + .05f; foreach (var b in FindObjectsOfType<BuntaSound06>()) { int[] p = new int[3]; for (int i=0;i<3;i++){p[i]=-1;if(b.PlayingIds[i]!=0)AkSoundEngine.GetSourcePlayPosition(b.PlayingIds[i], out p[i], true);} File.AppendAllText(Output, SageController.Now+","+(SageController.Now-b.Owner.started)+","+b.Posts+","+string.Join(",",p)+"\n");} }
+    if (Time.time >= nextAudio) { nextAudio = Time.time + .05f; foreach (var b in FindObjectsOfType<BuntaSound>()) { int[] p = new int[3]; for (int i=0;i<3;i++){p[i]=-1;if(b.PlayingIds[i]!=0)AkSoundEngine.GetSourcePlayPosition(b.PlayingIds[i], out p[i], true);} File.AppendAllText(Output, SageController.Now+","+(SageController.Now-b.Owner.started)+","+b.Posts+","+string.Join(",",p)+"\n");} }
     // Sweeps aim ±35° around forward. sin(2t) repeats every π s, about 3.14 s.
     if (Turn) Body.GetComponent<FixtureAim>().Aim = Quaternion.Euler(0, Mathf.Sin(Time.time * 2f) * 35f, 0) * Vector3.forward;
     var c = Weapon.state as Combo;
     // Reads the non-public "hit" field by reflection. A sample counts only in stage 3 after
-    // contact. LateHeld counts those samples where this body's RasenganDelivery03 is still active.
+    // contact. LateHeld counts those samples where this body's RasenganDelivery is still active.
     if (c != null && c.stage == 3 && (bool)hit.GetValue(c)) {
       ContactSamples++;
-      if (FindObjectsOfType<RasenganDelivery03>().Any(x => x.Body == Body && x.gameObject.activeInHierarchy)) LateHeld++;
+      if (FindObjectsOfType<RasenganDelivery>().Any(x => x.Body == Body && x.gameObject.activeInHierarchy)) LateHeld++;
     }
   }
   /// <summary>
-  /// Runs only while the body has a Visual and GoemonPresentation06. Only flows of width ≤ 1.4 are
+  /// Runs only while the body has a Visual and GoemonPresentation. Only flows of width ≤ 1.4 are
   /// measured. Kind 0 maps to "mouth", 1 to "pa_mouth" and anything else to "ma_mouth".
   /// MaxMouthError keeps the largest start-to-socket distance seen.
   /// </summary>
-  void OnRenderObject() { var v = Visual.Find(Body); if (!v || !Body.GetComponent<GoemonPresentation06>()) return; foreach (var f in FindObjectsOfType<Flow05>()) if (f.Width <= 1.4f) { string tag = f.Kind==0?"mouth":f.Kind==1?"pa_mouth":"ma_mouth"; MaxMouthError = Mathf.Max(MaxMouthError, Vector3.Distance(f.StartPoint, v.Socket(tag, Vector3.zero))); MouthSamples++; } }
+  void OnRenderObject() { var v = Visual.Find(Body); if (!v || !Body.GetComponent<GoemonPresentation>()) return; foreach (var f in FindObjectsOfType<Flow>()) if (f.Width <= 1.4f) { string tag = f.Kind==0?"mouth":f.Kind==1?"pa_mouth":"ma_mouth"; MaxMouthError = Mathf.Max(MaxMouthError, Vector3.Distance(f.StartPoint, v.Socket(tag, Vector3.zero))); MouthSamples++; } }
 }
-public sealed class DarkMark08 : MonoBehaviour { public float Intensity; }
+public sealed class DarkMark : MonoBehaviour { public float Intensity; }
 
 /// <summary>
 /// Order -30000 runs first. FixedUpdate may run zero or several times per frame, so only the first
 /// call in a frame stamps the start.
 /// </summary>
 [DefaultExecutionOrder(-30000)]
-public sealed class FrameProbe09 : MonoBehaviour { public int frame = -1; public long start; void Mark() { if (Time.frameCount != frame) { frame = Time.frameCount; start = Stopwatch.GetTimestamp(); } } void FixedUpdate() { Mark(); } void Update() { Mark(); } }
+public sealed class FrameProbe : MonoBehaviour { public int frame = -1; public long start; void Mark() { if (Time.frameCount != frame) { frame = Time.frameCount; start = Stopwatch.GetTimestamp(); } } void FixedUpdate() { Mark(); } void Update() { Mark(); } }
 /// <summary>
 /// Order 32000 runs last. Ticks become milliseconds: 160000 ticks at a 10 MHz Frequency is 16 ms. A
 /// frame is skipped unless Begin stamped it.
 /// </summary>
 [DefaultExecutionOrder(32000)]
-public sealed class FrameProbeEnd09 : MonoBehaviour { public FrameProbe09 Begin; public readonly List<float> Samples = new List<float>(); void LateUpdate() { if (Begin && Begin.frame == Time.frameCount) Samples.Add((Stopwatch.GetTimestamp() - Begin.start) * 1000f / Stopwatch.Frequency); } }
+public sealed class FrameProbeEnd : MonoBehaviour { public FrameProbe Begin; public readonly List<float> Samples = new List<float>(); void LateUpdate() { if (Begin && Begin.frame == Time.frameCount) Samples.Add((Stopwatch.GetTimestamp() - Begin.start) * 1000f / Stopwatch.Frequency); } }
 
 public sealed class FixtureAim : MonoBehaviour {
   public Vector3 Aim = Vector3.forward, Move; public bool Jump, Primary, Sprint; bool lastJump, lastPrimary; CharacterBody body;
@@ -109,9 +109,9 @@ public sealed class Plugin : BaseUnityPlugin {
     Voice.Init();
     Inputs.Install();
     WallRun.Install();
-    Needle20.Install();
+    NeedleSkill.Install();
     Build();
-    SageCountdown03.Install(); SageLanding05.Install(); Display05.Install(); VoiceMigration13.Install();
+    SageCountdown.Install(); SageLanding.Install(); DisplayPreference.Install(); VoiceMigration.Install();
     ContentManager.collectContentPackProviders += add => add(new Provider());
     Playtest.Init();
     // R2API divides move speed by 1 + reduction. Base 7 with Sage and Song gives 7 × 1.3 / 5 =
@@ -123,7 +123,7 @@ public sealed class Plugin : BaseUnityPlugin {
     };
     Logger.LogInfo("JIRAIYA_BUILD " + Version + " path=" + Info.Location);
     // Warm-up errors are logged, not thrown, so loading goes on.
-    RoR2Application.onLoad += delegate { _ = Flood09.Molten; try { Rasengan08.Warm(); M2Visuals10.Warm(); OilBlob12.Warm(); var mats = new[] { Cel08.Oil, Cel08.Fire, Cel08.Wind, Cel08.Flood, Cel08.Core, Flames09.Flame, Vfx.SoftGroundGlow, Vfx.GlowMaterial, Flow05.GoldenOil }; } catch (Exception e) { Logger.LogWarning("JIRAIYA_WARM " + e); } };
+    RoR2Application.onLoad += delegate { _ = Flood.Molten; try { RasenganVisuals.Warm(); M2Visuals.Warm(); OilBlob.Warm(); var mats = new[] { Cel.Oil, Cel.Fire, Cel.Wind, Cel.Flood, Cel.Core, Flames.Flame, Vfx.SoftGroundGlow, Vfx.GlowMaterial, Flow.GoldenOil }; } catch (Exception e) { Logger.LogWarning("JIRAIYA_WARM " + e); } };
     RoR2Application.onLoad += delegate { Logger.LogInfo("JIRAIYA_READY content catalogs loaded; source models=" + Media.Contract.models.Length + "; native voice bank registered"); };
   }
   static BuffDef Buff(string name, Color color, string icon) { var b = ScriptableObject.CreateInstance<BuffDef>(); b.name = name; b.buffColor = color; b.iconSprite = Media.Icon(icon); b.canStack = false; return b; }
@@ -141,7 +141,7 @@ public sealed class Plugin : BaseUnityPlugin {
     info.baseArmor = 20; info.baseRegen = 1; info.levelRegen = .2f; info.baseMoveSpeed = 7; info.sprintingSpeedMultiplier = 1.45f; info.baseAcceleration = 80;
     info.baseJumpPower = 15; info.baseJumpCount = 2; info.bodyColor = new Color(.7f,.12f,.13f); info.portraitIcon = Media.Icon("portrait")?.texture;
     Body.GetComponent<CharacterMotor>().airControl = .8f;
-    Body.AddComponent<SageController>(); Body.AddComponent<SummonOwner>(); Body.AddComponent<WallRun>(); Body.AddComponent<SandalContacts04>(); Body.AddComponent<JiraiyaRemoteMotion>();
+    Body.AddComponent<SageController>(); Body.AddComponent<SummonOwner>(); Body.AddComponent<WallRun>(); Body.AddComponent<SandalContacts>(); Body.AddComponent<JiraiyaRemoteMotion>();
     foreach (var m in Body.GetComponents<EntityStateMachine>()) if (m.customName == "Body") { m.mainStateType = new SerializableEntityStateType(typeof(JiraiyaMain)); }
     Body.GetComponent<CharacterDeathBehavior>().deathState = new SerializableEntityStateType(typeof(JiraiyaDeath));
     Visual.Build(Body.GetComponent<ModelLocator>().modelTransform.gameObject);
@@ -170,9 +170,9 @@ public sealed class Plugin : BaseUnityPlugin {
       pack.survivorDefs.Add(new[] { Survivor }); pack.masterPrefabs.Add(new[] { Master });
       pack.skillDefs.Add(Skills.ToArray()); pack.skillFamilies.Add(Families.ToArray());
       // Every buff a hook or state checks must be registered here.
-      pack.buffDefs.Add(new[] { SageBuff, OiledBuff, SongBuff, PrepareBuff, Needle20.ShelterBuff });
+      pack.buffDefs.Add(new[] { SageBuff, OiledBuff, SongBuff, PrepareBuff, NeedleSkill.ShelterBuff });
       // Entity states must be listed so the game can resolve them across the network.
-      pack.networkedObjectPrefabs.Add(NetworkPrefabs.ToArray()); if (NeedleDeflect21.Def != null) pack.effectDefs.Add(new[] { NeedleDeflect21.Def }); pack.entityStateTypes.Add(new[] { typeof(JiraiyaMain),typeof(JiraiyaDeath),typeof(Combo),typeof(Volley),typeof(GamakichiLeap),typeof(Hair),typeof(GamabuntaCast),typeof(SagePrepare),typeof(SageBegin),typeof(Goemon),typeof(FrogSong),typeof(NeedleJizo),typeof(NeedleEruption),typeof(NeedleHell),typeof(NeedleRoot) });
+      pack.networkedObjectPrefabs.Add(NetworkPrefabs.ToArray()); if (NeedleDeflect.Def != null) pack.effectDefs.Add(new[] { NeedleDeflect.Def }); pack.entityStateTypes.Add(new[] { typeof(JiraiyaMain),typeof(JiraiyaDeath),typeof(Combo),typeof(Volley),typeof(GamakichiLeap),typeof(Hair),typeof(GamabuntaCast),typeof(SagePrepare),typeof(SageBegin),typeof(Goemon),typeof(FrogSong),typeof(NeedleJizo),typeof(NeedleEruption),typeof(NeedleHell),typeof(NeedleRoot) });
       args.ReportProgress(1f); yield break;
     }
     public System.Collections.IEnumerator GetContentPackAsync(GetContentPackAsyncArgs args) { ContentPack.Copy(pack, args.output); args.ReportProgress(1f); yield break; }
@@ -184,6 +184,6 @@ public sealed class Plugin : BaseUnityPlugin {
 /// </summary>
 public sealed class JiraiyaDeath : GenericCharacterDeath { public override void PlayDeathAnimation(float duration) { Visual.Find(characterBody)?.BeginDeath(); GetComponent<SageController>()?.End(); GetComponent<SummonOwner>()?.Clear(); } }
 
-[Serializable] public class StormMesh08 { public string name; public float[] v,uv; public int[] tri; public float radius; }
-[Serializable] public class StormMeshes08 { public StormMesh08[] meshes; }
+[Serializable] public class StormMesh { public string name; public float[] v,uv; public int[] tri; public float radius; }
+[Serializable] public class StormMeshes { public StormMesh[] meshes; }
 }

@@ -55,7 +55,7 @@ public sealed class PonyHang : MonoBehaviour
             rootVelocity = Vector3.zero;
         }
         if (!visual || chain == null) return;
-        if (NeedlePose21.Holding(visual)) return;
+        if (NeedlePose.Holding(visual)) return;
         // The "Sage_" prefix is stripped so sage variants use the same poses.
         string now = (visual.Current ?? "").Replace("Sage_", "");
         bool jump = now == "DoubleJump";

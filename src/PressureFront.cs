@@ -8,7 +8,7 @@ namespace JiraiyaMod
     /// Self-destroying crescent of ground-hugging quads that sweeps out from origin and kicks up
     /// dust along its front.
     /// </summary>
-    public sealed class PressureFront19 : MonoBehaviour
+    public sealed class PressureFront : MonoBehaviour
     {
         public static float Run = 0.22f, Life = 0.42f, Height = 8f, Tilt = 0.45f, Alpha = 0.32f;
         public static float Lean = 3f, Reveal = 0.09f, EndMin = 0.06f, EndPow = 1.4f;
@@ -36,7 +36,7 @@ namespace JiraiyaMod
         /// </summary>
         public static void Create(Vector3 origin, Vector3 fwd, float reach, float scale)
         {
-            var f = new GameObject("Toad Blade Cut pressure front").AddComponent<PressureFront19>();
+            var f = new GameObject("Toad Blade Cut pressure front").AddComponent<PressureFront>();
             f.origin = origin; f.fwd = fwd; f.reach = reach; f.scale = scale;
             f.started = Time.time; f.Build();
         }
@@ -46,7 +46,7 @@ namespace JiraiyaMod
         static float Half => (Mathf.Acos(-0.25f) * Mathf.Rad2Deg);
         void Build()
         {
-            dust = Ground19.Dust(transform, 260, scale);
+            dust = GroundDust.Dust(transform, 260, scale);
             // Dust stops near 0.23 s and lives at most 1.1 s, so 1.8 s outlasts every particle;
             // the dust system is a child and goes with this object.
             Destroy(gameObject, 1.8f);
@@ -69,7 +69,7 @@ namespace JiraiyaMod
             mesh.vertices = v; mesh.colors = col; mesh.SetTriangles(tris, 0);
         }
         Vector3 At(float ang, float r)
-            => Ground19.On(origin + Quaternion.AngleAxis(ang, Vector3.up) * fwd * r, 0.18f);
+            => GroundDust.On(origin + Quaternion.AngleAxis(ang, Vector3.up) * fwd * r, 0.18f);
         void Update()
         {
             float age = Time.time - started;
@@ -148,7 +148,7 @@ namespace JiraiyaMod
         }
     }
 
-    public static class Ground19
+    public static class GroundDust
     {
         public static Vector3 On(Vector3 p, float lift)
         {

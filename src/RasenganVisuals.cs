@@ -8,15 +8,15 @@ namespace JiraiyaMod
     /// Rasengan visuals: layered strand meshes loaded from JSON, a bright core and glow, an outer wind ring,
     /// chakra-dust wisps around the sphere and the detonation burst.
     /// </summary>
-    public static class Rasengan08
+    public static class RasenganVisuals
     {
-        static StormMeshes08 data;
+        static StormMeshes data;
         static readonly Dictionary<string, Mesh> meshes = new Dictionary<string, Mesh>();
 
         static Mesh Storm(string name)
         {
             if (meshes.TryGetValue(name, out var m)) return m;
-            if (data == null) data = Media.Read<StormMeshes08>(Path.Combine(Media.Assets, "VFX", "Rasengan08.json"));
+            if (data == null) data = Media.Read<StormMeshes>(Path.Combine(Media.Assets, "VFX", "Rasengan08.json"));
             // First throws if no mesh has this name; the JSON is read once and kept for every
             // later name.
             var s = data.meshes.First(x => x.name == name);
@@ -110,7 +110,7 @@ namespace JiraiyaMod
             o.AddComponent<MeshFilter>().sharedMesh = Storm(mesh);
             o.AddComponent<MeshRenderer>().sharedMaterial = mat;
             // Spin rates are in degrees per second about the local axes.
-            o.AddComponent<Spin08>().Rate = spin;
+            o.AddComponent<Spin>().Rate = spin;
             return o;
         }
 
@@ -165,7 +165,7 @@ namespace JiraiyaMod
             core.GetComponent<Renderer>().sharedMaterial = giant ? gCore : coreM;
             var halo = new GameObject("Core glow");
             halo.transform.SetParent(t.transform, false);
-            var glow = halo.AddComponent<Billboard08>();
+            var glow = halo.AddComponent<Billboard>();
             glow.Size = radius * (giant ? 1.2f : 1.55f);
             glow.Material = glowAdd;
             glow.Color = giant ? new Color(0.3f, 0.6f, 1f, 0.22f) : new Color(0.55f, 0.85f, 1f, 0.5f);
@@ -178,7 +178,7 @@ namespace JiraiyaMod
             // outer wind ring
             var ringGo = new GameObject("Outer wind ring");
             ringGo.transform.SetParent(t.transform, false);
-            var rb = ringGo.AddComponent<Billboard08>();
+            var rb = ringGo.AddComponent<Billboard>();
             rb.Size = radius * (giant ? 2.7f : 2.5f);
             rb.Material = ringM;
             rb.Color = giant ? new Color(0.35f, 0.6f, 1f, 0.3f) : new Color(0.55f, 0.8f, 1f, 0.45f);
@@ -194,7 +194,7 @@ namespace JiraiyaMod
             wr.renderMode = ParticleSystemRenderMode.Stretch;
             wr.velocityScale = 0.04f;
             wr.lengthScale = 2f;
-            t.AddComponent<RasenganLook08>().Init(radius, wisps, giant);
+            t.AddComponent<RasenganLook>().Init(radius, wisps, giant);
 
             var hl = new GameObject("Rasengan hand light").AddComponent<Light>();
             hl.transform.SetParent(t.transform, false);
@@ -220,14 +220,14 @@ namespace JiraiyaMod
             Object.Destroy(e, 0.8f);
             var flare = new GameObject("flare");
             flare.transform.SetParent(e.transform, false);
-            var f = flare.AddComponent<Billboard08>();
+            var f = flare.AddComponent<Billboard>();
             f.Material = glowAdd;
             f.Color = new Color(0.85f, 0.97f, 1f);
             f.Size = radius * 3.2f;
             f.Shrink = 0.22f;
             var ringGo = new GameObject("ring");
             ringGo.transform.SetParent(e.transform, false);
-            var rb = ringGo.AddComponent<Billboard08>();
+            var rb = ringGo.AddComponent<Billboard>();
             rb.Material = ringM;
             rb.Color = new Color(0.7f, 0.88f, 1f, 0.8f);
             rb.Size = radius * 1.2f;
@@ -262,14 +262,14 @@ namespace JiraiyaMod
     }
 
     /// <summary>Spins an object about its local axes.</summary>
-    public sealed class Spin08 : MonoBehaviour
+    public sealed class Spin : MonoBehaviour
     {
         public Vector3 Rate;
         void Update() { transform.Rotate(Rate * Time.deltaTime, Space.Self); }
     }
 
     /// <summary>A camera-facing quad.</summary>
-    public sealed class Billboard08 : MonoBehaviour
+    public sealed class Billboard : MonoBehaviour
     {
         public Material Material;
         public Color Color = Color.white;
@@ -304,7 +304,7 @@ namespace JiraiyaMod
 
         void LateUpdate()
         {
-            var cam = Cel08.View();
+            var cam = Cel.View();
             // The forward vector points from the camera to the quad, so the quad faces the view.
             // This rotation is rebuilt each frame, which is why the spin is kept as an accumulated
             // angle.
@@ -337,7 +337,7 @@ namespace JiraiyaMod
 
     /// <summary>Keeps the held Rasengan alive: chakra-dust wisps spun off its surface, denser and faster
     /// while grinding, and for the giant form ground dust swirling below it when terrain is near.</summary>
-    public sealed class RasenganLook08 : MonoBehaviour
+    public sealed class RasenganLook : MonoBehaviour
     {
         float radius;
         ParticleSystem wisps;

@@ -10,7 +10,7 @@ namespace JiraiyaMod
     /// Adds a whole-second countdown over the icon of Plugin.SageBuff, read from the body the
     /// enclosing buff display shows.
     /// </summary>
-    public sealed class SageCountdown03 : MonoBehaviour
+    public sealed class SageCountdown : MonoBehaviour
     {
         RoR2.UI.BuffIcon icon;
         TextMeshProUGUI label;
@@ -19,17 +19,17 @@ namespace JiraiyaMod
         {
             On.RoR2.UI.BuffDisplay.SetSource += (orig, display, body) =>
             {
-                // orig runs first; the body is then stored on one SageBuffSource03 per display,
+                // orig runs first; the body is then stored on one SageBuffSource per display,
                 // reused on later calls, so icons can find it in their parents.
                 orig(display, body);
-                (display.GetComponent<SageBuffSource03>() ?? display.gameObject.AddComponent<SageBuffSource03>()).Body = body;
+                (display.GetComponent<SageBuffSource>() ?? display.gameObject.AddComponent<SageBuffSource>()).Body = body;
             };
             On.RoR2.UI.BuffIcon.UpdateIcon += (orig, item) =>
             {
                 orig(item);
                 // Added once per icon. An icon reused for another buff keeps the component, and
                 // LateUpdate hides the label.
-                if (item.buffDef == Plugin.SageBuff && !item.GetComponent<SageCountdown03>()) item.gameObject.AddComponent<SageCountdown03>();
+                if (item.buffDef == Plugin.SageBuff && !item.GetComponent<SageCountdown>()) item.gameObject.AddComponent<SageCountdown>();
             };
         }
 
@@ -50,7 +50,7 @@ namespace JiraiyaMod
 
         void LateUpdate()
         {
-            var source = GetComponentInParent<SageBuffSource03>();
+            var source = GetComponentInParent<SageBuffSource>();
             var sage = source && source.Body ? source.Body.GetComponent<SageController>() : null;
             label.enabled = icon.buffDef == Plugin.SageBuff && sage && sage.Active;
             // The seconds are rounded up and clamped at zero: 2.1 s left shows "3", and an overrun

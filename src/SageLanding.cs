@@ -9,7 +9,7 @@ namespace JiraiyaMod
     /// bone offsets below apply to the pose those scripts left.
     /// </summary>
     [DefaultExecutionOrder(1080)]
-    public sealed class SageLanding05 : MonoBehaviour
+    public sealed class SageLanding : MonoBehaviour
     {
         CharacterBody body;
         /// <summary>
@@ -40,7 +40,7 @@ namespace JiraiyaMod
             body = GetComponent<CharacterBody>();
             if (!body || !body.GetComponent<SageController>().Active) return;
             started = Time.time; Count++;
-            Impact05.Create(body.footPosition, 3f, false);
+            LandingImpact.Create(body.footPosition, 3f, false);
         }
 
         void LateUpdate()
@@ -72,9 +72,9 @@ namespace JiraiyaMod
                 var goal = body.footPosition + visual.Presentation.right * side * .55f + visual.Presentation.forward * .04f + Vector3.up * .1f;
                 // The foot's rotation is saved and restored, so the solve changes only where the
                 // leg reaches. Lerp by weight blends from the animated pose toward the goal.
-                Quaternion keep = foot.rotation; BuntaGround04.Solve(visual.Bone("2jrv00t0 " + s + " thigh"), visual.Bone("2jrv00t0 " + s + " calf"), foot, Vector3.Lerp(foot.position, goal, weight)); foot.rotation = keep;
+                Quaternion keep = foot.rotation; BuntaGround.Solve(visual.Bone("2jrv00t0 " + s + " thigh"), visual.Bone("2jrv00t0 " + s + " calf"), foot, Vector3.Lerp(foot.position, goal, weight)); foot.rotation = keep;
                 goal = body.footPosition + visual.Presentation.right * side * .85f + Vector3.up * .82f + visual.Presentation.forward * .16f;
-                BuntaGround04.Solve(visual.Bone("2jrv00t0 " + s + " upperarm"), visual.Bone("2jrv00t0 " + s + " forearm"), hand, Vector3.Lerp(hand.position, goal, weight));
+                BuntaGround.Solve(visual.Bone("2jrv00t0 " + s + " upperarm"), visual.Bone("2jrv00t0 " + s + " forearm"), hand, Vector3.Lerp(hand.position, goal, weight));
             }
         }
     }
@@ -83,12 +83,12 @@ namespace JiraiyaMod
     /// One-shot ground mark with an expanding ring, radial cracks, dust, debris and camera shake.
     /// It is destroyed 1.1 s after creation.
     /// </summary>
-    public sealed class Impact05 : MonoBehaviour
+    public sealed class LandingImpact : MonoBehaviour
     {
         LineRenderer ring; LineRenderer[] cracks; float started, radius;
         public static void Create(Vector3 point, float radius, bool giant)
         {
-            var impact = new GameObject("Weighted ground impact").AddComponent<Impact05>();
+            var impact = new GameObject("Weighted ground impact").AddComponent<LandingImpact>();
             impact.transform.position = point; impact.radius = radius; impact.started = Time.time;
             // Aligns to a world surface at most .5 below the point. Without a hit, the mark stays
             // level.

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using RoR2;
 using UnityEngine;
-namespace JiraiyaMod{[DefaultExecutionOrder(1050)]public sealed class RasenganDelivery03:MonoBehaviour{public const float ContactAt=.44f,NormalDespawn=.65f,SageDespawn=.62f,SagePeak=.42f,SageHoldEnd=.60f,ReleaseEnd=.74f,CollapseSeconds=.09f,SageRetracted=.53f,SageRecover=.22f,ReleaseSeconds=.15f;
- static readonly List<RasenganDelivery03> active=new List<RasenganDelivery03>();
+namespace JiraiyaMod{[DefaultExecutionOrder(1050)]public sealed class RasenganDelivery:MonoBehaviour{public const float ContactAt=.44f,NormalDespawn=.65f,SageDespawn=.62f,SagePeak=.42f,SageHoldEnd=.60f,ReleaseEnd=.74f,CollapseSeconds=.09f,SageRetracted=.53f,SageRecover=.22f,ReleaseSeconds=.15f;
+ static readonly List<RasenganDelivery> active=new List<RasenganDelivery>();
  /// <summary>
  /// A negative releaseAt means the hold has not ended yet.
  /// </summary>
@@ -33,7 +33,7 @@ namespace JiraiyaMod{[DefaultExecutionOrder(1050)]public sealed class RasenganDe
  {Body=body;Model=model;Duration=Mathf.Max(.001f,duration);sage=sageForm;radius=sage?2.625f:NormalDespawn;started=Time.time;transform.SetParent(null,true);active.RemoveAll(x=>!x);var stale=active.Where(x=>x.Body==body).ToArray();for(int i=0;i<stale.Length;i++)Object.Destroy(stale[i].gameObject);active.Add(this);
   // First throws if no bone name ends with the expected suffix.
   var renderers=(sage?model.sage:model.normal).GetComponentsInChildren<Transform>();shoulder=renderers.First(t=>t.name.EndsWith(" r upperarm"));elbow=renderers.First(t=>t.name.EndsWith(" r forearm"));Hand=renderers.First(t=>t.name.EndsWith(" r hand"));transform.position=Hand.position;}
- public void Contact(){Contacted=true;GetComponent<RasenganLook08>()?.Grind();}
+ public void Contact(){Contacted=true;GetComponent<RasenganLook>()?.Grind();}
  // a dissipated sage ball whose arm is already releasing stays until the blend ends; otherwise it goes at once
  public void Finish(bool committed){if(sage&&gone&&releaseAt>=0){exiting=true;return;}gameObject.SetActive(false);Object.Destroy(gameObject);}
  void OnDestroy(){active.Remove(this);}
@@ -41,7 +41,7 @@ namespace JiraiyaMod{[DefaultExecutionOrder(1050)]public sealed class RasenganDe
  /// Only the children and spin go, and the object stays, so a sage arm blend can keep running after
  /// the ball has vanished.
  /// </summary>
- void Dissipate(){gone=true;Rasengan08.Implode(frozen,radius*baseScale);foreach(Transform child in transform)Object.Destroy(child.gameObject);var spin=GetComponent<ChakraSpin>();if(spin)Object.Destroy(spin);}
+ void Dissipate(){gone=true;RasenganVisuals.Implode(frozen,radius*baseScale);foreach(Transform child in transform)Object.Destroy(child.gameObject);var spin=GetComponent<ChakraSpin>();if(spin)Object.Destroy(spin);}
  Vector3 frozen;
  void LateUpdate()
  {
@@ -122,7 +122,7 @@ namespace JiraiyaMod{[DefaultExecutionOrder(1050)]public sealed class RasenganDe
  }
 }
 // Shared checks for the Sage charge: whether the body is disabled by a freeze, stun or shock, and whether it stands still.
-public static class SageCharge12{
+public static class SageCharge{
  public static bool Disabled(CharacterBody b)
  {
   // A missing body or health component is treated as not disabled.
@@ -149,24 +149,24 @@ public static class SageCharge12{
  public static void Log(string what,CharacterBody b,float progress,float age){Plugin.Instance?.Log.LogInfo("SAGE_CHARGE "+what+" progress="+progress.ToString("0.000")+" stateAge="+age.ToString("0.000")+" now="+SageController.Now.ToString("0.000")+" server="+UnityEngine.Networking.NetworkServer.active+" authority="+(b&&RoR2.Util.HasEffectiveAuthority(b.gameObject)));}
 }
 // Entered when the charge completes: the server begins the form, and the authority returns to the main state.
-public sealed class SageBegin:EntityStates.BaseState{public override void OnEnter(){base.OnEnter();var controller=GetComponent<SageController>();if(UnityEngine.Networking.NetworkServer.active&&controller)controller.Begin();SageChargeEnd12.MarkComplete(characterBody);SageCharge12.Log("activate",characterBody,2.5f,0);if(isAuthority)outer.SetNextStateToMain();}public override EntityStates.InterruptPriority GetMinimumInterruptPriority()=>EntityStates.InterruptPriority.Death;}
+public sealed class SageBegin:EntityStates.BaseState{public override void OnEnter(){base.OnEnter();var controller=GetComponent<SageController>();if(UnityEngine.Networking.NetworkServer.active&&controller)controller.Begin();SageChargeEnd.MarkComplete(characterBody);SageCharge.Log("activate",characterBody,2.5f,0);if(isAuthority)outer.SetNextStateToMain();}public override EntityStates.InterruptPriority GetMinimumInterruptPriority()=>EntityStates.InterruptPriority.Death;}
 // Resolves the end of a charge on the next frame (or when removed): a completed charge finishes the sequence
 // and the bar, anything else cancels them.
-public sealed class SageChargeEnd12:UnityEngine.MonoBehaviour
+public sealed class SageChargeEnd:UnityEngine.MonoBehaviour
 {
- SageTransform08 seq;SummonActor guard;SageChargeBar12 bar;bool completed,resolved;float progress;CharacterBody body;
+ SageTransform seq;SummonActor guard;SageChargeBar bar;bool completed,resolved;float progress;CharacterBody body;
  /// <summary>
  /// A done charge resolves at once and a missing body cancels at once. Otherwise a watcher waits a
  /// frame so an activation in the same frame can mark it complete.
  /// </summary>
- public static void Schedule(CharacterBody b,SageTransform08 s,SummonActor g,SageChargeBar12 bar,bool done,float progress)
+ public static void Schedule(CharacterBody b,SageTransform s,SummonActor g,SageChargeBar bar,bool done,float progress)
  {
   if(done){if(s)s.Finish(true);if(bar)bar.Complete();return;}
   if(!b){if(s)s.Finish(false);if(bar)bar.Cancel();return;}
-  var watcher=b.gameObject.AddComponent<SageChargeEnd12>();watcher.body=b;watcher.seq=s;watcher.guard=g;watcher.bar=bar;watcher.progress=progress;
+  var watcher=b.gameObject.AddComponent<SageChargeEnd>();watcher.body=b;watcher.seq=s;watcher.guard=g;watcher.bar=bar;watcher.progress=progress;
  }
  // Called on activation so a pending watcher resolves as a completion rather than a cancel.
- public static void MarkComplete(CharacterBody b){if(b)foreach(var w in b.GetComponents<SageChargeEnd12>())w.completed=true;}
+ public static void MarkComplete(CharacterBody b){if(b)foreach(var w in b.GetComponents<SageChargeEnd>())w.completed=true;}
  /// <summary>
  /// OnDestroy then calls Resolve again, and the resolved flag makes that a no-op.
  /// </summary>
@@ -178,20 +178,20 @@ public sealed class SageChargeEnd12:UnityEngine.MonoBehaviour
   if(completed){if(seq)seq.Finish(true);if(bar)bar.Complete();return;}
   if(seq)seq.Finish(false);if(bar)bar.Cancel();
   // a cancelled charge removes its guard, unless a freeze interrupted it
-  if(UnityEngine.Networking.NetworkServer.active&&guard&&!SageCharge12.Disabled(body))UnityEngine.Networking.NetworkServer.Destroy(guard.gameObject);
-  SageCharge12.Log(SageCharge12.Disabled(body)?"interrupted-by-freeze (resumes)":"cancelled",body,progress,0);
+  if(UnityEngine.Networking.NetworkServer.active&&guard&&!SageCharge.Disabled(body))UnityEngine.Networking.NetworkServer.Destroy(guard.gameObject);
+  SageCharge.Log(SageCharge.Disabled(body)?"interrupted-by-freeze (resumes)":"cancelled",body,progress,0);
  }
 }
 // Holds a paused charge through a freeze and restarts it from the same progress once the body is free and the
 // weapon is idle; it lapses after 15 s.
-public sealed class SageResume12:UnityEngine.MonoBehaviour
+public sealed class SageResume:UnityEngine.MonoBehaviour
 {
- float progress,until;CharacterBody body;SageChargeBar12 bar;bool handedOver;
+ float progress,until;CharacterBody body;SageChargeBar bar;bool handedOver;
  /// <summary>
  /// There is only one per body. Re-arming overwrites the progress and restarts the 15 s window on
  /// fixed time.
  /// </summary>
- public static void Arm(CharacterBody b,float p,SageChargeBar12 bar){if(!b)return;var r=b.GetComponent<SageResume12>()??b.gameObject.AddComponent<SageResume12>();r.body=b;r.progress=p;r.bar=bar;r.until=UnityEngine.Time.fixedTime+15f;SageCharge12.Log("paused-by-freeze",b,p,0);}
+ public static void Arm(CharacterBody b,float p,SageChargeBar bar){if(!b)return;var r=b.GetComponent<SageResume>()??b.gameObject.AddComponent<SageResume>();r.body=b;r.progress=p;r.bar=bar;r.until=UnityEngine.Time.fixedTime+15f;SageCharge.Log("paused-by-freeze",b,p,0);}
  // cancel the bar unless the charge was handed back to the prepare state
  void OnDestroy(){if(bar&&!handedOver)bar.Cancel();}
  void FixedUpdate()
@@ -200,7 +200,7 @@ public sealed class SageResume12:UnityEngine.MonoBehaviour
   // Progress is out of 2.5, so 1.0 shows a 40% bar. Setting it each tick also keeps the bar's .35
   // s timeout from cancelling it.
   if(bar)bar.Set(progress/2.5f,true,true);
-  if(SageCharge12.Disabled(body))return;
+  if(SageCharge.Disabled(body))return;
   // Wait until the weapon machine sits in its main state.
   var weapon=EntityStateMachine.FindByCustomName(gameObject,"Weapon");if(!weapon||weapon.state==null||weapon.state.GetType()!=weapon.mainStateType.stateType)return;
   // Once the weapon is idle this component always goes. Without a hand-over, OnDestroy cancels the
@@ -210,7 +210,7 @@ public sealed class SageResume12:UnityEngine.MonoBehaviour
 }
 /// <summary>A charge bar on the owner's HUD below the crosshair. It fills orange while charging, dims while
 /// paused and flashes white when the charge completes.</summary>
-public sealed class SageChargeBar12:UnityEngine.MonoBehaviour
+public sealed class SageChargeBar:UnityEngine.MonoBehaviour
 {
  // sits below the crosshair, clear of the level bar
  public static float OffsetY=-74f;
@@ -223,17 +223,17 @@ public sealed class SageChargeBar12:UnityEngine.MonoBehaviour
  public static readonly UnityEngine.Color PausedFill=new UnityEngine.Color(.62f,.50f,.40f);
  UnityEngine.UI.Image fill,shine;UnityEngine.RectTransform fillRect;TMPro.TextMeshProUGUI label;UnityEngine.CanvasGroup group;
  float value,lastSet;bool paused,disabled,ending;float endAt=-1f,flashAt=-1f;
- public static SageChargeBar12 Show(CharacterBody b)
+ public static SageChargeBar Show(CharacterBody b)
  {
   // The last HUD targeting this body wins. With no such HUD, no bar is shown.
   if(!b)return null;RoR2.UI.HUD hud=null;foreach(var h in RoR2.UI.HUD.readOnlyInstanceList)if(h&&h.targetBodyObject==b.gameObject)hud=h;if(!hud)return null;
   // A live bar is reused, and one that is already ending is replaced.
-  foreach(var existing in hud.GetComponentsInChildren<SageChargeBar12>(true)){if(existing.ending)Object.Destroy(existing.gameObject);else return existing;}
+  foreach(var existing in hud.GetComponentsInChildren<SageChargeBar>(true)){if(existing.ending)Object.Destroy(existing.gameObject);else return existing;}
   var root=hud.mainContainer?hud.mainContainer.transform:hud.transform;
   var go=new UnityEngine.GameObject("Jiraiya Sage charge bar",typeof(UnityEngine.RectTransform));go.transform.SetParent(root,false);go.layer=root.gameObject.layer;
   var rt=(UnityEngine.RectTransform)go.transform;rt.anchorMax=rt.anchorMin=new UnityEngine.Vector2(.5f,.5f);rt.pivot=new UnityEngine.Vector2(.5f,.5f);rt.anchoredPosition=new UnityEngine.Vector2(0,OffsetY);rt.sizeDelta=new UnityEngine.Vector2(Width,Height);
   // The bar never takes input and starts invisible, fading in through Update.
-  var bar=go.AddComponent<SageChargeBar12>();bar.group=go.AddComponent<UnityEngine.CanvasGroup>();bar.group.blocksRaycasts=false;bar.group.interactable=false;bar.group.alpha=0;
+  var bar=go.AddComponent<SageChargeBar>();bar.group=go.AddComponent<UnityEngine.CanvasGroup>();bar.group.blocksRaycasts=false;bar.group.interactable=false;bar.group.alpha=0;
   var back=Rect(go.transform,"back",new UnityEngine.Color(0,0,0,.62f),UnityEngine.Vector2.zero,UnityEngine.Vector2.one,new UnityEngine.Vector2(-2,-2),new UnityEngine.Vector2(2,2));
   var outline=back.gameObject.AddComponent<UnityEngine.UI.Outline>();outline.effectColor=new UnityEngine.Color(.25f,.12f,.03f,.9f);outline.effectDistance=new UnityEngine.Vector2(1,-1);
   // The fill is anchored to the left edge, and Update drives anchorMax.x from the value.
@@ -281,5 +281,5 @@ public sealed class SageChargeBar12:UnityEngine.MonoBehaviour
  }
 }
 // Marker component that records the body it belongs to.
-public sealed class SageBuffSource03:UnityEngine.MonoBehaviour{public CharacterBody Body;}
+public sealed class SageBuffSource:UnityEngine.MonoBehaviour{public CharacterBody Body;}
 }

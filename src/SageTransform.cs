@@ -8,7 +8,7 @@ namespace JiraiyaMod
     /// Runs after scripts with lower order values in each phase.
     /// </summary>
     [DefaultExecutionOrder(1150)]
-    public sealed class SageTransform08 : MonoBehaviour
+    public sealed class SageTransform : MonoBehaviour
     {
         public const float MaAt = 1.0f;
         public const float PaAt = 1.15f;
@@ -40,11 +40,11 @@ namespace JiraiyaMod
         public float Age => P;
         public bool Burst => burst;
 
-        public static SageTransform08 Begin(CharacterBody body, Visual v)
+        public static SageTransform Begin(CharacterBody body, Visual v)
         {
             // Ends any running instance without completing it, so only one plays per body.
-            foreach (var d in body.GetComponents<SageTransform08>()) d.Finish(false);
-            var s = body.gameObject.AddComponent<SageTransform08>();
+            foreach (var d in body.GetComponents<SageTransform>()) d.Finish(false);
+            var s = body.gameObject.AddComponent<SageTransform>();
             s.body = body; s.v = v; s.started = Time.time;
             // The overlay clock never falls behind P, and its own time x only counts up to SealAt.
             // For example, x=2 with P=0.3 gives 0.6, and P=1.0 gives 1.0.
@@ -227,7 +227,7 @@ namespace JiraiyaMod
                 spark.Emit(new ParticleSystem.EmitParams { position = pos, velocity = d * Random.Range(8f, 15f), startLifetime = Random.Range(.25f, .45f) }, 1);
             }
             var wave = Vfx.Strand(new Color(1, .92f, .65f, .9f), .35f, 64); wave.transform.SetParent(blastObj.transform, false); wave.loop = true;
-            var rg = wave.gameObject.AddComponent<RingGrow08>(); rg.Center = Foot + Vector3.up * DropTime; rg.Radius = 6.5f; rg.Duration = .42f;
+            var rg = wave.gameObject.AddComponent<RingGrow>(); rg.Center = Foot + Vector3.up * DropTime; rg.Radius = 6.5f; rg.Duration = .42f;
             var lo = new GameObject("Sage08 burst light"); lo.transform.SetParent(blastObj.transform, false);
             var l = lo.AddComponent<Light>(); l.type = LightType.Point; l.color = new Color(1, .85f, .55f); l.range = 14; l.intensity = 8;
             lo.AddComponent<LightFade>().Duration = .5f;
@@ -287,7 +287,7 @@ namespace JiraiyaMod
         }
     }
 
-    public sealed class RingGrow08 : MonoBehaviour
+    public sealed class RingGrow : MonoBehaviour
     {
         public Vector3 Center;
         public float Radius = 6, Duration = .4f;

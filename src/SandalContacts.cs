@@ -5,7 +5,7 @@ namespace JiraiyaMod
 {
     /// Plays a footstep whenever a foot bone comes down onto the ground or the wall being run on.
     [DefaultExecutionOrder(1200)]
-    public sealed class SandalContacts04 : MonoBehaviour
+    public sealed class SandalContacts : MonoBehaviour
     {
         CharacterBody body;
         float last;

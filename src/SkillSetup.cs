@@ -20,7 +20,7 @@ Sage=Make("sage","Sage Mode","Stand still to channel a 2.5s transformation while
 FrogKata=Make("kata","Frog Kata","Three powerful strikes ending in a colossal 1100% Giant Rasengan.",typeof(Combo),0,false);FrogKata.stockToConsume=0;
 Primary.interruptPriority=InterruptPriority.Any;FrogKata.interruptPriority=InterruptPriority.Any;
 Inferno=Make("goemon","Sage Art: Goemon","Jiraiya's oil, Fukasaku's wind and Shima's fire combine into an enormous inferno, scorching airborne foes and leaving burning ground.",typeof(Goemon),12,true);
-Needle=Make("needle","Needle Jizō","Envelop yourself in hardened hair, greatly reducing incoming damage and impaling nearby enemies. Hold the defense for a devastating final spike eruption, or reactivate to unleash Needle Hell, a sustained, aimable barrage of hair needles. Needle Hell can be cancelled with Sprint or another activation. In Sage Mode, R becomes Sage Art: Kebari Senbon, an instant, piercing needle barrage with no cocoon.",typeof(NeedleJizo),Needle20.Cooldown,true);
+Needle=Make("needle","Needle Jizō","Envelop yourself in hardened hair, greatly reducing incoming damage and impaling nearby enemies. Hold the defense for a devastating final spike eruption, or reactivate to unleash Needle Hell, a sustained, aimable barrage of hair needles. Needle Hell can be cancelled with Sprint or another activation. In Sage Mode, R becomes Sage Art: Kebari Senbon, an instant, piercing needle barrage with no cocoon.",typeof(NeedleJizo),NeedleSkill.Cooldown,true);
 Song=Make("song","Demonic Illusion: Frog Song","Ma and Pa chant, then immobilize ordinary enemies in a 35m sphere. Bosses are heavily slowed.",typeof(FrogSong),16,true);
 SkillLocator locator=body.GetComponent<SkillLocator>();
 locator.passiveSkill.enabled=true;locator.passiveSkill.skillNameToken="JIRAIYA_PASSIVE";locator.passiveSkill.skillDescriptionToken="JIRAIYA_PASSIVE_DESC";locator.passiveSkill.icon=Media.Icon("portrait");
@@ -51,7 +51,7 @@ CharacterBody body;bool overrides,songSet,shownFire;uint entrySerial,refilledSer
 /// timestamps are all on this clock.
 /// </summary>
 public static float Now=>RoR2.Run.instance?(float)Run.FixedTimeStamp.now.t:Time.fixedTime;
-public void HeavyLanding(){landingSerial++;(GetComponent<SageLanding05>()??gameObject.AddComponent<SageLanding05>()).Impact();SetDirtyBit(1u);}
+public void HeavyLanding(){landingSerial++;(GetComponent<SageLanding>()??gameObject.AddComponent<SageLanding>()).Impact();SetDirtyBit(1u);}
 /// <summary>
 /// This is false as soon as the body dies, even before End clears EndAt.
 /// </summary>
@@ -123,7 +123,7 @@ public override bool OnSerialize(UnityEngine.Networking.NetworkWriter w,bool ini
 /// The landing impact replays only when the serial changed after the first sync, so a late joiner
 /// sees no stale impact.
 /// </summary>
-public override void OnDeserialize(UnityEngine.Networking.NetworkReader r,bool initial){bool before=Active;entrySerial=r.ReadUInt32();uint landing=r.ReadUInt32();bool landingWasUpdated=landing!=landingSerial;landingSerial=landing;EndAt=r.ReadSingle();ReadyAt=r.ReadSingle();FireNext=r.ReadBoolean();remoteStock=r.ReadInt32();remoteRecharge=r.ReadSingle();remoteInterval=r.ReadSingle();remoteAt=r.ReadSingle();pendingCooldown=true;Refresh();if(!initial&&landingWasUpdated)(GetComponent<SageLanding05>()??gameObject.AddComponent<SageLanding05>()).Impact();if(RoR2.Util.HasEffectiveAuthority(gameObject))RefillEntry();if(!initial&&!before&&Active)Voice.Play(body,24);}
+public override void OnDeserialize(UnityEngine.Networking.NetworkReader r,bool initial){bool before=Active;entrySerial=r.ReadUInt32();uint landing=r.ReadUInt32();bool landingWasUpdated=landing!=landingSerial;landingSerial=landing;EndAt=r.ReadSingle();ReadyAt=r.ReadSingle();FireNext=r.ReadBoolean();remoteStock=r.ReadInt32();remoteRecharge=r.ReadSingle();remoteInterval=r.ReadSingle();remoteAt=r.ReadSingle();pendingCooldown=true;Refresh();if(!initial&&landingWasUpdated)(GetComponent<SageLanding>()??gameObject.AddComponent<SageLanding>()).Impact();if(RoR2.Util.HasEffectiveAuthority(gameObject))RefillEntry();if(!initial&&!before&&Active)Voice.Play(body,24);}
 }
 public sealed class SummonOwner:MonoBehaviour{
 public SummonActor bunta,kichi;CharacterBody body;uint generation,paid;

@@ -52,7 +52,7 @@ namespace JiraiyaMod {
         /// lastImpact starts at -10 so the first Impact always passes the throttle.
         /// </summary>
         float hopAt, lastImpact = -10f, shownFade = 1f;
-        Flow05 oilStream;
+        Flow oilStream;
         bool bound, contactShown;
         float aimYaw, aimPitch;
         public bool fallComplete;
@@ -231,16 +231,16 @@ namespace JiraiyaMod {
                 model.Player.Play(Media.Clip(BuntaClip));
                 model.Player[Media.Clip(BuntaClip)].speed = 0f;
                 model.Player.Sample();
-                model.transform.position += Vector3.up * (Arrival20.Fall(0f) * scale);
-                BuntaGround04 busker = model.gameObject.AddComponent<BuntaGround04>();
+                model.transform.position += Vector3.up * (ArrivalFall.Fall(0f) * scale);
+                BuntaGround busker = model.gameObject.AddComponent<BuntaGround>();
                 if (!QaNoFx) {
                     List<Renderer> hidden = new List<Renderer>();
                     foreach (Renderer r in model.GetComponentsInChildren<Renderer>(true))
                         if (r.enabled) { r.enabled = false; hidden.Add(r); }
                     busker.hidden = hidden.ToArray();
                 }
-                if (!QaNoFx) model.gameObject.AddComponent<PipeSmoke07>();
-                BuntaSound06 voice = gameObject.AddComponent<BuntaSound06>();
+                if (!QaNoFx) model.gameObject.AddComponent<PipeSmoke>();
+                BuntaSound voice = gameObject.AddComponent<BuntaSound>();
                 voice.Owner = this;
                 voice.Model = model;
             }
@@ -279,8 +279,8 @@ namespace JiraiyaMod {
                 kind == 1 ? Quaternion.AngleAxis(BuntaTurn, Vector3.up) * aim : aim);
             if (kind == 1) {
                 Stopwatch appear = Stopwatch.StartNew();
-                if (!QaNoFx) Arrival20.Appear(origin, scale);
-                if (BladeCut19.LogEvents)
+                if (!QaNoFx) ArrivalFall.Appear(origin, scale);
+                if (BladeCut.LogEvents)
                     Plugin.Instance.Log.LogInfo("BUNTA19_APPEAR_MS " +
                         appear.Elapsed.TotalMilliseconds.ToString("0.00") + " startTotal=" +
                         ((Time.realtimeSinceStartup - startT0) * 1000f).ToString("0.0"));
@@ -303,8 +303,8 @@ namespace JiraiyaMod {
                 // shows on every peer at the same age.
                 if (!landed && age >= 0.45f) {
                     landed = true;
-                    if (BladeCut19.LogEvents) Plugin.Instance.Log.LogInfo("BUNTA20_IMPACT age=" +
-                        age.ToString("0.000") + " fallOffset=" + Arrival20.Fall(age).ToString("0.000"));
+                    if (BladeCut.LogEvents) Plugin.Instance.Log.LogInfo("BUNTA20_IMPACT age=" +
+                        age.ToString("0.000") + " fallOffset=" + ArrivalFall.Fall(age).ToString("0.000"));
                     Combat.Blast(owner, origin + Vector3.up * 2f, 18f * scale, 9f, 0.7f, 900f, true, DamageSource.Special);
                 }
                 if (age >= next) {
@@ -517,15 +517,15 @@ namespace JiraiyaMod {
                            Quaternion.AngleAxis(Mathf.Sin(age * 2f * Mathf.PI / 2.3f + 1f) * 7f * ready, Vector3.up) * arm.rotation;
             if (headBone) headBone.rotation = Quaternion.AngleAxis(guardYaw * .5f + Mathf.Sin(age * 2f * Mathf.PI / 3.4f) * 6f * ready, Vector3.up) *
                                               Quaternion.AngleAxis(-4f * recoil, transform.right) * headRest;
-            BuntaGround04.Solve(model.Bone("2gkn01t0 l thigh"), model.Bone("2gkn01t0 l calf"), lt, lf);
+            BuntaGround.Solve(model.Bone("2gkn01t0 l thigh"), model.Bone("2gkn01t0 l calf"), lt, lf);
             lt.rotation = lr;
-            BuntaGround04.Solve(model.Bone("2gkn01t0 r thigh"), model.Bone("2gkn01t0 r calf"), rt, rf);
+            BuntaGround.Solve(model.Bone("2gkn01t0 r thigh"), model.Bone("2gkn01t0 r calf"), rt, rf);
             rt.rotation = rr;
             AttachGuard(shield, lHand.localToWorldMatrix * lOld.inverse);
             AttachGuard(weapon, rHand.localToWorldMatrix * rOld.inverse);
         }
         void CameraClearance() {
-            Camera view = Cel08.View();
+            Camera view = Cel.View();
             if (!view) return;
             if (fadeBones == null) {
                 fadeBones = new[] { model, shield, weapon }.Where(v => v).SelectMany(v => v.GetComponentsInChildren<Transform>(true)).ToArray();
@@ -583,10 +583,10 @@ namespace JiraiyaMod {
                     Transform pelvis = model.Bone("2gbt00t0 pelvis");
                     if (pelvis) pelvis.position += Vector3.up * (buntaLift * 0.55f * scale);
                 }
-                if (!contactShown && age >= 0.45f) { contactShown = true; if (!QaNoFx) Arrival19.Land(origin, scale); }
+                if (!contactShown && age >= 0.45f) { contactShown = true; if (!QaNoFx) ArrivalGround.Land(origin, scale); }
                 // Retried every frame inside the 7.5 to 8.3 s window until Attach returns
                 // something.
-                if (!bladeCut && age >= 7.5f && age < 8.3f) bladeCut = BladeCut19.Attach(this, model);
+                if (!bladeCut && age >= 7.5f && age < 8.3f) bladeCut = BladeCut.Attach(this, model);
                 // Shown at 8 s, the same age as the server slash.
                 if (!scarShown && age >= 8f) {
                     scarShown = true;
@@ -599,7 +599,7 @@ namespace JiraiyaMod {
                 if (phase == 1 && !QaNoFx) {
                     // The stream exists only during phase 1 and is destroyed as soon as the phase
                     // changes.
-                    if (!oilStream) { oilStream = Flow05.Create(0, 3f * scale, false);
+                    if (!oilStream) { oilStream = Flow.Create(0, 3f * scale, false);
                         oilStream.Jet = true;
                     }
                     oilStream.StartPoint = OilMouth(); oilStream.EndPoint = target;
@@ -613,7 +613,7 @@ namespace JiraiyaMod {
             if (oilStream) UnityEngine.Object.Destroy(oilStream.gameObject);
             // Exit effects are skipped during scene unload or after the run has ended.
             if (model && gameObject.scene.isLoaded && Run.instance) {
-                if (kind == 1) { if (!QaNoFx) Arrival19.Leave(transform.position, scale); }
+                if (kind == 1) { if (!QaNoFx) ArrivalGround.Leave(transform.position, scale); }
                 else Vfx.Smoke(transform.position, kind == 2 ? 3 : 5);
                 Sfx04.Poof(kind, false, transform.position + Vector3.up * (kind == 1 ? 3 : 1));
             }
@@ -660,7 +660,7 @@ namespace JiraiyaMod {
     public static float JawExtra = 14f;
     public static float JawDrop = 0.45f;
     float buntaLift;
-    BladeCut19 bladeCut;
+    BladeCut bladeCut;
     bool scarShown;
     public static bool QaNoFx;
     const float HopAnticipation = 0.12f;
@@ -845,15 +845,15 @@ namespace JiraiyaMod {
         }
         if (age >= .45f) {
             Transform lThigh = model.Bone("2gbt00t0 l thigh"), lCalf = model.Bone("2gbt00t0 l calf");
-            BuntaGround04.Solve(lThigh, lCalf, lFoot, lFootP); lFoot.rotation = lFootR;
+            BuntaGround.Solve(lThigh, lCalf, lFoot, lFootP); lFoot.rotation = lFootR;
             Transform rThigh = model.Bone("2gbt00t0 r thigh"), rCalf = model.Bone("2gbt00t0 r calf");
-            BuntaGround04.Solve(rThigh, rCalf, rFoot, rFootP); rFoot.rotation = rFootR;
+            BuntaGround.Solve(rThigh, rCalf, rFoot, rFootP); rFoot.rotation = rFootR;
         }
         if (age >= 0.45f && age <= 6f) {
             Transform lThigh = model.Bone("2gbt00t0 l upperarm"), lCalf = model.Bone("2gbt00t0 l forearm");
-            BuntaGround04.Solve(lThigh, lCalf, lHand, lf); lHand.rotation = lr;
+            BuntaGround.Solve(lThigh, lCalf, lHand, lf); lHand.rotation = lr;
             Transform rThigh = model.Bone("2gbt00t0 r upperarm"), rCalf = model.Bone("2gbt00t0 r forearm");
-            BuntaGround04.Solve(rThigh, rCalf, rHand, rf); rHand.rotation = rr;
+            BuntaGround.Solve(rThigh, rCalf, rHand, rf); rHand.rotation = rr;
         }
     }
     void Update() {

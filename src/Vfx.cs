@@ -42,7 +42,7 @@ public static LineRenderer Strand(Color color,float width,int points){var child=
 public static void Curve(LineRenderer l,Vector3 start,Vector3 end,float reach,int seed){if(!l)return;end=Vector3.Lerp(start,end,reach);for(int i=0;i<l.positionCount;i++){float f=i/(float)(l.positionCount-1),arch=Mathf.Sin(f*Mathf.PI);Vector3 spiral=new Vector3(Mathf.Sin(f*9+Time.time*4+seed),1.3f,Mathf.Cos(f*7+seed))*0.35f*arch;l.SetPosition(i,Vector3.Lerp(start,end,f)+spiral);}}
 public static GameObject Rasengan(Transform socket,Vector3 fallback,float radius,float life)
 {
-    return Rasengan08.Build(socket,fallback,radius,life);
+    return RasenganVisuals.Build(socket,fallback,radius,life);
 }
 public static GameObject RasenganDraft07(Transform socket,Vector3 fallback,float radius,float life){var root=new GameObject("Rasengan");if(socket)root.transform.SetParent(socket,false);else root.transform.position=fallback;
  // 65 points with p/64 make the first and last point coincide, closing each ring. Each of the 5
@@ -57,12 +57,12 @@ public static GameObject RasenganDraft07(Transform socket,Vector3 fallback,float
 public static GameObject Projectile(Transform parent,float radius,bool fire){var root=new GameObject(fire?"Burning oil wave":"Dense traveling oil bomb");root.transform.SetParent(parent,false);
  // Small shots first try the dedicated builders and fall back to the generic look when they return
  // false.
- if(radius<=6 && (fire?M2Visuals10.FireShot(root.transform):OilBlob12.Flight(root.transform))) return root;
+ if(radius<=6 && (fire?M2Visuals.FireShot(root.transform):OilBlob.Flight(root.transform))) return root;
  // The collider is disabled before Destroy because Destroy takes effect only at the end of the
  // frame. Until then an enabled collider would still exist.
  if(!fire){if(!oilBody){oilBody=new Material(Shader.Find("Hopoo Games/Deferred/Standard"));oilBody.color=new Color(.09f,.055f,.018f);oilBody.SetFloat("_SpecularStrength",.8f);oilBody.SetFloat("_SpecularExponent",8);}for(int i=0;i<3;i++){var part=GameObject.CreatePrimitive(PrimitiveType.Sphere);var col=part.GetComponent<Collider>();col.enabled=false;Object.Destroy(col);part.transform.SetParent(root.transform,false);part.transform.localPosition=Vector3.back*i*.32f;part.transform.localScale=new Vector3(.8f-i*.18f,.72f-i*.15f,1.05f-i*.16f);part.GetComponent<Renderer>().sharedMaterial=oilBody;}var trail=root.AddComponent<TrailRenderer>();trail.sharedMaterial=Source("2jryeff1_09_0.png");trail.startColor=new Color(.22f,.13f,.035f,.8f);trail.endColor=new Color(.08f,.04f,.015f,0);trail.startWidth=.42f;trail.endWidth=.04f;trail.time=.17f;trail.minVertexDistance=.12f;}
  // Large shots use only the flame wave and get no particles.
- if(radius>6){Flames09.Wave(root.transform,radius);return root;} Particles(root.transform,fire?new Color(1,.7f,.2f):new Color(.22f,.15f,.05f),radius,fire?.85f:.35f,fire?38:24,fire?2f:.5f);return root;}
+ if(radius>6){Flames.Wave(root.transform,radius);return root;} Particles(root.transform,fire?new Color(1,.7f,.2f):new Color(.22f,.15f,.05f),radius,fire?.85f:.35f,fire?38:24,fire?2f:.5f);return root;}
 /// <summary>
 /// The flame branch is partly undone here. Frames get a random start, and the upward drift is
 /// turned off so the 8 particles follow the 12° cone.
@@ -85,7 +85,7 @@ public static GameObject Patch(Transform parent,float radius,Vector3 normal,bool
  // The last regular ring joins the tip ring instead of the next ring. Winding must match the
  // centre fan, which is 0, next, s.
  for(int s=0;s<sides;s++){int next=(s+1)%sides;triangles[triangle++]=0;triangles[triangle++]=1+next;triangles[triangle++]=1+s;for(int ring=1;ring<=ringCount;ring++){int a=1+(ring-1)*sides+s,b=1+(ring-1)*sides+next,c=ring<ringCount?a+sides:tipStart+s,d=ring<ringCount?b+sides:tipStart+next;triangles[triangle++]=a;triangles[triangle++]=b;triangles[triangle++]=c;triangles[triangle++]=b;triangles[triangle++]=d;triangles[triangle++]=c;}}
- var mesh=new Mesh{name="Oil feathered surface"};mesh.vertices=vertices;mesh.colors=colors;mesh.uv=uvs;mesh.triangles=triangles;mesh.RecalculateBounds();var surfaceFilter=surfaceObject.AddComponent<MeshFilter>();surfaceFilter.sharedMesh=mesh;surfaceObject.AddComponent<MeshRenderer>().sharedMaterial=Glow;surfaceObject.AddComponent<OwnedEffectMesh>().mesh=mesh;var hug=root.AddComponent<OilHug18>();hug.Init(radius);hug.Add(surfaceFilter);
+ var mesh=new Mesh{name="Oil feathered surface"};mesh.vertices=vertices;mesh.colors=colors;mesh.uv=uvs;mesh.triangles=triangles;mesh.RecalculateBounds();var surfaceFilter=surfaceObject.AddComponent<MeshFilter>();surfaceFilter.sharedMesh=mesh;surfaceObject.AddComponent<MeshRenderer>().sharedMaterial=Glow;surfaceObject.AddComponent<OwnedEffectMesh>().mesh=mesh;var hug=root.AddComponent<OilHug>();hug.Init(radius);hug.Add(surfaceFilter);
  // poolSheen is built only together with glossyPool, so checking glossyPool covers both.
  if(!burning){if(!glossyPool){glossyPool=new Material(Shader.Find("Hopoo Games/Deferred/Standard"));glossyPool.color=new Color(.66f,.4f,.09f);glossyPool.SetFloat("_SpecularStrength",1);glossyPool.SetFloat("_SpecularExponent",48);glossyPool.SetColor("_EmColor",new Color(.34f,.18f,.03f));glossyPool.SetFloat("_EmPower",.7f);poolSheen=new Material(Shader.Find("Hopoo Games/Deferred/Standard"));poolSheen.color=new Color(1,.9f,.58f);poolSheen.SetFloat("_SpecularStrength",1);poolSheen.SetColor("_EmColor",new Color(1,.82f,.45f));poolSheen.SetFloat("_EmPower",1.1f);}
   var poolObject=new GameObject("Glossy oil surface");poolObject.transform.SetParent(root.transform,false);poolObject.transform.localPosition=Vector3.up*.05f;
@@ -101,7 +101,7 @@ public static GameObject Patch(Transform parent,float radius,Vector3 normal,bool
   var sheenMesh=new Mesh{name="Oil glossy highlight"};var sheenVertices=new Vector3[1+sides];var sheenTriangles=new int[sides*6];for(int s=0;s<sides;s++){sheenVertices[1+s]=outline[s]*.97f;int next=(s+1)%sides;sheenTriangles[s*6]=0;sheenTriangles[s*6+1]=1+next;sheenTriangles[s*6+2]=1+s;sheenTriangles[s*6+3]=0;sheenTriangles[s*6+4]=1+s;sheenTriangles[s*6+5]=1+next;}
   // The disk is squashed and turned 35°, giving an elongated highlight off the centre.
   sheenMesh.vertices=sheenVertices;sheenMesh.triangles=sheenTriangles;var sheenNormals=new Vector3[sheenVertices.Length];for(int n=0;n<sheenNormals.Length;n++)sheenNormals[n]=Vector3.up;sheenMesh.normals=sheenNormals;sheenMesh.RecalculateBounds();var sheen=new GameObject("Oil highlight");sheen.transform.SetParent(root.transform,false);sheen.transform.localPosition=new Vector3(radius*.22f,.07f,radius*.18f);sheen.transform.localRotation=Quaternion.Euler(0,35,0);sheen.transform.localScale=new Vector3(.32f,1,.12f);var sheenFilter=sheen.AddComponent<MeshFilter>();sheenFilter.sharedMesh=sheenMesh;sheen.AddComponent<MeshRenderer>().sharedMaterial=poolSheen;sheen.AddComponent<OwnedEffectMesh>().mesh=sheenMesh;hug.Add(sheenFilter);}
- if(burning)Flames09.Build(root,radius);root.AddComponent<PatchFade09>();return root;}
+ if(burning)Flames.Build(root,radius);root.AddComponent<PatchFade>();return root;}
 public static ParticleSystem Particles(Transform parent,Color color,float radius,float life,float rate=0,float speed=0){
     var root=new GameObject("Jiraiya particles");
     root.transform.SetParent(parent,false);
@@ -154,7 +154,7 @@ public static void Burst(Vector3 position,float radius,Color color){var g=new Ga
  public static void Ignition(Vector3 point,Vector3 flat,bool airborne){var anchor=new GameObject("Goemon convergence ignition");anchor.transform.position=point;Object.Destroy(anchor,2.2f);
   // The soft glow shows only in the air. On the ground WaveBirth takes its place.
   var glow=Particles(anchor.transform,new Color(1f,.86f,.55f),.4f,.22f,0,0);var gm=glow.main;gm.startSize=new ParticleSystem.MinMaxCurve(1.2f,1.8f);glow.transform.localPosition=Vector3.up*.5f;glow.GetComponent<ParticleSystemRenderer>().sharedMaterial=SoftGroundGlow;if(airborne)glow.Emit(4);
-  if(!airborne)Flames09.WaveBirth(point,flat,2.5f);
+  if(!airborne)Flames.WaveBirth(point,flat,2.5f);
   // maxParticles 120 leaves room for the 35 bloom particles.
   if(airborne){var bloom=Particles(anchor.transform,new Color(1f,.55f,.08f),1.6f,.6f,0,4);var bm=bloom.main;bm.startSize=new ParticleSystem.MinMaxCurve(1.2f,2.4f);bm.maxParticles=120;bloom.Emit(35);}var smoke=Particles(anchor.transform,new Color(.86f,.84f,.78f),.3f,.6f,0,0);var sm=smoke.main;sm.startSize=new ParticleSystem.MinMaxCurve(.7f,1.4f);sm.maxParticles=96;
   // On the ground the smoke becomes small, heavy, warm-coloured sparks.
@@ -166,10 +166,10 @@ public static void Burst(Vector3 position,float radius,Color color){var g=new Ga
   else{for(int i=0;i<72;i++){float angle=i/72f*Mathf.PI*2;Vector3 dir=new Vector3(Mathf.Cos(angle),0,Mathf.Sin(angle));smoke.Emit(new ParticleSystem.EmitParams{position=point+Vector3.up*.2f,velocity=dir*Random.Range(12f,20f)+Vector3.up*Random.Range(.2f,1f),startLifetime=Random.Range(.4f,.65f)},1);}}
   // The light sits 2 units up and fades over .7 s, well within the anchor's 2.2 s life.
   var lightGo=new GameObject("Goemon ignition light");lightGo.transform.SetParent(anchor.transform,false);lightGo.transform.localPosition=Vector3.up*2;var lightComp=lightGo.AddComponent<Light>();lightComp.type=LightType.Point;lightComp.color=new Color(1f,.55f,.18f);lightComp.range=34;lightComp.intensity=7;lightComp.gameObject.AddComponent<LightFade>().Duration=.7f;}
-public static void WaveFront(Vector3 point,Vector3 flat,float radius){Flames09.WaveBirth(point,flat,radius);}
+public static void WaveFront(Vector3 point,Vector3 flat,float radius){Flames.WaveBirth(point,flat,radius);}
 public static GameObject ConvergencePool(Vector3 point)
 {
-    return Flames09.ConvergenceBoil(point);
+    return Flames.ConvergenceBoil(point);
 }
 public static void LandingDebris(Vector3 point,float radius){var anchor=new GameObject("Gamabunta landing debris");anchor.transform.position=point;Object.Destroy(anchor,3.2f);
  /* dust ring: a radial burst along the ground that puffs and scales up as it spreads outward */
@@ -225,7 +225,7 @@ public static void GroundScar(Vector3 center,Vector3 along,float length){
         if(Physics.Raycast(point+Vector3.up*8f,Vector3.down,out var hit,20f,RoR2.LayerIndex.world.mask,QueryTriggerInteraction.Ignore))point=hit.point;
         streak.SetPosition(i,point+Vector3.up*.08f+Vector3.Cross(along,Vector3.up)*Mathf.Sin(i*1.7f)*.25f);}
     // The fade takes 3 s, just inside the anchor's 3.2 s life.
-    streak.gameObject.AddComponent<LineFade07>().Duration=3f;
+    streak.gameObject.AddComponent<LineFade>().Duration=3f;
 }
 public static void Smoke(Vector3 position,float radius){var cloud=new GameObject("Summoning smoke cloud"){transform={position=position+Vector3.up*radius*.2f}};var p=Particles(cloud.transform,new Color(.75f,.8f,.84f),radius*.45f,1f,0,radius*.22f);var main=p.main;main.startSize=new ParticleSystem.MinMaxCurve(radius*.15f,radius*.32f);p.Emit(24);Object.Destroy(cloud,1.4f);}
 public static void Song(Vector3 position,float radius){

@@ -515,7 +515,7 @@ namespace JiraiyaMod
     void Start(){if(controller){baseModelPosition=transform.localPosition;CharacterModel model=GetComponent<CharacterModel>();body=model?model.body:null;Play(body?"Idle":"Select",0,true);
       if(body)
       {
-        try{NeedleAssets21.Warm(this);NeedleHair21.For(body).Prewarm();}
+        try{NeedleAssets.Warm(this);NeedleHair.For(body).Prewarm();}
         catch(Exception e){Plugin.Instance.Log.LogWarning("NEEDLE21 warm "+e.Message);}//never blocks appearance
       }}}
     public void Play(string role,float duration=0,bool restart=true)
@@ -554,24 +554,24 @@ namespace JiraiyaMod
       if(role=="pa_mouth")
       {
         // Created once on first use, for the sage rig.
-        if(paOpening==null)paOpening=new MouthOpening06(sage,true);
+        if(paOpening==null)paOpening=new MouthOpening(sage,true);
         return paOpening.Position();
       }
       if(role=="ma_mouth")
       {
-        if(maOpening==null)maOpening=new MouthOpening06(sage,false);
+        if(maOpening==null)maOpening=new MouthOpening(sage,false);
         return maOpening.Position();
       }
       return b.position;
     }
-    MouthOpening06 paOpening;MouthOpening06 maOpening;
+    MouthOpening paOpening;MouthOpening maOpening;
     Vector3 baseModelPosition;
     public void Release(){lockUntil=0;}
     public void BeginDeath()
     {
       // Runs only once per visual.
       if(Dying)return;
-      Dying=true;Corpse03.Spawn(body,this,shownSage?sage:normal);enabled=false;
+      Dying=true;Corpse.Spawn(body,this,shownSage?sage:normal);enabled=false;
     }
     /// <summary>
     /// Jumps are ignored while another clip holds the lock.

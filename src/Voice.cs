@@ -13,7 +13,7 @@ namespace JiraiyaMod;
 
 
 [Serializable]
-public class VoiceBinding02
+public class VoiceBinding
 {
     public string key;
     public string @file;
@@ -26,9 +26,9 @@ public class VoiceBinding02
 }
 
 [Serializable]
-public class VoiceContract02
+public class VoiceContract
 {
-    public VoiceBinding02[] bindings;
+    public VoiceBinding[] bindings;
 }
 
 public sealed class Voice : MonoBehaviour
@@ -38,7 +38,7 @@ public sealed class Voice : MonoBehaviour
     /// </summary>
     const float SupportGap02 = 2.2f;
     int lastSupport = -1;
-    private static VoiceContract02 contract;
+    private static VoiceContract contract;
     private GameObject emitter;
     private float until, supportAt;
     private int priority;
@@ -50,7 +50,7 @@ public sealed class Voice : MonoBehaviour
 
     public static void Init()
     {
-        contract = Media.Read<VoiceContract02>(Path.Combine(Media.Assets, "Audio", "Voice04.json"));
+        contract = Media.Read<VoiceContract>(Path.Combine(Media.Assets, "Audio", "Voice04.json"));
         SoundAPI.SoundBanks.Add(File.ReadAllBytes(Path.Combine(Media.Assets, "Audio", "Jiraiya04.bnk")));
         SoundAPI.SoundBanks.Add(File.ReadAllBytes(Path.Combine(Media.Assets, "Audio", "Jiraiya06.bnk")));
         SoundAPI.SoundBanks.Add(File.ReadAllBytes(Path.Combine(Media.Assets, "Audio", "Jiraiya07.bnk")));
@@ -127,7 +127,7 @@ public sealed class Voice : MonoBehaviour
         var owner = body && body.master ? body.master.gameObject : gameObject;
         // Kept on the master when there is one, so the Rasengan cooldown is shared across that
         // master's bodies.
-        var speech = owner.GetComponent<RasenganSpeechGate04>() ?? owner.AddComponent<RasenganSpeechGate04>();
+        var speech = owner.GetComponent<RasenganSpeechGate>() ?? owner.AddComponent<RasenganSpeechGate>();
         if (role == "Rasengan" && speech.Blocked) return;
         if (role == "Support")
         {
@@ -179,7 +179,7 @@ public sealed class Voice : MonoBehaviour
     void OnDisable() { Stop(); }
 }
 
-public sealed class RasenganSpeechGate04 : MonoBehaviour
+public sealed class RasenganSpeechGate : MonoBehaviour
 {
     public float ReadyAt;
     uint pending;

@@ -5,7 +5,7 @@ namespace JiraiyaMod{
 /// profile, an old skin 1 becomes the English variant of the voice row and the skin returns to 0.
 /// The config remembers the profiles already moved.
 /// </summary>
-public static class VoiceMigration13{
+public static class VoiceMigration{
 const string Section="Voice language (managed automatically)";
 public static void Install(){LocalUserManager.onUserSignIn+=user=>{try{Move(user.userProfile);}catch(System.Exception e){Plugin.Instance.Log.LogWarning("JIRAIYA_VOICE migration skipped: "+e);}};}
 /// <summary>

@@ -99,7 +99,7 @@ public class BodyTests : GameTest {
     Do("kill", "wait 0.5");
     Assert.False(old.healthComponent.alive);
     Assert.IsType<JiraiyaDeath>(EntityStateMachine.FindByCustomName(old.gameObject, "Body").state);
-    var corpse = Assert.Single(UnityEngine.Object.FindObjectsOfType<Corpse03>());
+    var corpse = Assert.Single(UnityEngine.Object.FindObjectsOfType<Corpse>());
     Assert.Equal(15, corpse.Pieces.Length);
     Assert.False(old.HasBuff(Plugin.SageBuff) || old.GetComponent<SageController>().Active);
     Assert.DoesNotContain(CharacterBody.readOnlyInstancesList, b => b && b.name.StartsWith("JiraiyaGamakenGuardBody"));
@@ -115,7 +115,7 @@ public class BodyTests : GameTest {
     Assert.False(Player.GetComponent<SageController>().Active);
   }
 
-  // SandalContacts04: with the bones animated, Walk lifts and sets down each foot and every
+  // SandalContacts: with the bones animated, Walk lifts and sets down each foot and every
   // landing posts the body's FootstepHandler sound; standing still posts none.
   [Fact]
   public void RunningPostsFootstepsAndStandingStillNone() {

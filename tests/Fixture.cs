@@ -30,7 +30,7 @@ public abstract class GameTest : System.IDisposable {
   protected static void Do(params string[] lines) { foreach (var l in lines) Game.Do(l); }
   // Input stays as typed, and the Sage cooldown and the Rasengan line's 15 s rest are carried on the
   // master from body to body: each test ends with the buttons up, Sage and the line ready.
-  public virtual void Dispose() { Do("move 0 0", "release jump"); if (Player) { ReadySage(); Object.DestroyImmediate(Player.master.GetComponent<JiraiyaMod.RasenganSpeechGate04>()); } }
+  public virtual void Dispose() { Do("move 0 0", "release jump"); if (Player) { ReadySage(); Object.DestroyImmediate(Player.master.GetComponent<JiraiyaMod.RasenganSpeechGate>()); } }
   protected static void ReadySage() {
     var carry = Player.master.GetComponent<JiraiyaMod.SageCarry>(); if (carry) Object.DestroyImmediate(carry);
     var s = Player.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond; s.stock = s.maxStock; s.rechargeStopwatch = 0f;

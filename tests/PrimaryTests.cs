@@ -19,7 +19,7 @@ public class PrimaryTests : GameTest {
     float last = target.healthComponent.health;
     Do(hold ? "hold primary" : "press primary");
     for (int i = 0; i < seconds * 60; i++) {
-      Game.Step(1); sphereSeen |= Object.FindObjectsOfType<RasenganDelivery03>().Length > 0;
+      Game.Step(1); sphereSeen |= Object.FindObjectsOfType<RasenganDelivery>().Length > 0;
       float h = target.healthComponent.health; if (h < last - 1f) drops.Add(last - h); last = h;
     }
     Do("release primary", "wait 1");
@@ -38,7 +38,7 @@ public class PrimaryTests : GameTest {
     var drops = Attack(titan, 3.2f);
     Hits(new[] { 2.7f, 3.15f, 3.6f, 9f }, titan, drops);
     Assert.True(sphereSeen);
-    Assert.Empty(Object.FindObjectsOfType<RasenganDelivery03>());
+    Assert.Empty(Object.FindObjectsOfType<RasenganDelivery>());
     Assert.Equal(new[] { "Play_Jiraiya04_JP_Bark1_local", "Play_Jiraiya04_JP_Rasengan_local", "Play_mage_m2_impact" },
       sounds.Where(s => s.Contains("Bark1") || s.Contains("Rasengan") || s.Contains("mage")).Distinct().Take(3));
     Assert.Equal(Enemy.healthComponent.fullHealth, Enemy.healthComponent.health);   // the beetle 12 m off is out of reach
@@ -49,7 +49,7 @@ public class PrimaryTests : GameTest {
 
   [Fact]
   public void ANewRasenganReplacesTheOneStillOut() {
-    RasenganDelivery03 Ball() { var b = new GameObject("ball").AddComponent<RasenganDelivery03>(); b.Init(Player, Visual.Find(Player), 1f, false); return b; }
+    RasenganDelivery Ball() { var b = new GameObject("ball").AddComponent<RasenganDelivery>(); b.Init(Player, Visual.Find(Player), 1f, false); return b; }
     var first = Ball(); var second = Ball(); Game.Step(1);
     Assert.False(first);
     Assert.True(second);

@@ -23,8 +23,8 @@ public class SageTests : GameTest {
     Assert.Equal("SagePrepare", Weapon);
     Assert.True(Player.HasBuff(Plugin.PrepareBuff));
     Assert.True(Guard, "Gamaken guards the charge");
-    Assert.NotNull(Enumerable.Single(RoR2.UI.HUD.readOnlyInstanceList).GetComponentInChildren<SageChargeBar12>());
-    var probe = Player.gameObject.AddComponent<GuardProbe05>();   // as the QA samples the guard
+    Assert.NotNull(Enumerable.Single(RoR2.UI.HUD.readOnlyInstanceList).GetComponentInChildren<SageChargeBar>());
+    var probe = Player.gameObject.AddComponent<GuardProbe>();   // as the QA samples the guard
     Guard.healthComponent.TakeDamage(new DamageInfo { attacker = Enemy.gameObject, damage = 1f, position = Guard.corePosition });
     Do("move 1 0", "wait 2", "move 0 0", "wait 1.5");     // moving holds the charge at 0.5 s
     Assert.Equal(1, UnityEngine.Object.FindObjectsOfType<SummonActor>().Single(s => s.kind == 3).Blocks);
@@ -71,8 +71,8 @@ public class SageTests : GameTest {
     Player.characterMotor.Motor.SetPosition(Player.transform.position + Vector3.up * 40f);
     Do("wait 3");
     Assert.Equal(Player.healthComponent.fullHealth, Player.healthComponent.health);
-    Assert.Equal(1, Player.GetComponent<SageLanding05>().Count);
-    var label = UnityEngine.Object.FindObjectsOfType<SageCountdown03>().Single().transform.Find("Sage remaining seconds").GetComponent<TMPro.TextMeshProUGUI>();
+    Assert.Equal(1, Player.GetComponent<SageLanding>().Count);
+    var label = UnityEngine.Object.FindObjectsOfType<SageCountdown>().Single().transform.Find("Sage remaining seconds").GetComponent<TMPro.TextMeshProUGUI>();
     Assert.True(label.enabled);
     Assert.Equal("42", label.text);
     Player.healthComponent.Suicide();                      // death ends the form at once

@@ -68,7 +68,7 @@ public class SelectTests : GameTest {
     Voice.Play(body, "Support"); var second = PostedSince(n).Last();
     Assert.Equal(new[] { "Play_Jiraiya04_JP_Rasengan_local", "Play_Jiraiya04_JP_Prepare_local", "Play_Jiraiya04_JP_SageBark5_local", first, second }, PostedSince(n));
     Assert.StartsWith("Play_Jiraiya04_JP_Support", first); Assert.StartsWith("Play_Jiraiya04_JP_Support", second); Assert.NotEqual(first, second);
-    body.master.GetComponent<RasenganSpeechGate04>().ReadyAt = 0f;
+    body.master.GetComponent<RasenganSpeechGate>().ReadyAt = 0f;
   }
 
   // A binding that shows X but sits on another key's element is repaired on the next apply, so X

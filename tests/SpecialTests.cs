@@ -62,7 +62,7 @@ public class SpecialTests : GameTest {
     Do("move 0 0", "wait 2.8");
     Assert.Equal("NeedleEruption", Weapon);
     Assert.InRange(far.healthComponent.health, 1f, 2100f - 89f);
-    Assert.False(Player.HasBuff(Needle20.ShelterBuff));
+    Assert.False(Player.HasBuff(NeedleSkill.ShelterBuff));
     Assert.Equal(full, Hurt(), 2);
     Do("wait 0.6");
     Assert.Equal("Idle", Weapon);
@@ -77,7 +77,7 @@ public class SpecialTests : GameTest {
     Assert.Equal("NeedleJizo", Weapon);
     Do("press special", "wait 0.6");
     Assert.Equal(("NeedleHell", "NeedleRoot"), (Weapon, BodyState));
-    Assert.False(Player.HasBuff(Needle20.ShelterBuff));
+    Assert.False(Player.HasBuff(NeedleSkill.ShelterBuff));
     Assert.True(Enemy.healthComponent.health < 80f);
     Assert.True(Enemy.HasBuff(RoR2Content.Buffs.Slow50));
     Assert.Equal(80f, behind.healthComponent.health);
@@ -97,7 +97,7 @@ public class SpecialTests : GameTest {
     Do("press special");
     Assert.Equal("NeedleHell", Weapon);
     Do("wait 1");
-    Assert.False(Player.HasBuff(Needle20.ShelterBuff));
+    Assert.False(Player.HasBuff(NeedleSkill.ShelterBuff));
     Assert.True(wall.healthComponent.health < 2100f && second.healthComponent.health < 80f);
     Do("wait 2.3");
     Assert.Equal("NeedleHell", Weapon);

@@ -18,7 +18,7 @@ public class StartTests : GameTest {
     Assert.Subset(SkillCatalog.allSkillDefs.ToHashSet(), Plugin.Skills.ToHashSet());
     Assert.Subset(SkillCatalog.allSkillFamilies.ToHashSet(), Plugin.Families.ToHashSet());
     Assert.Contains(Plugin.Skills, s => s.skillName.Contains("VOICE"));
-    foreach (var b in new[] { Plugin.SageBuff, Plugin.OiledBuff, Plugin.SongBuff, Plugin.PrepareBuff, Needle20.ShelterBuff }) Assert.Same(b, BuffCatalog.GetBuffDef(BuffCatalog.FindBuffIndex(b.name)));
+    foreach (var b in new[] { Plugin.SageBuff, Plugin.OiledBuff, Plugin.SongBuff, Plugin.PrepareBuff, NeedleSkill.ShelterBuff }) Assert.Same(b, BuffCatalog.GetBuffDef(BuffCatalog.FindBuffIndex(b.name)));
     foreach (var t in new[] { typeof(JiraiyaMain), typeof(JiraiyaDeath), typeof(Combo), typeof(Volley), typeof(GamakichiLeap), typeof(Hair), typeof(GamabuntaCast), typeof(SagePrepare), typeof(SageBegin), typeof(Goemon), typeof(FrogSong), typeof(NeedleJizo), typeof(NeedleEruption), typeof(NeedleHell), typeof(NeedleRoot) })
       Assert.Same(t, EntityStateCatalog.FindState(t.FullName));
 

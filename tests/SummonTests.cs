@@ -53,7 +53,7 @@ public class SummonTests : GameTest {
     Assert.Equal(hp - 9f * Player.damage, Health, 0);        // the 900% landing blast
     Assert.Contains("sound Play_Jiraiya06_Landing", Seen.ToString());
     // The landing's fissures: bands of 10 rings start 2.5-4.5 m out; a fork starts on a ring of its band.
-    var v = Object.FindObjectOfType<Cracks20>().GetComponent<MeshFilter>().sharedMesh.vertices;
+    var v = Object.FindObjectOfType<Cracks>().GetComponent<MeshFilter>().sharedMesh.vertices;
     var rings = Enumerable.Range(0, v.Length / 2).Select(i => (v[2 * i] + v[2 * i + 1]) / 2f).ToArray();
     for (int k = 0; k < rings.Length; k += 10)
       Assert.True(Vector3.ProjectOnPlane(rings[k] - bunta.origin, Vector3.up).magnitude < 4.5f * bunta.scale + .1f || rings.Take(k).Any(r => (r - rings[k]).magnitude < .05f), "band at ring " + k);

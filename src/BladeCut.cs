@@ -41,7 +41,7 @@ namespace JiraiyaMod
         Material sheetM, edgeM;
 
         // Kept rather than allocated per frame.
-        readonly List<S> samples = new List<S>();
+        readonly List<Sample> samples = new List<Sample>();
         /// <summary>
         /// Cleared and refilled each frame.
         /// </summary>
@@ -50,12 +50,12 @@ namespace JiraiyaMod
         readonly List<int> st = new List<int>(), et = new List<int>();
         LineRenderer[] streaks;
 
-        readonly List<R> rib = new List<R>();
+        readonly List<Rib> rib = new List<Rib>();
         /// <summary>
         /// Three points on the blade line at one instant: a at 40 percent of the blade length, b at
         /// the tip, c at 122 percent.
         /// </summary>
-        struct R { public float t; public Vector3 a, b, c; }
+        struct Rib { public float t; public Vector3 a, b, c; }
         /// <summary>
         /// Makes sure Strike19 runs once.
         /// </summary>
@@ -196,7 +196,7 @@ namespace JiraiyaMod
 
             if (age >= Start && age <= End)
             {
-                samples.Add(new S { t = age, bas = base_, dir = dir, len = len });
+                samples.Add(new Sample { t = age, bas = base_, dir = dir, len = len });
                 // The dust follows the cut itself rather than the shoulder.
                 ArcDust(tip);
                 // Caps memory if frames come very fast.
@@ -243,7 +243,7 @@ namespace JiraiyaMod
             int n = samples.Count;
             for (int i = 0; i < n; i++)
             {
-                S v = samples[i];
+                Sample v = samples[i];
                 int pieces = 1;
                 // A 10 degree turn gives 3 pieces. Turns of 64 degrees or more hit the cap of 16.
                 if (i > 0) pieces = Mathf.Clamp(Mathf.CeilToInt(Vector3.Angle(samples[i - 1].dir, v.dir) / 4f), 1, 16);
@@ -252,10 +252,10 @@ namespace JiraiyaMod
                 for (int k = (i == 0 ? pieces : 1); k <= pieces; k++)
                 {
                     float f = k / (float)pieces;
-                    S m = v;
+                    Sample m = v;
                     if (i > 0 && k < pieces)
                     {
-                        S o = samples[i - 1];
+                        Sample o = samples[i - 1];
                         // At either end the end sample stands in for the missing neighbour.
                         Vector3 p0 = i > 1 ? samples[i - 2].bas : o.bas;
                         Vector3 p3 = i < n - 1 ? samples[i + 1].bas : v.bas;
@@ -266,7 +266,7 @@ namespace JiraiyaMod
                         m.dir = Vector3.Slerp(o.dir, v.dir, f).normalized;
                         m.len = Mathf.Lerp(o.len, v.len, f);
                     }
-                    rib.Add(new R { t = m.t,
+                    rib.Add(new Rib { t = m.t,
                                     a = m.bas + m.dir * m.len * 0.40f,
                                     b = m.bas + m.dir * m.len,
                                     c = m.bas + m.dir * m.len * 1.22f });
@@ -288,7 +288,7 @@ namespace JiraiyaMod
             sv.Clear(); sc.Clear(); st.Clear();
             for (int i = 0; i <= last; i++)
             {
-                R v = rib[i];
+                Rib v = rib[i];
                 // 1 for a fresh point, 0 once it is Fade seconds old.
                 float age01 = 1f - Mathf.Clamp01((age - v.t) / Fade);
                 // Tapers towards the oldest end of the ribbon.
@@ -374,7 +374,7 @@ namespace JiraiyaMod
                 int span = samples.Count;
                 for (int s = 0; s < count; s++)
                 {
-                    S v = samples[Mathf.Clamp(span - count + s, 0, span - 1)];
+                    Sample v = samples[Mathf.Clamp(span - count + s, 0, span - 1)];
                     float r = v.len * (1.04f + off + Fade * Mathf.Sin(i * 1.7f));
                     line.SetPosition(s, v.bas + v.dir * r);
                 }
@@ -449,6 +449,6 @@ namespace JiraiyaMod
         /// <summary>
         /// One frame's blade pose: time, base point, unit direction to the tip, and length.
         /// </summary>
-        struct S { public float t; public Vector3 bas, dir; public float len; }
+        struct Sample { public float t; public Vector3 bas, dir; public float len; }
     }
 }

@@ -16,7 +16,7 @@ namespace JiraiyaMod
         /// d points into the surface from p. side and up form the frame for the rings. born and die
         /// are Time.time values.
         /// </summary>
-        private struct N { public Vector3 p, d, side, up; public float born, die, len, w; public bool on; }
+        private struct Needle { public Vector3 p, d, side, up; public float born, die, len, w; public bool on; }
 
         /// <summary>
         /// Cap is read when the field is built; changing it afterwards breaks the pool indexing in
@@ -31,7 +31,7 @@ namespace JiraiyaMod
         public static float TailK = 0.22f;        // where the rear ring sits along the streak, from the pointed end
 
         static NeedleGround inst;
-        N[] pool;
+        Needle[] pool;
         int cursor, live;
         Mesh mesh;
         Vector3[] v, nr;
@@ -55,7 +55,7 @@ namespace JiraiyaMod
 
         void Build()
         {
-            pool = new N[Cap];
+            pool = new Needle[Cap];
             v = new Vector3[Cap * NV];
             nr = new Vector3[Cap * NV];
             var uv = new Vector2[Cap * NV];
@@ -139,7 +139,7 @@ namespace JiraiyaMod
             if (me.pool[me.cursor].on) Recycled++; else me.live++;
             float born = Time.time + Mathf.Max(MinDelay, delay);
             // Length is scattered by ±15% per needle.
-            me.pool[me.cursor] = new N { p = hit, d = d, side = side, up = up, born = born, die = born + (sage ? SageLife : Life), len = len * Random.Range(0.85f, 1.15f), w = w, on = true };
+            me.pool[me.cursor] = new Needle { p = hit, d = d, side = side, up = up, born = born, die = born + (sage ? SageLife : Life), len = len * Random.Range(0.85f, 1.15f), w = w, on = true };
             me.cursor = (me.cursor + 1) % Cap;
             me.dirty = true; Added++;
         }
@@ -157,7 +157,7 @@ namespace JiraiyaMod
             bool animating = false;
             for (int s = 0; s < Cap; s++)
             {
-                ref N n = ref pool[s]; if (!n.on) continue;
+                ref Needle n = ref pool[s]; if (!n.on) continue;
                 if (now >= n.die) { n.on = false; live--; dirty = true; continue; }
                 if (now < n.born || now > n.die - Fade || now < n.born + 0.12f) animating = true;
             }
@@ -166,7 +166,7 @@ namespace JiraiyaMod
             for (int s = 0; s < Cap; s++)
             {
                 int b = s * NV;
-                ref N n = ref pool[s];
+                ref Needle n = ref pool[s];
                 // Inactive and delayed slots collapse to zero-size triangles.
                 if (!n.on || now < n.born) { for (int j = 0; j < NV; j++) v[b + j] = Vector3.zero; continue; }
                 float o = now - n.born;

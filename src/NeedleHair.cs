@@ -26,7 +26,7 @@ namespace JiraiyaMod
         private CharacterBody body;
         private Visual visual;
         private NeedlePose pose;
-        private M mode;
+        private HairState mode;
         private float modeAt;
         private bool sage, firing, fromCocoon;
 
@@ -38,7 +38,7 @@ namespace JiraiyaMod
         private bool[] Sp, In;
         private float top, yc;
         private bool shellOn, shellDirty;
-        private SM sm;
+        private ShellState sm;
         private float smAt;
         private Vector3 collapseLocal;
         private readonly Vector4[] flinch = new Vector4[6];
@@ -91,7 +91,7 @@ namespace JiraiyaMod
         private Vector3[] sv, sn;
         private Quaternion frame = Quaternion.identity;
         private Vector3 anchor, faceRef = Vector3.forward;
-        private NeedleHair.SpM spm;
+        private NeedleHair.SpikeState spm;
         private float spmAt;
         private int needleCursor;
         private float volleyAt = -9f, fskAt = -9f, simAt = -9f;
@@ -284,11 +284,11 @@ namespace JiraiyaMod
 
         // ------------------------------------------------------------ scripted shell
 
-        private void ShellMode(SM m) { sm = m; smAt = Time.time; shellDirty = true; }
+        private void ShellMode(ShellState m) { sm = m; smAt = Time.time; shellDirty = true; }
         private void UpdateShell()
         {
             if (!shellGo) return;
-            bool need = sm != SM.Off;
+            bool need = sm != ShellState.Off;
             if (shellGo.activeSelf != need) shellGo.SetActive(need);
             if (!need) return;
             var pr = Pres;
@@ -309,20 +309,20 @@ namespace JiraiyaMod
             for (int f = 0; f < flinch.Length; f++) if (now - flinch[f].w < 0.45f) anyFlinch = true;
             // Vertices are rewritten only while animating, shivering, dented or dirty. shellDirty
             // stays true in every mode but Steady, so Steady writes one frame and then idles.
-            if (!(sm == SM.Grow || sm == SM.Contract || sm == SM.Collapse || sm == SM.Erupt || wave > 0.002f || anyFlinch || shellDirty)) return;
-            shellDirty = sm != SM.Steady;
+            if (!(sm == ShellState.Grow || sm == ShellState.Contract || sm == ShellState.Collapse || sm == ShellState.Erupt || wave > 0.002f || anyFlinch || shellDirty)) return;
+            shellDirty = sm != ShellState.Steady;
 
             // g is the end value of the grow parameter. The last spike vertex (H = 1) hardens
             // fully exactly at gt = 1 + GrowBand + Harden, because (g − GrowBand − 1) / Harden =
             // 1.
             float g = 1f + GrowBand + Harden;
-            float gt = sm == SM.Grow ? Mathf.SmoothStep(0f, g, Mathf.Clamp01(t / Grow)) : g;
-            float ck = sm == SM.Contract ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / .18f)) : 0f;
+            float gt = sm == ShellState.Grow ? Mathf.SmoothStep(0f, g, Mathf.Clamp01(t / Grow)) : g;
+            float ck = sm == ShellState.Contract ? Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(t / .18f)) : 0f;
             float eval = 0f;
             // The erupt envelope rises linearly over EruptRise, holds at 1 until EruptHold, then
             // falls to 0 over .1 s. With the defaults, t = .35 gives .5.
-            if (sm == SM.Erupt) eval = t < EruptRise ? t / EruptRise : t < EruptHold ? 1f : Mathf.Clamp01(1f - (t - EruptHold) / .1f);
-            if (sm == SM.Collapse || sm == SM.Grow)
+            if (sm == ShellState.Erupt) eval = t < EruptRise ? t / EruptRise : t < EruptHold ? 1f : Mathf.Clamp01(1f - (t - EruptHold) / .1f);
+            if (sm == ShellState.Collapse || sm == ShellState.Grow)
             {
                 if (visual)
                 {
@@ -378,7 +378,7 @@ namespace JiraiyaMod
                         else q -= Nn[i] * .06f * e;
                     }
                 }
-                if (sm == SM.Grow)
+                if (sm == ShellState.Grow)
                 {
                     bool atScalp = r.y > scalpLocal.y;
                     float topDist = Mathf.Clamp01(1f - scalpLocal.y / Mathf.Max(.1f, top));
@@ -397,7 +397,7 @@ namespace JiraiyaMod
                 }
                 // Contract squeezes x and z about the axis by up to 6%; height is unchanged.
                 if (ck > 0f) q = new Vector3(q.x * (1f - .06f * ck), q.y, yc + (q.z - yc) * (1f - .06f * ck));
-                if (sm == SM.Collapse)
+                if (sm == ShellState.Collapse)
                 {
                     // In collapse each vertex waits (1 − hw) × .12 s and then moves over Collapse
                     // seconds toward the head point, with its offset shrunk to 8%. bodyDone stays
@@ -413,9 +413,9 @@ namespace JiraiyaMod
 
             // Collapse ends only once every vertex has arrived and .15 s past Collapse. Grow turns
             // Steady .05 s past Grow. Erupt hands over to Collapse at EruptShed.
-            if (sm == SM.Collapse && bodyDone && t > Collapse + .15f) { ShellMode(SM.Off); shellGo.SetActive(false); }
-            if (sm == SM.Grow && t > Grow + .05f) { ShellMode(SM.Steady); shellDirty = true; }
-            if (sm == SM.Erupt && t >= EruptShed) ShellMode(SM.Collapse);
+            if (sm == ShellState.Collapse && bodyDone && t > Collapse + .15f) { ShellMode(ShellState.Off); shellGo.SetActive(false); }
+            if (sm == ShellState.Grow && t > Grow + .05f) { ShellMode(ShellState.Steady); shellDirty = true; }
+            if (sm == ShellState.Erupt && t >= EruptShed) ShellMode(ShellState.Collapse);
         }
 
         // --------------------------------------------------------------- locks
@@ -1046,7 +1046,7 @@ namespace JiraiyaMod
         private void UpdateSpikes()
         {
             if (!spikeGo) return;
-            bool on = spm != SpM.Off;
+            bool on = spm != SpikeState.Off;
             if (spikeGo.activeSelf != on) spikeGo.SetActive(on);
             if (!on) { if (tipGo && tipGo.activeSelf) tipGo.SetActive(false); return; }
 
@@ -1083,13 +1083,13 @@ namespace JiraiyaMod
             {
                 var sp = spikes[i]; var d = sp.d;
                 // per-fibre stream envelope
-                if (spm == SpM.In)
+                if (spm == SpikeState.In)
                 {
                     float a = Mathf.Clamp01((t - sp.delay) / Stream); sp.e = a * a * (3 - 2 * a);
                     if (sp.e < 1f) all = false;
                 }
-                else if (spm == SpM.Out) { sp.e = Mathf.MoveTowards(sp.e, 0f, Time.deltaTime / .26f); if (sp.e > 0f) all = false; }
-                else if (spm == SpM.Steady) sp.e = 1f;
+                else if (spm == SpikeState.Out) { sp.e = Mathf.MoveTowards(sp.e, 0f, Time.deltaTime / .26f); if (sp.e > 0f) all = false; }
+                else if (spm == SpikeState.Steady) sp.e = 1f;
 
                 if (d.layer >= 3)
                 {
@@ -1137,7 +1137,7 @@ namespace JiraiyaMod
                         L *= sp.camK;
                     }
                     sp.root = headroot;
-                    if (spm == SpM.In && sp.streamed)
+                    if (spm == SpikeState.In && sp.streamed)
                     {
                         // Streamed fibres fly in from their shell start point and direction.
                         // Length starts at .15 (.22 for the crest).
@@ -1145,9 +1145,9 @@ namespace JiraiyaMod
                         dir = Vector3.Slerp(sp.startDir, dir, sp.e).normalized;
                         L = Mathf.Lerp(.15f, L, sp.e);
                     }
-                    else if (spm != SpM.Steady) L *= sp.e;
+                    else if (spm != SpikeState.Steady) L *= sp.e;
                     // While streaming out, width shrinks with e but never below 30%.
-                    Blade(i, headroot, dir, L, d.w * (spm == SpM.Out ? Mathf.Max(.3f, sp.e) : 1f), d.roll, d.bend, ground, curl, d.m > 0 ? d.m : .66f, (fwdS * (1f - FwdFace) + fwdU * FwdFace).normalized, FwdThick);
+                    Blade(i, headroot, dir, L, d.w * (spm == SpikeState.Out ? Mathf.Max(.3f, sp.e) : 1f), d.roll, d.bend, ground, curl, d.m > 0 ? d.m : .66f, (fwdS * (1f - FwdFace) + fwdU * FwdFace).normalized, FwdThick);
                     if (lead) LeadTip(i);
                     continue;
                 }
@@ -1173,18 +1173,18 @@ namespace JiraiyaMod
                 }
                 else { root = anchor; dirC = Vector3.up; lc = d.l * .5f; }
                 sp.root = root;
-                if (spm == SpM.In && sp.streamed)
+                if (spm == SpikeState.In && sp.streamed)
                 {
                     root = Vector3.Lerp(sp.startRoot, root, sp.e); dirC = Vector3.Slerp(sp.startDir, dirC, sp.e).normalized;
                     lc = Mathf.Lerp(.22f, lc, sp.e);
                 }
-                else if (spm != SpM.Steady) lc *= sp.e;
-                Blade(i, root, dirC, lc, d.w * (spm == SpM.Out ? Mathf.Max(.3f, sp.e) : 1f), d.roll, d.bend, ground, Vector3.zero, d.m > 0 ? d.m : .66f, faceRef, CrestThick);
+                else if (spm != SpikeState.Steady) lc *= sp.e;
+                Blade(i, root, dirC, lc, d.w * (spm == SpikeState.Out ? Mathf.Max(.3f, sp.e) : 1f), d.roll, d.bend, ground, Vector3.zero, d.m > 0 ? d.m : .66f, faceRef, CrestThick);
             }
 
             spikeMesh.vertices = sv; spikeMesh.normals = sn;
             LeadTipsFlush();
-            if (NeedleSkill.Verbose && mOk && spm == SpM.Steady && now - crestLogAt > 1.0f)
+            if (NeedleSkill.Verbose && mOk && spm == SpikeState.Steady && now - crestLogAt > 1.0f)
             {
                 crestLogAt = now; float xmin = 1e9f, xmax = -1e9f, ymax = -1e9f, ymin = 1e9f;
                 foreach (var p in spikes) if (p.d.layer < 3) { float bx = Vector3.Dot(p.tip - mN, mRight); xmin = Mathf.Min(xmin, bx); xmax = Mathf.Max(xmax, bx); ymax = Mathf.Max(ymax, Vector3.Dot(p.tip - mN, cUp)); ymin = Mathf.Min(ymin, Vector3.Dot(p.root - mN, cUp)); }
@@ -1193,8 +1193,8 @@ namespace JiraiyaMod
             }
             // The state changes only after every fibre has been evaluated: In becomes Steady once
             // all e reach 1, and Out becomes Off and hides the mesh once all reach 0.
-            if (spm == SpM.In && all) spm = SpM.Steady;
-            if (spm == SpM.Out && all) { spm = SpM.Off; spikeGo.SetActive(false); }
+            if (spm == SpikeState.In && all) spm = SpikeState.Steady;
+            if (spm == SpikeState.Out && all) { spm = SpikeState.Off; spikeGo.SetActive(false); }
         }
 
         private void Blade(int k, Vector3 r, Vector3 d, float L, float w, float roll, float bend, float ground, Vector3 cw, float m, Vector3 faceRef, float thick = .18f)
@@ -1414,7 +1414,7 @@ namespace JiraiyaMod
             catch (Exception e) { Plugin.Instance.Log.LogWarning($"NEEDLE21 prewarm {e.Message}"); }
         }
 
-        private void Mode(M m) { mode = m; modeAt = Time.time; }
+        private void Mode(HairState m) { mode = m; modeAt = Time.time; }
 
         // -------------------------------------------------------------- API
 
@@ -1428,9 +1428,9 @@ namespace JiraiyaMod
                 var f0 = Vector3.ProjectOnPlane(body.characterDirection.forward, Vector3.up);
                 if (f0.sqrMagnitude > .01f) Facing = f0.normalized;
             }
-            Mode(M.Jizo);
-            ShellMode(SM.Grow);
-            spm = SpM.Off;
+            Mode(HairState.Jizo);
+            ShellMode(ShellState.Grow);
+            spm = SpikeState.Off;
             if (spikeGo) spikeGo.SetActive(false);
             if (pose) { pose.Set(NeedlePose.Mode.Jizo); pose.Assist = 0f; }
             // This is the health baseline for detecting shiver.
@@ -1496,19 +1496,19 @@ namespace JiraiyaMod
         public void Contract()
         {
             Ensure();
-            Mode(M.Contract);
-            if (sm == SM.Off) ShellMode(SM.Steady);
-            ShellMode(SM.Contract);
+            Mode(HairState.Contract);
+            if (sm == ShellState.Off) ShellMode(ShellState.Steady);
+            ShellMode(ShellState.Contract);
         }
 
         /// <summary>Spears burst from the shell out to <paramref name="r"/> (stopping at walls, leaving sticks there),
         /// a dust ring rolls out along the ground, and the shell swells then collapses.</summary>
         public void Erupt(float r)
         {
-            Mode(M.Erupt);
+            Mode(HairState.Erupt);
             var pr = Pres;
             Vector3 center = CocoonCenter;
-            if (shellGo && sm == SM.Off) ShellMode(SM.Steady);
+            if (shellGo && sm == ShellState.Off) ShellMode(ShellState.Steady);
             int spears = 0;
             EruptRoots();
             Vector3 core = new Vector3(0f, top * .45f, yc);
@@ -1563,7 +1563,7 @@ namespace JiraiyaMod
                 dust.Emit(new ParticleSystem.EmitParams { position = GroundDust.On(center + w * Random.Range(2f, 4f), .6f), velocity = w * Random.Range(14f, 24f) + Vector3.up * Random.Range(1f, 3f), startLifetime = Random.Range(.35f, .6f), startSize = Random.Range(1.4f, 2.4f), rotation = Random.Range(0f, 360f) }, 1);
             }
             // Without a shell the mode goes straight to Collapse.
-            ShellMode(shellGo ? SM.Erupt : SM.Collapse);
+            ShellMode(shellGo ? ShellState.Erupt : ShellState.Collapse);
             if (NeedleSkill.Verbose) Plugin.Instance.Log.LogInfo($"NEEDLE22 erupt spears={spears} shell={(shellGo ? shellGo.activeSelf : false)}");
         }
 
@@ -1575,7 +1575,7 @@ namespace JiraiyaMod
             var f0 = Vector3.ProjectOnPlane(aim, Vector3.up);
             if (f0.sqrMagnitude > .01f) Facing = f0.normalized;
             // Fibres stream from the cocoon only if the shell is showing.
-            fromCocoon = sm != SM.Off;
+            fromCocoon = sm != ShellState.Off;
             EnsureSpikes(s);
             Frame();
             fwdInit = false;
@@ -1600,11 +1600,11 @@ namespace JiraiyaMod
                 }
                 else sp.delay = sp.d.layer * .04f + Random.Range(0f, .06f);
             }
-            spm = SpM.In; spmAt = Time.time;
+            spm = SpikeState.In; spmAt = Time.time;
             spikeGo.SetActive(true);
             // The shell collapses only after the start points have been read from it.
-            if (sm != SM.Off) ShellMode(SM.Collapse);
-            Mode(M.Hell);
+            if (sm != ShellState.Off) ShellMode(ShellState.Collapse);
+            Mode(HairState.Hell);
             if (pose) { pose.Set(NeedlePose.Mode.Fours); pose.Assist = 0f; }
         }
         /// <summary>Sets whether the volley is currently firing.</summary>
@@ -1628,12 +1628,12 @@ namespace JiraiyaMod
         /// <summary>Withdraw on release end or body death: the shell collapses and the fibres stream out.</summary>
         public void Retract()
         {
-            if (mode == M.Off) return;
-            Mode(M.Retract);
+            if (mode == HairState.Off) return;
+            Mode(HairState.Retract);
             firing = false;
             // A collapse already under way is not restarted.
-            if (sm != SM.Off && sm != SM.Collapse) ShellMode(SM.Collapse);
-            if (spm != SpM.Off) spm = SpM.Out;
+            if (sm != ShellState.Off && sm != ShellState.Collapse) ShellMode(ShellState.Collapse);
+            if (spm != SpikeState.Off) spm = SpikeState.Out;
             if (pose) { pose.Set(NeedlePose.Mode.Off); pose.Assist = 0f; }
         }
 
@@ -1685,7 +1685,7 @@ namespace JiraiyaMod
         {
             Ensure();
             // Dents apply only while the shell is showing.
-            if (!shellGo || sm == SM.Off) return;
+            if (!shellGo || sm == ShellState.Off) return;
             var pr = Pres;
             Vector3 lp = pr.InverseTransformPoint(world);
             float th = Mathf.Atan2(lp.z - yc, lp.x);
@@ -1812,7 +1812,7 @@ namespace JiraiyaMod
         private void LateUpdate()
         {
             // While idle, lights, glow and ponytail scale still finish restoring.
-            if (mode == M.Off && sm == SM.Off && spm == SpM.Off)
+            if (mode == HairState.Off && sm == ShellState.Off && spm == SpikeState.Off)
             {
                 if (toadLights != null) ToadLights(0f);
                 if (toadGlowOn) ToadGlowUpdate(0f);
@@ -1820,9 +1820,9 @@ namespace JiraiyaMod
                 return;
             }
             if (!body || !body.healthComponent || !body.healthComponent.alive)
-                if (mode != M.Off && mode != M.Retract) Retract();
+                if (mode != HairState.Off && mode != HairState.Retract) Retract();
             if (!visual) visual = Visual.Find(body);
-            if (mode == M.Jizo && body && body.healthComponent)
+            if (mode == HairState.Jizo && body && body.healthComponent)
             {
                 float hp = body.healthComponent.health;
                 // A health drop of more than .5 starts the shiver.
@@ -1832,21 +1832,21 @@ namespace JiraiyaMod
             if (pose)
             {
                 pose.AimPitch = Mathf.Asin(Mathf.Clamp(Aim.normalized.y, -1f, 1f)) * Mathf.Rad2Deg;
-                bool bloomAssist = mode == M.Hell && sage;
+                bool bloomAssist = mode == HairState.Hell && sage;
                 // Sage Hell gives assist 1 while firing and .6 otherwise; any other state gives 0.
                 pose.Assist = bloomAssist && firing ? 1f : bloomAssist ? .6f : 0f;
                 pose.BeatFsk = BeatFsk; pose.BeatSim = BeatSim;
             }
-            ToadLights(mode == M.Hell && sage ? (firing ? 1f : .6f) : 0f);
-            ToadGlowUpdate(mode == M.Hell && sage ? (firing ? 1f : .6f) : 0f);
+            ToadLights(mode == HairState.Hell && sage ? (firing ? 1f : .6f) : 0f);
+            ToadGlowUpdate(mode == HairState.Hell && sage ? (firing ? 1f : .6f) : 0f);
             // The shell, fibres and locks update in this order. They read bone positions in
             // LateUpdate, after this frame's animation.
             UpdateShell();
             UpdateSpikes();
             UpdateLocks();
-            Pony(spm != SpM.Off ? PonyK : 1f);
+            Pony(spm != SpikeState.Off ? PonyK : 1f);
             // Retract becomes Off only after both the shell and the fibres have finished.
-            if (mode == M.Retract && sm == SM.Off && spm == SpM.Off) mode = M.Off;
+            if (mode == HairState.Retract && sm == ShellState.Off && spm == SpikeState.Off) mode = HairState.Off;
         }
         private void OnDestroy()
         {
@@ -1861,8 +1861,8 @@ namespace JiraiyaMod
             if (spikeMesh) Destroy(spikeMesh);
         }
 
-        private enum M { Off, Jizo, Contract, Erupt, Hell, Retract }
-        private enum SM { Off, Grow, Steady, Contract, Collapse, Erupt }
-        private enum SpM { Off, In, Steady, Out }
+        private enum HairState { Off, Jizo, Contract, Erupt, Hell, Retract }
+        private enum ShellState { Off, Grow, Steady, Contract, Collapse, Erupt }
+        private enum SpikeState { Off, In, Steady, Out }
     }
 }

@@ -167,11 +167,11 @@ namespace JiraiyaMod
 				for (int i = 0; i < heights.Length; i++)
 				{
 					var h = heights[i];
-					((KinematicCharacterController.BaseCharacterController)actor.characterMotor).Motor.SetPosition(home + Vector3.up * (h + 1f));
+					actor.characterMotor.Motor.SetPosition(home + Vector3.up * (h + 1f));
 					actor.characterMotor.velocity = Vector3.zero;
 					if (h > 0f)
 					{
-						((KinematicCharacterController.BaseCharacterController)actor.characterMotor).Motor.ForceUnground(0.1f);
+						actor.characterMotor.Motor.ForceUnground(0.1f);
 					}
 					else
 					{

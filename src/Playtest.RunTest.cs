@@ -256,12 +256,12 @@ namespace JiraiyaMod
         /// sets the weapon state immediately when called. It does not wait until the returned
         /// enumerator is first stepped.
         /// </summary>
-        static IEnumerator Cast07(string tag, EntityStates.EntityState s, float seconds, ref ao a) { weapon.SetNextState(s); return Shoot07("R6_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
-        static IEnumerator RunState08(string tag, EntityStates.EntityState s, float seconds, ref aw a) { weapon.SetNextState(s); return Shoot07("X_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
-        // ao and aw are the closures that carry the caller's state note; callers hand over the note itself.
-        struct ao { public Func<string> state; }
-        struct aw { public Func<string> state; }
-        static IEnumerator Cast07(string tag, EntityStates.EntityState s, float seconds, Func<string> state) { var a = new ao { state = state }; return Cast07(tag, s, seconds, ref a); }
-        static IEnumerator RunState08(string tag, EntityStates.EntityState s, float seconds, Func<string> state) { var a = new aw { state = state }; return RunState08(tag, s, seconds, ref a); }
+        static IEnumerator Cast07(string tag, EntityStates.EntityState s, float seconds, ref CastClosure a) { weapon.SetNextState(s); return Shoot07("R6_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
+        static IEnumerator RunState08(string tag, EntityStates.EntityState s, float seconds, ref RunStateClosure a) { weapon.SetNextState(s); return Shoot07("X_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
+        // CastClosure and RunStateClosure are the closures that carry the caller's state note; callers hand over the note itself.
+        struct CastClosure { public Func<string> state; }
+        struct RunStateClosure { public Func<string> state; }
+        static IEnumerator Cast07(string tag, EntityStates.EntityState s, float seconds, Func<string> state) { var a = new CastClosure { state = state }; return Cast07(tag, s, seconds, ref a); }
+        static IEnumerator RunState08(string tag, EntityStates.EntityState s, float seconds, Func<string> state) { var a = new RunStateClosure { state = state }; return RunState08(tag, s, seconds, ref a); }
     }
 }

@@ -104,7 +104,7 @@ namespace JiraiyaMod
             if (!hit && fixedAge + Time.fixedDeltaTime >= duration * .44f)
             {
                 hit = true;
-                Playtest.TraceCombo06(stage, fixedAge, duration, characterBody);
+                Playtest.TraceCombo(stage, fixedAge, duration, characterBody);
                 Vector3 aim = GetAimRay().direction;
                 // Range applies only to stages 0–2; the finisher uses the blast radius instead.
                 float range = sage ? 8f : stage == 2 ? 7f : 5f;

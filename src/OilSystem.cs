@@ -137,7 +137,7 @@ namespace JiraiyaMod
         }
         public static void Wave(CharacterBody owner, Ray aim)
         {
-            Playtest.TraceWave06();
+            Playtest.TraceWave();
             if (!NetworkServer.active) return;
             // Reject the wave when its start point is embedded in an obstacle.
             foreach (var h in Physics.OverlapSphere(aim.origin, 1.25f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))

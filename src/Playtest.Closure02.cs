@@ -26,7 +26,7 @@ public static partial class Playtest {
    aim.Move = Vector3.forward;
    yield return Motion("HairSideRun" + pose, 1.2f, new Vector3(2.8f, .15f, -.8f), Vector3.zero);
    aim.Move = Vector3.zero;
-   Place02(home);
+   Place(home);
   }
   sage.End();
   yield return new WaitForSeconds(.3f);
@@ -73,7 +73,7 @@ public static partial class Playtest {
   NetworkServer.Destroy(comboBody.gameObject); NetworkServer.Destroy(comboTarget.gameObject);
 
   // Native Feather slot: first jump is the base motor and the second is the Sage trampoline.
-  actor.inventory.GiveItem(RoR2Content.Items.Feather.itemIndex); actor.RecalculateStats(); Place02(home);
+  actor.inventory.GiveItem(RoR2Content.Items.Feather.itemIndex); actor.RecalculateStats(); Place(home);
   yield return new WaitForSeconds(.4f);
   // Jump inputs run alongside the camera motion; one Feather plus the base jumps should reach a
   // count of 3.
@@ -82,7 +82,7 @@ public static partial class Playtest {
   Check("Native_Item_ThirdJump", actor.characterMotor.jumpCount == 3, "count=" + actor.characterMotor.jumpCount);
   aim.Jump = false; actor.inventory.RemoveItem(RoR2Content.Items.Feather.itemIndex);
 
-  yield return new WaitForSeconds(1.8f); Place02(home); sage.End();
+  yield return new WaitForSeconds(1.8f); Place(home); sage.End();
   // Cancelled after 0.06 s; stock must stay at 1 and no queued fire may remain.
   actor.skillLocator.secondary.stock = 1; actor.skillLocator.secondary.ExecuteIfReady(); yield return new WaitForSeconds(.06f);
   weapon.SetNextStateToMain(); yield return new WaitForFixedUpdate();
@@ -128,11 +128,11 @@ public static partial class Playtest {
    while (SageController.Now < expires + .2f) yield return new WaitForSeconds(.2f);
    Check("Bunta_Deposit_Expires_After32", !trackedOil, "");
   }
-  ClearOil(); Place02(home);
+  ClearOil(); Place(home);
 
   var wall = GameObject.CreatePrimitive(PrimitiveType.Cylinder); wall.name = "Pass02 curved wall";
   wall.layer = LayerIndex.world.intVal; wall.transform.position = home + new Vector3(0f, 12f, 6f);
-  wall.transform.localScale = new Vector3(10f, 12f, 10f); Place02(home + Vector3.forward * .1f);
+  wall.transform.localScale = new Vector3(10f, 12f, 10f); Place(home + Vector3.forward * .1f);
   yield return new WaitForSeconds(.4f);
   // Syncs transforms so the just-placed cylinder collider is found by physics queries this frame.
   Physics.SyncTransforms(); aim.Move = Vector3.forward; aim.Jump = true;
@@ -148,7 +148,7 @@ public static partial class Playtest {
   yield return new WaitForSeconds(.5f);
   // Jump is still held with no movement, so the actor should stay standing on the wall.
   Check("Curved_Surface_Hold", wallRun.Standing, "");
-  aim.Jump = false; Object.Destroy(wall); Place02(home);
+  aim.Jump = false; Object.Destroy(wall); Place(home);
   yield return new WaitForSeconds(.5f);
 
   var overhang = GameObject.CreatePrimitive(PrimitiveType.Cube); overhang.layer = LayerIndex.world.intVal;
@@ -157,7 +157,7 @@ public static partial class Playtest {
   overhang.transform.rotation = Quaternion.Euler(-20f, 0f, 0f); Physics.SyncTransforms();
   if (Physics.Raycast(home + Vector3.up * 3f, Vector3.forward, out var hit, 20f, LayerIndex.world.mask)) {
    // Starts 0.75 m in front of the hit point and 1 m below it.
-   Place02(hit.point - Vector3.forward * .75f - Vector3.up);
+   Place(hit.point - Vector3.forward * .75f - Vector3.up);
    yield return new WaitForSeconds(.4f);
    aim.Move = Vector3.forward; aim.Jump = true;
    yield return Motion("ModestOverhang", .9f, new Vector3(5f, 2f, -4f), Vector3.zero);
@@ -165,7 +165,7 @@ public static partial class Playtest {
    Check("Modest_Overhang", wallRun.Running && wallRun.Normal.y < -.2f, "normal=" + wallRun.Normal);
   }
   else Check("Overhang_Fixture", false, "");
-  aim.Move = Vector3.zero; aim.Jump = false; Object.Destroy(overhang); Place02(home); yield return new WaitForSeconds(.3f);
+  aim.Move = Vector3.zero; aim.Jump = false; Object.Destroy(overhang); Place(home); yield return new WaitForSeconds(.3f);
 
   var oldMaster = actor.master;
   actor.healthComponent.Suicide(null, null);

@@ -101,7 +101,7 @@ namespace JiraiyaMod {
             Check("Same_Owner_Burn_Deduplicated", afterA < before && Mathf.Abs(afterA2 - afterA) < .001f);
             Check("Two_Owners_Both_Damage", afterB < afterA2, $"first={before - afterA} second={afterA2 - afterB}");
             ClearOil();
-            DestroyTarget05(enemy); DestroyTarget05(source);
+            DestroyTarget(enemy); DestroyTarget(source);
             actor.characterMotor.Motor.SetPosition(home + Vector3.up);
             actor.characterMotor.velocity = Vector3.zero;
             // Begin spends a charge, so the stock is refilled first.

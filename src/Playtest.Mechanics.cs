@@ -293,16 +293,16 @@ namespace JiraiyaMod
                 actor.characterMotor.isGrounded && Visual.Find(actor).Current == "Idle", Visual.Find(actor).Current);
 
             yield return new WaitForSeconds(1.2f);
-            Place02(home);
+            Place(home);
             var wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
             wall.layer = LayerIndex.world.intVal;
             wall.transform.position = home + new Vector3(0, 16f, 8f);
             wall.transform.localScale = new Vector3(45f, 32f, 1f);
-            // Colliders are synced so the wall exists for physics before Place02 runs. The wall
+            // Colliders are synced so the wall exists for physics before Place runs. The wall
             // face sits at z 7.5 (centre 8, depth 1), so the actor is placed 0.7 from it. The wall
             // spans y 0 to 32 above home.
             Physics.SyncTransforms();
-            Place02(home + Vector3.forward * 6.8f);
+            Place(home + Vector3.forward * 6.8f);
             yield return new WaitForSeconds(.4f);
 
             aim.Move = Vector3.forward; aim.Jump = true; yield return new WaitForSeconds(.5f);
@@ -317,7 +317,7 @@ namespace JiraiyaMod
             aim.Jump = false; aim.Move = Vector3.zero;
             // The wall is removed first, so the final jump shows wall running does not persist.
             UnityEngine.Object.Destroy(wall); yield return new WaitForSeconds(.4f);
-            Place02(home);
+            Place(home);
             yield return new WaitForSeconds(.5f);
             aim.Jump = true;
             yield return Motion("PostWallNativeJump", .4f, new Vector3(4f, 0f, 1f), Vector3.zero);

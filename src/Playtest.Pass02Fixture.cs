@@ -32,9 +32,9 @@ public static partial class Playtest {
     aim.Move = Vector3.forward;
     yield return Motion("NormalRunHair", 1.5f, new Vector3(4, 0.6f, 0));
     aim.Move = Vector3.zero;
-    Place02(home);
-    yield return Combo02(false, 1f, aim);
-    yield return Combo02(false, 1.5f, aim);
+    Place(home);
+    yield return PlayCombo(false, 1f, aim);
+    yield return PlayCombo(false, 1.5f, aim);
 
     // The 1.5 attack-speed combo leaves speed raised; reset it and recalculate before the jump
     // timings.
@@ -52,7 +52,7 @@ public static partial class Playtest {
     aim.Jump = false;
     yield return new WaitForSeconds(1.7f);
 
-    Place02(home);
+    Place(home);
     // -1 gives the default unlit lifetime of 24 s; 32 carries a given lifetime over unchanged.
     var fresh = OilSystem.Patch(actor, home + Vector3.right * 5, 3, false, -1f, DamageSource.Secondary);
     var continued = OilSystem.Patch(actor, home + Vector3.left * 5, 3, false, 32f, DamageSource.Secondary);
@@ -100,7 +100,7 @@ public static partial class Playtest {
       NetworkServer.Destroy(m.gameObject);
     }
 
-    Place02(home);
+    Place(home);
     sageSkill.stock = 1;
     weapon.SetNextState(new SagePrepare());
     yield return Motion("SagePreparation", 3.1f, new Vector3(10, 3, 12), Vector3.forward * 3);
@@ -117,16 +117,16 @@ public static partial class Playtest {
     aim.Move = Vector3.forward;
     yield return Motion("SageRunHair", 1.5f, new Vector3(4, 0.6f, 0));
     aim.Move = Vector3.zero;
-    Place02(home);
-    yield return Combo02(true, 1f, aim);
-    yield return Combo02(true, 1.5f, aim);
+    Place(home);
+    yield return PlayCombo(true, 1f, aim);
+    yield return PlayCombo(true, 1.5f, aim);
     actor.baseAttackSpeed = 1;
     actor.RecalculateStats();
 
     for (int wall=0; wall<2; wall++) {
       if (wall==0) sage.End(); else { sageSkill.stock = 1; sage.Begin(); }
       // The wall's near face is at z 7.5, about .7 m ahead of this spot.
-      Place02(home + Vector3.forward * 6.8f);
+      Place(home + Vector3.forward * 6.8f);
       yield return new WaitForSeconds(.35f);
       var w = GameObject.CreatePrimitive(PrimitiveType.Cube);
       // World layer so movement collides with the cube as terrain.
@@ -150,7 +150,7 @@ public static partial class Playtest {
       aim.Jump = false; aim.Move = Vector3.zero;
       yield return new WaitForSeconds(.3f);
       Check("Wall_Release_" + wall, !wallRun.Running, "");
-      UnityEngine.Object.Destroy(w); Place02(home);
+      UnityEngine.Object.Destroy(w); Place(home);
     }
 
     sage.End();

@@ -43,18 +43,18 @@ sage.Begin(
 yield return new WaitForSeconds(.3f);
 aim.Move=Vector3.forward;
 aim.Sprint=true;
-yield return Review03("RevisedSprintSide"+i,1.4f,new Vector3(3.5f,.2f,0),null);
-yield return Review03("RevisedSprintRear"+i,1.2f,new Vector3(1.3f,.35f,-3.2f),null);
+yield return ReviewActor("RevisedSprintSide"+i,1.4f,new Vector3(3.5f,.2f,0),null);
+yield return ReviewActor("RevisedSprintRear"+i,1.2f,new Vector3(1.3f,.35f,-3.2f),null);
 aim.Move=Vector3.zero;
 aim.Sprint=false;
-Place02(
+Place(
 home);
 yield return new WaitForSeconds(.3f);
 actor.GetComponent<SummonOwner>().Kichi(
 home+Vector3.forward*5,Vector3.forward,i==1);
 SummonActor kichi=actor.GetComponent<SummonOwner>().kichi;
 float kichiStart=SageController.Now;
-yield return Review03("KichiFullStay"+i,8.1f,new Vector3(7,3,7),kichi.transform);
+yield return ReviewActor("KichiFullStay"+i,8.1f,new Vector3(7,3,7),kichi.transform);
 // Kichi must be gone by the end of the 8.1 s capture; !kichi relies on Unity's destroyed-object
 // comparison.
 Check("Kichi_Expired_"+i,!kichi,"elapsed="+(SageController.Now-kichiStart));
@@ -223,7 +223,7 @@ if(pass==1){
 special.stock=1;
 sage.Begin();
 }
-Place02(home);
+Place(home);
 yield return new WaitForSeconds(.4f);
 var drops=new[]{"First","Double","Shift"};
 for(int i=0;i<drops.Length;i++){
@@ -234,7 +234,7 @@ ledge.transform.position=home+Vector3.up*180;
 ledge.transform.localScale=new Vector3(5,1,5);
 // Syncs the new cube's collider before the actor is placed on it.
 Physics.SyncTransforms();
-Place02(ledge.transform.position+Vector3.up*.6f);
+Place(ledge.transform.position+Vector3.up*.6f);
 aim.Jump=false;
 yield return new WaitForSeconds(.6f);
 if(drop=="Shift")
@@ -257,8 +257,8 @@ aim.Jump=false;
 // Removing the ledge after the jump or dash makes the actor fall 180 units during the 5.3 s
 // capture.
 UnityEngine.Object.Destroy(ledge);
-yield return Review03("FinalNativeDrop"+pass+drop,5.3f,new Vector3(3.8f,.15f,-1),null);
-Place02(
+yield return ReviewActor("FinalNativeDrop"+pass+drop,5.3f,new Vector3(3.8f,.15f,-1),null);
+Place(
 home);
 yield return new WaitForSeconds(.4f);
 }
@@ -269,26 +269,26 @@ special.stock=1;
 sage.Begin();
 }
 aim.Jump=true;
-yield return Review03("FinalKickoff"+pass,.45f,new Vector3(3,.1f,1),null);
+yield return ReviewActor("FinalKickoff"+pass,.45f,new Vector3(3,.1f,1),null);
 aim.Jump=false;
 yield return new WaitForSeconds(.1f);
 aim.Jump=true;
-yield return Review03("FinalFullFlip"+pass,1,new Vector3(3.5f,.1f,1),null);
+yield return ReviewActor("FinalFullFlip"+pass,1,new Vector3(3.5f,.1f,1),null);
 aim.Jump=false;
-yield return Review03("FinalFallLand"+pass,1.7f,new Vector3(3.5f,.1f,1),null);
-Place02(
+yield return ReviewActor("FinalFallLand"+pass,1.7f,new Vector3(3.5f,.1f,1),null);
+Place(
 home);
 yield return new WaitForSeconds(.4f);
 aim.Primary=true;
 actor.skillLocator.primary.ExecuteIfReady();
-yield return Review03("FinalFullCombo"+pass,pass==0?3.1f:3.4f,new Vector3(2.2f,1,-4.6f),null);
+yield return ReviewActor("FinalFullCombo"+pass,pass==0?3.1f:3.4f,new Vector3(2.2f,1,-4.6f),null);
 aim.Primary=false;
 weapon.SetNextStateToMain();
 yield return new WaitForSeconds(.4f);
 if(pass==0)
 {
 weapon.SetNextState(new Hair());
-yield return Review03("FinalManeCoil",1.5f,new Vector3(4,1,-3),null);
+yield return ReviewActor("FinalManeCoil",1.5f,new Vector3(4,1,-3),null);
 }
 GameObject tallWall=UnityEngine.GameObject.CreatePrimitive(PrimitiveType.Cube);
 tallWall.name="Final tall wall";
@@ -299,22 +299,22 @@ tallWall.transform.position=home+new Vector3(0,30,8);
 tallWall.transform.localScale=new Vector3(60,60,1);
 tallWall.GetComponent<Renderer>().material.color=new Color(.48f,.42f,.31f);
 Physics.SyncTransforms();
-Place02(
+Place(
 home+Vector3.forward*6.8f);
 yield return new WaitForSeconds(.4f);
 aim.Move=Vector3.forward;
 aim.Jump=true;
-yield return Review03("WallFinalRunSide"+pass,1.4f,new Vector3(4,1,-1.5f),null);
-yield return Review03("WallFinalRunRear"+pass,1.2f,new Vector3(.5f,1,-4),null);
+yield return ReviewActor("WallFinalRunSide"+pass,1.4f,new Vector3(4,1,-1.5f),null);
+yield return ReviewActor("WallFinalRunRear"+pass,1.2f,new Vector3(.5f,1,-4),null);
 aim.Move=(Vector3.forward+Vector3.right).normalized;
-yield return Review03("WallFinalDiagonal"+pass,1.2f,new Vector3(3,2,-4),null);
+yield return ReviewActor("WallFinalDiagonal"+pass,1.2f,new Vector3(3,2,-4),null);
 Check("Wall_Final_Run_"+pass,actor.GetComponent<WallRun>().Running&&Visual.Find(actor).Current=="Run");
 aim.Jump=false;
 aim.Move=Vector3.zero;
-yield return Review03("WallFinalDetach"+pass,.8f,new Vector3(4,.7f,-2),null);
+yield return ReviewActor("WallFinalDetach"+pass,.8f,new Vector3(4,.7f,-2),null);
 Check("Wall_Final_Detach_"+pass,!actor.GetComponent<WallRun>().Running);
 UnityEngine.Object.Destroy(tallWall);
-Place02(
+Place(
 home);
 yield return new WaitForSeconds(.5f);
 GameObject curvedWall=UnityEngine.GameObject.CreatePrimitive(PrimitiveType.Cylinder);
@@ -325,7 +325,7 @@ curvedWall.layer=LayerIndex.world.intVal;
 curvedWall.transform.position=home+new Vector3(0,15,6);
 curvedWall.transform.localScale=new Vector3(10f,15,10);
 curvedWall.GetComponent<Renderer>().material.color=new Color(.48f,.42f,.31f);
-Place02(
+Place(
 home+Vector3.forward*.1f);
 yield return new WaitForSeconds(.4f);
 Physics.SyncTransforms();
@@ -335,16 +335,16 @@ yield return new WaitForSeconds(.5f);
 WallRun wallRun=actor.GetComponent<WallRun>();
 Vector3 startNormal=wallRun.Normal;
 aim.Move=(Vector3.right+Vector3.forward*.15f).normalized;
-yield return Review03("WallFinalCurveSide"+pass,1,new Vector3(4,1,-3),null);
-yield return Review03("WallFinalCurveRear"+pass,.7f,new Vector3(.5f,1,-4),null);
+yield return ReviewActor("WallFinalCurveSide"+pass,1,new Vector3(4,1,-3),null);
+yield return ReviewActor("WallFinalCurveRear"+pass,.7f,new Vector3(.5f,1,-4),null);
 // Moving sideways around the cylinder must turn the wall normal by more than 10 degrees.
 Check("Wall_Final_Curve_"+pass,wallRun.Running&&Vector3.Angle(startNormal,wallRun.Normal)>10,"angle="+Vector3.Angle(startNormal,wallRun.Normal));
 aim.Move=Vector3.zero;
-yield return Review03("WallFinalCurveHold"+pass,.7f,new Vector3(4,1,-3),null);
+yield return ReviewActor("WallFinalCurveHold"+pass,.7f,new Vector3(4,1,-3),null);
 Check("Wall_Final_Curve_Hold_"+pass,wallRun.Standing);
 aim.Jump=false;
 UnityEngine.Object.Destroy(curvedWall);
-Place02(
+Place(
 home);
 yield return new WaitForSeconds(.4f);
 // Pass 0 ends sage mode so pass 1 starts it anew.

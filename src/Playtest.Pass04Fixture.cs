@@ -26,7 +26,7 @@ namespace JiraiyaMod
 			var aim = actor.GetComponent<FixtureAim>();
 			aim.Move = Vector3.zero;
 			aim.Sprint = false;
-			Place02(home);
+			Place(home);
 			yield return new WaitForSeconds(0.3f);
 			// 08 projectiles.
 			var rangeTests = new[] { false, true };
@@ -84,7 +84,7 @@ namespace JiraiyaMod
 			var late = OilSystem.Patch(actor, chain.Last().transform.position + Vector3.right * 3f, 1f, false, -1f, DamageSource.Secondary);
 			yield return new WaitForSeconds(0.15f);
 			Check("LateAdjacent_Ignited", late && late.burning);
-			yield return Review04("FireField48", 1.5f, home + new Vector3(-59f, 2f, 37f), new Vector3(20f, 10f, -24f));
+			yield return Review("FireField48", 1.5f, home + new Vector3(-59f, 2f, 37f), new Vector3(20f, 10f, -24f));
 			ClearOil();
 			yield return new WaitForFixedUpdate();
 			// 11 wall-bound unique ignition
@@ -162,7 +162,7 @@ namespace JiraiyaMod
 				yield return new WaitForSeconds(0.5f);
 				Check("Footsteps_IdleSilent_" + pass, sandal.Contacts == contactsAtMove);
 				// Grounded and airborne summon presentation at h=0/25.
-				Place02(home);
+				Place(home);
 				var heights = new[] { 0f, 25f };
 				for (int i = 0; i < heights.Length; i++)
 				{
@@ -193,13 +193,13 @@ namespace JiraiyaMod
 					if (kichi)
 					{
 						Log("KICHI_START time=" + kichi.started + " appearance=" + kichi.appearScale);
-						yield return Review04("Kichi" + pass + "H" + h, 3.3f, feet, new Vector3(4f, 2f, 5f), kichi.transform);
+						yield return Review("Kichi" + pass + "H" + h, 3.3f, feet, new Vector3(4f, 2f, 5f), kichi.transform);
 						Check("Kichi_Descends_" + pass + "_" + h, kichi && kichi.fallComplete);
 						yield return new WaitForSeconds(4.8f);
 						// The summon must be gone after the 3.3 s review plus 4.8 s.
 						Check("Kichi_Expires_" + pass + "_" + h, !kichi);
 					}
-					Place02(home);
+					Place(home);
 					yield return new WaitForSeconds(0.3f);
 				}
 				if (pass == 1)
@@ -212,8 +212,8 @@ namespace JiraiyaMod
 			yield return new WaitForSeconds(0.15f);
 			// The new deadline must come from a fresh clock started after the first one ran out.
 			Check("Rasengan_After15sPlays", Voice.Playing(gate.PlayingId) && speech.ReadyAt > firstDeadline + 14f);
-			Place02(home);
-			yield return Review04("CameraWarmup", 0.2f, home + Vector3.up * 7f, new Vector3(22f, 10f, 30f));
+			Place(home);
+			yield return Review("CameraWarmup", 0.2f, home + Vector3.up * 7f, new Vector3(22f, 10f, 30f));
 			actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraFirst.stock = 1;
 			var sm = actor.GetComponent<SummonOwner>();
 			sm.Bunta();
@@ -222,7 +222,7 @@ namespace JiraiyaMod
 			if (bunta0)
 			{
 				Log("BUNTA_START " + bunta0.started + " origin=" + bunta0.origin + " scale=" + bunta0.scale);
-				yield return Review04("BuntaFull", 11.4f, bunta0.origin + Vector3.up * 7f, new Vector3(22f, 10f, 30f));
+				yield return Review("BuntaFull", 11.4f, bunta0.origin + Vector3.up * 7f, new Vector3(22f, 10f, 30f));
 				Check("Bunta_Expiry", !bunta0);
 			}
 			ClearOil();
@@ -239,7 +239,7 @@ namespace JiraiyaMod
 			sm.bunta = SummonActor.Spawn(actor, 1, slopeHit.point, Vector3.forward, 1f, false, 1f);
 			var bunta1 = sm.bunta;
 			Log("BUNTA_SLOPE_START " + bunta1.started + " normal=" + slopeHit.normal);
-			yield return Review04("BuntaSlope", 11.3f, bunta1.origin + Vector3.up * 7f, new Vector3(22f, 10f, 30f));
+			yield return Review("BuntaSlope", 11.3f, bunta1.origin + Vector3.up * 7f, new Vector3(22f, 10f, 30f));
 			Check("Bunta_SlopeExpiry", !bunta1);
 			Object.Destroy(slope);
 			ClearOil();

@@ -29,14 +29,14 @@ namespace JiraiyaMod
                 // The platform is widened to 500 by 500 and transforms are synced at once, so
                 // ground queries and summons in this pass see the bigger collider this frame.
                 GameObject.Find("Jiraiya isolated QA platform").transform.localScale = new Vector3(500, 1, 500); Physics.SyncTransforms();
-                ClearTargets05(); Place02(home);
+                ClearTargets(); Place(home);
                 FixtureAim input = actor.GetComponent<FixtureAim>(); input.Move = Vector3.zero; input.Aim = Vector3.forward;
                 SageController sage = actor.GetComponent<SageController>(); GenericSkill slot = actor.GetComponent<ExtraSkillLocator>().extraSecond;
                 var summons = actor.GetComponent<SummonOwner>(); yield return new WaitForSeconds(3);
                 // A stock is set first so the prepare state has a charge to spend; the probe goes
                 // on afterwards so it samples the whole guard life.
                 slot.stock = 1; weapon.SetNextState(new SagePrepare()); var probe = actor.gameObject.AddComponent<GuardProbe>();
-                yield return Review04("LivingGuardFinal06", 7.95f, home + Vector3.forward*4 + Vector3.up*3, new Vector3(12,5,16));
+                yield return Review("LivingGuardFinal06", 7.95f, home + Vector3.forward*4 + Vector3.up*3, new Vector3(12,5,16));
                 // The probe has to log more than 200 samples with real spine and arm motion; the
                 // drift figures are only logged, not checked.
                 Check("Guard_LivingEntireLife", probe.Samples > 200 && probe.SpineMotion > .01f && probe.ArmMotion > .5f,
@@ -55,7 +55,7 @@ namespace JiraiyaMod
                 yield return new WaitForSeconds(2.5f); var victim = enemy.GetBody();
                 // The spawn position is logged before freezing, so any gap from the intended point
                 // shows in the log.
-                Log("GUARD_TARGET before=" + victim.footPosition + " intended=" + (home + Vector3.forward * 10)); Freeze05(victim, home + Vector3.forward * 10 + Vector3.up);
+                Log("GUARD_TARGET before=" + victim.footPosition + " intended=" + (home + Vector3.forward * 10)); Freeze(victim, home + Vector3.forward * 10 + Vector3.up);
                 yield return new WaitForSeconds(.3f);
                 var victimAI = enemy.GetComponent<BaseAI>(); Check("Guard_TargetProtection", victimAI && victimAI.currentEnemy.gameObject && victimAI.currentEnemy.gameObject.name.Contains("GamakenGuard"),
                     "target=" + (victimAI && victimAI.currentEnemy.gameObject ? victimAI.currentEnemy.gameObject.name : "none") + " body=" + victim.footPosition + " candidates=" + Combat.Around(actor, guard.origin + Vector3.up*3, 15, true).Count);
@@ -66,7 +66,7 @@ namespace JiraiyaMod
                 // cannot pass on a projectile that never spawned.
                 int before = UnityEngine.Object.FindObjectsOfType<ProjectileController>().Count(x => x.owner == victim.gameObject); yield return new WaitForSeconds(.3f);
                 Check("Guard_InterceptsProjectile", before > 0 && !UnityEngine.Object.FindObjectsOfType<ProjectileController>().Any(x => x.owner == victim.gameObject), "");
-                NetworkServer.Destroy(guard.gameObject); DestroyTarget05(enemy);
+                NetworkServer.Destroy(guard.gameObject); DestroyTarget(enemy);
 
                 // Sixty falls start in one frame, 0.05 apart on x, dropping from 14 up to the
                 // ground; only 24 may survive.
@@ -74,15 +74,15 @@ namespace JiraiyaMod
                 // Two end-of-frame waits let deferred destroys finish before counting.
                 yield return new WaitForEndOfFrame(); yield return new WaitForEndOfFrame();
                 Check("OilFall_SameFrame24Cap", UnityEngine.Object.FindObjectsOfType<OilFall>().Length == 24, "batches=" + UnityEngine.Object.FindObjectsOfType<OilFall>().Length);
-                yield return Review04("OilDropCap06", 2, home + new Vector3(0, 7, 8), new Vector3(10, 3, 10));
+                yield return Review("OilDropCap06", 2, home + new Vector3(0, 7, 8), new Vector3(10, 3, 10));
                 Check("OilFall_Cleans", UnityEngine.Object.FindObjectsOfType<OilFall>().Length == 0, "");
-                ClearTargets05();
+                ClearTargets();
 
-                ClearOil(); Place02(home); slot.stock = 1; sage.Begin(); yield return new WaitForSeconds(.8f);
-                weapon.SetNextState(new Goemon()); yield return Review04("GoemonThreeOrigins06", 2.1f,
+                ClearOil(); Place(home); slot.stock = 1; sage.Begin(); yield return new WaitForSeconds(.8f);
+                weapon.SetNextState(new Goemon()); yield return Review("GoemonThreeOrigins06", 2.1f,
                     Visual.Find(actor).Bone("2jrv00t0 head").position + Vector3.forward*.4f, new Vector3(2.2f,.6f,2.3f));
                 ClearOil(); yield return new WaitForSeconds(.3f);
-                weapon.SetNextState(new Goemon()); yield return Review04("GoemonPlayer06", 2.1f, home + Vector3.up*2 + Vector3.forward*4, new Vector3(-3,1,-8));
+                weapon.SetNextState(new Goemon()); yield return Review("GoemonPlayer06", 2.1f, home + Vector3.up*2 + Vector3.forward*4, new Vector3(-3,1,-8));
                 sage.End(); ClearOil(); yield return new WaitForFixedUpdate();
 
                 // Three patches of size 8 and then 48 of size 2 must give the same budget per fire
@@ -95,30 +95,30 @@ namespace JiraiyaMod
                     yield return new WaitForSeconds(2.5f);
                     for (int i = 0; i < enemies.Count; i++)
                     {
-                        var b = enemies[i].GetBody(); Log("FIRE_TARGET before=" + b.footPosition + " intended=" + (home + targetPoints[i])); Freeze05(b, home + targetPoints[i]);
-                        // This runs after Freeze05, which zeroes regen, so the huge health and
+                        var b = enemies[i].GetBody(); Log("FIRE_TARGET before=" + b.footPosition + " intended=" + (home + targetPoints[i])); Freeze(b, home + targetPoints[i]);
+                        // This runs after Freeze, which zeroes regen, so the huge health and
                         // regen here win and the targets outlast four seconds of fire.
                         b.baseMaxHealth = 100000; b.baseRegen = 10000; b.RecalculateStats(); b.healthComponent.health = b.maxHealth;
                     }
                     yield return new WaitForSeconds(.3f);
-                    yield return Review04("FireTargetsBefore06_" + count, .4f, home + Vector3.up*2 + Vector3.forward*15, new Vector3(5,1,-19));
+                    yield return Review("FireTargetsBefore06_" + count, .4f, home + Vector3.up*2 + Vector3.forward*15, new Vector3(5,1,-19));
                     if (count == 3)
                         foreach (Vector3 patch in new[] {new Vector3(0,0,14), new Vector3(-10,0,23), new Vector3(10,0,23)})
                             OilSystem.Patch(actor, home + patch, 8, true, -1, DamageSource.Secondary);
                     else for (int i = 0; i < count; i++)
                         OilSystem.Patch(actor, home + new Vector3(-14 + (i % 8) * 4, 0, 16 + (i/8) * 4), 2, true, -1, DamageSource.Secondary);
-                    yield return Review04("FireTargetsPlayer06_" + count, 4, home + Vector3.up*2 + Vector3.forward*15, new Vector3(5,1,-19));
+                    yield return Review("FireTargetsPlayer06_" + count, 4, home + Vector3.up*2 + Vector3.forward*15, new Vector3(5,1,-19));
                     ParticleSystem[] fireParticles = OilSystem.Actors.Where(x => x && x.kind == 0).SelectMany(x => x.GetComponentsInChildren<ParticleSystem>()).ToArray();
                     Check("FireBounded06_" + count, fireParticles.Sum(x => x.main.maxParticles) == count*40,
                         "live=" + fireParticles.Sum(x => x.particleCount) + " frame=" + Time.smoothDeltaTime);
                     ClearOil();
-                    foreach (var foe in enemies) DestroyTarget05(foe);
+                    foreach (var foe in enemies) DestroyTarget(foe);
                     yield return new WaitForFixedUpdate();
                 }
 
                 Vector3 buntaGround = Combat.Ground(home + Vector3.forward*15, 80);
                 summons.bunta = SummonActor.Spawn(actor, 1, buntaGround, Vector3.forward, 1, false, 1);
-                yield return Review04("BuntaLiquidFinal06", 6.3f, buntaGround + Vector3.up*6,new Vector3(22,8,26));
+                yield return Review("BuntaLiquidFinal06", 6.3f, buntaGround + Vector3.up*6,new Vector3(22,8,26));
                 summons.Clear(); ClearOil(); yield return new WaitForFixedUpdate();
                 // The ramp sits on the world layer and is tilted 8 degrees about z, so the summon
                 // lands on a slope; the sync lets the ground query below hit it.
@@ -126,14 +126,14 @@ namespace JiraiyaMod
                 ramp.transform.localScale = new Vector3(55,1,50); ramp.transform.rotation = Quaternion.Euler(0,0,8); Physics.SyncTransforms();
                 Vector3 rampGround = Combat.Ground(ramp.transform.position + Vector3.up*3, 80);
                 summons.bunta = SummonActor.Spawn(actor, 1, rampGround, Vector3.forward, 1, false, 1);
-                yield return Review04("BuntaSlopeImpact06", 2f, rampGround + Vector3.up*7, new Vector3(23,11,29));
+                yield return Review("BuntaSlopeImpact06", 2f, rampGround + Vector3.up*7, new Vector3(23,11,29));
                 summons.Clear(); UnityEngine.Object.Destroy(ramp); ClearOil();
                 yield return new WaitForEndOfFrame(); yield return new WaitForEndOfFrame();
                 Check("Final06_NoTransientFlow", UnityEngine.Object.FindObjectsOfType<Flow>().Length == 0 &&
                     UnityEngine.Object.FindObjectsOfType<OilFall>().Length == 0, "");
 
                 // The short wait lets the prepare state take hold before the start point is read.
-                Place02(home); slot.stock = 1; weapon.SetNextState(new SagePrepare()); yield return new WaitForSeconds(.15f);
+                Place(home); slot.stock = 1; weapon.SetNextState(new SagePrepare()); yield return new WaitForSeconds(.15f);
                 Vector3 p0 = actor.footPosition; input.Move = Vector3.forward; yield return new WaitForSeconds(.65f);
                 Vector3 p1 = actor.footPosition; input.Move = Vector3.right; yield return new WaitForSeconds(.65f);
                 Vector3 p2 = actor.footPosition; input.Move = Vector3.zero;
@@ -167,19 +167,19 @@ namespace JiraiyaMod
         /// Only hits from the actor on the frozen victim are counted; the coefficient is damage
         /// over actor damage, so 30 against 12 gives 2.5. The original is always called.
         /// </summary>
-        static void Damage05(On.RoR2.HealthComponent.orig_TakeDamage orig, HealthComponent self, DamageInfo info)
+        static void RecordDamage(On.RoR2.HealthComponent.orig_TakeDamage orig, HealthComponent self, DamageInfo info)
         {
-            if (victim05 && self == victim05.healthComponent && info.attacker == actor.gameObject) { hits05 += 1; coefficients05.Add(info.damage / actor.damage); }
+            if (victim && self == victim.healthComponent && info.attacker == actor.gameObject) { hits += 1; coefficients.Add(info.damage / actor.damage); }
             orig(self, info);
         }
-        static void DestroyTarget05(CharacterMaster master)
+        static void DestroyTarget(CharacterMaster master)
         {
             // A null master does nothing; the body goes before its master.
             if (!master) return;
             var b = master.GetBody(); if (b) NetworkServer.Destroy(b.gameObject);
             NetworkServer.Destroy(master.gameObject);
         }
-        static void ClearTargets05()
+        static void ClearTargets()
         {
             // The list is copied first because destroying bodies can change it during the loop.
             foreach (var b in CharacterBody.readOnlyInstancesList.ToArray())
@@ -189,7 +189,7 @@ namespace JiraiyaMod
         /// Kinematic motors are teleported and then disabled, and rigidbodies are made kinematic,
         /// so the target stays where placed. Zero armor and regen keep damage readings raw.
         /// </summary>
-        static void Freeze05(CharacterBody b, Vector3 point)
+        static void Freeze(CharacterBody b, Vector3 point)
         {
             if (b.characterMotor) { b.characterMotor.Motor.SetPosition(point, true); b.characterMotor.velocity = Vector3.zero;
                 b.characterMotor.enabled = false; b.characterMotor.Motor.enabled = false; }
@@ -202,27 +202,27 @@ namespace JiraiyaMod
         {
             // The old frame rate is saved here and set back at the end.
             int fps = Application.targetFrameRate; Application.targetFrameRate = 60;
-            Place02(home); var input=actor.GetComponent<FixtureAim>(); input.Move=Vector3.zero; input.Aim=Vector3.forward;
-            yield return Review04("CameraBody05", 1, actor.corePosition, new Vector3(3,1,5));
+            Place(home); var input=actor.GetComponent<FixtureAim>(); input.Move=Vector3.zero; input.Aim=Vector3.forward;
+            yield return Review("CameraBody05", 1, actor.corePosition, new Vector3(3,1,5));
             var modelVisibility=actor.modelLocator.modelTransform.GetComponent<CharacterModel>();
             Log("CAMERA_BODY visibility=" + modelVisibility.visibility + " activeRenderers=" +
                 modelVisibility.baseRendererInfos.Count(x=>x.renderer && x.renderer.enabled));
-            weapon.SetNextState(new Combo { stage=3 }); yield return Review04("NormalSingle05", 1.2f, actor.corePosition, new Vector3(3,1,5));
+            weapon.SetNextState(new Combo { stage=3 }); yield return Review("NormalSingle05", 1.2f, actor.corePosition, new Vector3(3,1,5));
             var sage=actor.GetComponent<SageController>(); actor.GetComponent<ExtraSkillLocator>().extraSecond.stock=1; sage.Begin();
             yield return new WaitForSeconds(.2f); weapon.SetNextState(new Combo { stage=3 });
-            yield return Review04("SageLarge05", 1.3f, actor.corePosition + Vector3.forward*1.2f, new Vector3(7,2,9));
+            yield return Review("SageLarge05", 1.3f, actor.corePosition + Vector3.forward*1.2f, new Vector3(7,2,9));
             // Lifted 42 units and forced off the ground so the motor does not snap back, which
             // lets the landing pose be filmed.
             actor.characterMotor.Motor.SetPosition(home + Vector3.up*42, true); actor.characterMotor.Motor.ForceUnground(.1f); actor.characterMotor.velocity = Vector3.zero;
-            yield return Review04("LandingPose05", 3, home + Vector3.up, new Vector3(3,1,5));
-            Place02(home); weapon.SetNextState(new Goemon()); yield return Review04("GoemonSurface05", 2, home + Vector3.forward*4 + Vector3.up*1.4f, new Vector3(8,2,8)); ClearOil();
+            yield return Review("LandingPose05", 3, home + Vector3.up, new Vector3(3,1,5));
+            Place(home); weapon.SetNextState(new Goemon()); yield return Review("GoemonSurface05", 2, home + Vector3.forward*4 + Vector3.up*1.4f, new Vector3(8,2,8)); ClearOil();
             sage.End(); OilSystem.Patch(actor, home + new Vector3(0,14,7), 5, false, -1, DamageSource.Secondary);
-            yield return Review04("OilDrops05", 2, home + new Vector3(0,7,7), new Vector3(10,2,13)); ClearOil();
+            yield return Review("OilDrops05", 2, home + new Vector3(0,7,7), new Vector3(10,2,13)); ClearOil();
             var owner=actor.GetComponent<SummonOwner>(); Vector3 g=Combat.Ground(home + Vector3.forward*15, 80);
-            owner.bunta=SummonActor.Spawn(actor,1,g,Vector3.forward,1,false,1); yield return Review04("BuntaLiquid05", 6.3f, g + Vector3.up*6,new Vector3(22,8,26));
+            owner.bunta=SummonActor.Spawn(actor,1,g,Vector3.forward,1,false,1); yield return Review("BuntaLiquid05", 6.3f, g + Vector3.up*6,new Vector3(22,8,26));
             owner.Clear(); ClearOil();
             foreach (Vector3 patch in new[] {new Vector3(0,0,14), new Vector3(-10,0,23), new Vector3(10,0,23)}) OilSystem.Patch(actor, home + patch, 8, true, -1, DamageSource.Secondary);
-            yield return Review04("FireMerged05", 4, home + new Vector3(0,3,7), new Vector3(8,3,-15)); ClearOil();
+            yield return Review("FireMerged05", 4, home + new Vector3(0,3,7), new Vector3(8,3,-15)); ClearOil();
             Application.targetFrameRate = fps;
         }
     }

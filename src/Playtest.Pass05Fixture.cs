@@ -22,7 +22,7 @@ namespace JiraiyaMod {
             // timed at 60 fps.
             int fps = Application.targetFrameRate;
             Application.targetFrameRate = 60;
-            On.RoR2.HealthComponent.TakeDamage += Damage05;
+            On.RoR2.HealthComponent.TakeDamage += RecordDamage;
             try {
                 Log("DISPLAY05 width=" + Screen.width + " height=" + Screen.height + " mode=" + Screen.fullScreenMode + " native=" + Screen.currentResolution + " fps=" + fps + " vsync=" + QualitySettings.vSyncCount);
                 foreach (var i in ItemCatalog.allItemDefs) if (i && (i.name.ToLowerInvariant().Contains("frenzy")
@@ -35,7 +35,7 @@ namespace JiraiyaMod {
                 FixtureAim input = actor.GetComponent<FixtureAim>();
                 input.Move = Vector3.zero; input.Aim = Vector3.forward; input.Primary = false;
                 actor.baseCrit = 0f; actor.RecalculateStats();
-                Place02(home); yield return new WaitForSeconds(.4f);
+                Place(home); yield return new WaitForSeconds(.4f);
                 SummonOwner summons = actor.GetComponent<SummonOwner>();
                 summons.Kichi(home + Vector3.up * 2f, Vector3.forward, false);
                 SummonActor kichi = summons.kichi;
@@ -46,57 +46,57 @@ namespace JiraiyaMod {
                 Vector3 zone = kichi.origin;
                 CharacterMaster target = Target("BeetleMaster", zone + Vector3.forward * 6f + Vector3.up);
                 yield return new WaitForSeconds(.2f);
-                victim05 = target.GetBody();
-                Freeze05(victim05, zone + Vector3.forward * 6f + Vector3.up);
-                hits05 = 0; float maxZone = 0f, until = Time.time + 4.3f;
+                victim = target.GetBody();
+                Freeze(victim, zone + Vector3.forward * 6f + Vector3.up);
+                hits = 0; float maxZone = 0f, until = Time.time + 4.3f;
                 // The loop ends early once the summon is destroyed, because a destroyed Unity
                 // object compares false.
                 while (Time.time < until && kichi) { maxZone = Mathf.Max(maxZone, (kichi.transform.position - zone).magnitude); yield return new WaitForFixedUpdate(); }
-                Check("Kichi_MoreThanThreeHits", hits05 > 3, "hits=" + hits05);
+                Check("Kichi_MoreThanThreeHits", hits > 3, "hits=" + hits);
                 Check("Kichi_AnchoredZone", kichi && (kichi.origin - zone).sqrMagnitude < .001f && maxZone < 15.4f, "max=" + maxZone);
                 // The target is moved to 24 units, outside the 15.4 bound. The .8 s wait lets
                 // earlier hits register before the baseline is taken; after that the .5 s window
                 // must add none.
-                Freeze05(victim05, zone + Vector3.forward * 24f + Vector3.up); yield return new WaitForSeconds(.8f);
-                int before = hits05; yield return new WaitForSeconds(.5f);
-                Check("Kichi_NoOutsidePursuit", kichi && kichi.phase == 4 && hits05 == before, "");
+                Freeze(victim, zone + Vector3.forward * 24f + Vector3.up); yield return new WaitForSeconds(.8f);
+                int before = hits; yield return new WaitForSeconds(.5f);
+                Check("Kichi_NoOutsidePursuit", kichi && kichi.phase == 4 && hits == before, "");
                 // The summon must be gone about 8 s after it was called: 1.2 + .2 + 4.3 + .8 + .5
                 // + 1.
                 yield return new WaitForSeconds(1f);
                 Check("Kichi_Expiry", !kichi, "");
-                NetworkServer.Destroy(target.gameObject); victim05 = null;
+                NetworkServer.Destroy(target.gameObject); victim = null;
                 SageController sage = actor.GetComponent<SageController>();
                 GenericSkill highestSlot = actor.GetComponent<ExtraSkillLocator>().extraSecond;
                 foreach (bool form in new[] { false, true }) {
                     if (form) { highestSlot.stock = 1; sage.Begin(); }
-                    Place02(home); yield return new WaitForSeconds(.2f);
+                    Place(home); yield return new WaitForSeconds(.2f);
                     target = Target("BeetleMaster", home + Vector3.forward * 3f + Vector3.up); yield return new WaitForSeconds(.2f);
-                    victim05 = target.GetBody();
-                    Freeze05(victim05, home + Vector3.forward * 3f + Vector3.up);
+                    victim = target.GetBody();
+                    Freeze(victim, home + Vector3.forward * 3f + Vector3.up);
                     foreach (float speed in new[] { 1f, 4f, 20f, 100f }) {
-                        actor.baseAttackSpeed = speed; actor.RecalculateStats(); hits05 = 0;
+                        actor.baseAttackSpeed = speed; actor.RecalculateStats(); hits = 0;
                         weapon.SetNextState(new Combo { stage = 3 });
                         // The review window is the larger of .45 and 1.2/speed: speed 1 gives 1.2
                         // s, and speed 4 gives .3, which is raised to .45, as are 20 and 100.
-                        yield return Review04("Finisher05_" + form + "_" + speed, Mathf.Max(.45f, 1.2f / speed), actor.corePosition, new Vector3(4f, 1f, 6f));
-                        Check("Finisher_ExactlyOne_" + form + "_" + speed, hits05 == 1, "hits=" + hits05 + " AS=" + actor.attackSpeed);
+                        yield return Review("Finisher05_" + form + "_" + speed, Mathf.Max(.45f, 1.2f / speed), actor.corePosition, new Vector3(4f, 1f, 6f));
+                        Check("Finisher_ExactlyOne_" + form + "_" + speed, hits == 1, "hits=" + hits + " AS=" + actor.attackSpeed);
                         weapon.SetNextStateToMain(); yield return new WaitForFixedUpdate();
                     }
-                    actor.baseAttackSpeed = 1f; actor.RecalculateStats(); hits05 = 0;
+                    actor.baseAttackSpeed = 1f; actor.RecalculateStats(); hits = 0;
                     // The finisher is entered for a single fixed step and then cancelled, so no
                     // hit may land during the following .6 s.
                     weapon.SetNextState(new Combo { stage = 3 }); yield return new WaitForFixedUpdate();
                     weapon.SetNextStateToMain(); yield return new WaitForSeconds(.6f);
-                    Check("Finisher_CancelNoHit_" + form, hits05 == 0, "");
+                    Check("Finisher_CancelNoHit_" + form, hits == 0, "");
                     input.Primary = true; actor.baseAttackSpeed = 100f; actor.RecalculateStats();
                     actor.skillLocator.primary.ExecuteIfReady();
-                    yield return Review04("HeldExtreme05_" + form, 1f, actor.corePosition, new Vector3(4f, 1f, 6f));
+                    yield return Review("HeldExtreme05_" + form, 1f, actor.corePosition, new Vector3(4f, 1f, 6f));
                     input.Primary = false; weapon.SetNextStateToMain();
                     Check("Extreme_BoundedSpheres_" + form, UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Count(x => x.Body == actor) <= 2, "");
-                    NetworkServer.Destroy(target.gameObject); victim05 = null;
+                    NetworkServer.Destroy(target.gameObject); victim = null;
                     actor.baseAttackSpeed = 1f; actor.RecalculateStats(); if (form) sage.End();
                 }
-                Place02(home); yield return new WaitForSeconds(.2f);
+                Place(home); yield return new WaitForSeconds(.2f);
                 float normalSpeed = actor.moveSpeed; weapon.SetNextState(new SagePrepare()); yield return new WaitForSeconds(.3f);
                 // Half speed is accepted within ±5 percent, so 45 to 55 percent of the speed
                 // measured outside the form.
@@ -105,7 +105,7 @@ namespace JiraiyaMod {
                 Check("Prepare_InterruptRestores", Mathf.Abs(actor.moveSpeed - normalSpeed) < .02f && !actor.HasBuff(Plugin.PrepareBuff), "");
                 foreach (SummonActor stray in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == 3)) NetworkServer.Destroy(stray.gameObject);
                 highestSlot.stock = 1; weapon.SetNextState(new SagePrepare());
-                yield return Review04("PreparationGuard05", 7.9f, home + Vector3.forward * 4f + Vector3.up * 3f, new Vector3(12f, 5f, 16f));
+                yield return Review("PreparationGuard05", 7.9f, home + Vector3.forward * 4f + Vector3.up * 3f, new Vector3(12f, 5f, 16f));
                 // After 7.9 s the form must be active and speed must be 1.3 times normal within
                 // .03. For example, a normal speed of 7 must read 9.1.
                 Check("Prepare_SageRestores", sage.Active && !actor.HasBuff(Plugin.PrepareBuff) && Mathf.Abs(actor.moveSpeed - normalSpeed * 1.3f) < .03f, "");
@@ -117,7 +117,7 @@ namespace JiraiyaMod {
                     // and fall 2 with the form ending .3 s after the drop starts. Only fall 1 must
                     // avoid damage and add one landing.
                     if (fall > 0) { highestSlot.stock = 1; sage.Begin(); if (fall == 2) sage.EndAt = SageController.Now + .3f; }
-                    Place02(home); yield return new WaitForSeconds(.1f);
+                    Place(home); yield return new WaitForSeconds(.1f);
                     actor.healthComponent.health = actor.maxHealth; float startHealth = actor.healthComponent.health;
                     // The landing component may be absent before the first heavy landing, so its
                     // count defaults to 0. It is fetched again after the fall.
@@ -126,7 +126,7 @@ namespace JiraiyaMod {
                     // The motor is forced out of the grounded state and its velocity cleared, so
                     // every drop starts from rest at 42 units.
                     actor.characterMotor.Motor.ForceUnground(.1f); actor.characterMotor.velocity = Vector3.zero;
-                    yield return Review04("NativeFall05_" + fall, 3.3f, home + Vector3.up, new Vector3(4f, 2f, 6f));
+                    yield return Review("NativeFall05_" + fall, 3.3f, home + Vector3.up, new Vector3(4f, 2f, 6f));
                     landing = actor.GetComponent<SageLanding>();
                     Check("NativeFall_Damage_" + fall, fall == 1 ? Mathf.Abs(actor.healthComponent.health - startHealth) < .01f : actor.healthComponent.health < startHealth,
                         "loss=" + (startHealth - actor.healthComponent.health));
@@ -136,20 +136,20 @@ namespace JiraiyaMod {
                 // From here the large regeneration keeps the actor at full health for the
                 // remaining steps.
                 actor.healthComponent.health = actor.maxHealth; actor.baseRegen = 10000f; actor.RecalculateStats();
-                highestSlot.stock = 1; sage.Begin(); Place02(home); yield return new WaitForSeconds(.2f);
+                highestSlot.stock = 1; sage.Begin(); Place(home); yield return new WaitForSeconds(.2f);
                 weapon.SetNextState(new GamakichiLeap());
                 float peak = home.y, launch = Time.time;
                 while (Time.time - launch < 3.5f) { peak = Mathf.Max(peak, actor.footPosition.y); yield return new WaitForFixedUpdate(); }
                 Check("SageLeap_Higher", peak - home.y > 25f && peak - home.y < 34f, "apex=" + (peak - home.y));
                 summons.Clear(); sage.End();
-                Place02(home);
+                Place(home);
                 OilActor elevated = OilSystem.Patch(actor, home + new Vector3(0f, 14f, 7f), 5f, false, -1f);
-                yield return Review04("ElevatedOil05", 2f, home + new Vector3(0f, 7f, 7f), new Vector3(10f, 2f, 13f));
+                yield return Review("ElevatedOil05", 2f, home + new Vector3(0f, 7f, 7f), new Vector3(10f, 2f, 13f));
                 Check("ElevatedOil_OnePatch", elevated && OilSystem.Actors.Count(x => x && x.kind == 0) == 1, "");
                 ClearOil();
                 foreach (var offset in new[] { new Vector3(0f, 0f, 14f), new Vector3(-10f, 0f, 23f), new Vector3(10f, 0f, 23f) })
                     OilSystem.Patch(actor, home + offset, 8f, true);
-                yield return Review04("FireConnected05", 4f, home + new Vector3(0f, 3f, 7f), new Vector3(8f, 3f, -15f));
+                yield return Review("FireConnected05", 4f, home + new Vector3(0f, 3f, 7f), new Vector3(8f, 3f, -15f));
                 ClearOil();
                 // This lays an 8 by 6 grid: x from -14 to 14 and z from 16 to 36 in steps of 4.
                 for (int i = 0; i < 48; i++) OilSystem.Patch(actor, home + new Vector3(-14f + (i % 8) * 4f, 0f, 16f + (i / 8) * 4f), 2f, true);
@@ -159,25 +159,25 @@ namespace JiraiyaMod {
                 // particles per patch, so changing any particle cap on a kind-0 oil actor changes
                 // this number.
                 Check("Fire48_BoundedBudget", systems.Sum(x => x.main.maxParticles) == 1920, "systems=" + systems.Length + " live=" + systems.Sum(x => x.particleCount));
-                yield return Review04("Fire48_05", 2f, home + new Vector3(0f, 3f, 20f), new Vector3(20f, 10f, -22f));
-                ClearOil(); highestSlot.stock = 1; sage.Begin(); Place02(home);
+                yield return Review("Fire48_05", 2f, home + new Vector3(0f, 3f, 20f), new Vector3(20f, 10f, -22f));
+                ClearOil(); highestSlot.stock = 1; sage.Begin(); Place(home);
                 weapon.SetNextState(new Goemon());
-                yield return Review04("GoemonFlow05", 2.2f, home + Vector3.forward * 4f + Vector3.up * 1.4f, new Vector3(8f, 2f, 8f));
+                yield return Review("GoemonFlow05", 2.2f, home + Vector3.forward * 4f + Vector3.up * 1.4f, new Vector3(8f, 2f, 8f));
                 sage.End(); ClearOil();
                 yield return Pass04Closure(home);
                 Check("Cleanup_NoLingeringFlow", UnityEngine.Object.FindObjectsOfType<Flow>().Length == 0, "");
             } finally {
                 // The hook is removed and the frame rate restored here, so a check that throws
                 // does not leave them in place.
-                On.RoR2.HealthComponent.TakeDamage -= Damage05; Application.targetFrameRate = fps;
-                victim05 = null;
+                On.RoR2.HealthComponent.TakeDamage -= RecordDamage; Application.targetFrameRate = fps;
+                victim = null;
             }
         }
-        public static void TraceWave06() {
-            // This runs only while Pass06Closure has tracing enabled. waves06 is what the one-wave
+        public static void TraceWave() {
+            // This runs only while Pass06Closure has tracing enabled. waves is what the one-wave
             // check counts.
-            if (!traceCombo06) return;
-            waves06++;
+            if (!traceCombo) return;
+            waves++;
             Log("WAVE06 time=" + SageController.Now + " emissionAge=" +
                 (actor.GetComponent<GoemonPresentation>() ? actor.GetComponent<GoemonPresentation>().Age : -1f) + " attackSpeed=" + actor.attackSpeed);
         }
@@ -185,13 +185,13 @@ namespace JiraiyaMod {
             int fps = Application.targetFrameRate;
             Application.targetFrameRate = 60;
             // Tracing stays on only for this pass and is switched off in finally.
-            traceCombo06 = true;
-            On.RoR2.HealthComponent.TakeDamage += Damage05;
+            traceCombo = true;
+            On.RoR2.HealthComponent.TakeDamage += RecordDamage;
             try {
                 GameObject.Find("Jiraiya isolated QA platform").transform.localScale = new Vector3(500f, 1f, 500f);
                 Physics.SyncTransforms();
-                Place02(home);
-                ClearTargets05();
+                Place(home);
+                ClearTargets();
                 FixtureAim input = actor.GetComponent<FixtureAim>();
                 input.Move = Vector3.zero;
                 input.Aim = Vector3.forward;
@@ -201,24 +201,24 @@ namespace JiraiyaMod {
                 SummonOwner summons = actor.GetComponent<SummonOwner>();
                 foreach (bool form in new[] { false, true }) {
                     if (form) { slot.stock = 1; sage.Begin(); } else sage.End();
-                    Place02(home); yield return new WaitForSeconds(.3f);
+                    Place(home); yield return new WaitForSeconds(.3f);
                     CharacterMaster target = Target("BeetleMaster", actor.corePosition + Vector3.forward * 3f);
                     yield return new WaitForSeconds(2.5f);
-                    victim05 = target.GetBody();
-                    Freeze05(victim05, actor.corePosition + Vector3.forward * 3f);
+                    victim = target.GetBody();
+                    Freeze(victim, actor.corePosition + Vector3.forward * 3f);
                     // The victim's health is raised and refilled so that it stays alive through
                     // the four finisher entries.
-                    victim05.baseMaxHealth = 1000000f;
-                    victim05.RecalculateStats();
-                    victim05.healthComponent.health = victim05.maxHealth;
+                    victim.baseMaxHealth = 1000000f;
+                    victim.RecalculateStats();
+                    victim.healthComponent.health = victim.maxHealth;
                     yield return new WaitForFixedUpdate();
                     actor.baseAttackSpeed = 100f;
                     actor.baseCrit = 0f;
                     actor.RecalculateStats();
-                    hits05 = 0;
-                    coefficients05.Clear();
-                    Log("FAST06_READY active=" + victim05.gameObject.activeInHierarchy + " alive=" + victim05.healthComponent.alive
-                        + " hurtboxes=" + victim05.GetComponentsInChildren<HurtBox>().Length
+                    hits = 0;
+                    coefficients.Clear();
+                    Log("FAST06_READY active=" + victim.gameObject.activeInHierarchy + " alive=" + victim.healthComponent.alive
+                        + " hurtboxes=" + victim.GetComponentsInChildren<HurtBox>().Length
                         + " targets=" + Combat.Around(actor, actor.corePosition + Vector3.forward * 3f, 4f).Count);
                     // There are four finisher entries .15 s apart at attack speed 100. Each must
                     // produce exactly one contact.
@@ -226,11 +226,11 @@ namespace JiraiyaMod {
                         weapon.SetNextState(new Combo { stage = 3 });
                         yield return new WaitForSeconds(.15f);
                     }
-                    Check("Fast06_FourContacts_" + form, hits05 == 4,
-                        "hits=" + hits05 + " coeff=" + string.Join(",", coefficients05));
-                    yield return Review04("Fast06Impact_" + form, .2f, actor.corePosition, new Vector3(4f, 1f, 6f));
-                    DestroyTarget05(target);
-                    victim05 = null;
+                    Check("Fast06_FourContacts_" + form, hits == 4,
+                        "hits=" + hits + " coeff=" + string.Join(",", coefficients));
+                    yield return Review("Fast06Impact_" + form, .2f, actor.corePosition, new Vector3(4f, 1f, 6f));
+                    DestroyTarget(target);
+                    victim = null;
                     actor.baseAttackSpeed = 1f;
                     actor.RecalculateStats();
                 }
@@ -240,7 +240,7 @@ namespace JiraiyaMod {
                 foreach (float speed in new[] { 1f, 25f, 100f }) {
                     actor.baseAttackSpeed = speed;
                     actor.RecalculateStats();
-                    waves06 = 0;
+                    waves = 0;
                     weapon.SetNextState(new Goemon());
                     float began = Time.time, last = began, first = -1f;
                     int maxFlows = 0;
@@ -262,32 +262,32 @@ namespace JiraiyaMod {
                     }
                     // At every attack speed, exactly one wave must be traced, the emission must
                     // last 2.75 to 2.9 s, and at most three Flow may exist at once.
-                    Check("Goemon06_OneWave_AS" + speed, waves06 == 1, "waves=" + waves06);
+                    Check("Goemon06_OneWave_AS" + speed, waves == 1, "waves=" + waves);
                     Check("Goemon06_Emission_AS" + speed, last - first > 2.75f && last - first < 2.9f &&
                         exited && maxFlows == 3, "seconds=" + (last - first) + " castExited=" + exited + " max=" + maxFlows);
                     ClearOil();
                 }
                 actor.baseAttackSpeed = 1f;
                 actor.RecalculateStats();
-                Place02(home);
+                Place(home);
                 MouthMarkers marker = actor.gameObject.AddComponent<MouthMarkers>();
                 marker.Model = Visual.Find(actor);
-                marker.Facing = reviewCam04;
+                marker.Facing = reviewCam;
                 weapon.SetNextState(new Goemon());
-                yield return Review04("Goemon06MarkedMa", 3.1f, marker.Model.Bone("2jrv00t0 head").position + Vector3.forward * .2f, new Vector3(-.85f, .08f, .5f));
+                yield return Review("Goemon06MarkedMa", 3.1f, marker.Model.Bone("2jrv00t0 head").position + Vector3.forward * .2f, new Vector3(-.85f, .08f, .5f));
                 ClearOil();
                 weapon.SetNextState(new Goemon());
-                yield return Review04("Goemon06MarkedPa", 3.1f, marker.Model.Bone("2jrv00t0 head").position + Vector3.forward * .2f, new Vector3(.85f, .08f, .5f));
+                yield return Review("Goemon06MarkedPa", 3.1f, marker.Model.Bone("2jrv00t0 head").position + Vector3.forward * .2f, new Vector3(.85f, .08f, .5f));
                 UnityEngine.Object.Destroy(marker);
                 ClearOil();
                 foreach (var offset in new[] { new Vector3(0f, 0f, 14f), new Vector3(-10f, 0f, 23f), new Vector3(10f, 0f, 23f) })
                     OilSystem.Patch(actor, home + offset, 8f, true);
-                yield return Review04("Fire06LargeNear", 4f, home + Vector3.up * 2f + Vector3.forward * 12f, new Vector3(3f, 1f, -7f));
+                yield return Review("Fire06LargeNear", 4f, home + Vector3.up * 2f + Vector3.forward * 12f, new Vector3(3f, 1f, -7f));
                 ClearOil();
                 sage.End();
                 Vector3 buntaOrigin = Combat.Ground(home + Vector3.forward * 15f);
                 summons.bunta = SummonActor.Spawn(actor, 1, buntaOrigin, Vector3.forward, 1f, false);
-                yield return Review04("Bunta06CorrectedQuarter", 11.35f, buntaOrigin + Vector3.up * 7f, new Vector3(24f, 10f, 29f));
+                yield return Review("Bunta06CorrectedQuarter", 11.35f, buntaOrigin + Vector3.up * 7f, new Vector3(24f, 10f, 29f));
                 ClearOil();
                 slot.stock = 1;
                 sage.Begin();
@@ -327,10 +327,10 @@ namespace JiraiyaMod {
                         UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Length == 0, "");
                 }
             } finally {
-                traceCombo06 = false;
-                On.RoR2.HealthComponent.TakeDamage -= Damage05;
+                traceCombo = false;
+                On.RoR2.HealthComponent.TakeDamage -= RecordDamage;
                 Application.targetFrameRate = fps;
-                victim05 = null;
+                victim = null;
             }
         }
     }

@@ -16,7 +16,7 @@ namespace JiraiyaMod
         {
             // The frame rate is pinned to 60 so that per-frame sampling and review timings are
             // comparable between runs. The previous value is restored in finally.
-            int fps = Application.targetFrameRate; Application.targetFrameRate = 60; traceCombo06 = true;
+            int fps = Application.targetFrameRate; Application.targetFrameRate = 60; traceCombo = true;
             try
             {
                 var arena = GameObject.Find("Jiraiya isolated QA platform");
@@ -24,7 +24,7 @@ namespace JiraiyaMod
                 // Pushes the new platform scale to the physics scene so that ground queries in
                 // this same frame see the enlarged collider.
                 Physics.SyncTransforms();
-                Place02(home); ClearTargets05();
+                Place(home); ClearTargets();
                 var input = actor.GetComponent<FixtureAim>();
                 input.Move = Vector3.zero; input.Aim = Vector3.forward; input.Primary = false;
                 var sage = actor.GetComponent<SageController>();
@@ -50,7 +50,7 @@ namespace JiraiyaMod
                         var landing = Combat.Ground(home + Vector3.forward * 15f, 80f);
                         summons.bunta = SummonActor.Spawn(actor, 1, landing, Vector3.forward, 1f, false, 1f);
                         Log("BUNTA06_FINAL_START " + shot + " time=" + summons.bunta.started);
-                        yield return Review04("Bunta06Final_" + (shot++), 11.35f, landing + Vector3.up * 7f, direction);
+                        yield return Review("Bunta06Final_" + (shot++), 11.35f, landing + Vector3.up * 7f, direction);
                         // Uses Unity's null test, so a destroyed summon reads as gone. The summon
                         // must have expired within the 11.35 s review.
                         Check("Bunta06Final_Expiry", !summons.bunta, "");
@@ -69,19 +69,19 @@ namespace JiraiyaMod
                     Physics.SyncTransforms();
                     var sloped = Combat.Ground(ramp.transform.position + Vector3.up * 3f, 80f);
                     summons.bunta = SummonActor.Spawn(actor, 1, sloped, Vector3.forward, 1f, false, 1f);
-                    yield return Review04("Bunta06FinalSlope", 11.35f, sloped + Vector3.up * 7f, new Vector3(23f, 11f, 29f));
+                    yield return Review("Bunta06FinalSlope", 11.35f, sloped + Vector3.up * 7f, new Vector3(23f, 11f, 29f));
                     Object.Destroy(ramp);
                     ClearOil();
                 }
 
-                slot.stock = 1; sage.Begin(); Place02(home); yield return new WaitForSeconds(0.3f);
+                slot.stock = 1; sage.Begin(); Place(home); yield return new WaitForSeconds(0.3f);
                 // At both attack speeds the emission must last the same window, 2.75 to 2.9 s, and
                 // produce exactly one wave. The duration must not scale with attack speed.
                 var speeds = new[] { 1f, 100f };
                 for(int i = 0; i < speeds.Length; i++)
                 {
                     var speed = speeds[i]; actor.baseAttackSpeed = speed; actor.RecalculateStats();
-                    waves06 = 0;
+                    waves = 0;
                     weapon.SetNextState(new Goemon());
                     var began = Time.time; float first = -1f, last = began;
                     int maximum = 0;
@@ -105,7 +105,7 @@ namespace JiraiyaMod
                             responsive |= !(weapon.state is Goemon);
                         }
                     }
-                    Check("Goemon06Final_OneWave_AS" + speed, waves06 == 1, "waves=" + waves06);
+                    Check("Goemon06Final_OneWave_AS" + speed, waves == 1, "waves=" + waves);
                     // The duration runs from the first frame to the last frame with the
                     // presentation present; for example, 2.8 s passes. If the presentation never
                     // appears, responsive stays false and the check fails whatever the duration
@@ -117,15 +117,15 @@ namespace JiraiyaMod
                 // Attack speed is restored before the visual reviews so that they run at the
                 // normal pace.
                 actor.baseAttackSpeed = 1f; actor.RecalculateStats();
-                // A short review places reviewCam04, which the markers then use as their facing.
-                yield return Review04("Mouth06CameraReady", 0.1f, actor.corePosition, new Vector3(2f, 1f, 3f));
+                // A short review places reviewCam, which the markers then use as their facing.
+                yield return Review("Mouth06CameraReady", 0.1f, actor.corePosition, new Vector3(2f, 1f, 3f));
                 var markers = actor.gameObject.AddComponent<MouthMarkers>();
-                markers.Model = Visual.Find(actor); markers.Facing = reviewCam04;
+                markers.Model = Visual.Find(actor); markers.Facing = reviewCam;
                 int view = 0;
                 foreach(var axis in new[] { new Vector3(-0.85f, 0.08f, .5f), new Vector3(0.85f, .08f, .5f) })
                 {
                     weapon.SetNextState(new Goemon());
-                    yield return Review04("Goemon06FinalMarked_" + (view++), 3.1f,
+                    yield return Review("Goemon06FinalMarked_" + (view++), 3.1f,
                                           markers.Model.Bone("2jrv00t0 head").position + Vector3.forward * 0.2f, axis);
                     ClearOil();
                 }
@@ -137,13 +137,13 @@ namespace JiraiyaMod
                 foreach(var axis in new[] { new Vector3(-.85f, .08f, .5f), new Vector3(.85f, .08f, .5f), new Vector3(-3f, 1f, -8f) })
                 {
                     weapon.SetNextState(new Goemon());
-                    yield return Review04("Goemon06FinalClean_" + (view++), 3.1f,
+                    yield return Review("Goemon06FinalClean_" + (view++), 3.1f,
                                           Visual.Find(actor).Bone("2jrv00t0 head").position + Vector3.forward * 0.2f, axis);
                     ClearOil();
                 }
                 weapon.SetNextState(new Goemon());
                 input.Move = Vector3.right; probe.Turn = true;
-                yield return Review04("Goemon06FinalMoving", 3.2f, actor.corePosition,
+                yield return Review("Goemon06FinalMoving", 3.2f, actor.corePosition,
                                       new Vector3(-3f, 2f, -7f), actor.transform);
                 probe.Turn = false; input.Move = Vector3.zero; input.Aim = Vector3.forward; ClearOil();
                 Check("Goemon06Final_RenderedTracking", probe.MaxMouthError < 0.015f,
@@ -185,7 +185,7 @@ namespace JiraiyaMod
 
                 if(!System.IO.File.Exists(System.IO.Path.Combine(Media.Assets, "RUN_JIRAIYA_MOUTH06")))
                 {
-                    Place02(home);
+                    Place(home);
                     var targets = new List<CharacterMaster>();
                     foreach(var offset in new[] { new Vector3(0f, 1f, 16f), new Vector3(-7f, 1f, 23f), new Vector3(7f, 1f, 23f) })
                         targets.Add(Target("BeetleMaster", home + offset));
@@ -194,7 +194,7 @@ namespace JiraiyaMod
                     {
                         var body = targets[i].GetBody();
                         // Targets sit at x = -7, 0, 7 and z = 18, 20, 22 for i = 0, 1, 2.
-                        Freeze05(body, home + new Vector3((i - 1) * 7, 1f, 18f + i * 2));
+                        Freeze(body, home + new Vector3((i - 1) * 7, 1f, 18f + i * 2));
                         // Very high health and regen keep the targets alive through the fire
                         // reviews.
                         body.baseMaxHealth = 100000f; body.baseRegen = 10000f; body.RecalculateStats();
@@ -202,34 +202,34 @@ namespace JiraiyaMod
                     }
                     foreach(var offset in new[] { new Vector3(0f, 0f, 14f), new Vector3(-10f, 0f, 23f), new Vector3(10f, 0f, 23f) })
                         OilSystem.Patch(actor, home + offset, 8f, true, -1f, DamageSource.Secondary);
-                    yield return Review04("Fire06FinalNearTargets", 4f, home + Vector3.up * 2f + Vector3.forward * 12f,
+                    yield return Review("Fire06FinalNearTargets", 4f, home + Vector3.up * 2f + Vector3.forward * 12f,
                                           new Vector3(3f, 1f, -7f));
                     input.Move = Vector3.right;
-                    yield return Review04("Fire06FinalMovingTargets", 3f, actor.corePosition + Vector3.forward * 10f,
+                    yield return Review("Fire06FinalMovingTargets", 3f, actor.corePosition + Vector3.forward * 10f,
                                           new Vector3(3f, 2f, -7f), actor.transform);
                     input.Move = Vector3.zero;
                     var pools = OilSystem.Actors.Where(x => x && x.kind == OilActor.Kind.Gasoline).SelectMany(x => x.GetComponentsInChildren<ParticleSystem>()).ToArray();
                     // Three gasoline patches at a 40 particle budget each give 120.
                     Check("Fire06Final40Cap", pools.Sum(x => x.main.maxParticles) == 120, "");
                     ClearOil();
-                    foreach(var target in targets) DestroyTarget05(target);
+                    foreach(var target in targets) DestroyTarget(target);
                 }
 
                 // Counts every instance in the scene, not only those owned by the actor.
                 Check("Final06_AllOwnedEffectsClean", Object.FindObjectsOfType<Flow>().Length == 0 && Object.FindObjectsOfType<FlameCore>().Length == 0 && Object.FindObjectsOfType<BuntaSound>().Length == 0, "");
                 Object.Destroy(probe);
             }
-            finally { traceCombo06 = false; Application.targetFrameRate = fps; AkSoundEngine.StopOutputCapture(); }
+            finally { traceCombo = false; Application.targetFrameRate = fps; AkSoundEngine.StopOutputCapture(); }
         }
 
         /// <summary>
         /// Logs only while the final pass has the trace flag set, and only for stage 3. The probe
         /// point is 5 ahead with radius 9 in sage form, otherwise 3 ahead with radius 4.
         /// </summary>
-        public static void TraceCombo06(int stage, float age, float duration, CharacterBody body)
+        public static void TraceCombo(int stage, float age, float duration, CharacterBody body)
         {
-            if(traceCombo06 && stage == 3)
-                Log("CONTACT06 age=" + age + " duration=" + duration + " aim=" + Combat.Aim(body) + " targets=" + Combat.Around(body, body.corePosition + Combat.Aim(body) * (body.HasBuff(Plugin.SageBuff) ? 5f : 3f), body.HasBuff(Plugin.SageBuff) ? 9f : 4f, true).Count + " victim=" + (victim05 ? victim05.corePosition.ToString() : "none") + " actor=" + body.corePosition);
+            if(traceCombo && stage == 3)
+                Log("CONTACT06 age=" + age + " duration=" + duration + " aim=" + Combat.Aim(body) + " targets=" + Combat.Around(body, body.corePosition + Combat.Aim(body) * (body.HasBuff(Plugin.SageBuff) ? 5f : 3f), body.HasBuff(Plugin.SageBuff) ? 9f : 4f, true).Count + " victim=" + (victim ? victim.corePosition.ToString() : "none") + " actor=" + body.corePosition);
         }
 
         /// <summary>
@@ -239,12 +239,12 @@ namespace JiraiyaMod
         private static IEnumerator Pass06Fixture(Vector3 home)
         {
             int fps = Application.targetFrameRate; Application.targetFrameRate = 60;
-            On.RoR2.HealthComponent.TakeDamage += Damage05;
+            On.RoR2.HealthComponent.TakeDamage += RecordDamage;
             try
             {
                 var arena = GameObject.Find("Jiraiya isolated QA platform");
                 arena.transform.localScale = new Vector3(500f, 1f, 500f);
-                Physics.SyncTransforms(); ClearTargets05(); Place02(home);
+                Physics.SyncTransforms(); ClearTargets(); Place(home);
                 var input = actor.GetComponent<FixtureAim>();
                 input.Move = Vector3.zero; input.Aim = Vector3.forward; input.Primary = false;
                 var sage = actor.GetComponent<SageController>();
@@ -263,7 +263,7 @@ namespace JiraiyaMod
                     var landing = Combat.Ground(home + Vector3.forward * 15f, 80f);
                     summons.bunta = SummonActor.Spawn(actor, 1, landing, Vector3.forward, 1f, false, 1f);
                     Log("BUNTA06_START view=" + view + " time=" + summons.bunta.started);
-                    yield return Review04("Bunta06Full_" + (view++), 11.35f, landing + Vector3.up * 7f, direction);
+                    yield return Review("Bunta06Full_" + (view++), 11.35f, landing + Vector3.up * 7f, direction);
                     Check("Bunta06_Expiry", !summons.bunta, "");
                     ClearOil();
                     // A short gap between summons keeps one toad's sound from overlapping the next
@@ -277,7 +277,7 @@ namespace JiraiyaMod
                 {
                     if(form) { slot.stock = 1; sage.Begin(); } else sage.End();
                     yield return new WaitForSeconds(0.3f);
-                    Place02(home);
+                    Place(home);
                     foreach(var speed in new[] { 1f, 25f, 100f })
                     {
                         // Crit is zeroed so that the logged coefficients do not vary between runs.
@@ -290,23 +290,23 @@ namespace JiraiyaMod
                                 target = Target("BeetleMaster", actor.corePosition + Vector3.forward * 3f);
                                 // Gives the spawned target time to get a body before it is frozen.
                                 yield return new WaitForSeconds(1f);
-                                victim05 = target.GetBody(); Freeze05(victim05, actor.corePosition + Vector3.forward * 3f);
-                                victim05.baseMaxHealth = 100000f; victim05.RecalculateStats(); victim05.healthComponent.health = victim05.maxHealth;
+                                victim = target.GetBody(); Freeze(victim, actor.corePosition + Vector3.forward * 3f);
+                                victim.baseMaxHealth = 100000f; victim.RecalculateStats(); victim.healthComponent.health = victim.maxHealth;
                             }
                             // Counters are reset before every cast, so each check sees only this
                             // cast's hits.
-                            hits05 = 0; coefficients05.Clear(); weapon.SetNextState(new Combo { stage = 3 });
+                            hits = 0; coefficients.Clear(); weapon.SetNextState(new Combo { stage = 3 });
                             // At speed 1 the cast needs 1.2 s. Faster speeds are judged after 0.35
                             // s.
-                            yield return Review04("Rasengan06_" + form + "_" + speed + "_" + hit, speed == 1f ? 1.2f : .35f,
+                            yield return Review("Rasengan06_" + form + "_" + speed + "_" + hit, speed == 1f ? 1.2f : .35f,
                                                   actor.corePosition + Vector3.forward, new Vector3(4f, 1f, 6f));
                             // Exactly one hit when a target stands in range, and none when the
                             // space is empty. A repeated hit or a hit on nothing both fail.
-                            Check("Rasengan06_Once_" + form + "_" + speed + "_" + hit, hits05 == (hit ? 1 : 0),
-                                  "hits=" + hits05 + " coefficients=" + string.Join(",", coefficients05));
+                            Check("Rasengan06_Once_" + form + "_" + speed + "_" + hit, hits == (hit ? 1 : 0),
+                                  "hits=" + hits + " coefficients=" + string.Join(",", coefficients));
                             Check("Rasengan06_Clean", !Object.FindObjectsOfType<RasenganDelivery>().Any(x => x.Body == actor), "");
-                            if(target) DestroyTarget05(target);
-                            victim05 = null; target = null;
+                            if(target) DestroyTarget(target);
+                            victim = null; target = null;
                         }
                     }
                     actor.baseAttackSpeed = 1f; actor.RecalculateStats();
@@ -322,20 +322,20 @@ namespace JiraiyaMod
                 }
                 Check("Rasengan06_NoHeldBallAfterContact", probe.LateHeld == 0, "samples=" + probe.ContactSamples + " lateHeld=" + probe.LateHeld);
 
-                slot.stock = 1; sage.Begin(); Place02(home);
+                slot.stock = 1; sage.Begin(); Place(home);
                 yield return new WaitForSeconds(.5f);
                 view = 0;
                 foreach(var axis in new[] { new Vector3(-.9f, .12f, .5f), new Vector3(.9f, .12f, .5f), new Vector3(-3f, 1f, -8f) })
                 {
                     weapon.SetNextState(new Goemon());
                     var began = Time.time;
-                    yield return Review04("Goemon06Origins_" + (view++), 3.2f, Visual.Find(actor).Bone("2jrv00t0 head").position + Vector3.forward * .3f, axis);
+                    yield return Review("Goemon06Origins_" + (view++), 3.2f, Visual.Find(actor).Bone("2jrv00t0 head").position + Vector3.forward * .3f, axis);
                     // The presentation tail must have ended within the 3.2 s review.
                     Check("Goemon06_TailEnded", actor.GetComponents<GoemonPresentation>().Length == 0, "elapsed=" + (Time.time - began));
                     ClearOil();
                 }
                 weapon.SetNextState(new Goemon()); input.Move = Vector3.right; probe.Turn = true;
-                yield return Review04("Goemon06Moving", 3.3f, actor.corePosition, new Vector3(-3f, 2f, -7f), actor.transform);
+                yield return Review("Goemon06Moving", 3.3f, actor.corePosition, new Vector3(-3f, 2f, -7f), actor.transform);
                 input.Move = Vector3.zero; probe.Turn = false; input.Aim = Vector3.forward; ClearOil();
                 // Requires more than 20 samples so that a probe that barely ran cannot pass on a
                 // small error.
@@ -354,13 +354,13 @@ namespace JiraiyaMod
                     weapon.SetNextStateToMain(); actor.GetComponent<GoemonPresentation>()?.Stop(); ClearOil();
                 }
 
-                sage.End(); Place02(home); yield return new WaitForSeconds(.2f);
+                sage.End(); Place(home); yield return new WaitForSeconds(.2f);
                 foreach(var count in new[] { 3, 48 })
                 {
                     if(count == 3) foreach(var offset in new[] { new Vector3(0f, 0f, 14f), new Vector3(-10f, 0f, 23f), new Vector3(10f, 0f, 23f) })
                         OilSystem.Patch(actor, home + offset, 8f, true, -1f, DamageSource.Secondary);
                     else for(int i = 0; i < 48; i++) OilSystem.Patch(actor, home + new Vector3(-14f + i % 8 * 4f, 0f, 16f + i / 8 * 4f), 2f, true, -1f, DamageSource.Secondary);
-                    yield return Review04("Fire06Oblique_" + count, 4f, home + Vector3.up * 2f + Vector3.forward * 15f, new Vector3(5f, 1f, -19f));
+                    yield return Review("Fire06Oblique_" + count, 4f, home + Vector3.up * 2f + Vector3.forward * 15f, new Vector3(5f, 1f, -19f));
                     var pools = OilSystem.Actors.Where(x => x && x.kind == OilActor.Kind.Gasoline).SelectMany(x => x.GetComponentsInChildren<ParticleSystem>()).ToArray();
                     // The budget scales at 40 per patch: 3 gives 120 and 48 gives 1920. The detail
                     // reports the live particle count.
@@ -373,10 +373,10 @@ namespace JiraiyaMod
                     if(form) { slot.stock = 1; sage.Begin(); }
                     // FireNext is cleared so that each form starts its volleys from the same
                     // point.
-                    Place02(home); actor.GetComponent<SageController>().FireNext = false;
+                    Place(home); actor.GetComponent<SageController>().FireNext = false;
                     weapon.SetNextState(new Volley()); yield return new WaitForSeconds(1f);
                     weapon.SetNextState(new Volley());
-                    yield return Review04("Mouth06Volley_" + form, 0.9f, actor.corePosition, new Vector3(2f, 1f, 3f));
+                    yield return Review("Mouth06Volley_" + form, 0.9f, actor.corePosition, new Vector3(2f, 1f, 3f));
                     ClearOil();
                 }
                 sage.End();
@@ -385,10 +385,10 @@ namespace JiraiyaMod
             }
             finally
             {
-                On.RoR2.HealthComponent.TakeDamage -= Damage05;
+                On.RoR2.HealthComponent.TakeDamage -= RecordDamage;
                 // Capture is stopped here as well, in case the pass exits between the start and
                 // stop calls.
-                Application.targetFrameRate = fps; victim05 = null; AkSoundEngine.StopOutputCapture();
+                Application.targetFrameRate = fps; victim = null; AkSoundEngine.StopOutputCapture();
             }
         }
     }

@@ -13,9 +13,9 @@ namespace JiraiyaMod {
 		static IEnumerator Pass06Lifecycle(Vector3 home) {
 			// The previous frame rate is kept so the finally block can restore it together with
 			// the trace flag.
-			int fps=Application.targetFrameRate;Application.targetFrameRate=60;traceCombo06=true;
+			int fps=Application.targetFrameRate;Application.targetFrameRate=60;traceCombo=true;
 			try {
-				Place02(home);ClearTargets05();
+				Place(home);ClearTargets();
 				var f=actor.GetComponent<FixtureAim>();f.Move=Vector3.zero;f.Aim=Vector3.forward;f.Primary=false;
 				var sage=actor.GetComponent<SageController>();
 				// Runs once out of sage form and once in it; the check names end in the bool, e.g.
@@ -26,16 +26,16 @@ namespace JiraiyaMod {
 					// The body is read only after this wait, giving the spawned target time to
 					// produce one.
 					yield return new WaitForSeconds(2.5f);
-					var b=t.GetBody();Freeze05(b,actor.corePosition+Vector3.forward*3);
+					var b=t.GetBody();Freeze(b,actor.corePosition+Vector3.forward*3);
 					weapon.SetNextState(new Combo{stage=3});
 					// Gives stage 3 of the combo time to create the held ball before the check
 					// looks for it.
 					yield return new WaitForSeconds(.15f);
 					Check("Lifecycle06_HeldBeforeTargetDeath_"+form,UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x=>x.Body==actor),"");
 					b.healthComponent.Suicide(null,null,default);
-					yield return Review04("Rasengan06TargetDied_"+form,1f,actor.corePosition,new Vector3(4,1,6),null);
+					yield return Review("Rasengan06TargetDied_"+form,1f,actor.corePosition,new Vector3(4,1,6),null);
 					Check("Lifecycle06_TargetDiedClean_"+form,!UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x=>x.Body==actor),"");
-					DestroyTarget05(t);
+					DestroyTarget(t);
 				}
 				sage.End();
 				weapon.SetNextState(new Combo{stage=3});
@@ -62,28 +62,28 @@ namespace JiraiyaMod {
 					actor.healthComponent.Suicide(null,null,default);yield return new WaitForSeconds(.25f);
 					Check("Lifecycle06_OwnerDeathClean",UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Length==0,"");
 				}
-			} finally { traceCombo06=false;Application.targetFrameRate=fps; }
+			} finally { traceCombo=false;Application.targetFrameRate=fps; }
 		}
-		static bool Section07(string s){
+		static bool Pass07Section(string s){
 		    // The file holds comma-separated section names with whitespace trimmed; "a, b" enables
 		    // "b". A missing file enables nothing.
 		    var f=Path.Combine(Media.Assets,"RUN_JIRAIYA_PASS07");return File.Exists(f)&&File.ReadAllText(f).Split(',').Select(x=>x.Trim()).Contains(s);
 		}
-		static IEnumerator Shoot07(string name,float seconds,Func<Vector3> center,Vector3 offset,bool gameplay=false,Func<string>note=null,float every=0){
+		static IEnumerator Shoot(string name,float seconds,Func<Vector3> center,Vector3 offset,bool gameplay=false,Func<string>note=null,float every=0){
 			// Built once and left disabled, so it renders only through the explicit Render call.
 			// The render texture and the readback texture share one 960x540 size, so the
 			// ReadPixels rect covers the whole image.
-			if(!cam07) {
-				cam07=new GameObject("Pass07 review camera").AddComponent<Camera>();
+			if(!shotCam) {
+				shotCam=new GameObject("Pass07 review camera").AddComponent<Camera>();
 				var rig=UnityEngine.Object.FindObjectOfType<CameraRigController>();
-				cam07.transform.SetParent(rig.transform,false);
-				cam07.gameObject.AddComponent<SceneCamera>();cam07.enabled=false;
-				cam07.nearClipPlane=.05f;rt07=new RenderTexture(960,540,24);
-				tex07=new Texture2D(960,540,TextureFormat.RGB24,false);
+				shotCam.transform.SetParent(rig.transform,false);
+				shotCam.gameObject.AddComponent<SceneCamera>();shotCam.enabled=false;
+				shotCam.nearClipPlane=.05f;shotRT=new RenderTexture(960,540,24);
+				shotTex=new Texture2D(960,540,TextureFormat.RGB24,false);
 			}
 			UnityEngine.Object.FindObjectOfType<CameraRigController>();
 			var times=new System.Collections.Generic.List<string>{"frame,elapsed,note"};
-			Cel.Override=gameplay?null:cam07;
+			Cel.Override=gameplay?null:shotCam;
 			float start=Time.time,next=0;int frame=0;
 			while(Time.time-start<seconds) {
 				yield return new WaitForEndOfFrame();
@@ -101,22 +101,22 @@ namespace JiraiyaMod {
 						File.WriteAllBytes(Path.Combine(evidence,name+"_"+frame.ToString("D3")+".jpg"),im.EncodeToJPG(80));
 						UnityEngine.Object.Destroy(im);times.Add(frame+","+(Time.time-start).ToString("F3")+","+note?.Invoke());frame++;
 					} else {
-						var cam=cam07;
+						var cam=shotCam;
 						if(gameplay) {
 							var f=Vector3.ProjectOnPlane(actor.inputBank.aimDirection,Vector3.up).normalized;
 							var right=Vector3.Cross(Vector3.up,f);
 							var d=Quaternion.AngleAxis(10+Mathf.Max(0,-Mathf.Asin(Mathf.Clamp(actor.inputBank.aimDirection.normalized.y,-1,1))*57.29578f),right)*f;
 							cam.fieldOfView=60;cam.transform.position=actor.footPosition+Vector3.up*1.6f-d*8.9f;cam.transform.rotation=Quaternion.LookRotation(d);
 						} else {
-							// The offset is rotated into fw07's frame, so it stays relative to
+							// The offset is rotated into aimForward's frame, so it stays relative to
 							// that facing.
-							cam.fieldOfView=50;var k=center();var o=k+Quaternion.LookRotation(fw07)*offset;cam.transform.position=o;cam.transform.LookAt(k);
+							cam.fieldOfView=50;var k=center();var o=k+Quaternion.LookRotation(aimForward)*offset;cam.transform.position=o;cam.transform.LookAt(k);
 						}
-						cam.targetTexture=rt07;cam.Render();
+						cam.targetTexture=shotRT;cam.Render();
 						// ReadPixels reads from the active render texture, so the previous one is
 						// put back afterwards.
-						var old=RenderTexture.active;RenderTexture.active=rt07;tex07.ReadPixels(new Rect(0,0,960,540),0,0);tex07.Apply();RenderTexture.active=old;
-						File.WriteAllBytes(Path.Combine(evidence,name+"_"+frame.ToString("D3")+".jpg"),tex07.EncodeToJPG(88));
+						var old=RenderTexture.active;RenderTexture.active=shotRT;shotTex.ReadPixels(new Rect(0,0,960,540),0,0);shotTex.Apply();RenderTexture.active=old;
+						File.WriteAllBytes(Path.Combine(evidence,name+"_"+frame.ToString("D3")+".jpg"),shotTex.EncodeToJPG(88));
 						times.Add(frame+","+(Time.time-start).ToString("F3")+","+note?.Invoke());frame++;
 					}
 				}
@@ -129,18 +129,18 @@ namespace JiraiyaMod {
 			// Progress as a fraction of the duration, e.g. 0.3 of 0.6 gives 0.500; -1 outside
 			// Combo, and the floor avoids dividing by zero.
 			float age=c is null?-1:c.fixedAge/Mathf.Max(.001f,(float)typeof(Cast).GetField("duration",BindingFlags.Instance|BindingFlags.NonPublic).GetValue(c));
-			var vis=Visual.Find(actor);var hand=vis?vis.Bone("hand_r"):null;float z=hand?Vector3.Dot(hand.position-actor.corePosition,fw07):0;
-			return "t="+age.ToString("F3")+" ball="+(d && d.BallVisible && d.transform.childCount>0)+" scale="+(d?d.transform.localScale.x.ToString("F2"):"-")+" handZ="+z.ToString("F2")+" hits="+hits05;
+			var vis=Visual.Find(actor);var hand=vis?vis.Bone("hand_r"):null;float z=hand?Vector3.Dot(hand.position-actor.corePosition,aimForward):0;
+			return "t="+age.ToString("F3")+" ball="+(d && d.BallVisible && d.transform.childCount>0)+" scale="+(d?d.transform.localScale.x.ToString("F2"):"-")+" handZ="+z.ToString("F2")+" hits="+hits;
 		}
-		static int blocks07=>SummonActor.TotalBlocks;
-		static Vector3 CameraAim07(){
+		static int blocks=>SummonActor.TotalBlocks;
+		static Vector3 CameraAim(){
 			var rig=UnityEngine.Object.FindObjectOfType<CameraRigController>();
 			bool has=rig&&rig.sceneCam;
 			var aim=has?rig.sceneCam.transform.forward:Vector3.forward;
 			Log("CAMERA_AIM "+aim+" pos="+(has?rig.sceneCam.transform.position-actor.corePosition:Vector3.zero)+" fov="+(has?rig.sceneCam.fieldOfView:0f));
 			return aim;
 		}
-		static void CameraPitch07(float pitch){
+		static void CameraPitch(float pitch){
 			var rig=UnityEngine.Object.FindObjectOfType<CameraRigController>();
 			if(!rig){Log("CAMERA_PITCH no rig");return;}
 			try {
@@ -171,7 +171,7 @@ namespace JiraiyaMod {
 				}
 			} catch(Exception ex){Log("CAMERA_PITCH failed "+ex.Message);}
 		}
-		static IEnumerator FireAtKen07(CharacterMaster[] shooters,float seconds){
+		static IEnumerator FireAtKen(CharacterMaster[] shooters,float seconds){
 			var prefab=LegacyResourcesAPI.Load<GameObject>("Prefabs/Projectiles/Fireball");
 			if(!prefab){Log("NOT_TESTED fireball prefab missing");yield break;}
 			float start=Time.time;int i=0;
@@ -193,15 +193,15 @@ ProjectileManager.instance.FireProjectile(prefab,from,Util.QuaternionSafeLookRot
 				yield return new WaitForSeconds(.85f);
 			}
 		}
-		static bool Section08(string s){
+		static bool Pass08Section(string s){
 		    var f=Path.Combine(Media.Assets,"RUN_JIRAIYA_PASS08");return File.Exists(f)&&File.ReadAllText(f).Split(',').Select(x=>x.Trim()).Contains(s);
 		}
-		static string GoemonNote08(){
+		static string GoemonNote(){
 			var g=actor.GetComponent<GoemonPresentation>();var vis=Visual.Find(actor);var o=vis?vis.CurrentOverlay:null;
 			if(!g)return "none overlay="+(o!=null?o.sageClip:"-");
 			return "age="+g.Age.ToString("F2")+" ignited="+g.Ignited+" C="+g.Convergence+" overlay="+(o!=null?o.sageClip:"-");
 		}
-		static string TransformNote08(){
+		static string TransformNote(){
 			var t=actor.GetComponent<SageTransform>();Visual.Find(actor);
 			float speed=Vector3.ProjectOnPlane(actor.characterMotor.velocity,Vector3.up).magnitude;
 			return "age="+(t?t.Age.ToString("F2"):"-")+" burst="+(t&&t.Burst)+" sprint="+actor.isSprinting+" speed="+speed.ToString("F2")+" moveSpeed="+actor.moveSpeed.ToString("F2")+" sage="+actor.HasBuff(Plugin.SageBuff)+" prep="+actor.HasBuff(Plugin.PrepareBuff);
@@ -218,7 +218,7 @@ ProjectileManager.instance.FireProjectile(prefab,from,Util.QuaternionSafeLookRot
 			else RenderSettings.ambientIntensity=darkAmbient;
 			yield return null;
 		}
-		static IEnumerator SampleSpeed08(System.Collections.Generic.List<float> speeds,float seconds){
+		static IEnumerator SampleSpeed(System.Collections.Generic.List<float> speeds,float seconds){
 			float t=Time.time;
 			while(Time.time-t<seconds) {
 				// Horizontal speed only, about ten samples a second.
@@ -226,14 +226,14 @@ ProjectileManager.instance.FireProjectile(prefab,from,Util.QuaternionSafeLookRot
 				yield return new WaitForSeconds(.1f);
 			}
 		}
-		// The R3 shooters at Ken: a monster wave 8 ahead along fw07.
-		static CharacterMaster[] Ranks07(Vector3 home)=>MonsterWave.Start(actor,home+fw07*8f);
-		static string StateNote07(SageController sage)=>"sage="+sage.Active+" state="+(weapon.state!=null?weapon.state.GetType().Name:"none");
+		// The R3 shooters at Ken: a monster wave 8 ahead along aimForward.
+		static CharacterMaster[] Ranks07(Vector3 home)=>MonsterWave.Start(actor,home+aimForward*8f);
+		static string StateNote(SageController sage)=>"sage="+sage.Active+" state="+(weapon.state!=null?weapon.state.GetType().Name:"none");
 		// Pass07's end, even after a throw: the override is dropped, any audio capture stops and the
 		// review camera is released with its textures, as Capture does at its end.
 		static void Finish07(){
 			Cel.Override=null;AkSoundEngine.StopOutputCapture();
-			if(cam07){cam07.targetTexture=null;UnityEngine.Object.Destroy(cam07.gameObject);UnityEngine.Object.Destroy(rt07);UnityEngine.Object.Destroy(tex07);}
+			if(shotCam){shotCam.targetTexture=null;UnityEngine.Object.Destroy(shotCam.gameObject);UnityEngine.Object.Destroy(shotRT);UnityEngine.Object.Destroy(shotTex);}
 		}
 	}
 }

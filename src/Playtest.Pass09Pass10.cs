@@ -21,49 +21,49 @@ namespace JiraiyaMod
             var input = actor.GetComponent<FixtureAim>();
             var sage = actor.GetComponent<SageController>();
             var slot = actor.GetComponent<ExtraSkillLocator>().extraSecond;
-            if (Section08("L"))
+            if (Pass08Section("L"))
             {
                 ClearOil();
-                Place02(home);
-                input.Aim = fw07;
+                Place(home);
+                input.Aim = aimForward;
                 input.Move = Vector3.zero;
                 yield return new WaitForSeconds(0.5f);
                 foreach (var d in new[] { new Vector3(-3, 0, 9), new Vector3(2.5f, 0, 10.5f), new Vector3(0, 0, 14), new Vector3(-4.5f, 0, 15.5f), new Vector3(4f, 0, 17f) })
-                    OilSystem.Patch(actor, home + side07 * d.x + fw07 * d.z + Vector3.up * 0.5f, 3.2f, true, 10f, RoR2.DamageSource.Secondary);
+                    OilSystem.Patch(actor, home + aimSide * d.x + aimForward * d.z + Vector3.up * 0.5f, 3.2f, true, 10f, RoR2.DamageSource.Secondary);
 
                 var spawned = Time.time;
                 yield return new WaitForSeconds(1.2f);
-                yield return Shoot07("L_Game", 1.6f, null, Vector3.zero, true, null, 0.10f);
-                yield return Shoot07("L_Near", 1.0f, () => home + fw07 * 12 + Vector3.up * 1.2f, new Vector3(3, 2.5f, -9), false, null, 0.10f);
-                yield return Shoot07("L_Close", 0.6f, () => home + fw07 * 10.5f + Vector3.up * 1.4f, new Vector3(1.2f, 0.8f, -5.5f), false, null, 0.10f);
-                yield return Shoot07("L_Motion", 0.62f, () => home + fw07 * 12 + Vector3.up * 1.2f, new Vector3(3, 2.5f, -9), false, null, 0.10f);
+                yield return Shoot("L_Game", 1.6f, null, Vector3.zero, true, null, 0.10f);
+                yield return Shoot("L_Near", 1.0f, () => home + aimForward * 12 + Vector3.up * 1.2f, new Vector3(3, 2.5f, -9), false, null, 0.10f);
+                yield return Shoot("L_Close", 0.6f, () => home + aimForward * 10.5f + Vector3.up * 1.4f, new Vector3(1.2f, 0.8f, -5.5f), false, null, 0.10f);
+                yield return Shoot("L_Motion", 0.62f, () => home + aimForward * 12 + Vector3.up * 1.2f, new Vector3(3, 2.5f, -9), false, null, 0.10f);
                 while (Time.time - spawned < 9.2f) yield return null;
                 // The wait above makes this shot begin at least 9.2 s after the patches were
                 // placed, however long the earlier shots took. The earlier waits and shot lengths
                 // add up to 5.02 s, so the wait usually covers the rest.
-                yield return Shoot07("L_BurnOut", 3f, null, Vector3.zero, true, () => "burning=" + OilSystem.Actors.Count(a => a && a.kind == 0 && a.burning), 0.10f);
+                yield return Shoot("L_BurnOut", 3f, null, Vector3.zero, true, () => "burning=" + OilSystem.Actors.Count(a => a && a.kind == 0 && a.burning), 0.10f);
                 slot.stock = 1;
                 sage.Begin();
                 yield return new WaitForSeconds(0.4f);
                 // The oil and position are reset after entering sage, so Goemon is cast on an
                 // empty field from the home spot.
                 ClearOil();
-                Place02(home);
-                input.Aim = fw07;
+                Place(home);
+                input.Aim = aimForward;
                 yield return new WaitForSeconds(0.3f);
                 weapon.SetNextState(new Goemon());
                 var cast = Time.time;
                 yield return new WaitForSeconds(2.2f);
-                yield return Shoot07("L_Goemon", 1.5f, null, Vector3.zero, true, () => "burning=" + OilSystem.Actors.Count(a => a && a.kind == 0 && a.burning), 0.10f);
+                yield return Shoot("L_Goemon", 1.5f, null, Vector3.zero, true, () => "burning=" + OilSystem.Actors.Count(a => a && a.kind == 0 && a.burning), 0.10f);
                 while (Time.time - cast < 9.4f) yield return null;
                 // Starts at least 9.4 s after the cast, and logs the real age as t so a late start
                 // shows in the output.
-                yield return Shoot07("L_GoemonFade", 4.2f, null, Vector3.zero, true, () => "t=" + (Time.time - cast).ToString("F2") + " burning=" + OilSystem.Actors.Count(a => a && a.kind == 0 && a.burning), 0.20f);
+                yield return Shoot("L_GoemonFade", 4.2f, null, Vector3.zero, true, () => "t=" + (Time.time - cast).ToString("F2") + " burning=" + OilSystem.Actors.Count(a => a && a.kind == 0 && a.burning), 0.20f);
                 if (sage.Active) sage.End();
                 ClearOil();
                 yield return new WaitForSeconds(2.5f);
             }
-            if (Section08("P"))
+            if (Pass08Section("P"))
             {
                 // === P: timing ===
                 var rcap0 = Application.targetFrameRate; var rvs0 = QualitySettings.vSyncCount;
@@ -76,8 +76,8 @@ namespace JiraiyaMod
                     Log("PERF screen=" + Screen.width + "x" + Screen.height + " mode=" + Screen.fullScreenMode + " quality=" + QualitySettings.GetQualityLevel());
                     ClearOil();
                     if (sage.Active) sage.End();
-                    Place02(home);
-                    input.Aim = fw07;
+                    Place(home);
+                    input.Aim = aimForward;
                     input.Move = Vector3.zero;
                     yield return new WaitForSeconds(2.0f);
                     yield return Perf09("Idle", 4f);
@@ -89,7 +89,7 @@ namespace JiraiyaMod
                         // from -19.25 to 19.25 and z from 8 to 35.5, each with up to ±1 jitter.
                         // Radii range from 3.2 to 5.0.
                         var off = new Vector3((i % 8 - 3.5f) * 5.5f + (float)(rng.NextDouble() - 0.5) * 2f, 0, 8f + i / 8 * 5.5f + (float)(rng.NextDouble() - 0.5) * 2f);
-                        OilSystem.Patch(actor, home + side07 * off.x + fw07 * off.z + Vector3.up * 0.5f, 3.2f + (float)rng.NextDouble() * 1.8f, true, 60f, RoR2.DamageSource.Secondary);
+                        OilSystem.Patch(actor, home + aimSide * off.x + aimForward * off.z + Vector3.up * 0.5f, 3.2f + (float)rng.NextDouble() * 1.8f, true, 60f, RoR2.DamageSource.Secondary);
                     }
                     yield return new WaitForSeconds(3.0f);
                     yield return Perf09("Patches48", 6f);
@@ -100,8 +100,8 @@ namespace JiraiyaMod
                     slot.stock = 1;
                     sage.Begin();
                     yield return new WaitForSeconds(0.6f);
-                    Place02(home);
-                    input.Aim = fw07;
+                    Place(home);
+                    input.Aim = aimForward;
                     yield return new WaitForSeconds(0.3f);
                     weapon.SetNextState(new Goemon());
                     yield return new WaitForSeconds(0.4f);
@@ -224,7 +224,7 @@ namespace JiraiyaMod
 
         private static IEnumerator Pass10Perf(Vector3 home)
         {
-            if (Section08("PA") || Section08("PB"))
+            if (Pass08Section("PA") || Pass08Section("PB"))
             {
                 var rinput = actor.GetComponent<FixtureAim>();
                 var rsage = actor.GetComponent<SageController>();
@@ -236,12 +236,12 @@ namespace JiraiyaMod
                     Log("PERF10 screen=" + Screen.width + "x" + Screen.height + " mode=" + Screen.fullScreenMode);
                     ClearOil();
                     if (rsage.Active) rsage.End();
-                    Place02(home);
-                    rinput.Aim = fw07;
+                    Place(home);
+                    rinput.Aim = aimForward;
                     rinput.Move = Vector3.zero;
                     rinput.Primary = false;
                     yield return new WaitForSeconds(1.5f);
-                    if (Section08("PA"))
+                    if (Pass08Section("PA"))
                     {
                         yield return Window10("A_Idle", 3.0f, null);
                         // The normal form runs before sage. Sage gets 3 s to settle before its
@@ -259,8 +259,8 @@ namespace JiraiyaMod
                             {
                                 for (int rep = 0; rep < 3; rep++)
                                 {
-                                    Place02(home);
-                                    rinput.Aim = fw07;
+                                    Place(home);
+                                    rinput.Aim = aimForward;
                                     yield return new WaitForSeconds(0.3f);
                                     RoR2.CharacterMaster target = null;
                                     var dist = form ? 5f : 3f;
@@ -268,17 +268,17 @@ namespace JiraiyaMod
                                     {
                                         // The target gets 1 s to spawn before it is frozen at the
                                         // same spot in front of the actor.
-                                        target = Target("BeetleMaster", actor.corePosition + fw07 * dist);
+                                        target = Target("BeetleMaster", actor.corePosition + aimForward * dist);
                                         yield return new WaitForSeconds(1.0f);
-                                        victim05 = target.GetBody();
-                                        Freeze05(victim05, actor.corePosition + fw07 * dist);
+                                        victim = target.GetBody();
+                                        Freeze(victim, actor.corePosition + aimForward * dist);
                                     }
                                     yield return new WaitForSeconds(0.5f);
                                     weapon.SetNextState(new Combo { stage = 3 });
                                     yield return Window10("A_" + (form ? "Sage" : "Normal") + "_" + (hit ? "Hit" : "Miss") + rep, 2.4f, () => UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x => x.Body == actor));
-                                    if (target) DestroyTarget05(target);
+                                    if (target) DestroyTarget(target);
                                     // Cleared so later steps do not reach the destroyed target.
-                                    victim05 = null;
+                                    victim = null;
                                     yield return new WaitForSeconds(0.6f);
                                     target = null;
                                 }
@@ -287,19 +287,19 @@ namespace JiraiyaMod
                         if (rsage.Active) rsage.End();
                         yield return new WaitForSeconds(0.5f);
                     }
-                    if (Section08("PB"))
+                    if (Pass08Section("PB"))
                     {
                         rslot.stock = 1; rsage.Begin();
                         yield return new WaitForSeconds(3.0f);
-                        Place02(home);
-                        rinput.Aim = fw07;
+                        Place(home);
+                        rinput.Aim = aimForward;
                         yield return new WaitForSeconds(0.5f);
                         yield return Window10("B_IdleSage", 2.0f, null);
                         for (int rep = 0; rep < 3; rep++)
                         {
                             ClearOil();
-                            Place02(home);
-                            rinput.Aim = fw07;
+                            Place(home);
+                            rinput.Aim = aimForward;
                             // Enters sage again if it ended during an earlier repetition.
                             if (!rsage.Active) { rslot.stock = 1; rsage.Begin(); yield return new WaitForSeconds(3.0f); }
                             yield return new WaitForSeconds(1.2f);
@@ -322,7 +322,7 @@ namespace JiraiyaMod
         // Window10Roll sums up the cast and the settle after it. Runs when RUN_JIRAIYA_PASS08 names TR.
         private static IEnumerator Pass10Sections(Vector3 home)
         {
-            if (!Section08("TR")) yield break;
+            if (!Pass08Section("TR")) yield break;
             var input = actor.GetComponent<FixtureAim>();
             var sage = actor.GetComponent<SageController>();
             var slot = actor.GetComponent<ExtraSkillLocator>().extraSecond;
@@ -330,12 +330,12 @@ namespace JiraiyaMod
             {
                 if (form) { slot.stock = 1; sage.Begin(); yield return new WaitForSeconds(3.0f); }
                 else if (sage.Active) sage.End();
-                Place02(home); input.Aim = fw07; input.Move = Vector3.zero;
+                Place(home); input.Aim = aimForward; input.Move = Vector3.zero;
                 yield return new WaitForSeconds(0.5f);
                 // roll and rollT10 start empty together, as Window10Roll pairs them by index.
                 var roll = new List<float>(); var pitch = new List<float>(); rollT10.Clear();
                 Plugin.Instance.StartCoroutine(Torso10(roll, pitch, 3.0f));
-                input.Move = side07; weapon.SetNextState(new Combo { stage = 3 });
+                input.Move = aimSide; weapon.SetNextState(new Combo { stage = 3 });
                 yield return new WaitForSeconds(1.5f);
                 input.Move = Vector3.zero;
                 yield return new WaitForSeconds(1.6f);

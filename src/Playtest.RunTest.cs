@@ -244,9 +244,9 @@ namespace JiraiyaMod
         }
 
 
-        static readonly List<float> coefficients05 = new List<float>();
-        static Vector3 fw07 = Vector3.forward;
-        static Vector3 side07 = Vector3.right;
+        static readonly List<float> coefficients = new List<float>();
+        static Vector3 aimForward = Vector3.forward;
+        static Vector3 aimSide = Vector3.right;
         static float darkAmbient = 1f;
         static readonly string[] markers09 = { "Main Thread", "Render Thread", "PlayerLoop", "Gfx.WaitForPresentOnGfxThread", "Gfx.WaitForGfxCommandsFromMainThread", "ParticleSystem.EndUpdateAll", "ParticleSystem.ScheduleGeometryJobs", "Camera.Render" };
         static readonly List<float> rollT10 = new List<float>();
@@ -256,12 +256,12 @@ namespace JiraiyaMod
         /// sets the weapon state immediately when called. It does not wait until the returned
         /// enumerator is first stepped.
         /// </summary>
-        static IEnumerator Cast07(string tag, EntityStates.EntityState s, float seconds, ref CastClosure a) { weapon.SetNextState(s); return Shoot07("R6_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
-        static IEnumerator RunState08(string tag, EntityStates.EntityState s, float seconds, ref RunStateClosure a) { weapon.SetNextState(s); return Shoot07("X_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
+        static IEnumerator CastState(string tag, EntityStates.EntityState s, float seconds, ref CastClosure a) { weapon.SetNextState(s); return Shoot("R6_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
+        static IEnumerator RunState(string tag, EntityStates.EntityState s, float seconds, ref RunStateClosure a) { weapon.SetNextState(s); return Shoot("X_" + tag, seconds, null, Vector3.zero, true, a.state, 0.1f); }
         // CastClosure and RunStateClosure are the closures that carry the caller's state note; callers hand over the note itself.
         struct CastClosure { public Func<string> state; }
         struct RunStateClosure { public Func<string> state; }
-        static IEnumerator Cast07(string tag, EntityStates.EntityState s, float seconds, Func<string> state) { var a = new CastClosure { state = state }; return Cast07(tag, s, seconds, ref a); }
-        static IEnumerator RunState08(string tag, EntityStates.EntityState s, float seconds, Func<string> state) { var a = new RunStateClosure { state = state }; return RunState08(tag, s, seconds, ref a); }
+        static IEnumerator CastState(string tag, EntityStates.EntityState s, float seconds, Func<string> state) { var a = new CastClosure { state = state }; return CastState(tag, s, seconds, ref a); }
+        static IEnumerator RunState(string tag, EntityStates.EntityState s, float seconds, Func<string> state) { var a = new RunStateClosure { state = state }; return RunState(tag, s, seconds, ref a); }
     }
 }

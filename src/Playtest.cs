@@ -12,16 +12,16 @@ public static partial class Playtest
 {
     static System.Collections.IEnumerator Pass04Preserved(Vector3 home)
     {
-        Place02(home);
+        Place(home);
         var input=actor.GetComponent<FixtureAim>(); input.Move=Vector3.zero;input.Primary=true;
         actor.skillLocator.primary.ExecuteIfReady();
-        yield return Review04("NormalComboRegression",3.3f,home+Vector3.up,new(3,1,5));
+        yield return Review("NormalComboRegression",3.3f,home+Vector3.up,new(3,1,5));
         input.Primary=false;weapon.SetNextStateToMain();weapon.SetNextState(new Hair());
-        yield return Review04("ManeRegression",1.5f,home+Vector3.up,new(4,2,7));weapon.SetNextStateToMain();
+        yield return Review("ManeRegression",1.5f,home+Vector3.up,new(4,2,7));weapon.SetNextStateToMain();
         var sage=actor.GetComponent<SageController>();var c=actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond;c.stock=1;
         sage.Begin();yield return new WaitForSeconds(.3f);Check("Sage45_C80_Preserved",sage.Active&&sage.EndAt-SageController.Now>44&&c.stock==0&&c.finalRechargeInterval==80,"");
         ScreenCapture.CaptureScreenshot(Path.Combine(evidence,"SageHUDRegression.png"));
-        weapon.SetNextState(new Combo{stage=3});yield return Review04("SageFinisherRegression",1.4f,home+Vector3.up,new(4,1,6));weapon.SetNextStateToMain();
+        weapon.SetNextState(new Combo{stage=3});yield return Review("SageFinisherRegression",1.4f,home+Vector3.up,new(4,1,6));weapon.SetNextStateToMain();
         sage.End();actor.GetComponent<SummonOwner>().Kichi(home+Vector3.up*25,Vector3.forward,false);
         var kichi=actor.GetComponent<SummonOwner>().kichi;yield return new WaitForSeconds(4.7f);
         // 255 is logged when the Kichi object is already gone.
@@ -30,11 +30,11 @@ public static partial class Playtest
         // Kept before Suicide because the respawn needs the master after the body is gone.
         var master=actor.master;actor.healthComponent.Suicide();yield return new WaitForSeconds(.15f);
         var corpse=Object.FindObjectsOfType<Corpse>().LastOrDefault();Check("ArticulatedCorpse_Preserved",corpse&&corpse.Pieces.Length==15,"");
-        BindRespawn03(master.Respawn(home+Vector3.up,Quaternion.identity));yield return new WaitForSeconds(.2f);
-        if(corpse)yield return Review04("CorpseRegression",2,home+Vector3.up,new(4,2,5));
+        BindRespawn(master.Respawn(home+Vector3.up,Quaternion.identity));yield return new WaitForSeconds(.2f);
+        if(corpse)yield return Review("CorpseRegression",2,home+Vector3.up,new(4,2,5));
         Check("Respawn_Preserved",actor&&actor.healthComponent.alive,"");
     }
-    static void SampleBuntaGround04(SummonActor b,string label)
+    static void SampleBuntaGround(SummonActor b,string label)
     {
         var skin=b.GetComponentsInChildren<SkinnedMeshRenderer>().First(x=>x.name.Contains(" body_"));
         // BakeMesh gives posed vertices in the renderer's local space. The mesh is destroyed at
@@ -66,20 +66,20 @@ public static partial class Playtest
         }
         Object.Destroy(snapshot);
     }
-    static System.Collections.IEnumerator Review04(string name,float seconds,Vector3 center,Vector3 offset,Transform moving=null)
+    static System.Collections.IEnumerator Review(string name,float seconds,Vector3 center,Vector3 offset,Transform moving=null)
     {
         // Built once and reused by every review. Disabled, the camera renders only on the explicit
         // Render call below.
-        if(!reviewCam04)
+        if(!reviewCam)
         {
-            reviewCam04=new GameObject("Pass04 review camera").AddComponent<Camera>();
-            reviewCam04.transform.SetParent(Object.FindObjectOfType<CameraRigController>().transform,false);
-            reviewCam04.gameObject.AddComponent<SceneCamera>();reviewCam04.enabled=false;
-            reviewCam04.fieldOfView=48;reviewCam04.nearClipPlane=.05f;
-            reviewRT04=new(960,720,24);reviewCam04.targetTexture=reviewRT04;
-            reviewTex04=new(960,720,TextureFormat.RGB24,false);
+            reviewCam=new GameObject("Pass04 review camera").AddComponent<Camera>();
+            reviewCam.transform.SetParent(Object.FindObjectOfType<CameraRigController>().transform,false);
+            reviewCam.gameObject.AddComponent<SceneCamera>();reviewCam.enabled=false;
+            reviewCam.fieldOfView=48;reviewCam.nearClipPlane=.05f;
+            reviewRT=new(960,720,24);reviewCam.targetTexture=reviewRT;
+            reviewTex=new(960,720,TextureFormat.RGB24,false);
         }
-        var cam=reviewCam04;var rt=reviewRT04;var tex=reviewTex04;
+        var cam=reviewCam;var rt=reviewRT;var tex=reviewTex;
         float start=Time.time;int i=0;bool contact=false,cut=false;
         int groundSamples=0;float[] groundTimes={.47f,.62f,1.5f,10.65f};
         var times=new List<string>{"frame,elapsed,gameTime"};
@@ -90,7 +90,7 @@ public static partial class Playtest
             {
                 var b=actor.GetComponent<SummonOwner>().bunta;
                 if(b){float age=SageController.Now-b.started;
-                    if(name=="BuntaAimFull"&&aimTarget04&&age>=3f)aimTarget04.transform.position=targetAfter04;
+                    if(name=="BuntaAimFull"&&aimTarget&&age>=3f)aimTarget.transform.position=targetAfter;
                     if(name=="BuntaAimFull"&&i%15==0)
                     {
                         var v=b.GetComponentInChildren<Visual>();
@@ -103,7 +103,7 @@ public static partial class Playtest
                     // four sample times.
                     if(groundSamples<4&&age>=groundTimes[groundSamples])
                     {
-                        SampleBuntaGround04(b,name);
+                        SampleBuntaGround(b,name);
                         groundSamples++;
                     }
                 }
@@ -122,19 +122,19 @@ public static partial class Playtest
         File.WriteAllLines(Path.Combine(evidence,name+"-times.csv"),times);
         Log("MOTION04 "+name+" frames="+i+" seconds="+(Time.time-start));
     }
-    static CharacterBody actor,victim05,aimTarget04;static EntityStateMachine weapon;static string evidence;static Vector3 naturalHome,targetAfter04;
-    static Camera reviewCam04,cam07;static RenderTexture reviewRT04,rt07;static Texture2D reviewTex04,tex07;static int hits05,waves06,comboStages;static bool traceCombo06;
+    static CharacterBody actor,victim,aimTarget;static EntityStateMachine weapon;static string evidence;static Vector3 naturalHome,targetAfter;
+    static Camera reviewCam,shotCam;static RenderTexture reviewRT,shotRT;static Texture2D reviewTex,shotTex;static int hits,waves,comboStages;static bool traceCombo;
     // Puts the actor 1 above p at rest, as RunTest's first teleport does.
-    static void Place02(Vector3 p){actor.characterMotor.Motor.SetPosition(p+Vector3.up,true);actor.characterMotor.velocity=Vector3.zero;}
+    static void Place(Vector3 p){actor.characterMotor.Motor.SetPosition(p+Vector3.up,true);actor.characterMotor.velocity=Vector3.zero;}
     static CharacterMaster Target(string master,Vector3 p)=>new MasterSummon{masterPrefab=LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/"+master),position=p,rotation=Quaternion.identity,teamIndexOverride=TeamIndex.Monster,ignoreTeamMemberLimit=true}.Perform();
     static void ClearOil(){foreach(OilActor old in OilSystem.Actors.ToArray())if(old)UnityEngine.Networking.NetworkServer.Destroy(old.gameObject);}
     // The respawned body becomes the actor with the fixture input, the QA health and its Weapon machine.
-    static void BindRespawn03(CharacterBody body){actor=body;body.gameObject.AddComponent<FixtureAim>();body.baseMaxHealth=100000f;body.baseRegen=10000f;body.RecalculateStats();body.healthComponent.health=body.maxHealth;weapon=body.GetComponents<EntityStateMachine>().First(m=>m.customName=="Weapon");}
+    static void BindRespawn(CharacterBody body){actor=body;body.gameObject.AddComponent<FixtureAim>();body.baseMaxHealth=100000f;body.baseRegen=10000f;body.RecalculateStats();body.healthComponent.health=body.maxHealth;weapon=body.GetComponents<EntityStateMachine>().First(m=>m.customName=="Weapon");}
     static System.Collections.IEnumerator Motion(string name,float seconds,Vector3 offset,Vector3 look=default)=>Capture(name,seconds,actor.corePosition+look,offset);
     static System.Collections.IEnumerator ThreeJumps(FixtureAim aim){for(int i=0;i<3;i++){aim.Jump=true;yield return new WaitForSeconds(.13f);aim.Jump=false;yield return new WaitForSeconds(.08f);}}
     // With no transform given the review follows the actor.
-    static System.Collections.IEnumerator Review03(string name,float seconds,Vector3 offset,Transform follow)=>Review04(name,seconds,actor.corePosition,offset,follow?follow:actor.transform);
-    static System.Collections.IEnumerator Combo02(bool sage,float attackSpeed,FixtureAim aim)
+    static System.Collections.IEnumerator ReviewActor(string name,float seconds,Vector3 offset,Transform follow)=>Review(name,seconds,actor.corePosition,offset,follow?follow:actor.transform);
+    static System.Collections.IEnumerator PlayCombo(bool sage,float attackSpeed,FixtureAim aim)
     {
         actor.baseAttackSpeed=attackSpeed;actor.RecalculateStats();aim.Primary=true;actor.skillLocator.primary.ExecuteIfReady();
         yield return Motion((sage?"Sage":"Normal")+"Combo"+attackSpeed,(sage?3.4f:3.1f)/attackSpeed,new Vector3(3.5f,1f,-4f));aim.Primary=false;weapon.SetNextStateToMain();

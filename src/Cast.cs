@@ -409,7 +409,7 @@ namespace JiraiyaMod
             if (NetworkServer.active && still && !guardDone)
             {
                 guardDone = true;
-                guard = SummonActor.Spawn(characterBody, 3, Combat.Ground(characterBody.footPosition + characterDirection.forward * 10f), Quaternion.AngleAxis(-35f, Vector3.up) * characterDirection.forward, .68f, false, 1f);
+                guard = SummonActor.Spawn(characterBody, SummonKind.Gamaken, Combat.Ground(characterBody.footPosition + characterDirection.forward * 10f), Quaternion.AngleAxis(-35f, Vector3.up) * characterDirection.forward, .68f, false, 1f);
             }
             // While still, a 0.25 s invincibility is reapplied every 0.1 s, so it lapses within
             // 0.25 s of moving.

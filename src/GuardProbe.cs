@@ -16,7 +16,7 @@ namespace JiraiyaMod
         void LateUpdate()
         {
             // Sampling waits until a kind 3 summon has existed for .5 s.
-            var hold = FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == 3);
+            var hold = FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken);
             if (!hold || SageController.Now - hold.started < .5f) return;
             if (!body || !shield || !weapon)
             {

@@ -65,7 +65,7 @@ namespace JiraiyaMod
         {
             // Only patches queue. A patch that is already lit and has spread has nothing left to
             // do.
-            if (!a || a.kind != 0 || (a.burning && a.propagated)) return;
+            if (!a || a.kind != Kind.Patch || (a.burning && a.propagated)) return;
             if (queued.Add(a)) ignitionWork.Enqueue(a);
         }
         // A new patch that is burning, or that touches a burning patch, joins
@@ -74,7 +74,7 @@ namespace JiraiyaMod
         {
             if (fresh.burning) { QueueIgnition(fresh); return; }
             foreach (OilActor a in Actors)
-                if (a && a != fresh && a.kind == 0 && a.burning && Connected(a, fresh)) { QueueIgnition(fresh); return; }
+                if (a && a != fresh && a.kind == Kind.Patch && a.burning && Connected(a, fresh)) { QueueIgnition(fresh); return; }
         }
         public static void AdvanceIgnition(int budget = 12)
         {
@@ -96,7 +96,7 @@ namespace JiraiyaMod
                 if (a.propagated) continue;
                 a.propagated = true;
                 foreach (var b in Actors)
-                    if (b && b != a && b.kind == 0 && !b.burning && Connected(a, b)) QueueIgnition(b);
+                    if (b && b != a && b.kind == Kind.Patch && !b.burning && Connected(a, b)) QueueIgnition(b);
             }
         }
         public static void Forget(OilActor a)
@@ -148,7 +148,7 @@ namespace JiraiyaMod
                 if (away.sqrMagnitude < .000001f || away.normalized.y < .45f) return;
             }
             // Speed 28 for 2.2 s covers about 61.6 units.
-            Spawn(owner, 3, aim.origin, aim.direction * 28f, 12f, 2.2f, DamageSource.Secondary);
+            Spawn(owner, Kind.Wave, aim.origin, aim.direction * 28f, 12f, 2.2f, DamageSource.Secondary);
         }
         public static OilActor Patch(CharacterBody owner, Vector3 point, float radius, bool burning, float life = -1f,
             DamageSource source = DamageSource.Secondary)
@@ -159,7 +159,7 @@ namespace JiraiyaMod
             if (!Physics.Raycast(point + Vector3.up * 8, Vector3.down, out var hit, 80, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)
                 || hit.normal.y < .35f) return null;
             // This owner's patches, oldest first. Trimming relies on this order.
-            var old = Actors.Where(x => x && x.owner == owner && x.kind == 0).OrderBy(x => x.started).ToList();
+            var old = Actors.Where(x => x && x.owner == owner && x.kind == Kind.Patch).OrderBy(x => x.started).ToList();
             // Unlit oil landing on an existing unlit stain merges into it. This is
             // checked before trimming old patches.
             var existing = burning ? null : old.FirstOrDefault(existing => !existing.burning
@@ -178,7 +178,7 @@ namespace JiraiyaMod
             // MaximumPatches.
             while (old.Count >= MaximumPatches) { Actors.Remove(old[0]); NetworkServer.Destroy(old[0].gameObject); old.RemoveAt(0); }
             // Raised .06 along the normal so the patch sits just above the surface.
-            var a = Spawn(owner, 0, hit.point + hit.normal * .06f, Vector3.zero, radius, life, source);
+            var a = Spawn(owner, Kind.Patch, hit.point + hit.normal * .06f, Vector3.zero, radius, life, source);
             a.normal = hit.normal; a.burning = burning;
             // Only unlit oil shows a falling stream.
             if (!burning) a.ShowFall(point, hit.point);
@@ -200,7 +200,7 @@ namespace JiraiyaMod
             if (!NetworkServer.active) return;
             foreach (var a in Actors)
                 // Ignition does not pass through world geometry.
-                if (a && a.kind == 0 && !a.burning && Vector3.Distance(a.transform.position, p) <= a.radius + radius
+                if (a && a.kind == Kind.Patch && !a.burning && Vector3.Distance(a.transform.position, p) <= a.radius + radius
                     && !Physics.Linecast(p + Vector3.up * .2f, a.transform.position + a.normal * .3f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore)) QueueIgnition(a);
             // Lights some patches in this same step, unless ignition already advanced this step.
             AdvanceIgnition(budget);
@@ -274,12 +274,12 @@ namespace JiraiyaMod
             // On a host, Spawn has already added the server copy.
             if (!OilSystem.Actors.Contains(this)) OilSystem.Actors.Add(this);
             Bind();
-            if (owner && (kind == 3 || (kind == 0 && burning)))
+            if (owner && (kind == OilSystem.Kind.Wave || (kind == OilSystem.Kind.Patch && burning)))
             {
-                if (GoemonPresentation.FindBirth(owner, transform.position, kind == 3 ? 1.5f : 2.8f, out var b))
+                if (GoemonPresentation.FindBirth(owner, transform.position, kind == OilSystem.Kind.Wave ? 1.5f : 2.8f, out var b))
                 {
                     birthPoint = b.point;
-                    if (kind == 3) waveBirth = true;
+                    if (kind == OilSystem.Kind.Wave) waveBirth = true;
                     else { float d = Vector3.ProjectOnPlane(transform.position - b.point, Vector3.up).magnitude;
                         // The patch appears when a front moving at the wave's speed of 28 reaches
                         // it, e.g. 14 units away means 0.5 s after the cast.
@@ -300,10 +300,10 @@ namespace JiraiyaMod
         void Refresh()
         {
             // An old patch decal fades over .6 s. Other visuals are destroyed at once.
-            if (visual) { if (kind == 0) PatchFade.Release(visual, .6f); else Destroy(visual); }
+            if (visual) { if (kind == OilSystem.Kind.Patch) PatchFade.Release(visual, .6f); else Destroy(visual); }
             shownBurn = burning;
-            visual = kind == 0 ? Vfx.Patch(transform, radius, normal, burning) : Vfx.Projectile(transform, kind == 3 ? radius : kind == 1 ? .7f : .9f, kind != 1);
-            if (kind == 0)
+            visual = kind == OilSystem.Kind.Patch ? Vfx.Patch(transform, radius, normal, burning) : Vfx.Projectile(transform, kind == OilSystem.Kind.Wave ? radius : kind == 1 ? .7f : .9f, kind != 1);
+            if (kind == OilSystem.Kind.Patch)
             {
                 if (!burning) OilSplat.Patch(visual);
                 // Detached so the decal can outlive this actor while it fades.
@@ -337,7 +337,7 @@ namespace JiraiyaMod
                 }
                 transform.position += step; travelled += step.magnitude; if (travelled >= OilSystem.ProjectileRange - .001f) NetworkServer.Destroy(gameObject);
             }
-            else if (kind == 3)
+            else if (kind == OilSystem.Kind.Wave)
             {
                 var next = transform.position + velocity * Time.fixedDeltaTime;
                 // A level wave rides over walkable ground instead of sinking into it.
@@ -403,7 +403,7 @@ namespace JiraiyaMod
             OilSystem.Forget(this);
             // A patch fades out while the run is still going; otherwise its
             // decal is removed at once.
-            if (kind == 0 && visual)
+            if (kind == OilSystem.Kind.Patch && visual)
             {
                 if (gameObject.scene.isLoaded && Run.instance) PatchFade.Release(visual, .9f);
                 else Destroy(visual);

@@ -100,7 +100,7 @@ public static partial class Playtest {
   Check("Native_Hair_Cleanup", Object.FindObjectsOfType<HairTendril>().Length == 0, "");
 
   ClearOil();
-  SummonActor.Spawn(actor, 1, home + new Vector3(-20f, 0f, 0f), Vector3.forward, 1f, false, 1f);
+  SummonActor.Spawn(actor, SummonKind.Bunta, home + new Vector3(-20f, 0f, 0f), Vector3.forward, 1f, false, 1f);
   float transportStart = SageController.Now;
   OilActor trackedOil = null;
   int maxPatches = 0;

@@ -65,14 +65,14 @@ namespace JiraiyaMod {
             OilSystem.Wave(actor, new Ray(actor.corePosition, Vector3.forward));
             yield return new WaitForFixedUpdate();
             // A wave cast from inside a wall must spawn no kind 3 actor.
-            Check("Wave_Initial_Wall_Overlap", !OilSystem.Actors.Any(p => p && p.kind == 3));
+            Check("Wave_Initial_Wall_Overlap", !OilSystem.Actors.Any(p => p && p.kind == OilSystem.Kind.Wave));
             UnityEngine.Object.Destroy(wall);
             // Destroy takes effect only at the end of the frame, so wait before casting the
             // open-floor wave.
             yield return new WaitForFixedUpdate();
             OilSystem.Wave(actor, new Ray(home + Vector3.up * .7f, Vector3.forward));
             yield return new WaitForSeconds(.15f);
-            Check("Wave_Initial_Floor_Allowed", OilSystem.Actors.Any(p => p && p.kind == 3));
+            Check("Wave_Initial_Floor_Allowed", OilSystem.Actors.Any(p => p && p.kind == OilSystem.Kind.Wave));
             ClearOil();
 
             var enemy = Target("BeetleMaster", home + Vector3.forward * 7 + Vector3.up);

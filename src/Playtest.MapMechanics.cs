@@ -82,7 +82,7 @@ namespace JiraiyaMod {
                         return StepUntilFree();
                     case 5:
                         step = -1;
-                        Playtest.Check("Bunta_Shared_Oil", System.Linq.Enumerable.Count(OilSystem.Actors, (OilActor p) => p && p.kind == 0 && p.owner == Playtest.actor) > 5, "");
+                        Playtest.Check("Bunta_Shared_Oil", System.Linq.Enumerable.Count(OilSystem.Actors, (OilActor p) => p && p.kind == OilSystem.Kind.Patch && p.owner == Playtest.actor) > 5, "");
                         if (closure.victim)
                         {
                             Playtest.Check("Bunta_Coats_Target", closure.victim.HasBuff(Plugin.OiledBuff), "");
@@ -290,7 +290,7 @@ namespace JiraiyaMod {
                         Playtest.Check("Goemon_Airborne_Damage", wisp && wisp.healthComponent.health < healthBefore, "");
                         Playtest.Check("Goemon_Boss_Damage", titan && titan.healthComponent.health < titanHealthBefore, "");
                         // At least 6 burning oil actors of kind 0 must remain after Goemon.
-                        Playtest.Check("Goemon_Lingering_Field", System.Linq.Enumerable.Count(OilSystem.Actors, (OilActor p) => p && p.kind == 0 && p.burning) >= 6, "");
+                        Playtest.Check("Goemon_Lingering_Field", System.Linq.Enumerable.Count(OilSystem.Actors, (OilActor p) => p && p.kind == OilSystem.Kind.Patch && p.burning) >= 6, "");
                         if (targetMaster)
                         {
                             UnityEngine.Networking.NetworkServer.Destroy(targetMaster.gameObject);

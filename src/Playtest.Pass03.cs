@@ -70,7 +70,7 @@ yield return new WaitForSeconds(.2f);
 actor.GetComponent<SummonOwner>().Kichi(
 home+Vector3.forward*5,Vector3.forward,false);
 yield return new WaitForSeconds(.2f);
-Check("Kichi_Replacement_Bounded",!replaced&&UnityEngine.Object.FindObjectsOfType<SummonActor>().Count(a=>a.kind==2&&a.owner==actor)==1);
+Check("Kichi_Replacement_Bounded",!replaced&&UnityEngine.Object.FindObjectsOfType<SummonActor>().Count(a=>a.kind==SummonKind.Gamakichi&&a.owner==actor)==1);
 actor.GetComponent<SummonOwner>().Clear();
 extra.extraFirst.stock=1;
 actor.GetComponent<SummonOwner>().Bunta();
@@ -128,7 +128,7 @@ yield return new WaitForSeconds(.2f);
 Check("Active_Entry_No_Repeat_Refill",skills.secondary.stock==0&&skills.utility.stock==0&&skills.special.stock==0);
 actor.GetComponent<SummonOwner>().Bunta();
 yield return new WaitForSeconds(.2f);
-Check("Bunta_Entry_Replacement_One",UnityEngine.Object.FindObjectsOfType<SummonActor>().Count(a=>a.kind==1&&a.owner==actor)==1);
+Check("Bunta_Entry_Replacement_One",UnityEngine.Object.FindObjectsOfType<SummonActor>().Count(a=>a.kind==SummonKind.Bunta&&a.owner==actor)==1);
 actor.GetComponent<SummonOwner>().Clear();
 yield return new WaitForSeconds(3);
 string lastSupport="";

@@ -28,14 +28,14 @@ public static partial class Playtest
         // The motor is frozen so the target hangs at a fixed spot; health is sampled first as the
         // damage baseline.
         aimTarget=tm.GetBody();aimTarget.characterMotor.Motor.SetPosition(g+new Vector3(0,8,25),true);aimTarget.characterMotor.velocity=Vector3.zero;aimTarget.characterMotor.enabled=false;aimTarget.characterMotor.Motor.enabled=false;targetAfter=g+new Vector3(14,11,23);float before=aimTarget.healthComponent.health;
-        var owner=actor.GetComponent<SummonOwner>();owner.bunta=SummonActor.Spawn(actor,1,g,Vector3.forward,1);Log("BUNTA_AIM_START "+owner.bunta.started);
+        var owner=actor.GetComponent<SummonOwner>();owner.bunta=SummonActor.Spawn(actor,SummonKind.Bunta,g,Vector3.forward,1);Log("BUNTA_AIM_START "+owner.bunta.started);
         // The target must lose more than 17 times the actor's damage; at 12 damage that is over
         // 204 health.
         yield return Review("BuntaAimFull",11.3f,g+Vector3.up*7,new Vector3(22,10,30));Check("Bunta_TargetSlashDamage",aimTarget.healthComponent.health<before-actor.damage*17,"damage="+(before-aimTarget.healthComponent.health));NetworkServer.Destroy(tm.gameObject);aimTarget=null;
-        Check("Bunta_DepositedOil",OilSystem.Actors.Count(x=>x&&x.kind==0)>=4,"count="+OilSystem.Actors.Count(x=>x&&x.kind==0));
+        Check("Bunta_DepositedOil",OilSystem.Actors.Count(x=>x&&x.kind==OilSystem.Kind.Patch)>=4,"count="+OilSystem.Actors.Count(x=>x&&x.kind==OilSystem.Kind.Patch));
         // The trail is snapshotted before the new patch is added, so only trail patches count
         // toward the burning check.
-        var tr=OilSystem.Actors.Where(x=>x&&x.kind==0).ToArray();
+        var tr=OilSystem.Actors.Where(x=>x&&x.kind==OilSystem.Kind.Patch).ToArray();
         OilSystem.Patch(actor,g+Vector3.forward*9,5,false,-1,DamageSource.Secondary);OilSystem.Wave(actor,new Ray(g+Vector3.up*1.8f,Vector3.forward));yield return new WaitForSeconds(1.6f);
         Check("Goemon_Into_BuntaTrail",tr.Any(x=>x&&x.burning),"burning="+tr.Count(x=>x&&x.burning));
         // Destroy is deferred, so waiting a fixed step keeps cleared oil out of the next stage.
@@ -67,6 +67,6 @@ public static partial class Playtest
             Check("Footsteps_WallStandSilent_"+phase,attached&&contacts.Contacts==wallBefore,"attached="+attached+" extra="+(contacts.Contacts-wallBefore));aim.Jump=false;GameObject.Destroy(wall);Place(home);if(phase==1)actor.GetComponent<SageController>().End();yield return new WaitForSeconds(0.3f);
         }
         // The check passes only after the summon has destroyed itself.
-        owner.bunta=SummonActor.Spawn(actor,1,g,Vector3.forward,1);Place(g+new Vector3(-9,0,-12));yield return Review("BuntaPlayerView",11.3f,g+Vector3.up*6,new Vector3(-13,-2,-21));Check("Bunta_FinalCleanup",!owner.bunta);ClearOil();
+        owner.bunta=SummonActor.Spawn(actor,SummonKind.Bunta,g,Vector3.forward,1);Place(g+new Vector3(-9,0,-12));yield return Review("BuntaPlayerView",11.3f,g+Vector3.up*6,new Vector3(-13,-2,-21));Check("Bunta_FinalCleanup",!owner.bunta);ClearOil();
     }
 }

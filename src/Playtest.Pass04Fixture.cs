@@ -236,7 +236,7 @@ namespace JiraiyaMod
 			// The ray is cast straight down from 15 above the slope centre to get the surface
 			// point and normal for the spawn.
 			Physics.Raycast(slope.transform.position + Vector3.up * 15f, Vector3.down, out var slopeHit, 30f, LayerIndex.world.mask, QueryTriggerInteraction.Ignore);
-			sm.bunta = SummonActor.Spawn(actor, 1, slopeHit.point, Vector3.forward, 1f, false, 1f);
+			sm.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, slopeHit.point, Vector3.forward, 1f, false, 1f);
 			var bunta1 = sm.bunta;
 			Log("BUNTA_SLOPE_START " + bunta1.started + " normal=" + slopeHit.normal);
 			yield return Review("BuntaSlope", 11.3f, bunta1.origin + Vector3.up * 7f, new Vector3(22f, 10f, 30f));

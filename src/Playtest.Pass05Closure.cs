@@ -144,7 +144,7 @@ namespace JiraiyaMod
 				Vector3 launch=actor.corePosition;
 				OilSystem.Projectile(actor,new Ray(launch,(airBody.corePosition-launch).normalized),false);
 				yield return Review("ActualElevatedOilHit05",2.2f,home+new Vector3(0,7,9),new Vector3(11,2,12));
-				Check("Oil_ActualAirHitOneDeposit",hits==1 && OilSystem.Actors.Count(x=>x&&x.kind==0)==1 && airBody.HasBuff(Plugin.OiledBuff),"hits=" + hits);
+				Check("Oil_ActualAirHitOneDeposit",hits==1 && OilSystem.Actors.Count(x=>x&&x.kind==OilSystem.Kind.Patch)==1 && airBody.HasBuff(Plugin.OiledBuff),"hits=" + hits);
 				Freeze(airBody,home+new Vector3(12,13,12));
 				DestroyTarget(air);victim=null;
 				ClearOil();
@@ -187,7 +187,7 @@ namespace JiraiyaMod
 				yield return new WaitForFixedUpdate();
 				// The recast must destroy the previous Kichi, leaving one kind-2 summon owned by
 				// the actor.
-				Check("Kichi_RecastOneOwner",!old && UnityEngine.Object.FindObjectsOfType<SummonActor>().Count(x=>x.kind==2&&x.owner==actor)==1,"");
+				Check("Kichi_RecastOneOwner",!old && UnityEngine.Object.FindObjectsOfType<SummonActor>().Count(x=>x.kind==SummonKind.Gamakichi&&x.owner==actor)==1,"");
 				summons.Clear();
 				yield return new WaitForFixedUpdate();
 				GameObject wall=GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -222,7 +222,7 @@ namespace JiraiyaMod
 				Check("Prepare_ItemsSprintRestored",Mathf.Abs(actor.moveSpeed-before)<.03f,"");
 				input.Move=Vector3.zero;input.Sprint=false;
 				actor.inventory.RemoveItemPermanent(RoR2Content.Items.Hoof.itemIndex,2);
-				foreach(var x in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x=>x.kind==3))NetworkServer.Destroy(x.gameObject);
+				foreach(var x in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x=>x.kind==SummonKind.Gamaken))NetworkServer.Destroy(x.gameObject);
 				Place(home);
 				float normalApex=0,sageApex=0;
 				foreach(bool tapped in new[]{false,true})
@@ -292,7 +292,7 @@ namespace JiraiyaMod
 				// After death and respawn, neither the prepare buff nor the prepare state may
 				// remain, and speed must be back at 7.
 				Check("Prepare_DeathRespawnClean",!actor.HasBuff(Plugin.PrepareBuff)&&!actor.GetComponent<SageController>().Preparing&&Mathf.Abs(actor.moveSpeed-7)<.03f,"");
-				foreach(var x in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x=>x.kind==3))NetworkServer.Destroy(x.gameObject);
+				foreach(var x in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x=>x.kind==SummonKind.Gamaken))NetworkServer.Destroy(x.gameObject);
 				sage=actor.GetComponent<SageController>();
 				c=actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraSecond;
 				c.stock=1;sage.Begin();
@@ -312,7 +312,7 @@ namespace JiraiyaMod
 				// z=16+5*4=36.
 				for(int i=0;i<48;i++)OilSystem.Patch(actor,home+new Vector3(-14+i%8*4,0,16+i/8*4),2,true);
 				yield return Review("Fire48Player05",3,home+Vector3.up*2+Vector3.forward*15,new Vector3(5,1,-19));
-				var particles=OilSystem.Actors.Where(x=>x&&x.kind==0).SelectMany(x=>x.GetComponentsInChildren<ParticleSystem>()).ToArray();
+				var particles=OilSystem.Actors.Where(x=>x&&x.kind==OilSystem.Kind.Patch).SelectMany(x=>x.GetComponentsInChildren<ParticleSystem>()).ToArray();
 				// Each deposit caps at 40 particles, so 48 deposits must total exactly 1920 max
 				// particles however many are live.
 				Check("Fire48_FinalBounded",particles.Sum(x=>x.main.maxParticles)==48*40,"live=" + particles.Sum(x=>x.particleCount) + " smoothFrame=" + Time.smoothDeltaTime);
@@ -323,7 +323,7 @@ namespace JiraiyaMod
 				// The earlier pass may have replaced the body, so the summon owner is fetched
 				// again.
 				summons=actor.GetComponent<SummonOwner>();
-				summons.bunta=SummonActor.Spawn(actor,1,buntaDestination,Vector3.forward,1);
+				summons.bunta=SummonActor.Spawn(actor,SummonKind.Bunta,buntaDestination,Vector3.forward,1);
 				yield return Review("BuntaFinalSide05",11.3f,buntaDestination+Vector3.up*7,new Vector3(-32,9,4));
 				ClearOil();
 				GameObject ramp=GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -334,7 +334,7 @@ namespace JiraiyaMod
 				ramp.transform.rotation=Quaternion.Euler(0,0,8);
 				Physics.SyncTransforms();
 				buntaDestination=Combat.Ground(ramp.transform.position+Vector3.up*3,80);
-				summons.bunta=SummonActor.Spawn(actor,1,buntaDestination,Vector3.forward,1);
+				summons.bunta=SummonActor.Spawn(actor,SummonKind.Bunta,buntaDestination,Vector3.forward,1);
 				yield return Review("BuntaFinalRamp05",11.3f,buntaDestination+Vector3.up*7,new Vector3(23,11,29));
 				UnityEngine.Object.Destroy(ramp);
 				ClearOil();

@@ -45,11 +45,11 @@ namespace JiraiyaMod
                     " weaponRelativeDrift=" + probe.WeaponDrift);
                 // Kind 3 is the same kind spawned as the guard below, so this means no guard is
                 // still alive.
-                Check("Guard_Expires", !UnityEngine.Object.FindObjectsOfType<SummonActor>().Any(x => x.kind == 3), "");
+                Check("Guard_Expires", !UnityEngine.Object.FindObjectsOfType<SummonActor>().Any(x => x.kind == SummonKind.Gamaken), "");
                 Check("Prep_ActiveRestores", sage.Active && !actor.HasBuff(Plugin.PrepareBuff), "");
                 UnityEngine.Object.Destroy(probe); sage.End();
 
-                var guard = SummonActor.Spawn(actor, 3, home + Vector3.forward * 4, Vector3.forward, 1, false, 1);
+                var guard = SummonActor.Spawn(actor, SummonKind.Gamaken, home + Vector3.forward * 4, Vector3.forward, 1, false, 1);
                 CharacterMaster enemy = Target("BeetleMaster", home + Vector3.forward * 10 + Vector3.up);
                 // The body is fetched only after the wait, once the beetle has spawned.
                 yield return new WaitForSeconds(2.5f); var victim = enemy.GetBody();
@@ -108,7 +108,7 @@ namespace JiraiyaMod
                     else for (int i = 0; i < count; i++)
                         OilSystem.Patch(actor, home + new Vector3(-14 + (i % 8) * 4, 0, 16 + (i/8) * 4), 2, true, -1, DamageSource.Secondary);
                     yield return Review("FireTargetsPlayer06_" + count, 4, home + Vector3.up*2 + Vector3.forward*15, new Vector3(5,1,-19));
-                    ParticleSystem[] fireParticles = OilSystem.Actors.Where(x => x && x.kind == 0).SelectMany(x => x.GetComponentsInChildren<ParticleSystem>()).ToArray();
+                    ParticleSystem[] fireParticles = OilSystem.Actors.Where(x => x && x.kind == OilSystem.Kind.Patch).SelectMany(x => x.GetComponentsInChildren<ParticleSystem>()).ToArray();
                     Check("FireBounded06_" + count, fireParticles.Sum(x => x.main.maxParticles) == count*40,
                         "live=" + fireParticles.Sum(x => x.particleCount) + " frame=" + Time.smoothDeltaTime);
                     ClearOil();
@@ -117,7 +117,7 @@ namespace JiraiyaMod
                 }
 
                 Vector3 buntaGround = Combat.Ground(home + Vector3.forward*15, 80);
-                summons.bunta = SummonActor.Spawn(actor, 1, buntaGround, Vector3.forward, 1, false, 1);
+                summons.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, buntaGround, Vector3.forward, 1, false, 1);
                 yield return Review("BuntaLiquidFinal06", 6.3f, buntaGround + Vector3.up*6,new Vector3(22,8,26));
                 summons.Clear(); ClearOil(); yield return new WaitForFixedUpdate();
                 // The ramp sits on the world layer and is tilted 8 degrees about z, so the summon
@@ -125,7 +125,7 @@ namespace JiraiyaMod
                 var ramp = GameObject.CreatePrimitive(PrimitiveType.Cube); ramp.layer = LayerIndex.world.intVal; ramp.transform.position = home + new Vector3(60,3,0);
                 ramp.transform.localScale = new Vector3(55,1,50); ramp.transform.rotation = Quaternion.Euler(0,0,8); Physics.SyncTransforms();
                 Vector3 rampGround = Combat.Ground(ramp.transform.position + Vector3.up*3, 80);
-                summons.bunta = SummonActor.Spawn(actor, 1, rampGround, Vector3.forward, 1, false, 1);
+                summons.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, rampGround, Vector3.forward, 1, false, 1);
                 yield return Review("BuntaSlopeImpact06", 2f, rampGround + Vector3.up*7, new Vector3(23,11,29));
                 summons.Clear(); UnityEngine.Object.Destroy(ramp); ClearOil();
                 yield return new WaitForEndOfFrame(); yield return new WaitForEndOfFrame();
@@ -219,7 +219,7 @@ namespace JiraiyaMod
             sage.End(); OilSystem.Patch(actor, home + new Vector3(0,14,7), 5, false, -1, DamageSource.Secondary);
             yield return Review("OilDrops05", 2, home + new Vector3(0,7,7), new Vector3(10,2,13)); ClearOil();
             var owner=actor.GetComponent<SummonOwner>(); Vector3 g=Combat.Ground(home + Vector3.forward*15, 80);
-            owner.bunta=SummonActor.Spawn(actor,1,g,Vector3.forward,1,false,1); yield return Review("BuntaLiquid05", 6.3f, g + Vector3.up*6,new Vector3(22,8,26));
+            owner.bunta=SummonActor.Spawn(actor,SummonKind.Bunta,g,Vector3.forward,1,false,1); yield return Review("BuntaLiquid05", 6.3f, g + Vector3.up*6,new Vector3(22,8,26));
             owner.Clear(); ClearOil();
             foreach (Vector3 patch in new[] {new Vector3(0,0,14), new Vector3(-10,0,23), new Vector3(10,0,23)}) OilSystem.Patch(actor, home + patch, 8, true, -1, DamageSource.Secondary);
             yield return Review("FireMerged05", 4, home + new Vector3(0,3,7), new Vector3(8,3,-15)); ClearOil();

@@ -103,7 +103,7 @@ namespace JiraiyaMod {
                 Check("Prepare_HalfMovement", actor.moveSpeed < normalSpeed * .55f && actor.moveSpeed > normalSpeed * .45f, "before=" + normalSpeed + " during=" + actor.moveSpeed);
                 weapon.SetNextStateToMain(); yield return new WaitForSeconds(.2f);
                 Check("Prepare_InterruptRestores", Mathf.Abs(actor.moveSpeed - normalSpeed) < .02f && !actor.HasBuff(Plugin.PrepareBuff), "");
-                foreach (SummonActor stray in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == 3)) NetworkServer.Destroy(stray.gameObject);
+                foreach (SummonActor stray in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == SummonKind.Gamaken)) NetworkServer.Destroy(stray.gameObject);
                 highestSlot.stock = 1; weapon.SetNextState(new SagePrepare());
                 yield return Review("PreparationGuard05", 7.9f, home + Vector3.forward * 4f + Vector3.up * 3f, new Vector3(12f, 5f, 16f));
                 // After 7.9 s the form must be active and speed must be 1.3 times normal within
@@ -145,7 +145,7 @@ namespace JiraiyaMod {
                 Place(home);
                 OilActor elevated = OilSystem.Patch(actor, home + new Vector3(0f, 14f, 7f), 5f, false, -1f);
                 yield return Review("ElevatedOil05", 2f, home + new Vector3(0f, 7f, 7f), new Vector3(10f, 2f, 13f));
-                Check("ElevatedOil_OnePatch", elevated && OilSystem.Actors.Count(x => x && x.kind == 0) == 1, "");
+                Check("ElevatedOil_OnePatch", elevated && OilSystem.Actors.Count(x => x && x.kind == OilSystem.Kind.Patch) == 1, "");
                 ClearOil();
                 foreach (var offset in new[] { new Vector3(0f, 0f, 14f), new Vector3(-10f, 0f, 23f), new Vector3(10f, 0f, 23f) })
                     OilSystem.Patch(actor, home + offset, 8f, true);
@@ -154,7 +154,7 @@ namespace JiraiyaMod {
                 // This lays an 8 by 6 grid: x from -14 to 14 and z from 16 to 36 in steps of 4.
                 for (int i = 0; i < 48; i++) OilSystem.Patch(actor, home + new Vector3(-14f + (i % 8) * 4f, 0f, 16f + (i / 8) * 4f), 2f, true);
                 yield return new WaitForSeconds(1.4f);
-                ParticleSystem[] systems = OilSystem.Actors.Where(x => x && x.kind == 0).SelectMany(x => x.GetComponentsInChildren<ParticleSystem>()).ToArray();
+                ParticleSystem[] systems = OilSystem.Actors.Where(x => x && x.kind == OilSystem.Kind.Patch).SelectMany(x => x.GetComponentsInChildren<ParticleSystem>()).ToArray();
                 // The expected total is exact: 1920 across 48 patches averages 40 maximum
                 // particles per patch, so changing any particle cap on a kind-0 oil actor changes
                 // this number.
@@ -286,7 +286,7 @@ namespace JiraiyaMod {
                 ClearOil();
                 sage.End();
                 Vector3 buntaOrigin = Combat.Ground(home + Vector3.forward * 15f);
-                summons.bunta = SummonActor.Spawn(actor, 1, buntaOrigin, Vector3.forward, 1f, false);
+                summons.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, buntaOrigin, Vector3.forward, 1f, false);
                 yield return Review("Bunta06CorrectedQuarter", 11.35f, buntaOrigin + Vector3.up * 7f, new Vector3(24f, 10f, 29f));
                 ClearOil();
                 slot.stock = 1;
@@ -294,7 +294,7 @@ namespace JiraiyaMod {
                 weapon.SetNextState(new Goemon());
                 // Bunta and Goemon are left active before the stage change, so the check after the
                 // change has something to clean up.
-                summons.bunta = SummonActor.Spawn(actor, 1, buntaOrigin, Vector3.forward, 1f, false);
+                summons.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, buntaOrigin, Vector3.forward, 1f, false);
                 yield return new WaitForSeconds(1.5f);
                 CharacterMaster master = actor.master;
                 // First throws if no scene is named "blackbeach".

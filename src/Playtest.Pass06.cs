@@ -48,7 +48,7 @@ namespace JiraiyaMod
                     foreach(var direction in new[] { new Vector3(0f, 8f, 36f), new Vector3(30f, 8f, 4f), new Vector3(24f, 10f, 29f) })
                     {
                         var landing = Combat.Ground(home + Vector3.forward * 15f, 80f);
-                        summons.bunta = SummonActor.Spawn(actor, 1, landing, Vector3.forward, 1f, false, 1f);
+                        summons.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, landing, Vector3.forward, 1f, false, 1f);
                         Log("BUNTA06_FINAL_START " + shot + " time=" + summons.bunta.started);
                         yield return Review("Bunta06Final_" + (shot++), 11.35f, landing + Vector3.up * 7f, direction);
                         // Uses Unity's null test, so a destroyed summon reads as gone. The summon
@@ -68,7 +68,7 @@ namespace JiraiyaMod
                     // frame.
                     Physics.SyncTransforms();
                     var sloped = Combat.Ground(ramp.transform.position + Vector3.up * 3f, 80f);
-                    summons.bunta = SummonActor.Spawn(actor, 1, sloped, Vector3.forward, 1f, false, 1f);
+                    summons.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, sloped, Vector3.forward, 1f, false, 1f);
                     yield return Review("Bunta06FinalSlope", 11.35f, sloped + Vector3.up * 7f, new Vector3(23f, 11f, 29f));
                     Object.Destroy(ramp);
                     ClearOil();
@@ -261,7 +261,7 @@ namespace JiraiyaMod
                 foreach(var direction in new[] { new Vector3(0f, 8f, 36f), new Vector3(30f, 8f, 4f), new Vector3(24f, 10f, 29f) })
                 {
                     var landing = Combat.Ground(home + Vector3.forward * 15f, 80f);
-                    summons.bunta = SummonActor.Spawn(actor, 1, landing, Vector3.forward, 1f, false, 1f);
+                    summons.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, landing, Vector3.forward, 1f, false, 1f);
                     Log("BUNTA06_START view=" + view + " time=" + summons.bunta.started);
                     yield return Review("Bunta06Full_" + (view++), 11.35f, landing + Vector3.up * 7f, direction);
                     Check("Bunta06_Expiry", !summons.bunta, "");

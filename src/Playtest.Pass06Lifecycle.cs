@@ -178,7 +178,7 @@ namespace JiraiyaMod {
 			// With seconds=5, shots go out near 1.2, 2.05, 2.9 and 3.75.
 			yield return new WaitForSeconds(1.2f);
 			while(Time.time-start<seconds-1f) {
-				var s=UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x=>x.kind==3);
+				var s=UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x=>x.kind==SummonKind.Gamaken);
 				if(s && shooters.Length>0) {
 					// Round-robin over the shooters; a dead or missing shooter skips its turn.
 					var m=shooters[i++%shooters.Length];var b=m?m.GetBody():null;

@@ -59,12 +59,12 @@ namespace JiraiyaMod {
                     Check("R1_KichiDeparturePosted", Sfx04.PoofPosts == post + 2, "posts=" + (Sfx04.PoofPosts - post));
 
                     post = Sfx04.PoofPosts;
-                    SummonActor.Spawn(actor, 3, Combat.Ground(home + aimForward * 10f), Quaternion.AngleAxis(-35f, Vector3.up) * aimForward, 0.68f);
+                    SummonActor.Spawn(actor, SummonKind.Gamaken, Combat.Ground(home + aimForward * 10f), Quaternion.AngleAxis(-35f, Vector3.up) * aimForward, 0.68f);
                     Log("R1_MARK ken_spawn t=" + Time.time); yield return new WaitForSeconds(8.3f);
                     Check("R1_KenInOut", Sfx04.PoofPosts == post + 2, "posts=" + (Sfx04.PoofPosts - post));
 
                     post = Sfx04.PoofPosts;
-                    owner.bunta = SummonActor.Spawn(actor, 1, Combat.Ground(home + aimForward * 15f), aimForward);
+                    owner.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, Combat.Ground(home + aimForward * 15f), aimForward);
                     Log("R1_MARK bunta_spawn t=" + Time.time); yield return new WaitForSeconds(11.6f);
                     Check("R1_BuntaInOut", Sfx04.PoofPosts == post + 2, "posts=" + (Sfx04.PoofPosts - post));
                     ClearOil();
@@ -165,8 +165,8 @@ namespace JiraiyaMod {
                 if (Pass07Section("R3")) {
                     // Both lookups search afresh on each call. If no kind-3 summon exists, they
                     // fall back to "none" and to the actor.
-                    Func<string> rec = () => { var b = Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == 3); return b ? "age=" + (SageController.Now - b.started).ToString("F2") + " blocks=" + b.Blocks + " hits=" + b.guardHits : "none"; };
-                    Func<Vector3> focus = () => { var b = Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == 3); return b ? b.transform.position + Vector3.up * 5f : actor.corePosition; };
+                    Func<string> rec = () => { var b = Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return b ? "age=" + (SageController.Now - b.started).ToString("F2") + " blocks=" + b.Blocks + " hits=" + b.guardHits : "none"; };
+                    Func<Vector3> focus = () => { var b = Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return b ? b.transform.position + Vector3.up * 5f : actor.corePosition; };
                     Func<CharacterMaster[]> ranks = () => Ranks07(home);
                     Place(home); aim.Aim = aimForward; yield return new WaitForSeconds(0.3f);
                     var targets = ranks(); yield return new WaitForSeconds(0.5f);
@@ -186,7 +186,7 @@ namespace JiraiyaMod {
                         // that view.
                         targets = view == "Front" ? new CharacterMaster[0] : ranks();
                         yield return new WaitForSeconds(0.3f);
-                        SummonActor.Spawn(actor, 3, Combat.Ground(home + aimForward * 10f), Quaternion.AngleAxis(-35f, Vector3.up) * aimForward, 0.68f);
+                        SummonActor.Spawn(actor, SummonKind.Gamaken, Combat.Ground(home + aimForward * 10f), Quaternion.AngleAxis(-35f, Vector3.up) * aimForward, 0.68f);
                         if (targets.Length > 0) Plugin.Instance.StartCoroutine(FireAtKen(targets, 8.5f));
                         var c = view == "Side" ? new Vector3(30f, 4f, -2f) : view == "Front" ? new Vector3(2f, 3f, 26f) : new Vector3(-20f, 9f, -14f);
                         yield return Shoot("R3_" + view, 8.1f, focus, c, false, rec, view == "Side" ? 0f : 0.05f);
@@ -212,7 +212,7 @@ namespace JiraiyaMod {
                             yield return Shoot("R4_Game", 12f, null, Vector3.zero, true, note);
                         } else {
                             var origin = Combat.Ground(home + aimForward * 15f);
-                            owner.bunta = SummonActor.Spawn(actor, 1, origin, aimForward);
+                            owner.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, origin, aimForward);
                             yield return Shoot("R4_" + view, 11.4f, () => origin + Vector3.up * 8f, view == "Side" ? new Vector3(38f, 6f, 2f) : new Vector3(28f, 12f, -26f), false, note, 0.05f);
                         }
                         ClearOil(); yield return new WaitForSeconds(0.5f);
@@ -228,7 +228,7 @@ namespace JiraiyaMod {
                         ramp.transform.localScale = new Vector3(90f, 1f, 90f); ramp.GetComponent<Renderer>().material.color = new Color(.24f, .26f, .22f);
                         // Synced before Combat.Ground so the new ramp is hit in this frame.
                         Physics.SyncTransforms();
-                        var landing = Combat.Ground(home + aimForward * 70f); owner.bunta = SummonActor.Spawn(actor, 1, landing, aimForward); var active = owner.bunta;
+                        var landing = Combat.Ground(home + aimForward * 70f); owner.bunta = SummonActor.Spawn(actor, SummonKind.Bunta, landing, aimForward); var active = owner.bunta;
                         // k advances at most one mark per note call. If a call spans more than one
                         // age, the mark lags behind.
                         int k = 0; float[] ages = { .62f, 1.5f, 4f, 7f, 8.3f, 9.1f, 10.8f };

@@ -95,7 +95,7 @@ namespace JiraiyaMod
                         // Each transform variant starts in normal form with no oil and no kind-3
                         // summons left from earlier runs.
                         var m = camera; if (sage.Active) sage.End(); oil.Clear();
-                        foreach (var destroyStaleSummon08 in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == 3).ToArray()) NetworkServer.Destroy(destroyStaleSummon08.gameObject);
+                        foreach (var destroyStaleSummon08 in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == SummonKind.Gamaken).ToArray()) NetworkServer.Destroy(destroyStaleSummon08.gameObject);
                         Place(home); ctl.Aim = aimForward; ctl.Move = Vector3.zero; ctl.Sprint = false;
                         var wait6 = new WaitForSeconds(0.6f);
                         yield return wait6;
@@ -161,15 +161,15 @@ namespace JiraiyaMod
                     var slopeCenter08 = Vector3.zero;
                     // Reports the first kind-3 summon's age and block count, or "none" when no
                     // such summon exists. Destroyed objects count as false here.
-                    Func<string> slope08 = () => { var block = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == 3); return block ? "age=" + (SageController.Now - block.started).ToString("F2") + " blocks=" + block.Blocks.ToString() : "none"; };
+                    Func<string> slope08 = () => { var block = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return block ? "age=" + (SageController.Now - block.started).ToString("F2") + " blocks=" + block.Blocks.ToString() : "none"; };
                     // Frames a point 2.2 above the kind-3 summon. Falls back to the character's
                     // core when there is none.
-                    Func<Vector3> slopeBlockPos08 = () => { var block = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == 3); return block ? block.transform.position + Vector3.up * 2.2f : actor.corePosition; };
+                    Func<Vector3> slopeBlockPos08 = () => { var block = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return block ? block.transform.position + Vector3.up * 2.2f : actor.corePosition; };
                     // Witnesses spawn 8 units along world z from home, not along aimForward.
                     Func<CharacterMaster[]> witnesses08 = () => MonsterWave.Start(actor, home + new Vector3(0, 0, 8));
                     // Stale summons are removed, with a 1.2 s wait for the destroy to take effect,
                     // before the K runs count blocks.
-                    foreach (var stale08 in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == 3).ToArray()) UnityEngine.Networking.NetworkServer.Destroy(stale08.gameObject);
+                    foreach (var stale08 in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == SummonKind.Gamaken).ToArray()) UnityEngine.Networking.NetworkServer.Destroy(stale08.gameObject);
                     var waitClear08 = new WaitForSeconds(1.2f);
                     yield return waitClear08;
                     Place(home); ctl.Aim = aimForward;
@@ -198,12 +198,12 @@ namespace JiraiyaMod
                         yield return waitWitness08;
                         // A kind-3 summon is placed on the ground 10 units ahead, turned 35
                         // degrees off aimForward.
-                        SummonActor.Spawn(actor, 3, Combat.Ground(home + aimForward * 10f, 80f), Quaternion.AngleAxis(-35, Vector3.up) * aimForward, .68f, false, 1);
+                        SummonActor.Spawn(actor, SummonKind.Gamaken, Combat.Ground(home + aimForward * 10f, 80f), Quaternion.AngleAxis(-35, Vector3.up) * aimForward, .68f, false, 1);
                         if (spawned.Length > 0) ((MonoBehaviour)Plugin.Instance).StartCoroutine(FireAtKen(spawned, 8.5f));
                         Vector3 k; k = c == "Side" ? new Vector3(16, 1.5f, -1) : c == "Front" ? new Vector3(2f, 1.2f, 13f) : new Vector3(5f, 0.6f, 1.5f);
                         // The Foot view frames just above the summon's base. The other views use
                         // the block position.
-                        Func<Vector3> aim = c == "Foot" ? () => { var sm = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == 3); return sm ? sm.transform.position + Vector3.up * .4f : actor.corePosition; } : slopeBlockPos08;
+                        Func<Vector3> aim = c == "Foot" ? () => { var sm = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return sm ? sm.transform.position + Vector3.up * .4f : actor.corePosition; } : slopeBlockPos08;
                         yield return Shoot("K_" + c, 8.1f, aim, k, false, slope08, 0.1f);
                         foreach (var master08 in spawned) DestroyTarget(master08);
                         var waitCamEnd08 = new WaitForSeconds(0.5f);
@@ -221,7 +221,7 @@ namespace JiraiyaMod
                     Physics.SyncTransforms();
                     slopeCenter08 = Combat.Ground(home + aimForward * 40f, 80f);
                     // The summon is turned 90 degrees, so it stands across the slope.
-                    SummonActor.Spawn(actor, 3, slopeCenter08, Quaternion.AngleAxis(90, Vector3.up) * aimForward, .68f, false, 1);
+                    SummonActor.Spawn(actor, SummonKind.Gamaken, slopeCenter08, Quaternion.AngleAxis(90, Vector3.up) * aimForward, .68f, false, 1);
                     yield return Shoot("K_Slope", 4f, () => slopeCenter08 + Vector3.up * 2.2f + aimForward * (-0.9f), new Vector3(6f, 0.8f, 0f), false, slope08, 0.25f);
 
                     UnityEngine.Object.Destroy(slopeGo08); oil.Clear();

@@ -41,7 +41,7 @@ namespace JiraiyaMod
                 // The wait above makes this shot begin at least 9.2 s after the patches were
                 // placed, however long the earlier shots took. The earlier waits and shot lengths
                 // add up to 5.02 s, so the wait usually covers the rest.
-                yield return Shoot("L_BurnOut", 3f, null, Vector3.zero, true, () => "burning=" + OilSystem.Actors.Count(a => a && a.kind == 0 && a.burning), 0.10f);
+                yield return Shoot("L_BurnOut", 3f, null, Vector3.zero, true, () => "burning=" + OilSystem.Actors.Count(a => a && a.kind == OilSystem.Kind.Patch && a.burning), 0.10f);
                 slot.stock = 1;
                 sage.Begin();
                 yield return new WaitForSeconds(0.4f);
@@ -54,11 +54,11 @@ namespace JiraiyaMod
                 weapon.SetNextState(new Goemon());
                 var cast = Time.time;
                 yield return new WaitForSeconds(2.2f);
-                yield return Shoot("L_Goemon", 1.5f, null, Vector3.zero, true, () => "burning=" + OilSystem.Actors.Count(a => a && a.kind == 0 && a.burning), 0.10f);
+                yield return Shoot("L_Goemon", 1.5f, null, Vector3.zero, true, () => "burning=" + OilSystem.Actors.Count(a => a && a.kind == OilSystem.Kind.Patch && a.burning), 0.10f);
                 while (Time.time - cast < 9.4f) yield return null;
                 // Starts at least 9.4 s after the cast, and logs the real age as t so a late start
                 // shows in the output.
-                yield return Shoot("L_GoemonFade", 4.2f, null, Vector3.zero, true, () => "t=" + (Time.time - cast).ToString("F2") + " burning=" + OilSystem.Actors.Count(a => a && a.kind == 0 && a.burning), 0.20f);
+                yield return Shoot("L_GoemonFade", 4.2f, null, Vector3.zero, true, () => "t=" + (Time.time - cast).ToString("F2") + " burning=" + OilSystem.Actors.Count(a => a && a.kind == OilSystem.Kind.Patch && a.burning), 0.20f);
                 if (sage.Active) sage.End();
                 ClearOil();
                 yield return new WaitForSeconds(2.5f);
@@ -143,7 +143,7 @@ namespace JiraiyaMod
             var updates = fpe.Samples; UnityEngine.Object.Destroy(probe);
             // Counts every particle system in the scene, not only the oil effects.
             var particles = 0; var psys = 0; foreach (var s in UnityEngine.Object.FindObjectsOfType<ParticleSystem>()) { psys++; particles += s.particleCount; }
-            var burning = OilSystem.Actors.Count(x => x && x.kind == 0 && x.burning);
+            var burning = OilSystem.Actors.Count(x => x && x.kind == OilSystem.Kind.Patch && x.burning);
             // Nearest-rank percentile on an already sorted list, with index round(f*(n-1)); for
             // 200 frames p95 takes index round(189.05) = 189. An empty list gives 0, and an
             // unsorted list gives a wrong value.

@@ -138,12 +138,12 @@ public void Pay(uint id){if(id>paid){paid=id;var s=GetComponent<ExtraSkillSlots.
 /// A failed placement returns before any stock is spent. An existing Gamabunta is destroyed to keep
 /// one active.
 /// </summary>
-public void Bunta(){if(!UnityEngine.Networking.NetworkServer.active||!body.healthComponent.alive||GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraFirst.stock<1)return;Vector3 p;float y;if(!SummonActor.Placement(body,out p,out y)){Plugin.Instance.Log.LogInfo("GAMABUNTA_REJECT no usable surface; no stock consumed");return;}if(bunta)UnityEngine.Networking.NetworkServer.Destroy(bunta.gameObject);bunta=SummonActor.Spawn(body,1,p,Combat.Aim(body),y,false,1f);bunta.generation=++generation;bunta.SetDirtyBit(1u);Pay(generation);}
+public void Bunta(){if(!UnityEngine.Networking.NetworkServer.active||!body.healthComponent.alive||GetComponent<ExtraSkillSlots.ExtraSkillLocator>().extraFirst.stock<1)return;Vector3 p;float y;if(!SummonActor.Placement(body,out p,out y)){Plugin.Instance.Log.LogInfo("GAMABUNTA_REJECT no usable surface; no stock consumed");return;}if(bunta)UnityEngine.Networking.NetworkServer.Destroy(bunta.gameObject);bunta=SummonActor.Spawn(body,SummonKind.Bunta,p,Combat.Aim(body),y,false,1f);bunta.generation=++generation;bunta.SetDirtyBit(1u);Pay(generation);}
 /// <summary>
 /// The toad shrinks with ground clearance. For a point 0.5 above ground the scale is
 /// (0.5+0.15)/0.845 ≈ 0.77, clamped to 0.18–1, and the spawn stays 0.02 above the hit.
 /// </summary>
-public void Kichi(Vector3 point,Vector3 aim,bool sage=false){if(!UnityEngine.Networking.NetworkServer.active)return;if(kichi)UnityEngine.Networking.NetworkServer.Destroy(kichi.gameObject);float scale=1f;var p=point-aim*.278f-Vector3.up*.845f;if(Physics.Raycast(point+Vector3.up*.1f,Vector3.down,out var hit,1.1f,RoR2.LayerIndex.world.mask,QueryTriggerInteraction.Ignore)){scale=Mathf.Clamp((point.y-hit.point.y+.15f)/.845f,.18f,1f);p=point-aim*(.278f*scale)-Vector3.up*(.845f*scale);p.y=Mathf.Max(p.y,hit.point.y+.02f);}kichi=SummonActor.Spawn(body,2,p,aim,1,sage,scale);}
+public void Kichi(Vector3 point,Vector3 aim,bool sage=false){if(!UnityEngine.Networking.NetworkServer.active)return;if(kichi)UnityEngine.Networking.NetworkServer.Destroy(kichi.gameObject);float scale=1f;var p=point-aim*.278f-Vector3.up*.845f;if(Physics.Raycast(point+Vector3.up*.1f,Vector3.down,out var hit,1.1f,RoR2.LayerIndex.world.mask,QueryTriggerInteraction.Ignore)){scale=Mathf.Clamp((point.y-hit.point.y+.15f)/.845f,.18f,1f);p=point-aim*(.278f*scale)-Vector3.up*(.845f*scale);p.y=Mathf.Max(p.y,hit.point.y+.02f);}kichi=SummonActor.Spawn(body,SummonKind.Gamakichi,p,aim,1,sage,scale);}
 public void Clear(){if(!UnityEngine.Networking.NetworkServer.active)return;if(bunta)UnityEngine.Networking.NetworkServer.Destroy(bunta.gameObject);if(kichi)UnityEngine.Networking.NetworkServer.Destroy(kichi.gameObject);}
 void OnDestroy(){Clear();}
 }

@@ -213,7 +213,7 @@ namespace JiraiyaMod {
             }
             // The bound flag makes Pay run at most once per actor. It only applies to kind 1 with
             // a nonzero generation, on a client that has authority over the owner.
-            if (owner && kind == 1 && generation > 0u && !bound) {
+            if (owner && kind == SummonKind.Bunta && generation > 0u && !bound) {
                 bound = true;
                 if (!NetworkServer.active && Util.HasEffectiveAuthority(owner.gameObject))
                     owner.GetComponent<SummonOwner>().Pay(generation);
@@ -222,9 +222,9 @@ namespace JiraiyaMod {
         void Start() {
             startT0 = Time.realtimeSinceStartup;
             Bind();
-            model = Visual.Spawn(kind == 1 ? "Gamabunta" : kind == 2 ? "Gamakichi" : "Gamaken", transform);
+            model = Visual.Spawn(kind == SummonKind.Bunta ? "Gamabunta" : kind == SummonKind.Gamakichi ? "Gamakichi" : "Gamaken", transform);
             model.transform.localScale *= scale;
-            if (kind == 1) {
+            if (kind == SummonKind.Bunta) {
                 // Clip speed is 0 and the pose is sampled at time 0. From here on LateUpdate sets
                 // the clip time from age every frame.
                 model.Play(BuntaClip, 0f, true);
@@ -244,7 +244,7 @@ namespace JiraiyaMod {
                 voice.Owner = this;
                 voice.Model = model;
             }
-            if (kind == 2) {
+            if (kind == SummonKind.Gamakichi) {
                 // Pushes the small toad down by its scaled offset. KichiPresentation recomputes
                 // both offset and scale each frame.
                 model.transform.localPosition = Vector3.down * (0.425f * appearScale);
@@ -253,7 +253,7 @@ namespace JiraiyaMod {
                 model.Player.Play(Media.Clip("Kichi_Ready"));
                 model.Player.Sample();
             }
-            if (kind == 3) {
+            if (kind == SummonKind.Gamaken) {
                 shield = Visual.Spawn("GamakenShield", transform);
                 weapon = Visual.Spawn("GamakenWeapon", transform);
                 shield.transform.localScale *= scale; weapon.transform.localScale *= scale;
@@ -276,16 +276,16 @@ namespace JiraiyaMod {
             // Kind 1 faces BuntaTurn degrees off the aim, and the other kinds face the aim
             // directly.
             transform.rotation = Util.QuaternionSafeLookRotation(
-                kind == 1 ? Quaternion.AngleAxis(BuntaTurn, Vector3.up) * aim : aim);
-            if (kind == 1) {
+                kind == SummonKind.Bunta ? Quaternion.AngleAxis(BuntaTurn, Vector3.up) * aim : aim);
+            if (kind == SummonKind.Bunta) {
                 Stopwatch appear = Stopwatch.StartNew();
                 if (!QaNoFx) ArrivalFall.Appear(origin, scale);
                 if (BladeCut.LogEvents)
                     Plugin.Instance.Log.LogInfo("BUNTA19_APPEAR_MS " +
                         appear.Elapsed.TotalMilliseconds.ToString("0.00") + " startTotal=" +
                         ((Time.realtimeSinceStartup - startT0) * 1000f).ToString("0.0"));
-            } else Vfx.Smoke(origin, kind == 2 ? 3 : 8);
-            Sfx04.Poof(kind, true, origin + Vector3.up * (kind == 1 ? 3 : 1));
+            } else Vfx.Smoke(origin, kind == SummonKind.Gamakichi ? 3 : 8);
+            Sfx04.Poof(kind, true, origin + Vector3.up * (kind == SummonKind.Bunta ? 3 : 1));
         }
         void FixedUpdate() {
             Bind();
@@ -294,8 +294,8 @@ namespace JiraiyaMod {
             // Lifetimes are 11 s for kind 1, 7.85 s for kind 2 and GuardLife for kind 3. The actor
             // is also removed when the owner dies or the run ends.
             if (!owner || !owner.healthComponent.alive || !Run.instance ||
-                age > (kind == 1 ? 11f : kind == 2 ? 7.85f : GuardLife)) { NetworkServer.Destroy(gameObject); return; }
-            if (kind == 1) {
+                age > (kind == SummonKind.Bunta ? 11f : kind == SummonKind.Gamakichi ? 7.85f : GuardLife)) { NetworkServer.Destroy(gameObject); return; }
+            if (kind == SummonKind.Bunta) {
                 byte old = phase;
                 // Phase timeline: 0 until 1.2 s, 1 until 6 s, 2 until 9.5 s, and 3 after that.
                 phase = (byte)(age < 1.2f ? 0 : age < 6f ? 1 : age < 9.5f ? 2 : 3);
@@ -338,7 +338,7 @@ namespace JiraiyaMod {
                     }
                 }
                 if (old != phase) SetDirtyBit(1u);
-            } else if (kind == 2) {
+            } else if (kind == SummonKind.Gamakichi) {
                 if (!fallComplete) {
                     // Before landing, the server moves the toad along the same FallDistance curve
                     // that clients draw in Update.
@@ -571,9 +571,9 @@ namespace JiraiyaMod {
         void LateUpdate() {
             if (!model) return;
             float age = SageController.Now - started;
-            if (kind == 3) { LivingGuard(age); CameraClearance(); return; }
-            if (kind != 1) return;
-            if (kind == 1) {
+            if (kind == SummonKind.Gamaken) { LivingGuard(age); CameraClearance(); return; }
+            if (kind != SummonKind.Bunta) return;
+            if (kind == SummonKind.Bunta) {
                 // Clip time is clamped to the 11 s lifetime, so the final frame holds if the actor
                 // outlives it.
                 model.Player[Media.Clip(BuntaClip)].time = Mathf.Clamp(age, 0f, 11f);
@@ -613,9 +613,9 @@ namespace JiraiyaMod {
             if (oilStream) UnityEngine.Object.Destroy(oilStream.gameObject);
             // Exit effects are skipped during scene unload or after the run has ended.
             if (model && gameObject.scene.isLoaded && Run.instance) {
-                if (kind == 1) { if (!QaNoFx) ArrivalGround.Leave(transform.position, scale); }
-                else Vfx.Smoke(transform.position, kind == 2 ? 3 : 5);
-                Sfx04.Poof(kind, false, transform.position + Vector3.up * (kind == 1 ? 3 : 1));
+                if (kind == SummonKind.Bunta) { if (!QaNoFx) ArrivalGround.Leave(transform.position, scale); }
+                else Vfx.Smoke(transform.position, kind == SummonKind.Gamakichi ? 3 : 5);
+                Sfx04.Poof(kind, false, transform.position + Vector3.up * (kind == SummonKind.Bunta ? 3 : 1));
             }
         }
         public override bool OnSerialize(NetworkWriter w, bool initial) {
@@ -863,30 +863,30 @@ namespace JiraiyaMod {
         if (d.sqrMagnitude > .1f) {
             // After 0.35 s kind 1 stops slerping, and BuntaTurnSteps and StanceTurn own its
             // rotation.
-            if (kind != 1 || age < 0.35f)
+            if (kind != SummonKind.Bunta || age < 0.35f)
                 transform.rotation = Quaternion.Slerp(transform.rotation,
-                    Util.QuaternionSafeLookRotation(kind == 1 ? Quaternion.AngleAxis(BuntaTurn, Vector3.up) * d : d),
-                    Time.deltaTime * (kind == 2 ? 12f : 3f));
+                    Util.QuaternionSafeLookRotation(kind == SummonKind.Bunta ? Quaternion.AngleAxis(BuntaTurn, Vector3.up) * d : d),
+                    Time.deltaTime * (kind == SummonKind.Gamakichi ? 12f : 3f));
         } 
-        if (kind == 1 && age >= 1.3f && age < 6.25f) BuntaTurnSteps();
-        if (kind == 1) StanceTurn(age);
-        int want = kind == 1 ? phase : kind == 2 ? phase : 0;
+        if (kind == SummonKind.Bunta && age >= 1.3f && age < 6.25f) BuntaTurnSteps();
+        if (kind == SummonKind.Bunta) StanceTurn(age);
+        int want = kind == SummonKind.Bunta ? phase : kind == SummonKind.Gamakichi ? phase : 0;
         // Clip switching runs only for kind 2. The other kinds drive their clips by sampling.
-        if (kind == 2 && displayed != want) {
+        if (kind == SummonKind.Gamakichi && displayed != want) {
             displayed = want;
-            string clip = kind == 1 ? (phase == 0 ? "Bunta_Land" : phase == 1 ? "Bunta_Oil" :
+            string clip = kind == SummonKind.Bunta ? (phase == 0 ? "Bunta_Land" : phase == 1 ? "Bunta_Oil" :
                                        phase == 2 ? "Bunta_Slash" : "Bunta_Idle") :
-                          kind == 2 ? (phase == 0 ? "Kichi_Ready" : phase >= 4 ? "Kichi_Idle" : "Kichi_Hop") : "Ken_Guard";
-            float speed = kind == 1 ? (phase == 0 ? 1.2f : phase == 1 ? 4.8f : 3.5f) :
-                          kind == 2 ? (phase >= 4 ? 0f : 0.65f) : 2.8f;
+                          kind == SummonKind.Gamakichi ? (phase == 0 ? "Kichi_Ready" : phase >= 4 ? "Kichi_Idle" : "Kichi_Hop") : "Ken_Guard";
+            float speed = kind == SummonKind.Bunta ? (phase == 0 ? 1.2f : phase == 1 ? 4.8f : 3.5f) :
+                          kind == SummonKind.Gamakichi ? (phase >= 4 ? 0f : 0.65f) : 2.8f;
             model.Play(clip, speed, true);
             shield?.Play(clip, 2.8f, true);
             weapon?.Play(clip, 2.8f, true);
         }
-        if (kind == 2) KichiPresentation(age);
+        if (kind == SummonKind.Gamakichi) KichiPresentation(age);
         // Clients do not receive server FixedUpdate authority; draw the same deterministic fall and
         // opening anticipation, ending at the server-provided synchronized start point.
-        if (kind == 2 && !NetworkServer.active && !fallComplete)
+        if (kind == SummonKind.Gamakichi && !NetworkServer.active && !fallComplete)
             transform.position = origin - Vector3.up * FallDistance(age);
     }
     }

@@ -57,7 +57,7 @@ namespace JiraiyaMod
         /// </summary>
         struct Rib { public float t; public Vector3 a, b, c; }
         /// <summary>
-        /// Makes sure Strike19 runs once.
+        /// Makes sure StrikeImpact runs once.
         /// </summary>
         bool struck;
 
@@ -222,7 +222,7 @@ namespace JiraiyaMod
             // sheet is hidden.
             BuildMeshes(age);
 
-            if (!struck && age >= Strike) { struck = true; Strike19(age); }
+            if (!struck && age >= Strike) { struck = true; StrikeImpact(age); }
         }
 
         // Catmull-Rom through the control points. The ribbon is a pure function of the sample set,
@@ -381,7 +381,7 @@ namespace JiraiyaMod
             }
         }
 
-        void Strike19(float age)
+        void StrikeImpact(float age)
         {
             // Visual impact only: a pressure front, bursts on the enemies in front of the summon,
             // a camera shake and a short flash.

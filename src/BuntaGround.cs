@@ -15,7 +15,7 @@ namespace JiraiyaMod
         public Renderer[] hidden;
         Vector3 normal = Vector3.up;
         float offset, drop;
-        public string Debug07 = "";
+        public string DebugNote = "";
 
         void Start()
         {

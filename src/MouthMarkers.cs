@@ -35,11 +35,11 @@ namespace JiraiyaMod
                 // Reparented every frame to follow the bone, keeping world position.
                 mark.transform.SetParent(Model.Bone(sockets[i]), true);
                 mark.transform.position = Model.Socket(sockets[i], Vector3.zero);
-                var text2 = mark.GetComponentInChildren<TextMesh>();
+                var label = mark.GetComponentInChildren<TextMesh>();
                 // Labels are stacked .03 apart so the three do not overlap.
-                text2.transform.position = mark.transform.position + Vector3.up * (.16f + i * .03f);
+                label.transform.position = mark.transform.position + Vector3.up * (.16f + i * .03f);
                 var eye = Facing ? Facing : Camera.main;
-                if (eye) text2.transform.rotation = Quaternion.LookRotation(mark.transform.position - eye.transform.position);
+                if (eye) label.transform.rotation = Quaternion.LookRotation(mark.transform.position - eye.transform.position);
             }
         }
         /// <summary>

@@ -206,7 +206,7 @@ ProjectileManager.instance.FireProjectile(prefab,from,Util.QuaternionSafeLookRot
 			float speed=Vector3.ProjectOnPlane(actor.characterMotor.velocity,Vector3.up).magnitude;
 			return "age="+(t?t.Age.ToString("F2"):"-")+" burst="+(t&&t.Burst)+" sprint="+actor.isSprinting+" speed="+speed.ToString("F2")+" moveSpeed="+actor.moveSpeed.ToString("F2")+" sage="+actor.HasBuff(Plugin.SageBuff)+" prep="+actor.HasBuff(Plugin.PrepareBuff);
 		}
-		static IEnumerator Dark08(bool dark){
+		static IEnumerator Dark(bool dark){
 			foreach(var l in UnityEngine.Object.FindObjectsOfType<Light>()) {
 				if(l.type!=LightType.Directional)continue;
 				// The original intensity is stored on the marker so undarkening can restore

@@ -45,31 +45,27 @@ namespace JiraiyaMod
                 // SyncTransforms updates the colliders before the next ground query.
                 GameObject.Find("Jiraiya isolated QA platform").transform.localScale = new Vector3(500, 1, 500); Physics.SyncTransforms();
                 ClearTargets(); Place(home); ctl.Move = Vector3.zero; ctl.Aim = aimForward; ctl.Primary = false; ctl.Sprint = false;
-                var wait2 = new WaitForSeconds(1.5f);
-                yield return wait2;
+                yield return new WaitForSeconds(1.5f);
 
                 if (Pass08Section("G"))
                 {
                     // Every Begin in this file is preceded by refilling the extra slot to one
                     // stock.
                     slot.stock = 1; sage.Begin(); Place(home);
-                    var wait3 = new WaitForSeconds(0.8f);
-                    yield return wait3;
+                    yield return new WaitForSeconds(0.8f);
                     foreach (var cam in new[] { "Game", "Side", "Front", "High", "GameStrafe" })
                     {
                         // Only the Game views follow the live camera aim; fixed views keep aimForward.
                         // Only GameStrafe moves, sideways along aimSide.
                         string lc = cam; Place(home); ctl.Aim = lc.StartsWith("Game") ? CameraAim() : aimForward; ctl.Move = lc == "GameStrafe" ? aimSide : Vector3.zero;
-                        var wait4 = new WaitForSeconds(0.3f);
-                        yield return wait4;
+                        yield return new WaitForSeconds(0.3f);
                         // Sage form can lapse during the previous view, so it is re-entered here.
                         // Otherwise that view would film the normal form.
                         if (!sage.Active)
                         {
                             slot.stock = 1;
                             sage.Begin();
-                            var wait5 = new WaitForSeconds(0.3f);
-                            yield return wait5;
+                            yield return new WaitForSeconds(0.3f);
                         }
                         // The state is queued just before Shoot, so the capture starts with the
                         // ability.
@@ -80,12 +76,10 @@ namespace JiraiyaMod
                         else yield return Shoot("G_High", 3.4f, () => actor.corePosition + aimForward * 9f, new Vector3(0, 24f, -10f), false, GoemonNote, 0.05f);
                         // Strafing stops and oil is cleared between views, so one view's leftovers
                         // do not show in the next.
-                        ctl.Move = Vector3.zero; ClearOil(); var waitCd = new WaitForSeconds(0.6f);
-                        yield return waitCd;
+                        ctl.Move = Vector3.zero; ClearOil(); yield return new WaitForSeconds(0.6f);
                     }
                     ctl.Aim = aimForward; if (sage.Active) sage.End();
-                    var waitRevert = new WaitForSeconds(0.4f);
-                    yield return waitRevert;
+                    yield return new WaitForSeconds(0.4f);
                 }
 
                 if (Pass08Section("T"))
@@ -95,17 +89,15 @@ namespace JiraiyaMod
                         // Each transform variant starts in normal form with no oil and no kind-3
                         // summons left from earlier runs.
                         var m = camera; if (sage.Active) sage.End(); oil.Clear();
-                        foreach (var destroyStaleSummon08 in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == SummonKind.Gamaken).ToArray()) NetworkServer.Destroy(destroyStaleSummon08.gameObject);
+                        foreach (var staleSummon in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == SummonKind.Gamaken).ToArray()) NetworkServer.Destroy(staleSummon.gameObject);
                         Place(home); ctl.Aim = aimForward; ctl.Move = Vector3.zero; ctl.Sprint = false;
-                        var wait6 = new WaitForSeconds(0.6f);
-                        yield return wait6;
+                        yield return new WaitForSeconds(0.6f);
                         // A full second of sprinting lets speed reach its steady value before the
                         // transform. The baseline is logged for comparison.
                         if (m.StartsWith("Sprint"))
                         {
                             ctl.Move = aimForward; ctl.Sprint = true;
-                            var waitSprint = new WaitForSeconds(1f);
-                            yield return waitSprint;
+                            yield return new WaitForSeconds(1f);
                             Log("R7_BASELINE_SPRINT " + TransformNote());
                         }
                         slot.stock = 1;
@@ -122,21 +114,20 @@ namespace JiraiyaMod
                         {
                             // The sampler runs alongside the shot. Its 2.5 s ends inside Shoot's
                             // 2.9 s.
-                            var speeds08 = new List<float>();
-                            ((MonoBehaviour)Plugin.Instance).StartCoroutine(SampleSpeed(speeds08, 2.5f));
+                            var speeds = new List<float>();
+                            ((MonoBehaviour)Plugin.Instance).StartCoroutine(SampleSpeed(speeds, 2.5f));
                             yield return Shoot("T_" + m, 2.9f, null, Vector3.zero, true, TransformNote, 0.05f);
                             if (m == "Sprint")
                             {
-                                Log("R7_SPEEDS " + string.Join(",", speeds08.Select(s => s.ToString("F2"))));
+                                Log("R7_SPEEDS " + string.Join(",", speeds.Select(s => s.ToString("F2"))));
                                 // The first two samples are skipped. The test needs more than five
                                 // samples, and every remaining one must be above 9.5 against an
                                 // expected sprint of about 10.15. Min is only taken when more than
                                 // two samples exist, because Min throws on an empty sequence.
-                                Check("R7_SprintSpeedDuringCharge", speeds08.Count > 5 && speeds08.Skip(2).All(s => s > 9.5f), "min=" + (speeds08.Count > 2 ? speeds08.Skip(2).Min().ToString("F2") : "0") + " expectedSprint~" + 10.15f.ToString("F2"));
+                                Check("R7_SprintSpeedDuringCharge", speeds.Count > 5 && speeds.Skip(2).All(s => s > 9.5f), "min=" + (speeds.Count > 2 ? speeds.Skip(2).Min().ToString("F2") : "0") + " expectedSprint~" + 10.15f.ToString("F2"));
                             }
                         }
-                        ctl.Sprint = false; ctl.Move = Vector3.zero; var wait7 = new WaitForSeconds(0.4f);
-                        yield return wait7;
+                        ctl.Sprint = false; ctl.Move = Vector3.zero; yield return new WaitForSeconds(0.4f);
                         // Every variant must end in sage form with the sage buff applied.
                         Check("R6_SageAfter_" + m, sage.Active && actor.HasBuff(Plugin.SageBuff), "");
                         if (m == "Stand")
@@ -144,58 +135,49 @@ namespace JiraiyaMod
                             // The screenshot is taken at end of frame so the HUD has been drawn.
                             // The wait after it keeps the scene unchanged until the file is
                             // written.
-                            var waitFrame = new WaitForEndOfFrame();
-                            yield return waitFrame;
+                            yield return new WaitForEndOfFrame();
                             ScreenCapture.CaptureScreenshot(Path.Combine(evidence, "T_HUD_Sage.png"));
-                            var waitShot = new WaitForSeconds(0.3f);
-                            yield return waitShot;
+                            yield return new WaitForSeconds(0.3f);
                         }
                     }
                     if (sage.Active) sage.End(); oil.Clear();
-                    var wait8 = new WaitForSeconds(0.5f);
-                    yield return wait8;
+                    yield return new WaitForSeconds(0.5f);
                 }
 
                 if (Pass08Section("K"))
                 {
-                    var slopeCenter08 = Vector3.zero;
+                    var slopeCenter = Vector3.zero;
                     // Reports the first kind-3 summon's age and block count, or "none" when no
                     // such summon exists. Destroyed objects count as false here.
-                    Func<string> slope08 = () => { var block = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return block ? "age=" + (SageController.Now - block.started).ToString("F2") + " blocks=" + block.Blocks.ToString() : "none"; };
+                    Func<string> slopeNote = () => { var block = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return block ? "age=" + (SageController.Now - block.started).ToString("F2") + " blocks=" + block.Blocks.ToString() : "none"; };
                     // Frames a point 2.2 above the kind-3 summon. Falls back to the character's
                     // core when there is none.
-                    Func<Vector3> slopeBlockPos08 = () => { var block = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return block ? block.transform.position + Vector3.up * 2.2f : actor.corePosition; };
+                    Func<Vector3> slopeBlockPos = () => { var block = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return block ? block.transform.position + Vector3.up * 2.2f : actor.corePosition; };
                     // Witnesses spawn 8 units along world z from home, not along aimForward.
-                    Func<CharacterMaster[]> witnesses08 = () => MonsterWave.Start(actor, home + new Vector3(0, 0, 8));
+                    Func<CharacterMaster[]> witnesses = () => MonsterWave.Start(actor, home + new Vector3(0, 0, 8));
                     // Stale summons are removed, with a 1.2 s wait for the destroy to take effect,
                     // before the K runs count blocks.
-                    foreach (var stale08 in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == SummonKind.Gamaken).ToArray()) UnityEngine.Networking.NetworkServer.Destroy(stale08.gameObject);
-                    var waitClear08 = new WaitForSeconds(1.2f);
-                    yield return waitClear08;
+                    foreach (var stale in UnityEngine.Object.FindObjectsOfType<SummonActor>().Where(x => x.kind == SummonKind.Gamaken).ToArray()) UnityEngine.Networking.NetworkServer.Destroy(stale.gameObject);
+                    yield return new WaitForSeconds(1.2f);
                     Place(home); ctl.Aim = aimForward;
-                    var waitPlace08 = new WaitForSeconds(0.3f);
-                    yield return waitPlace08;
-                    CharacterMaster[] spawned = witnesses08();
-                    var waitSpawn08 = new WaitForSeconds(0.5f);
-                    yield return waitSpawn08;
+                    yield return new WaitForSeconds(0.3f);
+                    CharacterMaster[] spawned = witnesses();
+                    yield return new WaitForSeconds(0.5f);
                     weapon.SetNextState(new SagePrepare());
                     ((MonoBehaviour)Plugin.Instance).StartCoroutine(FireAtKen(spawned, 9f));
-                    yield return Shoot("K_Game", 8.6f, null, Vector3.zero, true, slope08, 0.05f);
-                    foreach (var master08 in spawned) DestroyTarget(master08);
+                    yield return Shoot("K_Game", 8.6f, null, Vector3.zero, true, slopeNote, 0.05f);
+                    foreach (var master in spawned) DestroyTarget(master);
                     if (sage.Active) sage.End();
-                    var wait9 = new WaitForSeconds(1f);
-                    yield return wait9;
+                    yield return new WaitForSeconds(1f);
                     foreach (var cam in new[] { "Side", "Front", "Foot" })
                     {
                         string c = cam;
                         Place(home);
-                        var waitCam08 = new WaitForSeconds(0.2f);
-                        yield return waitCam08;
+                        yield return new WaitForSeconds(0.2f);
                         // Only the Side view gets witnesses. The other views get an empty array,
                         // so the cleanup loop does nothing and no firing starts.
-                        spawned = c == "Side" ? witnesses08() : new CharacterMaster[0];
-                        var waitWitness08 = new WaitForSeconds(0.3f);
-                        yield return waitWitness08;
+                        spawned = c == "Side" ? witnesses() : new CharacterMaster[0];
+                        yield return new WaitForSeconds(0.3f);
                         // A kind-3 summon is placed on the ground 10 units ahead, turned 35
                         // degrees off aimForward.
                         SummonActor.Spawn(actor, SummonKind.Gamaken, Combat.Ground(home + aimForward * 10f, 80f), Quaternion.AngleAxis(-35, Vector3.up) * aimForward, .68f, false, 1);
@@ -203,160 +185,143 @@ namespace JiraiyaMod
                         Vector3 k; k = c == "Side" ? new Vector3(16, 1.5f, -1) : c == "Front" ? new Vector3(2f, 1.2f, 13f) : new Vector3(5f, 0.6f, 1.5f);
                         // The Foot view frames just above the summon's base. The other views use
                         // the block position.
-                        Func<Vector3> aim = c == "Foot" ? () => { var sm = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return sm ? sm.transform.position + Vector3.up * .4f : actor.corePosition; } : slopeBlockPos08;
-                        yield return Shoot("K_" + c, 8.1f, aim, k, false, slope08, 0.1f);
-                        foreach (var master08 in spawned) DestroyTarget(master08);
-                        var waitCamEnd08 = new WaitForSeconds(0.5f);
-                        yield return waitCamEnd08;
+                        Func<Vector3> aim = c == "Foot" ? () => { var sm = UnityEngine.Object.FindObjectsOfType<SummonActor>().FirstOrDefault(x => x.kind == SummonKind.Gamaken); return sm ? sm.transform.position + Vector3.up * .4f : actor.corePosition; } : slopeBlockPos;
+                        yield return Shoot("K_" + c, 8.1f, aim, k, false, slopeNote, 0.1f);
+                        foreach (var master in spawned) DestroyTarget(master);
+                        yield return new WaitForSeconds(0.5f);
                     }
                     // A 30×30 slab on the world layer is created so the ground query hits it. It
                     // is pitched -10 degrees, so its surface rises away from the character.
-                    var slopeGo08 = GameObject.CreatePrimitive(PrimitiveType.Cube); slopeGo08.layer = RoR2.LayerIndex.world.intVal;
-                    slopeGo08.transform.position = home + aimForward * 40f + Vector3.up * 1.2f;
-                    slopeGo08.transform.rotation = Quaternion.LookRotation(aimForward) * Quaternion.Euler(-10, 0, 0);
-                    slopeGo08.transform.localScale = new Vector3(30, 1, 30);
-                    slopeGo08.GetComponent<Renderer>().material.color = new Color(.24f, .26f, .22f);
+                    var slope = GameObject.CreatePrimitive(PrimitiveType.Cube); slope.layer = RoR2.LayerIndex.world.intVal;
+                    slope.transform.position = home + aimForward * 40f + Vector3.up * 1.2f;
+                    slope.transform.rotation = Quaternion.LookRotation(aimForward) * Quaternion.Euler(-10, 0, 0);
+                    slope.transform.localScale = new Vector3(30, 1, 30);
+                    slope.GetComponent<Renderer>().material.color = new Color(.24f, .26f, .22f);
                     // The new collider must be synced before Combat.Ground, or the query misses
                     // the slab.
                     Physics.SyncTransforms();
-                    slopeCenter08 = Combat.Ground(home + aimForward * 40f, 80f);
+                    slopeCenter = Combat.Ground(home + aimForward * 40f, 80f);
                     // The summon is turned 90 degrees, so it stands across the slope.
-                    SummonActor.Spawn(actor, SummonKind.Gamaken, slopeCenter08, Quaternion.AngleAxis(90, Vector3.up) * aimForward, .68f, false, 1);
-                    yield return Shoot("K_Slope", 4f, () => slopeCenter08 + Vector3.up * 2.2f + aimForward * (-0.9f), new Vector3(6f, 0.8f, 0f), false, slope08, 0.25f);
+                    SummonActor.Spawn(actor, SummonKind.Gamaken, slopeCenter, Quaternion.AngleAxis(90, Vector3.up) * aimForward, .68f, false, 1);
+                    yield return Shoot("K_Slope", 4f, () => slopeCenter + Vector3.up * 2.2f + aimForward * (-0.9f), new Vector3(6f, 0.8f, 0f), false, slopeNote, 0.25f);
 
-                    UnityEngine.Object.Destroy(slopeGo08); oil.Clear();
-                    var wait10 = new WaitForSeconds(0.5f);
-                    yield return wait10;
+                    UnityEngine.Object.Destroy(slope); oil.Clear();
+                    yield return new WaitForSeconds(0.5f);
                     // Passes only if blocks is above zero once the K views have finished.
                     Check("K_BlocksRecorded", blocks > 0, "blocks=" + blocks);
                 }
 
                 if (Pass08Section("R"))
                 {
-                    foreach (var dark08 in new bool[] { false, true })
+                    foreach (var dark in new bool[] { false, true })
                     {
                         // Each dark pass is switched on here and switched off again at the end of
                         // that pass.
-                        if (dark08) yield return Dark08(true);
-                        foreach (var sageForm08 in new bool[] { false, true })
+                        if (dark) yield return Dark(true);
+                        foreach (var sageForm in new bool[] { false, true })
                         {
-                            if (sageForm08) { slot.stock = 1; sage.Begin(); } else if (sage.Active) sage.End();
-                            var wait11 = new WaitForSeconds(0.4f);
-                            yield return wait11;
+                            if (sageForm) { slot.stock = 1; sage.Begin(); } else if (sage.Active) sage.End();
+                            yield return new WaitForSeconds(0.4f);
                             Place(home);
-                            var wait12 = new WaitForSeconds(0.3f);
-                            yield return wait12;
+                            yield return new WaitForSeconds(0.3f);
                             // The target sits at 5 units in sage form and 3 in normal form. It is
                             // frozen there after a 1 s spawn delay.
-                            float reach08 = sageForm08 ? 5 : 3;
-                            var blocker08 = Target("BeetleMaster", actor.corePosition + aimForward * reach08);
-                            var waitTarget08 = new WaitForSeconds(1f);
-                            yield return waitTarget08;
-                            victim = blocker08.GetBody(); Freeze(victim, actor.corePosition + aimForward * reach08);
-                            string label08 = "R_" + (sageForm08 ? "Sage" : "Normal") + (dark08 ? "_Dark" : "");
+                            float reach = sageForm ? 5 : 3;
+                            var blocker = Target("BeetleMaster", actor.corePosition + aimForward * reach);
+                            yield return new WaitForSeconds(1f);
+                            victim = blocker.GetBody(); Freeze(victim, actor.corePosition + aimForward * reach);
+                            string label = "R_" + (sageForm ? "Sage" : "Normal") + (dark ? "_Dark" : "");
                             // hits is reset right before stage 3, so the check counts only this
                             // attack. Exactly one hit is expected.
                             hits = 0; weapon.SetNextState(new Combo { stage = 3 });
                             // The capture runs for the combo length (1.02 s sage, 0.96 s normal)
                             // plus a 0.3 s margin.
-                            yield return Shoot(label08 + "_Game", (sageForm08 ? 1.02f : .96f) + .3f, null, Vector3.zero, true, RasenganNote, 0f);
-                            Check(label08 + "_OneHit", hits == 1, "hits=" + hits);
+                            yield return Shoot(label + "_Game", (sageForm ? 1.02f : .96f) + .3f, null, Vector3.zero, true, RasenganNote, 0f);
+                            Check(label + "_OneHit", hits == 1, "hits=" + hits);
                             // The close view is only shot in the light pass.
-                            if (!dark08)
+                            if (!dark)
                             {
-                                var waitClose08 = new WaitForSeconds(0.3f);
-                                yield return waitClose08;
+                                yield return new WaitForSeconds(0.3f);
                                 hits = 0; weapon.SetNextState(new Combo { stage = 3 });
-                                yield return Shoot(label08 + "_Close", (sageForm08 ? 1.02f : .96f) + .3f, () => actor.corePosition + Vector3.up * (sageForm08 ? 1.2f : 0.6f), sageForm08 ? new Vector3(4.5f, 1.2f, 7f) : new Vector3(1.2f, 0.4f, 2.2f), false, RasenganNote, 0f);
+                                yield return Shoot(label + "_Close", (sageForm ? 1.02f : .96f) + .3f, () => actor.corePosition + Vector3.up * (sageForm ? 1.2f : 0.6f), sageForm ? new Vector3(4.5f, 1.2f, 7f) : new Vector3(1.2f, 0.4f, 2.2f), false, RasenganNote, 0f);
                             }
-                            DestroyTarget(blocker08); victim = null;
-                            var wait13 = new WaitForSeconds(0.3f);
-                            yield return wait13;
+                            DestroyTarget(blocker); victim = null;
+                            yield return new WaitForSeconds(0.3f);
                         }
-                        if (dark08) yield return Dark08(false);
+                        if (dark) yield return Dark(false);
                     }
-                    foreach (var sageForm08 in new bool[] { false, true })
+                    foreach (var sageForm in new bool[] { false, true })
                     {
-                        if (sageForm08) { slot.stock = 1; sage.Begin(); } else if (sage.Active) sage.End();
-                        var wait14 = new WaitForSeconds(0.4f);
-                        yield return wait14;
+                        if (sageForm) { slot.stock = 1; sage.Begin(); } else if (sage.Active) sage.End();
+                        yield return new WaitForSeconds(0.4f);
                         // Two attack speeds times hit and miss gives four runs per form and eight
                         // in all.
-                        var atkSpeeds08 = new float[] { 1f, 3f };
-                        foreach (var aSpeed08 in atkSpeeds08) foreach (var hit08 in new[] { true, false })
+                        var attackSpeeds = new float[] { 1f, 3f };
+                        foreach (var attackSpeed in attackSpeeds) foreach (var hit in new[] { true, false })
                         {
-                            actor.baseAttackSpeed = aSpeed08; actor.RecalculateStats(); Place(home);
-                            var waitSpeed08 = new WaitForSeconds(0.2f);
-                            yield return waitSpeed08;
-                            CharacterMaster blocker08 = null; int reach08 = sageForm08 ? 5 : 3;
-                            if (hit08)
+                            actor.baseAttackSpeed = attackSpeed; actor.RecalculateStats(); Place(home);
+                            yield return new WaitForSeconds(0.2f);
+                            CharacterMaster blocker = null; int reach = sageForm ? 5 : 3;
+                            if (hit)
                             {
-                                blocker08 = Target("BeetleMaster", actor.corePosition + aimForward * reach08);
-                                var waitTarget08 = new WaitForSeconds(1f);
-                                yield return waitTarget08;
-                                victim = blocker08.GetBody(); Freeze(victim, actor.corePosition + aimForward * reach08);
+                                blocker = Target("BeetleMaster", actor.corePosition + aimForward * reach);
+                                yield return new WaitForSeconds(1f);
+                                victim = blocker.GetBody(); Freeze(victim, actor.corePosition + aimForward * reach);
                             }
                             hits = 0; weapon.SetNextState(new Combo { stage = 3 });
                             // The wait shrinks with attack speed. For example, normal form at
                             // speed 3 waits 0.96/3 + 0.4 = 0.72 s.
-                            var waitCombo08 = new WaitForSeconds((sageForm08 ? 1.02f : .96f) / aSpeed08 + .4f);
-                            yield return waitCombo08;
-                            string label08 = "R_Timing_" + (sageForm08 ? "Sage" : "Normal") + "_AS" + aSpeed08 + "_" + (hit08 ? "Hit" : "Miss");
+                            yield return new WaitForSeconds((sageForm ? 1.02f : .96f) / attackSpeed + .4f);
+                            string label = "R_Timing_" + (sageForm ? "Sage" : "Normal") + "_AS" + attackSpeed + "_" + (hit ? "Hit" : "Miss");
                             // A miss run has no target and must record zero hits.
-                            Check(label08 + "_OneHit", hits == (hit08 ? 1 : 0), "hits=" + hits);
+                            Check(label + "_OneHit", hits == (hit ? 1 : 0), "hits=" + hits);
                             // No RasenganDelivery belonging to the actor may remain after the
                             // attack.
-                            Check(label08 + "_Clean", !UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x => x.Body == actor), "");
+                            Check(label + "_Clean", !UnityEngine.Object.FindObjectsOfType<RasenganDelivery>().Any(x => x.Body == actor), "");
                             // The blocker stays null on miss runs, so only hit runs destroy one.
-                            if (blocker08) DestroyTarget(blocker08);
+                            if (blocker) DestroyTarget(blocker);
                             victim = null;
                         }
                         // Base attack speed goes back to 1 so later sections run at normal speed.
                         actor.baseAttackSpeed = 1f; actor.RecalculateStats();
                     }
                     if (sage.Active) sage.End();
-                    var wait15 = new WaitForSeconds(0.3f);
-                    yield return wait15;
+                    yield return new WaitForSeconds(0.3f);
                 }
 
                 if (Pass08Section("D"))
                 {
-                    foreach (var aSg08 in new bool[] { false, true })
+                    foreach (var sageForm in new bool[] { false, true })
                     {
-                        if (aSg08) { slot.stock = 1; sage.Begin(); } else if (sage.Active) sage.End();
-                        var wait16 = new WaitForSeconds(0.4f);
-                        yield return wait16;
+                        if (sageForm) { slot.stock = 1; sage.Begin(); } else if (sage.Active) sage.End();
+                        yield return new WaitForSeconds(0.4f);
                         Place(home);
-                        var waitPlace08 = new WaitForSeconds(0.3f);
-                        yield return waitPlace08;
-                        float reach08 = aSg08 ? 5 : 3;
-                        var blocker08 = Target("BeetleMaster", actor.corePosition + aimForward * reach08);
-                        var waitTarget08 = new WaitForSeconds(1f);
-                        yield return waitTarget08;
-                        victim = blocker08.GetBody(); Freeze(victim, actor.corePosition + aimForward * reach08);
+                        yield return new WaitForSeconds(0.3f);
+                        float reach = sageForm ? 5 : 3;
+                        var blocker = Target("BeetleMaster", actor.corePosition + aimForward * reach);
+                        yield return new WaitForSeconds(1f);
+                        victim = blocker.GetBody(); Freeze(victim, actor.corePosition + aimForward * reach);
                         hits = 0; weapon.SetNextState(new Combo { stage = 3 });
-                        yield return Shoot("D_" + (aSg08 ? "Sage" : "Normal") + "_Game", (aSg08 ? 1.02f : .96f) + .3f, null, Vector3.zero, true, RasenganNote, 0f);
-                        Check("D_" + (aSg08 ? "Sage" : "Normal") + "_OneHit", hits == 1, "hits=" + hits);
-                        DestroyTarget(blocker08); victim = null;
-                        var wait17 = new WaitForSeconds(0.3f);
-                        yield return wait17;
+                        yield return Shoot("D_" + (sageForm ? "Sage" : "Normal") + "_Game", (sageForm ? 1.02f : .96f) + .3f, null, Vector3.zero, true, RasenganNote, 0f);
+                        Check("D_" + (sageForm ? "Sage" : "Normal") + "_OneHit", hits == 1, "hits=" + hits);
+                        DestroyTarget(blocker); victim = null;
+                        yield return new WaitForSeconds(0.3f);
                     }
                     if (sage.Active) sage.End();
-                    var wait18 = new WaitForSeconds(0.3f);
-                    yield return wait18;
+                    yield return new WaitForSeconds(0.3f);
                 }
 
                 if (Pass08Section("H"))
                 {
                     Place(home); ctl.Aim = aimForward;
-                    var waitH = new WaitForSeconds(0.5f); yield return waitH;
+                    yield return new WaitForSeconds(0.5f);
                     // The slot is emptied for a second and then refilled, so the capture follows
                     // the refill.
-                    slot.stock = 0; var wait19 = new WaitForSeconds(1f); yield return wait19; slot.stock = 1;
+                    slot.stock = 0; yield return new WaitForSeconds(1f); slot.stock = 1;
                     yield return Shoot("H_Cslot", .5f, null, Vector3.zero, true, () => "slot=" + slot.stock + " sage=" + sage.Active, 0f);
                     // The secondary gets the same empty-then-refill treatment, through
                     // AddOneStock.
-                    var m2 = actor.skillLocator.secondary; m2.stock = 0; var wait20 = new WaitForSeconds(1f); yield return wait20; m2.AddOneStock();
+                    var m2 = actor.skillLocator.secondary; m2.stock = 0; yield return new WaitForSeconds(1f); m2.AddOneStock();
                     yield return Shoot("H_M2slot", .5f, null, Vector3.zero, true, () => "m2=" + m2.stock, 0f);
                     yield return Shoot("H_Idle", .3f, null, Vector3.zero, true, null, 0f);
                 }
@@ -364,28 +329,23 @@ namespace JiraiyaMod
                 if (Pass08Section("X"))
                 {
                     Place(home); ctl.Aim = aimForward; if (sage.Active) sage.End();
-                    var waitX1 = new WaitForSeconds(0.5f);
-                    yield return waitX1;
+                    yield return new WaitForSeconds(0.5f);
                     ScreenCapture.CaptureScreenshot(Path.Combine(evidence, "X_HUD_Normal.png"));
-                    var waitX2 = new WaitForSeconds(0.5f);
-                    yield return waitX2;
-                    var blocker08 = Target("BeetleMaster", home + aimForward * 6f);
-                    var waitX3 = new WaitForSeconds(0.5f);
-                    yield return waitX3;
+                    yield return new WaitForSeconds(0.5f);
+                    var blocker = Target("BeetleMaster", home + aimForward * 6f);
+                    yield return new WaitForSeconds(0.5f);
                     // Reports the form and the current state's type name, or "none" when the
                     // machine has no state.
                     Func<string> branch = () => "sage=" + sage.Active + " state=" + (weapon.state != null ? weapon.state.GetType().Name : "none");
                     ctl.Primary = true;
                     yield return Shoot("X_ComboChain", 3.4f, null, Vector3.zero, true, branch, 0.1f);
                     ctl.Primary = false;
-                    var waitX4 = new WaitForSeconds(0.4f);
-                    yield return waitX4;
+                    yield return new WaitForSeconds(0.4f);
                     yield return RunState("Volley", new Volley(), 1.2f, branch);
                     yield return RunState("Volley2", new Volley(), 1.2f, branch);
                     yield return RunState("Kichi", new GamakichiLeap(), 3f, branch);
                     Place(home);
-                    var waitX5 = new WaitForSeconds(0.5f);
-                    yield return waitX5;
+                    yield return new WaitForSeconds(0.5f);
                     yield return RunState("Hair", new Hair(), 1.6f, branch);
                     // The first extra slot is refilled so GamabuntaCast has a stock to use.
                     actor.GetComponent<ExtraSkillLocator>().extraFirst.stock = 1;
@@ -394,16 +354,13 @@ namespace JiraiyaMod
                     // starts clean.
                     oil.Clear(); ClearOil(); slot.stock = 1;
                     yield return RunState("SagePrepare", new SagePrepare(), 3.2f, branch);
-                    var waitX6 = new WaitForSeconds(0.4f);
-                    yield return waitX6;
+                    yield return new WaitForSeconds(0.4f);
                     ScreenCapture.CaptureScreenshot(Path.Combine(evidence, "X_HUD_Sage.png"));
-                    var waitX7 = new WaitForSeconds(0.5f);
-                    yield return waitX7;
+                    yield return new WaitForSeconds(0.5f);
                     ctl.Primary = true;
                     yield return Shoot("X_SageComboChain", 3.8f, null, Vector3.zero, true, branch, 0.1f);
                     ctl.Primary = false;
-                    var waitX8 = new WaitForSeconds(0.4f);
-                    yield return waitX8;
+                    yield return new WaitForSeconds(0.4f);
                     yield return RunState("SageVolley", new Volley(), 1.2f, branch);
                     yield return RunState("Goemon", new Goemon(), 3.4f, branch);
                     ClearOil();
@@ -412,9 +369,8 @@ namespace JiraiyaMod
                     sage.End();
                     yield return Shoot("X_Revert", 1.2f, null, Vector3.zero, true, branch, 0.1f);
                     ScreenCapture.CaptureScreenshot(Path.Combine(evidence, "X_HUD_AfterRevert.png"));
-                    var wait21 = new WaitForSeconds(0.5f);
-                    yield return wait21;
-                    DestroyTarget(blocker08); ClearOil(); oil.Clear();
+                    yield return new WaitForSeconds(0.5f);
+                    DestroyTarget(blocker); ClearOil(); oil.Clear();
                 }
 
                 yield return Pass09Sections(home);

@@ -44,7 +44,7 @@ public static GameObject Rasengan(Transform socket,Vector3 fallback,float radius
 {
     return RasenganVisuals.Build(socket,fallback,radius,life);
 }
-public static GameObject RasenganDraft07(Transform socket,Vector3 fallback,float radius,float life){var root=new GameObject("Rasengan");if(socket)root.transform.SetParent(socket,false);else root.transform.position=fallback;
+public static GameObject RasenganDraft(Transform socket,Vector3 fallback,float radius,float life){var root=new GameObject("Rasengan");if(socket)root.transform.SetParent(socket,false);else root.transform.position=fallback;
  // 65 points with p/64 make the first and last point coincide, closing each ring. Each of the 5
  // rings gets its own tilt.
  for(int i=0;i<5;i++){var ring=Strand(new Color(.35f,.8f,1,.9f),radius*.2f,65);ring.sharedMaterial=Source("4efb_rsn1_01_0.png");ring.transform.SetParent(root.transform,false);ring.useWorldSpace=false;for(int p=0;p<65;p++){float a=p/64f*Mathf.PI*2;Vector3 v=new Vector3(Mathf.Cos(a),Mathf.Sin(a),0)*radius;v=Quaternion.Euler(i*37,i*61,i*19)*v;ring.SetPosition(p,v);}}

@@ -36,7 +36,7 @@ public sealed class Voice : MonoBehaviour
     /// <summary>
     /// Minimum seconds between two support lines.
     /// </summary>
-    const float SupportGap02 = 2.2f;
+    const float SupportGap = 2.2f;
     int lastSupport = -1;
     private static VoiceContract contract;
     private GameObject emitter;
@@ -140,7 +140,7 @@ public sealed class Voice : MonoBehaviour
             lastSupport = index;
             role = roles[index];
             // The gap starts even if the line is later dropped by priority or a missing binding.
-            supportAt = Time.time + SupportGap02;
+            supportAt = Time.time + SupportGap;
         }
         // Sage is 4, Prepare/Gamaken/Revert 3, barks and support 0, everything else 2.
         int heardPriority = role == "Sage" ? 4 : role=="Prepare" || role=="Gamaken" || role=="Revert" ? 3 : role.Contains("Bark") || role.StartsWith("Support") ? 0 : 2;

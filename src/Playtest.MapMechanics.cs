@@ -3,7 +3,7 @@ namespace JiraiyaMod {
         private sealed partial class MapMechanicsRun : System.Collections.Generic.IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             /// <summary>
-            /// Each call runs one step, chosen by step, and returns true with current as the instruction
+            /// Each call runs the step that step names, and returns true with current as the instruction
             /// Unity waits on before the next step. Returning false ends the test.
             /// </summary>
             bool System.Collections.IEnumerator.MoveNext()
@@ -38,7 +38,7 @@ namespace JiraiyaMod {
                         extraSkills = Playtest.actor.GetComponent<ExtraSkillSlots.ExtraSkillLocator>();
                         summons = Playtest.actor.GetComponent<SummonOwner>();
                         sage = Playtest.actor.GetComponent<SageController>();
-                        // The placement point placement is the anchor for the target spawn and every
+                        // The placement point is the anchor for the target spawn and every
                         // Bunta capture.
                         Playtest.Check("Map_Bunta_Placement", SummonActor.Placement(Playtest.actor, out placement, out float scale), string.Concat("scale=", scale.ToString(), " point=", placement.ToString()));
                         targetMaster = Playtest.Target("BeetleMaster", Combat.Ground(placement + UnityEngine.Vector3.forward * 10f, 80f) + UnityEngine.Vector3.up);

@@ -48,6 +48,9 @@ namespace JiraiyaMod {
                 yield return new WaitForSeconds(.2f);
                 victim = target.GetBody();
                 Freeze(victim, zone + Vector3.forward * 6f + Vector3.up);
+                // The health is raised so that Gamakichi's hits leave the target alive to be moved
+                // out of the zone below.
+                victim.baseMaxHealth = 100000f; victim.RecalculateStats(); victim.healthComponent.health = victim.maxHealth;
                 hits = 0; float maxZone = 0f, until = Time.time + 4.3f;
                 // The loop ends early once the summon is destroyed, because a destroyed Unity
                 // object compares false.
